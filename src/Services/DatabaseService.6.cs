@@ -1,0 +1,5 @@
+namespace TopoSuite.Services;
+
+public static partial class DatabaseService
+{
+}
