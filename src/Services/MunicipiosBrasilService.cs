@@ -156,6 +156,20 @@ namespace TopoSuite.Services
             return true;
         }
 
+        /// <summary>
+        /// Separa "Nome/UF" em nome e UF, ambos sem espaços nas pontas. Sem "/" a
+        /// entrada inteira é o nome e a UF volta vazia.
+        /// </summary>
+        private static (string Nome, string Uf) SepararNomeUf(string entrada)
+        {
+            // The last slash splits, so "Campinas / sp" gives ("Campinas", "sp"); the UF keeps the
+            // input's case and callers compare it ignoring case. "Campinas/" gives an empty UF.
+            var s = entrada.Trim();
+            var barra = s.LastIndexOf('/');
+            if (barra < 0) return (s, "");
+            return (s.Substring(0, barra).Trim(), s.Substring(barra + 1).Trim());
+        }
+
         internal static string Normalizar(string? s)
         {
             if (string.IsNullOrEmpty(s)) return "";

@@ -23,14 +23,16 @@ internal sealed class DocxParagraph
     }
 
     /// <summary>
-    /// Runs keep the order of the Add calls; the new run is returned so the caller can still change
-    /// it.
+    /// Runs keep the order of the Add calls; the paragraph itself is returned so calls can be
+    /// chained (new DocxParagraph { ... }.Add(...)). size and sz are aliases of fontSize, in points;
+    /// when given they win over fontSize. A run can still be changed later through Runs.
     /// </summary>
-    public DocxRun Add(string text, bool bold = false, bool italic = false, bool highlight = false, int fontSize = 11)
+    public DocxParagraph Add(string text, bool bold = false, bool italic = false, bool highlight = false, int fontSize = 11,
+                             bool underline = false, int? size = null, int? sz = null)
     {
-        DocxRun run = new() { Text = text, Bold = bold, Italic = italic, Highlight = highlight, FontSizePt = fontSize };
+        DocxRun run = new() { Text = text, Bold = bold, Italic = italic, Highlight = highlight, FontSizePt = sz ?? size ?? fontSize, Underline = underline };
         Runs.Add(run);
-        return run;
+        return this;
     }
 
     public bool Centered { get; set; }
@@ -66,6 +68,7 @@ internal sealed class DocxRun
     public bool Bold { get; set; }
     public bool Italic { get; set; }
     public bool Highlight { get; set; }      // w:highlight val="yellow"
+    public bool Underline { get; set; }      // w:u val="single"
     /// <summary>
     /// Same default as the fontSize parameter of DocxParagraph.Add, so runs made either way start
     /// at 11 pt.

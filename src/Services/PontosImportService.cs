@@ -20,6 +20,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Acap = Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.Civil.ApplicationServices;
 using CogoPoint = Autodesk.Civil.DatabaseServices.CogoPoint;
+using Exception = System.Exception;
 namespace TopoSuite.Services
 {
     /// <summary>

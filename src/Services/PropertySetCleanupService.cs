@@ -15,6 +15,7 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.Aec.PropertyData.DatabaseServices;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
+using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 
 namespace TopoSuite.Services
 {

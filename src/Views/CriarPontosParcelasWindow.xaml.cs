@@ -20,7 +20,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using TopoSuite.Services;
-using TopoSuite.ViewModels;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace TopoSuite.Views

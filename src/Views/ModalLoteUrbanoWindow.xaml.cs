@@ -10,7 +10,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using TopoSuite.Models;
 using TopoSuite.Services;
-using TopoSuite.Services.Acad;
 
 using ADoc = Autodesk.AutoCAD.ApplicationServices.Document;
 
