@@ -43,6 +43,17 @@ public class Imovel
             if (m.Length == 0) return u;
             return m + "-" + u;
         }
+        set
+        {
+            // Inverse of get: "X-SP" (or the list's "X/SP") splits at the last separator when a
+            // two-letter UF follows it; anything else is taken as the municipality alone.
+            string t = (value ?? "").Trim();
+            int i = t.LastIndexOfAny(new[] { '-', '/' });
+            string uf = i >= 0 ? t[(i + 1)..].Trim() : "";
+            bool temUf = uf.Length == 2 && uf.All(char.IsLetter);
+            Municipio = temUf ? t[..i].Trim() : t;
+            UF = temUf ? uf.ToUpperInvariant() : "";
+        }
     }
 
     /// <summary>"Nome do Imovel (Mat. 52.386)" pra exibição em listas.</summary>

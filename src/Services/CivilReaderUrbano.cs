@@ -80,7 +80,7 @@ public static class CivilReaderUrbano
                         // Points are sampled at each whole parameter from 0 to the truncated
                         // EndParam, so EndParam 4.0 gives five samples. When the last point
                         // repeats the first, the 1 mm check below drops it.
-                        for (int u = 0; u <= (int)parcela.EndParam; u++)
+                        for (int u = 0; u <= (int)curve.EndParam; u++)
                         {
                             var pt = curve.GetPointAtParameter(u);
                             if (!vs.Any(c => Math.Abs(c.X - pt.X) < 0.001 && Math.Abs(c.Y - pt.Y) < 0.001))

@@ -184,6 +184,23 @@ internal static partial class LicenseGuard
         }
     }
 
+    // Callback do timer: repete o check de acesso e marca _revogado quando o acesso deixou de valer.
+    // Once set, the flag stays until the plugin is reloaded, so every later command is refused.
+    private static void ReVerificar(object? state)
+    {
+        try
+        {
+            if (!LicenseService.VerificarAcessoSync().Permitido)
+            {
+                _revogado = true;
+            }
+        }
+        catch (System.Exception ex)
+        {
+            PluginLogger.Erro("LicenseGuard: falha na reverificacao periodica", ex);
+        }
+    }
+
     private static void MostrarBloqueio(string mensagem, string email = null)
     {
         var titulo = "TopoSuite — Acesso Bloqueado";

@@ -53,7 +53,7 @@ namespace TopoSuite.Services
                     // Samples the base curve at whole parameters from 0 through EndParam truncated
                     // to int. On a closed curve the last sample repeats the first corner, and
                     // AdicionarSeNovo drops it. A parameter that throws is skipped silently.
-                    for (int i = 0; i <= (int)parcel.EndParam; i++)
+                    for (int i = 0; i <= (int)curva.EndParam; i++)
                     {
                         try
                         {

@@ -75,7 +75,7 @@ internal static class UpdateNotifier
                     break;
                 case NovaVersaoWindow.ResultadoNovaVersao.Sair:
                     return false;
-                case NovaVersaoWindow.ResultadoNovaVersao.Continuar:
+                case NovaVersaoWindow.ResultadoNovaVersao.LembrarDepois:
                 default:
                     return true;
             }
