@@ -42,7 +42,9 @@ namespace Autodesk.Windows
         public ImageSource? Image { get; set; }
         public ImageSource? LargeImage { get; set; }
         public RibbonItemSize Size { get; set; }
-        public Orientation Orientation { get; set; }
+        // Kept boxed: a field of a WPF value type would make this class unloadable where WPF has no runtime.
+        private object? _orientacao;
+        public Orientation Orientation { get => (Orientation)(_orientacao ?? default(Orientation)); set => _orientacao = value; }
         public double MinWidth { get; set; }
         public string Description { get; set; } = "";
         public object? ToolTip { get; set; }

@@ -24,3 +24,18 @@ public class InicioTests
         Assert.Equal(File.ReadAllText("../../../../../src/Resources/VERSION").Trim(), VersionInfo.Atual);
     }
 }
+
+[Collection("Host")]
+public class RibbonTests
+{
+    [Fact]
+    public void BotaoDaRibbon_EnviaComandoAoDocumento()
+    {
+        using var d = new Desenho();
+        var botao = new Autodesk.Windows.RibbonButton { CommandParameter = "TP_MALHA" };
+        RibbonCommandHandler.Instance.Execute(botao);
+        RibbonCommandHandler.Instance.Execute("TP_SOBRE ");
+        RibbonCommandHandler.Instance.Execute(42);
+        Assert.Equal(new[] { "TP_MALHA ", "TP_SOBRE " }, d.Doc.ComandosEnviados);
+    }
+}
