@@ -1714,7 +1714,7 @@ namespace TopoSuite.Views
 
                 // This area is read from the parcel in the drawing, not from the stored value, and
                 // stays 0 on failure.
-                try { areaHa = CivilReader.LerAreaPerimetroParcela(_parcelIdAtual).area; }
+                try { areaHa = CivilReader.LerAreaPerimetroParcela(_parcelIdAtual).areaM2; }
                 catch { }
             }
 
