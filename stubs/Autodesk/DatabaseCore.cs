@@ -312,7 +312,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Database.AddObject(ent, ObjectId);
             ent.BlockId = ObjectId;
             _entidades.Add(ent);
-            if (ent.LayerId.IsNull) ent.Layer = ((LayerTableRecord)Database.Clayer.Obj!).Name;
+            // A layer named before the entity joined the drawing is resolved now; otherwise it takes the current layer.
+            ent.Layer = ent.CamadaDefinida ? ent.Layer : ((LayerTableRecord)Database.Clayer.Obj!).Name;
             return ent.ObjectId;
         }
         public IEnumerator<ObjectId> GetEnumerator() => _entidades.Where(e => !e.IsErased).Select(e => e.ObjectId).ToList().GetEnumerator();

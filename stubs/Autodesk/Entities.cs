@@ -18,6 +18,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set
             {
                 _layer = value;
+                CamadaDefinida = true;
                 if (Database != null)
                 {
                     var lt = (LayerTable)Database.LayerTableId.Obj!;
@@ -26,6 +27,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
         public ObjectId LayerId { get; set; }
+        internal bool CamadaDefinida { get; private set; }
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
         public int ColorIndex { get => Color.ColorIndex; set => Color = Color.FromColorIndex(ColorMethod.ByAci, (short)value); }
         public string Linetype { get; set; } = "ByLayer";
