@@ -312,7 +312,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Database.AddObject(ent, ObjectId);
             ent.BlockId = ObjectId;
             _entidades.Add(ent);
-            if (ent.LayerId.IsNull) ent.Layer = ((LayerTableRecord)Database.Clayer.Obj!).Name;
+            if (ent.LayerId.IsNull) ent.Layer = ent.LayerDefinida ? ent.Layer : ((LayerTableRecord)Database.Clayer.Obj!).Name;
             return ent.ObjectId;
         }
         public IEnumerator<ObjectId> GetEnumerator() => _entidades.Where(e => !e.IsErased).Select(e => e.ObjectId).ToList().GetEnumerator();

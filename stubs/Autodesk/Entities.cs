@@ -18,6 +18,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set
             {
                 _layer = value;
+                LayerDefinida = true;
                 if (Database != null)
                 {
                     var lt = (LayerTable)Database.LayerTableId.Obj!;
@@ -26,6 +27,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
         public ObjectId LayerId { get; set; }
+        /// <summary>Layer given by name (before or after the entity joins a database); unset ones take CLAYER on append.</summary>
+        internal bool LayerDefinida { get; private set; }
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
         public int ColorIndex { get => Color.ColorIndex; set => Color = Color.FromColorIndex(ColorMethod.ByAci, (short)value); }
         public string Linetype { get; set; } = "ByLayer";
