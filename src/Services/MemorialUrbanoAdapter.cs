@@ -51,10 +51,10 @@ namespace TopoSuite.Services
                 perfil,
                 opcoes,
                 caminhoDestino,
-                areaTerreno:       (double?)imovel.AreaParcelM2,
-                perimetroTerreno:  (double?)imovel.PerimetroParcelM,
-                enderecoImovel:    imovel.Endereco,
-                inscricaoImobiliaria: imovel.InscricaoMunicipal,
+                areaForcadaM2:     (double?)imovel.AreaParcelM2,
+                perimetroForcado:  (double?)imovel.PerimetroParcelM,
+                endereco:          imovel.Endereco,
+                inscricaoMunicipal: imovel.InscricaoMunicipal,
                 observacoes:       imovel.Observacoes);
         }
 

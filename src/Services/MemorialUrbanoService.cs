@@ -291,6 +291,7 @@ namespace TopoSuite.Services
                 IncluirAltitude                 = false,
                 IncluirReferenciaGeodesica      = baseOpc.IncluirReferenciaGeodesica,
                 IncluirAssinaturas              = baseOpc.IncluirAssinaturas,
+                IncluirConjugesAssinatura       = baseOpc.IncluirConjugesAssinatura,
                 IncluirConfrontantesNaAssinatura = baseOpc.IncluirConfrontantesNaAssinatura,
                 RenumerarVerticesLocal          = baseOpc.RenumerarVerticesLocal,
                 PrefixoRenumeracao              = baseOpc.PrefixoRenumeracao,

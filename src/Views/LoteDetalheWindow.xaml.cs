@@ -83,7 +83,7 @@ namespace TopoSuite.Views
 
             // Localiza a parcela vinculada pelo handle
             var parcelaUrbana = CivilReaderUrbano.ListarParcelasComSite()
-                .FirstOrDefault(p => p.HandleStr == _imovel.DwgHandle);
+                .FirstOrDefault(p => p.Handle == _imovel.DwgHandle);
 
             // When no parcel carries the stored handle, this null Id check stops the read.
             if (parcelaUrbana.Id.IsNull)
@@ -304,7 +304,7 @@ namespace TopoSuite.Views
                     _ => nome
                 };
 
-                return (imovelVizinho.NumeroDocumento == "" ? "" : "", imovelVizinho.NumeroDocumento, descritivo);
+                return (imovelVizinho.CnsCartorio ?? "", imovelVizinho.NumeroDocumento, descritivo);
             }
             return ("", "", "");
         }

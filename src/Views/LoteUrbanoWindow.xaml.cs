@@ -1435,11 +1435,11 @@ namespace TopoSuite.Views
                 MemorialUrbanoService.GerarDocx(
                     imovel, proprietarios, gleba, _vertices, lados, perfil,
                     dlgOpcoes.Opcoes, dlg.FileName, area, perim,
-                    enderecoImovel: endereco,
+                    endereco: endereco,
                     inscricaoMunicipal: inscricao,
                     observacoes: obs,
-                    confrontantesUrbanos: confrontantesUrbanos,
-                    proprietariosUrbanos: propsUrbanos);
+                    confrontantesEstruturados: confrontantesUrbanos,
+                    proprietariosEstruturados: propsUrbanos);
 
                 ArquivoHelper.AbrirArquivo(dlg.FileName);
             }

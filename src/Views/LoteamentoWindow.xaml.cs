@@ -323,10 +323,10 @@ namespace TopoSuite.Views
             var setImported = PropertySetUrbanoService.ImportarDoCivil(parcelId);
             // Resolve o site + handle + nome da parcela
             var lista = CivilReaderUrbano.ListarParcelasComSite();
-            // entry is a value, so no match yields its default, whose ParcelId is null. Nothing is
+            // entry is a value, so no match yields its default, whose Id is null. Nothing is
             // created when the picked parcel is missing from the site listing.
-            var entry = lista.FirstOrDefault(x => x.ParcelId == parcelId);
-            if (entry.ParcelId.IsNull) return;
+            var entry = lista.FirstOrDefault(x => x.Id == parcelId);
+            if (entry.Id.IsNull) return;
 
             var existente = DatabaseService.ObterImovelUrbanoPorHandle(entry.Handle);
             // A handle that is already registered shows a notice and selects the existing lot
@@ -346,9 +346,9 @@ namespace TopoSuite.Views
             var im = new ImovelUrbano
             {
                 DwgHandle = entry.Handle,
-                SiteName = entry.Site,
-                NomeParcela = entry.Parcela,
-                NomeImovel = entry.Parcela,
+                SiteName = entry.ColunaName,
+                NomeParcela = entry.Name,
+                NomeImovel = entry.Name,
                 Externo = false
             };
             if (setImported != null)
@@ -356,7 +356,7 @@ namespace TopoSuite.Views
                 var (imoveis, props) = setImported.Value;
                 // Blank imported values fall back: the name to the parcel name, and the document
                 // type to "Matrícula".
-                im.NomeImovel = string.IsNullOrWhiteSpace(imoveis.NomeImovel) ? entry.Parcela : imoveis.NomeImovel;
+                im.NomeImovel = string.IsNullOrWhiteSpace(imoveis.NomeImovel) ? entry.Name : imoveis.NomeImovel;
                 im.TipoDocumento = string.IsNullOrWhiteSpace(imoveis.TipoDocumento) ? "Matrícula" : imoveis.TipoDocumento;
                 im.NumeroDocumento = imoveis.NumeroDocumento;
                 im.ComarcaCartorio = imoveis.ComarcaCartorio;
@@ -511,7 +511,7 @@ namespace TopoSuite.Views
         private void BtnGerenciarProprietarios_Click(object sender, RoutedEventArgs e)
         {
             if (!(LstLotes.SelectedItem is ImovelUrbano im)) return;
-            var owner = new Views.ProprietariosUrbanosWindow(im, isNovo: true);
+            var owner = new Views.ProprietariosUrbanosWindow(im, mostrarImportarDeOutroImovel: true);
             owner.Owner = this;
             // Modal. The cards are redrawn for the same lot whatever the dialog returns.
             owner.ShowDialog();
@@ -561,7 +561,10 @@ namespace TopoSuite.Views
                 // writing is shown in a dialog, and no file is opened.
                 var props = DatabaseService.ListarProprietariosUrbanos(im.Id);
                 var perfil = PerfilService.Carregar();
+                var gravadoAntes = System.IO.File.GetLastWriteTimeUtc(dlg.FileName);
                 Services.MemorialUrbanoAdapter.GerarDocx(im, props, segs, perfil, dlgOpt.Opcoes, dlg.FileName);
+                // GerarDocx returns without writing when the licence check fails: nothing to report then.
+                if (System.IO.File.GetLastWriteTimeUtc(dlg.FileName) == gravadoAntes) return;
                 var abrir = MessageBox.Show(
                     "Memorial gerado em:\n" + dlg.FileName + "\n\nAbrir agora?",
                     "Gerar Memorial", MessageBoxButton.YesNo, MessageBoxImage.Information);

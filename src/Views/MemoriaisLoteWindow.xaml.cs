@@ -447,6 +447,7 @@ namespace TopoSuite.Views
                 IncluirAltitude                 = o.IncluirAltitude,
                 IncluirReferenciaGeodesica      = o.IncluirReferenciaGeodesica,
                 IncluirAssinaturas              = o.IncluirAssinaturas,
+                IncluirConjugesAssinatura       = o.IncluirConjugesAssinatura,
                 IncluirConfrontantesNaAssinatura = o.IncluirConfrontantesNaAssinatura,
                 RenumerarVerticesLocal          = o.RenumerarVerticesLocal,
                 PrefixoRenumeracao              = o.PrefixoRenumeracao,
