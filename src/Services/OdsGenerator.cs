@@ -195,11 +195,11 @@ namespace TopoSuite.Services
                     // CoordConverter.ParaGMS with the same decimal count.
                     string lon = usarUtm
                         ? v.Este.ToString($"F{decCoordenadas}", System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',')
-                        : CoordConverter.ParaGMS(v.Longitude, isLat: false, decCoordenadas);
+                        : CoordConverter.ParaGMS(v.Longitude, isLatitude: false, decCoordenadas);
 
                     string lat = usarUtm
                         ? v.Norte.ToString($"F{decCoordenadas}", System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',')
-                        : CoordConverter.ParaGMS(v.Latitude, isLat: true, decCoordenadas);
+                        : CoordConverter.ParaGMS(v.Latitude, isLatitude: true, decCoordenadas);
 
                     // Sigmas and altitude each use their own decimal count. The
                     // invariant-then-comma pattern keeps the machine's culture from adding other

@@ -515,12 +515,12 @@ internal static class TemplateRenderer
     private static (DocxParagraph Paragraph, double AreaHa, double PerimetroM) BuildMemorialForGleba(
         Gleba gleba, List<VerticeGleba> vertices, RenderData data, SubTemplates subs)
     {
-        // decPerimetro is fixed at 2; coordinate and elevation precision and FonteUtm come from
-        // the render data.
+        // Azimuths without seconds and distance decimals fixed at 2; coordinate and elevation
+        // precision and FonteUtm come from the render data.
         var (segs, area, perimetro) = MemorialDescritivoService.MontarSegmentosGeo(
             gleba, vertices,
-            preferirMemorialAntigo: false,
-            decPerimetro: 2,
+            azimutComSegundos: false,
+            casasDist: 2,
             data.DecCoordenadas, data.DecCota, data.FonteUtm);
         // The area is converted to hectares here, so 125000 becomes 12.5.
         double areaHa = area / 10_000.0;

@@ -1290,7 +1290,7 @@ namespace TopoSuite.Views
             try
             {
                 // Any other result applies nothing but still reloads below.
-                if (win.Resultado == TopoSuite.Services.ConflictResolutionConfrontanteService.Resolucao.ImportarDoCivil3D)
+                if (win.Resultado == TopoSuite.Services.ConflictResolutionConfrontanteService.Resolucao.ImportarPSet)
                 {
                     TopoSuite.Services.ConflictResolutionConfrontanteService.ImportarDoPSet(resultado);
                 }

@@ -326,8 +326,8 @@ public partial class GlebaDetalheWindow : Window
 
             // The seconds use the coordinate decimal setting. For example, DecCoordenadas 3 gives
             // seconds with three decimal places.
-            v.LatGMS = CoordConverter.ParaGMS(lat, eixoLat: true, decSegundos: decCoord);
-            v.LonGMS = CoordConverter.ParaGMS(lon, eixoLat: false, decSegundos: decCoord);
+            v.LatGMS = CoordConverter.ParaGMS(lat, isLatitude: true, decimaisSegundos: decCoord);
+            v.LonGMS = CoordConverter.ParaGMS(lon, isLatitude: false, decimaisSegundos: decCoord);
         }
     }
 

@@ -553,14 +553,14 @@ namespace TopoSuite.Views
                 try
                 {
                     // Inside the suppressed block the gleba is saved first so it has an Id, then
-                    // CarregarVerticesService loads its vertices from the parcel with conflict
-                    // resolution enabled.
+                    // CarregarVerticesService loads its vertices from the parcel (with conflict
+                    // resolution) and saves them.
                     bool cancelado = false;
                     using (PsetSyncService.Suprimir())
                     {
                         DatabaseService.SalvarGleba(gleba);
                         var carga = CarregarVerticesService.Executar(
-                            gleba, per.ObjectId, parcelHandle, parcelName, stg, habilitarConflictResolution: true);
+                            gleba, per.ObjectId, parcelHandle, parcelName, stg, salvarVerticesNoBanco: true);
 
                         // Cancelling the conflict dialog deletes the gleba just saved and ends the
                         // whole batch, not just this parcel.
@@ -1123,15 +1123,15 @@ namespace TopoSuite.Views
                 // distances and azimuths without seconds. The manual description goes only when
                 // chosen, otherwise null.
                 MemorialDescritivoService.GerarDocx(_imovelSelecionado, props, glebasComVertices,
-                    usarUtmNaTabela: false, casasDecimaisDistancia: 2,
-                    azimuteComSegundos: false, caminhoDocx: dlgSaveMem.FileName,
+                    usarUtm: false, casasDecimaisDistancia: 2,
+                    azimutComSegundos: false, caminhoDestino: dlgSaveMem.FileName,
                     decCoordenadas: stgMem.DecCoordenadas, decCota: stgMem.DecCota, fonteUtm: !stgMem.ModoGeografico,
                     perfil: perfil,
-                    confrontantesComProprietarios: confrontantesComVertices,
+                    confrontantes: confrontantesComVertices,
                     descricaoAreaManual: usarTextoManual ? _imovelSelecionado.DescricaoAreaManual : null,
-                    incluirConjuges: incluirConj,
-                    caminhoPapelTimbrado: papelTimbrado,
-                    motivosGlebasOmitidas: motivos);
+                    incluirConjugesAssinatura: incluirConj,
+                    papelTimbrado: papelTimbrado,
+                    motivoGlebas: motivos);
                 Log($"Memorial DOCX salvo: {dlgSaveMem.FileName}");
                 ArquivoHelper.AbrirArquivo(dlgSaveMem.FileName);
             }
@@ -1204,11 +1204,11 @@ namespace TopoSuite.Views
                     res.AzimuteComSegundos, res.CasasDecimaisDistancia, res.CasasDecimaisCoordenadas,
                     decCota: stgUtm.DecCota, dlgSaveUtm.FileName,
                     perfil: perfilUtm,
-                    confrontantesComProprietarios: confrontantesUtm,
+                    confrontantes: confrontantesUtm,
                     descricaoAreaManual: res.UsarTextoManual ? _imovelSelecionado.DescricaoAreaManual : null,
-                    incluirConjuges: res.IncluirConjugesAssinatura,
-                    caminhoPapelTimbrado: res.PapelTimbrado,
-                    motivosGlebasOmitidas: motivos);
+                    incluirConjugesAssinatura: res.IncluirConjugesAssinatura,
+                    papelTimbrado: res.PapelTimbrado,
+                    motivoGlebas: motivos);
                 Log($"Memorial UTM DOCX salvo: {dlgSaveUtm.FileName}");
                 ArquivoHelper.AbrirArquivo(dlgSaveUtm.FileName);
             }
@@ -1536,15 +1536,15 @@ namespace TopoSuite.Views
                             var manualSgl   = !string.IsNullOrWhiteSpace(imovel.DescricaoAreaManual)
                                               ? imovel.DescricaoAreaManual : null;
                             MemorialDescritivoService.GerarDocx(
-                                imovel, props, glebasComVertices, usarUtmNaTabela: false,
-                                casasDecimaisDistancia: 2, azimuteComSegundos: false,
-                                caminhoDocx, stgMem.DecCoordenadas, decCota: stgMem.DecCota, fonteUtm: !stgMem.ModoGeografico,
-                                perfil: perfil, confrontantesComProprietarios: confrontantesComProprietarios,
-                                descricaoAreaManual: manualSgl, incluirConjuges: false,
-                                caminhoPapelTimbrado: !string.IsNullOrEmpty(stgMem.CaminhoPapelTimbrado)
+                                imovel, props, glebasComVertices, usarUtm: false,
+                                casasDecimaisDistancia: 2, azimutComSegundos: false,
+                                caminhoDestino: caminhoDocx, decCoordenadas: stgMem.DecCoordenadas, decCota: stgMem.DecCota, fonteUtm: !stgMem.ModoGeografico,
+                                perfil: perfil, confrontantes: confrontantesComProprietarios,
+                                descricaoAreaManual: manualSgl, incluirConjugesAssinatura: false,
+                                papelTimbrado: !string.IsNullOrEmpty(stgMem.CaminhoPapelTimbrado)
                                                      && System.IO.File.Exists(stgMem.CaminhoPapelTimbrado)
                                                      ? stgMem.CaminhoPapelTimbrado : null,
-                                motivosGlebasOmitidas: glebasComVertices.Count > 1 ? motivos : null);
+                                motivoGlebas: glebasComVertices.Count > 1 ? motivos : null);
                             totalGerados++;
                         }
                         catch (Exception ex) { erros.Add($"{imovel.NomeImovel} (DOCX): {ex.Message}"); }
@@ -1567,13 +1567,13 @@ namespace TopoSuite.Views
                                 decCota: stgMem.DecCota,
                                 caminhoDocx,
                                 perfil: perfil,
-                                confrontantesComProprietarios: confrontantesComProprietarios,
+                                confrontantes: confrontantesComProprietarios,
                                 descricaoAreaManual: manualUtm,
-                                incluirConjuges: false,
-                                caminhoPapelTimbrado: !string.IsNullOrEmpty(stgMem.CaminhoPapelTimbrado)
+                                incluirConjugesAssinatura: false,
+                                papelTimbrado: !string.IsNullOrEmpty(stgMem.CaminhoPapelTimbrado)
                                                      && System.IO.File.Exists(stgMem.CaminhoPapelTimbrado)
                                                      ? stgMem.CaminhoPapelTimbrado : null,
-                                motivosGlebasOmitidas: glebasComVertices.Count > 1 ? motivos : null);
+                                motivoGlebas: glebasComVertices.Count > 1 ? motivos : null);
                             totalGerados++;
                         }
                         catch (Exception ex) { erros.Add($"{imovel.NomeImovel} (DOCX UTM): {ex.Message}"); }
@@ -1602,7 +1602,7 @@ namespace TopoSuite.Views
                             await System.Threading.Tasks.Task.Run(() =>
                                 Services.OdsGenerator.Gerar(imovelRef, propsRef, glebasRef,
                                     tmplRef, outPath,
-                                    usarUtmCoordenadas: usarUtmOds,
+                                    usarUtm: usarUtmOds,
                                     decCoordenadas: decCoordOds,
                                     decCota: decCotaOds,
                                     decSigma: decSigmaOds));
@@ -2102,7 +2102,7 @@ namespace TopoSuite.Views
                 // spreadsheet is built.
                 await System.Threading.Tasks.Task.Run(() =>
                     OdsGenerator.Gerar(imovelRef, propsRef, glebasRef, tmpl, outputPath,
-                        usarUtmCoordenadas: usarUtm, decCoordenadas: decCoord,
+                        usarUtm: usarUtm, decCoordenadas: decCoord,
                         decCota: decCota, decSigma: decSigma));
             }
             catch (Exception ex)

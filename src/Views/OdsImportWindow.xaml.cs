@@ -62,7 +62,7 @@ namespace TopoSuite.Views
                 _dados = OdsImportService.Ler(_caminhoOds);
 
                 // Preview — vértices totais somados de todas as glebas
-                int totalVertices = _dados.Glebas.Sum(g => g.Pontos.Count);
+                int totalVertices = _dados.Glebas.Sum(g => g.Vertices.Count);
                 // The owner line uses only the first owner and prefers CPF over CNPJ; an owner
                 // with both shows "Name — CPF: ...", and one with neither shows just the name.
                 TxtPreviewImovel.Text        = string.IsNullOrEmpty(_dados.Imovel.NomeImovel) ? "(não detectado)" : _dados.Imovel.NomeImovel;

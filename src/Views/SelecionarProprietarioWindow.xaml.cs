@@ -17,12 +17,14 @@ namespace TopoSuite.Views
     {
         public Proprietario? ProprietarioSelecionado { get; private set; }
         public bool Lembrar { get; private set; }
+        private readonly System.Collections.Generic.List<Proprietario> _proprietarios;
 
         public SelecionarProprietarioWindow(
             System.Collections.Generic.List<Proprietario> proprietarios,
             int? proprietarioIdPreSelecionado)
         {
             InitializeComponent();
+            _proprietarios = proprietarios;
 
             // Each line has the name, then the CNPJ for type "PJ" or the CPF for any other type,
             // then a responsible tag if set. For example, a responsible PJ owner reads "Name —
@@ -67,7 +69,7 @@ namespace TopoSuite.Views
                 return;
             }
 
-            ProprietarioSelecionado = null;
+            ProprietarioSelecionado = _proprietarios[ListaProprietarios.SelectedIndex];
             Lembrar = ChkLembrar.IsChecked == true;
             // Setting DialogResult closes a window opened with ShowDialog, and that call returns
             // this value.

@@ -458,7 +458,7 @@ namespace TopoSuite.Views
                                 .Where(v => !string.IsNullOrWhiteSpace(v.Codigo))
                                 .Select(v => new PontosImportService.PontoImport(
                                     v.Codigo, v.Este, v.Norte, v.Altitude,
-                                    v.SigmaE, v.SigmaN, v.SigmaH, v.Metodo, null))
+                                    v.SigmaE, v.SigmaN, v.SigmaH, "", v.Metodo))
                                 .ToList();
 
                             if (pontos.Count > 0)

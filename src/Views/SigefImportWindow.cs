@@ -125,7 +125,7 @@ namespace TopoSuite.Views
 
                 // Sums vertices across all parcels, e.g. parcels with 12 and 8 vertices preview as
                 // "20 vértice(s)".
-                int totalVertices = _dados.Glebas.Sum(g => g.GrupoVertices.Count);
+                int totalVertices = _dados.Glebas.Sum(g => g.Vertices.Count);
 
                 TxtPreviewImovel.Text        = string.IsNullOrEmpty(_dados.Imovel.NomeImovel) ? "(não extraído — preencher manualmente)" : _dados.Imovel.NomeImovel;
                 // Only the first owner is previewed, even when several were parsed.

@@ -35,8 +35,8 @@ namespace TopoSuite.Views.Sigef
             // OptManter is checked in the XAML, so the result is Importar only when the user
             // explicitly picks the import option.
             Resultado = OptImportar.IsChecked == true
-                ? ConflictResolutionConfrontanteService.Resolucao.Importar
-                : ConflictResolutionConfrontanteService.Resolucao.Manter;
+                ? ConflictResolutionConfrontanteService.Resolucao.ImportarPSet
+                : ConflictResolutionConfrontanteService.Resolucao.ManterBanco;
             DialogResult = true;
             Close();
         }

@@ -99,8 +99,8 @@ namespace TopoSuite.Views.Sigef
         private void BtnAplicar_Click(object sender, RoutedEventArgs e)
         {
             Resultado = OptImportar.IsChecked == true
-                ? ConflictResolutionService.ResolucaoConflito.Importar
-                : ConflictResolutionService.ResolucaoConflito.Manter;
+                ? ConflictResolutionService.ResolucaoConflito.ImportarPSet
+                : ConflictResolutionService.ResolucaoConflito.ManterBanco;
             DialogResult = true;
             Close();
         }
