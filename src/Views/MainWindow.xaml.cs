@@ -1715,6 +1715,41 @@ namespace TopoSuite.Views
             win.Activate();
         }
 
+        // ── Editor de templates (.tmpl) ─────────────────────────────────────────
+        // "Gerar" in the editor renders the chosen template for the selected property to a .docx.
+        private void BtnEditorTemplates_Click(object sender, RoutedEventArgs e)
+        {
+            var win = new TemplateEditorV2Window { Owner = this };
+            if (win.ShowDialog() != true || !win.GerarSolicitado || _imovelSelecionado == null) return;
+            var dlgSave = new Microsoft.Win32.SaveFileDialog
+            {
+                Filter = "Documento Word (*.docx)|*.docx", DefaultExt = "docx",
+                FileName = $"{SanitizarNome(ObterNomeDwg())}_{SanitizarNome(_imovelSelecionado.NomeImovel)}.docx"
+            };
+            if (dlgSave.ShowDialog() != true) return;
+            try
+            {
+                var stg = PluginSettings.Carregar();
+                var dados = new TemplateRenderer.RenderData
+                {
+                    Imovel         = _imovelSelecionado,
+                    Proprietarios  = DatabaseService.ListarProprietarios(_imovelSelecionado.Id),
+                    Confrontantes  = DatabaseService.ListarConfrontantes(_imovelSelecionado.Id)
+                        .Select(c => (c, DatabaseService.ListarConfrontanteProprietarios(c.Id))).ToList(),
+                    Perfil         = PerfilService.Carregar(),
+                    Glebas         = _glebas.Select(g => (g, DatabaseService.ListarVerticesGleba(g.Id))).ToList(),
+                    DecCoordenadas = stg.DecCoordenadas, DecCota = stg.DecCota, FonteUtm = !stg.ModoGeografico,
+                };
+                DocxWriter.Save(TemplateRenderer.RenderFile(win.TemplateSelecionadoCaminho!, dados), dlgSave.FileName);
+                Log($"Documento do template salvo: {dlgSave.FileName}");
+                ArquivoHelper.AbrirArquivo(dlgSave.FileName);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Erro ao gerar pelo template:\n" + ex.Message, "SIGEF", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
         // ── Inserir Assinaturas na Planta ──────────────────────────────────────
 
         private void BtnInserirAssinaturas_Click(object sender, RoutedEventArgs e)
