@@ -107,7 +107,7 @@ namespace TopoSuite.Services
         /// Each gml:featureMember wraps one feature element, whose children are the parcel's
         /// attributes and geometry; the state code is stored in uppercase.
         /// </summary>
-        private static List<SigefParcela> ParseGml2(string xml, string uf)
+        internal static List<SigefParcela> ParseGml2(string xml, string uf)
         {
             var lista = new List<SigefParcela>();
             XDocument doc;
