@@ -553,14 +553,14 @@ namespace TopoSuite.Views
                 try
                 {
                     // Inside the suppressed block the gleba is saved first so it has an Id, then
-                    // CarregarVerticesService loads its vertices from the parcel with conflict
-                    // resolution enabled.
+                    // CarregarVerticesService loads its vertices from the parcel (with conflict
+                    // resolution) and saves them.
                     bool cancelado = false;
                     using (PsetSyncService.Suprimir())
                     {
                         DatabaseService.SalvarGleba(gleba);
                         var carga = CarregarVerticesService.Executar(
-                            gleba, per.ObjectId, parcelHandle, parcelName, stg, habilitarConflictResolution: true);
+                            gleba, per.ObjectId, parcelHandle, parcelName, stg, salvarVerticesNoBanco: true);
 
                         // Cancelling the conflict dialog deletes the gleba just saved and ends the
                         // whole batch, not just this parcel.
@@ -1123,15 +1123,15 @@ namespace TopoSuite.Views
                 // distances and azimuths without seconds. The manual description goes only when
                 // chosen, otherwise null.
                 MemorialDescritivoService.GerarDocx(_imovelSelecionado, props, glebasComVertices,
-                    usarUtmNaTabela: false, casasDecimaisDistancia: 2,
-                    azimuteComSegundos: false, caminhoDocx: dlgSaveMem.FileName,
+                    usarUtm: false, casasDecimaisDistancia: 2,
+                    azimutComSegundos: false, caminhoDestino: dlgSaveMem.FileName,
                     decCoordenadas: stgMem.DecCoordenadas, decCota: stgMem.DecCota, fonteUtm: !stgMem.ModoGeografico,
                     perfil: perfil,
-                    confrontantesComProprietarios: confrontantesComVertices,
+                    confrontantes: confrontantesComVertices,
                     descricaoAreaManual: usarTextoManual ? _imovelSelecionado.DescricaoAreaManual : null,
-                    incluirConjuges: incluirConj,
-                    caminhoPapelTimbrado: papelTimbrado,
-                    motivosGlebasOmitidas: motivos);
+                    incluirConjugesAssinatura: incluirConj,
+                    papelTimbrado: papelTimbrado,
+                    motivoGlebas: motivos);
                 Log($"Memorial DOCX salvo: {dlgSaveMem.FileName}");
                 ArquivoHelper.AbrirArquivo(dlgSaveMem.FileName);
             }
@@ -1204,11 +1204,11 @@ namespace TopoSuite.Views
                     res.AzimuteComSegundos, res.CasasDecimaisDistancia, res.CasasDecimaisCoordenadas,
                     decCota: stgUtm.DecCota, dlgSaveUtm.FileName,
                     perfil: perfilUtm,
-                    confrontantesComProprietarios: confrontantesUtm,
+                    confrontantes: confrontantesUtm,
                     descricaoAreaManual: res.UsarTextoManual ? _imovelSelecionado.DescricaoAreaManual : null,
-                    incluirConjuges: res.IncluirConjugesAssinatura,
-                    caminhoPapelTimbrado: res.PapelTimbrado,
-                    motivosGlebasOmitidas: motivos);
+                    incluirConjugesAssinatura: res.IncluirConjugesAssinatura,
+                    papelTimbrado: res.PapelTimbrado,
+                    motivoGlebas: motivos);
                 Log($"Memorial UTM DOCX salvo: {dlgSaveUtm.FileName}");
                 ArquivoHelper.AbrirArquivo(dlgSaveUtm.FileName);
             }
@@ -1536,15 +1536,15 @@ namespace TopoSuite.Views
                             var manualSgl   = !string.IsNullOrWhiteSpace(imovel.DescricaoAreaManual)
                                               ? imovel.DescricaoAreaManual : null;
                             MemorialDescritivoService.GerarDocx(
-                                imovel, props, glebasComVertices, usarUtmNaTabela: false,
-                                casasDecimaisDistancia: 2, azimuteComSegundos: false,
-                                caminhoDocx, stgMem.DecCoordenadas, decCota: stgMem.DecCota, fonteUtm: !stgMem.ModoGeografico,
-                                perfil: perfil, confrontantesComProprietarios: confrontantesComProprietarios,
-                                descricaoAreaManual: manualSgl, incluirConjuges: false,
-                                caminhoPapelTimbrado: !string.IsNullOrEmpty(stgMem.CaminhoPapelTimbrado)
+                                imovel, props, glebasComVertices, usarUtm: false,
+                                casasDecimaisDistancia: 2, azimutComSegundos: false,
+                                caminhoDestino: caminhoDocx, decCoordenadas: stgMem.DecCoordenadas, decCota: stgMem.DecCota, fonteUtm: !stgMem.ModoGeografico,
+                                perfil: perfil, confrontantes: confrontantesComProprietarios,
+                                descricaoAreaManual: manualSgl, incluirConjugesAssinatura: false,
+                                papelTimbrado: !string.IsNullOrEmpty(stgMem.CaminhoPapelTimbrado)
                                                      && System.IO.File.Exists(stgMem.CaminhoPapelTimbrado)
                                                      ? stgMem.CaminhoPapelTimbrado : null,
-                                motivosGlebasOmitidas: glebasComVertices.Count > 1 ? motivos : null);
+                                motivoGlebas: glebasComVertices.Count > 1 ? motivos : null);
                             totalGerados++;
                         }
                         catch (Exception ex) { erros.Add($"{imovel.NomeImovel} (DOCX): {ex.Message}"); }
@@ -1567,13 +1567,13 @@ namespace TopoSuite.Views
                                 decCota: stgMem.DecCota,
                                 caminhoDocx,
                                 perfil: perfil,
-                                confrontantesComProprietarios: confrontantesComProprietarios,
+                                confrontantes: confrontantesComProprietarios,
                                 descricaoAreaManual: manualUtm,
-                                incluirConjuges: false,
-                                caminhoPapelTimbrado: !string.IsNullOrEmpty(stgMem.CaminhoPapelTimbrado)
+                                incluirConjugesAssinatura: false,
+                                papelTimbrado: !string.IsNullOrEmpty(stgMem.CaminhoPapelTimbrado)
                                                      && System.IO.File.Exists(stgMem.CaminhoPapelTimbrado)
                                                      ? stgMem.CaminhoPapelTimbrado : null,
-                                motivosGlebasOmitidas: glebasComVertices.Count > 1 ? motivos : null);
+                                motivoGlebas: glebasComVertices.Count > 1 ? motivos : null);
                             totalGerados++;
                         }
                         catch (Exception ex) { erros.Add($"{imovel.NomeImovel} (DOCX UTM): {ex.Message}"); }
@@ -1602,7 +1602,7 @@ namespace TopoSuite.Views
                             await System.Threading.Tasks.Task.Run(() =>
                                 Services.OdsGenerator.Gerar(imovelRef, propsRef, glebasRef,
                                     tmplRef, outPath,
-                                    usarUtmCoordenadas: usarUtmOds,
+                                    usarUtm: usarUtmOds,
                                     decCoordenadas: decCoordOds,
                                     decCota: decCotaOds,
                                     decSigma: decSigmaOds));
@@ -1713,6 +1713,41 @@ namespace TopoSuite.Views
             var win = new SigefBuscaWindow(_imovelSelecionado, gleba, vertices);
             Autodesk.AutoCAD.ApplicationServices.Core.Application.ShowModelessWindow(win);
             win.Activate();
+        }
+
+        // ── Editor de templates (.tmpl) ─────────────────────────────────────────
+        // "Gerar" in the editor renders the chosen template for the selected property to a .docx.
+        private void BtnEditorTemplates_Click(object sender, RoutedEventArgs e)
+        {
+            var win = new TemplateEditorV2Window { Owner = this };
+            if (win.ShowDialog() != true || !win.GerarSolicitado || _imovelSelecionado == null) return;
+            var dlgSave = new Microsoft.Win32.SaveFileDialog
+            {
+                Filter = "Documento Word (*.docx)|*.docx", DefaultExt = "docx",
+                FileName = $"{SanitizarNome(ObterNomeDwg())}_{SanitizarNome(_imovelSelecionado.NomeImovel)}.docx"
+            };
+            if (dlgSave.ShowDialog() != true) return;
+            try
+            {
+                var stg = PluginSettings.Carregar();
+                var dados = new TemplateRenderer.RenderData
+                {
+                    Imovel         = _imovelSelecionado,
+                    Proprietarios  = DatabaseService.ListarProprietarios(_imovelSelecionado.Id),
+                    Confrontantes  = DatabaseService.ListarConfrontantes(_imovelSelecionado.Id)
+                        .Select(c => (c, DatabaseService.ListarConfrontanteProprietarios(c.Id))).ToList(),
+                    Perfil         = PerfilService.Carregar(),
+                    Glebas         = _glebas.Select(g => (g, DatabaseService.ListarVerticesGleba(g.Id))).ToList(),
+                    DecCoordenadas = stg.DecCoordenadas, DecCota = stg.DecCota, FonteUtm = !stg.ModoGeografico,
+                };
+                DocxWriter.Save(TemplateRenderer.RenderFile(win.TemplateSelecionadoCaminho!, dados), dlgSave.FileName);
+                Log($"Documento do template salvo: {dlgSave.FileName}");
+                ArquivoHelper.AbrirArquivo(dlgSave.FileName);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Erro ao gerar pelo template:\n" + ex.Message, "SIGEF", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         // ── Inserir Assinaturas na Planta ──────────────────────────────────────
@@ -2102,7 +2137,7 @@ namespace TopoSuite.Views
                 // spreadsheet is built.
                 await System.Threading.Tasks.Task.Run(() =>
                     OdsGenerator.Gerar(imovelRef, propsRef, glebasRef, tmpl, outputPath,
-                        usarUtmCoordenadas: usarUtm, decCoordenadas: decCoord,
+                        usarUtm: usarUtm, decCoordenadas: decCoord,
                         decCota: decCota, decSigma: decSigma));
             }
             catch (Exception ex)
