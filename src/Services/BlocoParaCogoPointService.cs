@@ -168,7 +168,6 @@ namespace TopoSuite.Services
 
                         if (!atributos.SequenceEqual(primeirasTags))
                         {
-                            tr.Commit();
                             string nomeBloco = "";
                             try
                             {
@@ -176,6 +175,7 @@ namespace TopoSuite.Services
                                 nomeBloco = btr?.Name ?? "desconhecido";
                             }
                             catch { }
+                            tr.Commit();
 
                             string erro = $"Os blocos selecionados não são uniformes.\n\n" +
                                           $"Bloco esperado ({nomeBlocoEsperado}): {string.Join(", ", primeirasTags)}\n" +

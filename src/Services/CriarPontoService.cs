@@ -564,11 +564,11 @@ namespace TopoSuite.Services
                     // Each sigma is read independently; a missing field or a value that cannot
                     // convert leaves that sigma at 0 without affecting the others.
                     try { sigmaE = Convert.ToDouble(psSigef.GetAt(
-                        psSigef.PropertyNameToId("02-SIGMA_E"))); } catch { }
+                        psSigef.PropertyNameToId("02-SIGMA_E")), CultureInfo.InvariantCulture); } catch { }
                     try { sigmaN = Convert.ToDouble(psSigef.GetAt(
-                        psSigef.PropertyNameToId("03-SIGMA_N"))); } catch { }
+                        psSigef.PropertyNameToId("03-SIGMA_N")), CultureInfo.InvariantCulture); } catch { }
                     try { sigmaZ = Convert.ToDouble(psSigef.GetAt(
-                        psSigef.PropertyNameToId("04-SIGMA_Z"))); } catch { }
+                        psSigef.PropertyNameToId("04-SIGMA_Z")), CultureInfo.InvariantCulture); } catch { }
                     return (sigmaE, sigmaN, sigmaZ);
                 }
             }
@@ -601,7 +601,7 @@ namespace TopoSuite.Services
                         // A missing or unconvertible "05-COTA" leaves the loop and returns 0
                         // rather than trying a later set.
                         return Convert.ToDouble(
-                            psSigef.GetAt(psSigef.PropertyNameToId("05-COTA")));
+                            psSigef.GetAt(psSigef.PropertyNameToId("05-COTA")), CultureInfo.InvariantCulture);
                     }
                     catch { break; }
                 }

@@ -53,7 +53,7 @@ public static class PreviewTransientService
         {
             try
             {
-                var pl = new Polyline();
+                var pl = new Autodesk.AutoCAD.DatabaseServices.Polyline();
                 // The bulge sits on the first vertex and shapes the single segment: 0 gives a
                 // straight line and 1 a half circle.
                 pl.AddVertexAt(0, new Point2d(s.X1, s.Y1), s.Bulge, 0, 0);

@@ -67,7 +67,7 @@ namespace TopoSuite.Services
                     break;
 
                 var pontosSelecionados = new List<ObjectId>();
-                foreach (var obj in selRes.Value)
+                foreach (SelectedObject obj in selRes.Value)
                 {
                     if (obj?.ObjectId.IsValid == true)
                         pontosSelecionados.Add(obj.ObjectId);

@@ -245,16 +245,15 @@ namespace TopoSuite.Services
             double areaM2, perimetro;
 
             // In SGL mode, bearings, distances, area and perimeter come from
-            // MemorialDescritivoService with fixed precisions (2 decimals for bearing and area, 8
-            // for distance); the dialog's bearing and distance precision options are not read
-            // here.
+            // MemorialDescritivoService with fixed precisions (bearing in degrees and minutes, 8
+            // decimals for distance); the dialog's bearing and distance precision options are not
+            // read here.
             if (op.ModoSgl)
             {
                 var (segsGleba, areaGeo, perimetroGeo) =
                     MemorialDescritivoService.MontarSegmentosGeo(
                         gleba, verticesGleba,
-                        comSegundos: false,
-                        casasAz: 2, casasDist: 8, casasArea: 2, gerarMemorial: true);
+                        azimutComSegundos: false, casasDist: 8);
                 areaM2    = areaGeo;
                 perimetro = perimetroGeo;
 
