@@ -271,7 +271,7 @@ public static class MalhaCoordenadaService
     /// <summary>
     /// Extrai vertices de qualquer TIPO de polyline AutoCAD (legacy 2D, 3D, ou LWPolyline 2D).
     /// </summary>
-    private static List<Point2d> ExtrairVertices2D(Transaction tr, ObjectId polyId)
+    internal static List<Point2d> ExtrairVertices2D(Transaction tr, ObjectId polyId)
     {
         // Only X and Y are kept; any Z of 3D vertices is dropped, so the grid is computed in plan.
         List<Point2d> pontos = [];
@@ -310,7 +310,7 @@ public static class MalhaCoordenadaService
     /// Converte lista de vertices em lista de segmentos (a,b).
     /// Entrada e lista de pontos onde o ultimo coincide com o primeiro se fechada.
     /// </summary>
-    private static List<(Point2d a, Point2d b)> ConstruirSegmentos(List<Point2d> vertices)
+    internal static List<(Point2d a, Point2d b)> ConstruirSegmentos(List<Point2d> vertices)
     {
         List<(Point2d a, Point2d b)> segs = [];
         // Relies on the caller having appended the closing point; without it the edge back to the
@@ -323,7 +323,7 @@ public static class MalhaCoordenadaService
     /// <summary>
     /// Todos os pontos onde x = <paramref name="e"/> cruza algum segmento.
     /// </summary>
-    private static List<double> InterseccoesVerticais(List<(Point2d a, Point2d b)> segmentos, double e)
+    internal static List<double> InterseccoesVerticais(List<(Point2d a, Point2d b)> segmentos, double e)
     {
         List<double> resultado = [];
         foreach ((Point2d a, Point2d b) in segmentos)
@@ -363,7 +363,7 @@ public static class MalhaCoordenadaService
     /// <summary>
     /// Todos os pontos onde y = <paramref name="n"/> cruza algum segmento.
     /// </summary>
-    private static List<double> InterseccoesHorizontais(List<(Point2d a, Point2d b)> segmentos, double n)
+    internal static List<double> InterseccoesHorizontais(List<(Point2d a, Point2d b)> segmentos, double n)
     {
         List<double> resultado = [];
         foreach ((Point2d a, Point2d b) in segmentos)
@@ -399,7 +399,7 @@ public static class MalhaCoordenadaService
     /// nas demais, escolhe o lado que cai dentro do poligono.
     /// Depois avanca ao longo da linha em direcao ao outro ponto.
     /// </summary>
-    private static Point2d CalcularPosicaoTexto(Point2d intPt, Point2d outroPt, List<(Point2d a, Point2d b)> segmentos, double escala, bool isVertical, double viewTwist)
+    internal static Point2d CalcularPosicaoTexto(Point2d intPt, Point2d outroPt, List<(Point2d a, Point2d b)> segmentos, double escala, bool isVertical, double viewTwist)
     {
         // Direction from this end toward the other end, in radians; used both for the sideways
         // offset and for stepping along the line.

@@ -207,6 +207,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayers)
         {
+            if (_fim) throw new Runtime.Exception(ErrorStatus.NotApplicable, "Transação encerrada.");
             if (id.IsNull) throw new Runtime.Exception(ErrorStatus.NullObjectId, "eNullObjectId");
             var o = id.Obj!;
             if (o.IsErased && !openErased) throw new Runtime.Exception(ErrorStatus.WasErased, "eWasErased");
