@@ -201,7 +201,7 @@ namespace TopoSuite.Services
         // Cálculo dos segmentos
         // ─────────────────────────────────────────────────────────────────────
 
-        private static (List<SegmentoPerimetro> segs, double areaM2, double perimetro, string nomeGleba) MontarSegmentos(
+        internal static (List<SegmentoPerimetro> segs, double areaM2, double perimetro, string nomeGleba) MontarSegmentos(
             ObjectId parcelId, OpcoesTabelaPerimetro op)
         {
             // The parcel name is read in its own short transaction under a document lock, which is
@@ -435,7 +435,7 @@ namespace TopoSuite.Services
         /// loop to advance; Executar ensures this through the null check on the split and the check
         /// for an empty list.
         /// </summary>
-        private static List<List<SegmentoPerimetro>> ReparteSegmentos(
+        internal static List<List<SegmentoPerimetro>> ReparteSegmentos(
             List<SegmentoPerimetro> segs, int linhasPorBloco)
         {
             var chunks = new List<List<SegmentoPerimetro>>();
@@ -449,7 +449,7 @@ namespace TopoSuite.Services
         // Inserção dos blocos no Model Space
         // ─────────────────────────────────────────────────────────────────────
 
-        private static void InserirBlocos(
+        internal static void InserirBlocos(
             List<List<SegmentoPerimetro>> chunks, Point3d p1,
             Orientacao orient, OpcoesTabelaPerimetro op, string[] headers,
             double[] colW, double h, double pad,

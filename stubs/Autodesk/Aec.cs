@@ -28,8 +28,9 @@ namespace Autodesk.Aec.DatabaseServices
         private string Nome { get; }
         private DBDictionary Raiz(bool criar)
         {
-            var nod = (DBDictionary)Db.TransactionManager.GetObject(Db.NamedObjectsDictionaryId, OpenMode.ForRead);
-            if (nod.Contains(Nome)) return (DBDictionary)Db.TransactionManager.GetObject(nod.GetAt(Nome), OpenMode.ForRead);
+            // Read by id, without needing a transaction: the plug-in calls GetAt outside one too.
+            var nod = (DBDictionary)Db.NamedObjectsDictionaryId.Obj!;
+            if (nod.Contains(Nome)) return (DBDictionary)nod.GetAt(Nome).Obj!;
             if (!criar) return new DBDictionary();
             var d = new DBDictionary();
             nod.SetAt(Nome, d);

@@ -313,7 +313,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Database.AddObject(ent, ObjectId);
             ent.BlockId = ObjectId;
             _entidades.Add(ent);
-            if (ent.LayerId.IsNull) ent.Layer = ((LayerTableRecord)Database.Clayer.Obj!).Name;
+            // An entity gets the current layer unless a layer was set on it before it was added.
+            if (ent.LayerId.IsNull) ent.Layer = ent.Layer != "0" ? ent.Layer : ((LayerTableRecord)Database.Clayer.Obj!).Name;
             return ent.ObjectId;
         }
         public IEnumerator<ObjectId> GetEnumerator() => _entidades.Where(e => !e.IsErased).Select(e => e.ObjectId).ToList().GetEnumerator();
