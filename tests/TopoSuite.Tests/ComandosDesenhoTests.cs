@@ -197,7 +197,8 @@ public class ComandosDesenhoTests
             var (aplicadas, nomeadas, _) = PropertySetUrbanoService.AplicarAoDesenho();
             Assert.Equal((1, 1), (aplicadas, nomeadas));
             Assert.Equal("Lote 7", Campo(d, parcela, PropertySetUrbanoService.GRP_IMOVEL_URBANO, PropertySetUrbanoService.F_U_NOME_IMOVEL));
-            Assert.Equal((0, 0), PropertySetUrbanoService.AplicarAoDesenho() is var r ? (r.aplicadas, r.nomeImovel) : default);
+            var (aplicadas2, nomeadas2, _) = PropertySetUrbanoService.AplicarAoDesenho();
+            Assert.Equal((0, 0), (aplicadas2, nomeadas2));
         }
     }
 
