@@ -201,7 +201,7 @@ namespace TopoSuite.Services
         // Cálculo dos segmentos
         // ─────────────────────────────────────────────────────────────────────
 
-        private static (List<SegmentoPerimetro> segs, double areaM2, double perimetro, string nomeGleba) MontarSegmentos(
+        internal static (List<SegmentoPerimetro> segs, double areaM2, double perimetro, string nomeGleba) MontarSegmentos(
             ObjectId parcelId, OpcoesTabelaPerimetro op)
         {
             // The parcel name is read in its own short transaction under a document lock, which is
@@ -245,16 +245,15 @@ namespace TopoSuite.Services
             double areaM2, perimetro;
 
             // In SGL mode, bearings, distances, area and perimeter come from
-            // MemorialDescritivoService with fixed precisions (2 decimals for bearing and area, 8
-            // for distance); the dialog's bearing and distance precision options are not read
-            // here.
+            // MemorialDescritivoService with fixed precisions (bearing in degrees and minutes, 8
+            // decimals for distance); the dialog's bearing and distance precision options are not
+            // read here.
             if (op.ModoSgl)
             {
                 var (segsGleba, areaGeo, perimetroGeo) =
                     MemorialDescritivoService.MontarSegmentosGeo(
                         gleba, verticesGleba,
-                        comSegundos: false,
-                        casasAz: 2, casasDist: 8, casasArea: 2, gerarMemorial: true);
+                        azimutComSegundos: false, casasDist: 8);
                 areaM2    = areaGeo;
                 perimetro = perimetroGeo;
 
@@ -436,7 +435,7 @@ namespace TopoSuite.Services
         /// loop to advance; Executar ensures this through the null check on the split and the check
         /// for an empty list.
         /// </summary>
-        private static List<List<SegmentoPerimetro>> ReparteSegmentos(
+        internal static List<List<SegmentoPerimetro>> ReparteSegmentos(
             List<SegmentoPerimetro> segs, int linhasPorBloco)
         {
             var chunks = new List<List<SegmentoPerimetro>>();
@@ -450,7 +449,7 @@ namespace TopoSuite.Services
         // Inserção dos blocos no Model Space
         // ─────────────────────────────────────────────────────────────────────
 
-        private static void InserirBlocos(
+        internal static void InserirBlocos(
             List<List<SegmentoPerimetro>> chunks, Point3d p1,
             Orientacao orient, OpcoesTabelaPerimetro op, string[] headers,
             double[] colW, double h, double pad,
