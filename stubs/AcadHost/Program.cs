@@ -4,7 +4,7 @@
 // standard input and runs the matching [CommandMethod] (a command's own prompts read the lines
 // that follow it), printing what a command throws, and calls Terminate at the end of input.
 //
-//   dotnet stubs/AcadHost/bin/Debug/net8.0-windows/AcadHost.dll <drawing.dwg> [TopoSuite.dll]
+//   dotnet stubs/AcadHost/bin/Debug/net8.0-windows/AcadHost.dll <drawing.dwg> <TopoSuite.dll>
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.Loader;
@@ -17,7 +17,7 @@ if (args.Length < 1)
     return 2;
 }
 var desenho = Path.GetFullPath(args[0]);
-var plugin = Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine("src", "bin", "Debug", "net8.0-windows", "TopoSuite.dll"));
+var plugin = Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine("out", "plugin", "TopoSuite.dll"));
 
 // The plug-in's managed dependencies sit beside it, and its native ones (SQLite) under its
 // runtimes/ folder; the host finds both from the plug-in's own dependency file.
@@ -38,7 +38,11 @@ CoreApp.RaiseIdle();
 
 // Every [CommandMethod] of the assembly by its global name; one instance per declaring class.
 var comandos = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
-foreach (var t in asm.GetTypes())
+Type[] tipos;
+try { tipos = asm.GetTypes(); }
+// Window classes don't load where WPF has no runtime; the command class does.
+catch (ReflectionTypeLoadException ex) { tipos = ex.Types.Where(t => t != null).ToArray()!; }
+foreach (var t in tipos)
     foreach (var m in t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static))
         foreach (var a in m.GetCustomAttributes<CommandMethodAttribute>())
             comandos[a.GlobalName] = m;

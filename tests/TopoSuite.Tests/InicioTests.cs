@@ -21,7 +21,9 @@ public class InicioTests
         Assert.Equal(1, VersionInfo.CompararSemver("2.0.0", "1.99.99"));
         Assert.Equal(0, VersionInfo.CompararSemver("1.0", "1.0.0"));
         Assert.Equal(0, VersionInfo.CompararSemver("x.y", "0.0.0"));
-        Assert.Equal(File.ReadAllText("../../../../../src/Resources/VERSION").Trim(), VersionInfo.Atual);
+        var pasta = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(pasta.FullName, "src", "Resources", "VERSION"))) pasta = pasta.Parent!;
+        Assert.Equal(File.ReadAllText(Path.Combine(pasta.FullName, "src", "Resources", "VERSION")).Trim(), VersionInfo.Atual);
     }
 }
 
@@ -37,5 +39,21 @@ public class RibbonTests
         RibbonCommandHandler.Instance.Execute("TP_SOBRE ");
         RibbonCommandHandler.Instance.Execute(42);
         Assert.Equal(new[] { "TP_MALHA ", "TP_SOBRE " }, d.Doc.ComandosEnviados);
+    }
+}
+
+[Collection("Host")]
+public class PluginTests
+{
+    [Fact]
+    public void Initialize_EscreveBannerNoEditor_ETerminateDesfaz()
+    {
+        using var d = new Desenho();
+        var plugin = new PluginEntry();
+        plugin.Initialize();
+        Autodesk.AutoCAD.ApplicationServices.Core.Application.RaiseIdle();
+        plugin.Terminate();
+        Assert.Contains($"[TopoSuite] Plugin carregado — versão {VersionInfo.Atual}.", d.Saida.ToString());
+        Assert.Contains("TP_MENU", d.Saida.ToString());
     }
 }
