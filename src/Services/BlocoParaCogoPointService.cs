@@ -608,10 +608,11 @@ namespace TopoSuite.Services
 
         private static double ParseDouble(string valor)
         {
-            // NumberStyles.Any with the invariant culture is tried first. Failing that, commas are
-            // replaced by dots and parsing is retried, and 0.0 is returned when both attempts
-            // fail, as for an empty string from LerAtributo.
-            if (double.TryParse(valor, NumberStyles.Any, CultureInfo.InvariantCulture, out double d))
+            // NumberStyles.Float with the invariant culture is tried first (no thousands
+            // separators, so "812,5" is not read as 8125). Failing that, commas are replaced by
+            // dots and parsing is retried, and 0.0 is returned when both attempts fail, as for an
+            // empty string from LerAtributo.
+            if (double.TryParse(valor, NumberStyles.Float, CultureInfo.InvariantCulture, out double d))
                 return d;
             if (double.TryParse(valor.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out d))
                 return d;

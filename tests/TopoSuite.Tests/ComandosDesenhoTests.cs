@@ -48,7 +48,7 @@ public class ComandosDesenhoTests
     {
         using var d = new Desenho();
         var b1 = Bloco(d, "MARCO", new Point3d(1, 2, 3), ("NOME", "M-01"), ("N", "7500000.5"), ("E", "350000.25"), ("Z", "812.4"), ("DESC", "marco"));
-        var b2 = Bloco(d, "MARCO", new Point3d(5, 6, 7), ("NOME", ""), ("N", "7500010"), ("E", "350010"), ("Z", "813"), ("DESC", ""));
+        var b2 = Bloco(d, "MARCO", new Point3d(5, 6, 7), ("NOME", ""), ("N", "7500010"), ("E", "350010"), ("Z", "813,5"), ("DESC", ""));
         var ids = new[] { b1, b2 };
 
         var (uniforme, tags, _) = BlocoParaCogoPointService.ValidarUniformidade(ids);
@@ -58,7 +58,7 @@ public class ComandosDesenhoTests
 
         var m = Ponto(d, "M-01");
         Assert.Equal((350000.25, 7500000.5, 812.4, "marco", "_C-POINT-PADRÃO"), (m.Easting, m.Northing, m.Elevation, m.RawDescription, m.Layer));
-        Assert.Equal(new Point3d(350010, 7500010, 813), Ponto(d, "BLK-001").Location);
+        Assert.Equal(new Point3d(350010, 7500010, 813.5), Ponto(d, "BLK-001").Location);
         var grupo = d.Db.Objects.OfType<PointGroup>().Single();
         Assert.Equal(2, grupo.GetPointNumbers().Length);
 
