@@ -279,7 +279,7 @@ namespace TopoSuite.Services
         }
 
         /// <summary>Contornos fechados das glebas (3+ vértices) em SIGEF_VIZINHOS; devolve quantos.</summary>
-        private static int DesenharContornos(Database db, OdsImportData dados)
+        internal static int DesenharContornos(Database db, OdsImportData dados)
         {
             int n = 0;
             using var tr = db.TransactionManager.StartTransaction();

@@ -311,36 +311,10 @@ namespace TopoSuite.Views
         {
             var doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
+            // The outlines (3+ vertices, layer SIGEF_VIZINHOS) are drawn by the import service,
+            // which the neighbour import of the same data also uses.
             using (doc.LockDocument())
-            using (var t = doc.Database.TransactionManager.StartTransaction())
-            {
-                var lt = (LayerTable)t.GetObject(doc.Database.LayerTableId, OpenMode.ForRead);
-                if (!lt.Has("SIGEF_VIZINHOS"))
-                {
-                    // The layer table was opened for read, so it must be upgraded before a layer
-                    // can be added; the layer is created only once, with colour index 4.
-                    lt.UpgradeOpen();
-                    var ltR = new LayerTableRecord { Name = "SIGEF_VIZINHOS", Color = Color.FromColorIndex(ColorMethod.ByAci, 4) };
-                    lt.Add(ltR); t.AddNewlyCreatedDBObject(ltR, true);
-                }
-                var ms = (BlockTableRecord)t.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForWrite);
-                foreach (var (gleba, vertices) in dados.Glebas)
-                {
-                    // A closed outline needs at least three vertices, so smaller parcels are
-                    // skipped without notice.
-                    if (vertices.Count < 3) continue;
-                    var poly = new Autodesk.AutoCAD.DatabaseServices.Polyline();
-                    // Este maps to X and Norte to Y; zero bulge and widths give straight,
-                    // zero-width segments.
-                    for (int i = 0; i < vertices.Count; i++)
-                        poly.AddVertexAt(i,
-                            new Point2d(vertices[i].Este, vertices[i].Norte),
-                            0, 0, 0);
-                    poly.Closed = true; poly.Layer = "SIGEF_VIZINHOS";
-                    ms.AppendEntity(poly); t.AddNewlyCreatedDBObject(poly, true);
-                }
-                t.Commit();
-            }
+                OdsImportCivilService.DesenharContornos(doc.Database, dados);
         }
 
         private void BtnCancelar_Click(object sender, RoutedEventArgs e) => Close();
