@@ -917,7 +917,7 @@ namespace TopoSuite.Services
 
         // ----------------------------------------------------------------
         //   Tabela de vértices (7 colunas)
-        //   Layout: De Para Azimute Distância(m) E(X)/Longitude N(Y)/Latitude Altitude
+        //   Layout: De Para Azimute Distância(m) E(X)/Latitude N(Y)/Longitude Altitude
         //   Larguras: 1250 twips (2,2 cm), 1250 (2,2 cm), 983 (1,7 cm), 1843 (3,2 cm),
         //             1418 (2,5 cm), 1417 (2,5 cm), 839 (1,5 cm) = soma 9000 (15,9 cm)
         // ----------------------------------------------------------------
@@ -967,8 +967,8 @@ namespace TopoSuite.Services
             sb.Append("</w:tblGrid>");
 
             // Cabeçalho — labels das colunas de coordenadas adaptam-se ao toggle UTM
-            string coord1Label = usarUtm ? "E(X) m" : "Longitude";
-            string coord2Label = usarUtm ? "N(Y) m" : "Latitude";
+            string coord1Label = usarUtm ? "E(X) m" : "Latitude";
+            string coord2Label = usarUtm ? "N(Y) m" : "Longitude";
             string[] cabecalho = { "De", "Para", "Azimute", "Distância (m)", coord1Label, coord2Label, "Altitude" };
             // Header labels follow the UTM option so they match the coordinate order of the data
             // rows, and the header row gets the grey fill.

@@ -322,7 +322,7 @@ namespace TopoSuite.Services
         }
 
         // Monta os segmentos usando coordenadas UTM reais (east/north planares)
-        private static (List<Segmento>, double, double) MontarSegmentosUtmDoCivil(
+        internal static (List<Segmento>, double, double) MontarSegmentosUtmDoCivil(
             Gleba gleba, List<VerticeGleba> vertices, bool azimuteComSegundos,
             int casasDist, int casasCoord, int decCota)
         {
@@ -410,7 +410,7 @@ namespace TopoSuite.Services
         }
 
         // Corpo do memorial — distâncias/coordenadas já são strings formatadas
-        private static DocxParagraph BuildCorpoUtm(
+        internal static DocxParagraph BuildCorpoUtm(
             List<Segmento> segs, double areaHa, double perimetro, string sistProj)
         {
             // Relies on at least one segment, which the three-vertex check in GerarDocxUtm
