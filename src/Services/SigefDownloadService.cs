@@ -316,7 +316,7 @@ namespace TopoSuite.Services
         /// <summary>
         /// Valida se o arquivo baixado é um CSV real e não uma página de erro/login.
         /// </summary>
-        private static bool ValidarArquivo(string caminho)
+        internal static bool ValidarArquivo(string caminho)
         {
             if (!File.Exists(caminho)) return false;
             var info = new FileInfo(caminho);
@@ -345,7 +345,7 @@ namespace TopoSuite.Services
         /// <summary>
         /// Verifica se o conteúdo do arquivo é HTML (página de login/erro).
         /// </summary>
-        private static bool ArquivoEhHtml(string caminho)
+        internal static bool ArquivoEhHtml(string caminho)
         {
             // Reads at most the first 512 characters and looks for HTML tags, the parcel-search
             // page title or the gov.br login host. Any I/O error counts as not HTML.
