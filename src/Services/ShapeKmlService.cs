@@ -1,8 +1,9 @@
 /*
  * Exports parcels and CogoPoints picked in the drawing to KML/KMZ or ESRI shapefiles, and imports
  * KML/KMZ and shapefiles back into the drawing, for ShapeKmlWindow. The selection methods read each
- * item once in UTM and convert it to lat/lon with CoordConverter, so the KML writer uses lat/lon and
- * the shapefile writer the drawing's UTM coordinates. The formats are written and read from their
+ * item once in UTM (CivilReader.LerVerticesXY, ExportarPontosTxtService.LerCogoPoints) and convert
+ * it to lat/lon with CoordConverter, so the KML writer uses lat/lon and the shapefile writer the
+ * drawing's UTM coordinates. The formats are written and read from their
  * public specifications: KML 2.2 (OGC) through System.Xml.Linq, KMZ as a zip whose doc.kml is the
  * document, and the ESRI shapefile set (.shp and .shx with big-endian record headers, .dbf in
  * dBase III with Latin-1 text, .prj in ESRI WKT for SIRGAS 2000 / UTM). Import returns Feicao items
@@ -58,20 +59,11 @@ namespace TopoSuite.Services
                 foreach (var id in ids)
                 {
                     if (tr.GetObject(id, OpenMode.ForRead) is not Parcel parcel) continue;
-                    var curva = parcel.BaseCurve;
-                    var vertices = new List<(double E, double N, double Lat, double Lon)>();
-                    // One sample per vertex up to EndParam (excluded: on the closed curve it repeats
-                    // the first); an arc segment gets 8 chords so the outline keeps its curve.
-                    for (int i = 0; i < (int)curva.EndParam; i++)
+                    var vertices = CivilReader.LerVerticesXY(id).Select(p =>
                     {
-                        int passos = curva is Polyline pl && pl.GetBulgeAt(i) != 0 ? 8 : 1;
-                        for (int k = 0; k < passos; k++)
-                        {
-                            var p = curva.GetPointAtParameter(i + (double)k / passos);
-                            var (lat, lon) = CoordConverter.UtmParaLatLon(p.X, p.Y, zona, hemisfSul);
-                            vertices.Add((p.X, p.Y, lat, lon));
-                        }
-                    }
+                        var (lat, lon) = CoordConverter.UtmParaLatLon(p.X, p.Y, zona, hemisfSul);
+                        return (p.X, p.Y, lat, lon);
+                    }).ToList();
                     if (vertices.Count >= 3)
                         lista.Add(new ParcelaGeo(parcel.Name, zona, hemisfSul, vertices));
                 }
@@ -82,23 +74,13 @@ namespace TopoSuite.Services
 
         public static List<PontoGeo> SelecionarCogoPoints(int zona, bool hemisfSul)
         {
-            var lista = new List<PontoGeo>();
             var doc = AcApp.DocumentManager.MdiActiveDocument;
             var ids = Selecionar(doc, "AECC_COGO_POINT", "\nSelecione os CogoPoints (Enter para nenhum): ");
-            using (doc.LockDocument())
-            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            return ExportarPontosTxtService.LerCogoPoints(ids).Select(p =>
             {
-                foreach (var id in ids)
-                {
-                    if (tr.GetObject(id, OpenMode.ForRead) is not CogoPoint pt) continue;
-                    var (lat, lon) = CoordConverter.UtmParaLatLon(pt.Easting, pt.Northing, zona, hemisfSul);
-                    // A point without a name is exported under its number.
-                    string nome = string.IsNullOrWhiteSpace(pt.PointName) ? pt.PointNumber.ToString() : pt.PointName;
-                    lista.Add(new PontoGeo(nome, pt.RawDescription, zona, hemisfSul, pt.Easting, pt.Northing, pt.Elevation, lat, lon));
-                }
-                tr.Commit();
-            }
-            return lista;
+                var (lat, lon) = CoordConverter.UtmParaLatLon(p.Este, p.Norte, zona, hemisfSul);
+                return new PontoGeo(p.Nome, p.Descricao, zona, hemisfSul, p.Este, p.Norte, p.Cota, lat, lon);
+            }).ToList();
         }
 
         /// <summary>Seleção filtrada pelo tipo DXF; Enter ou ESC dão uma lista vazia.</summary>
