@@ -270,15 +270,14 @@ public static class CivilReader
         var vizinhos = CivilReaderUrbano.LerConfrontantesPorSegmentoUrbano(parcelId, vertices, 0);
         if (vizinhos.Count == 0) return resultado;
 
-        var idPorHandle = ListarParcelsComHandle()
-            .GroupBy(p => p.Handle).ToDictionary(g => g.Key, g => g.First().Id);
+        var db = Application.DocumentManager.MdiActiveDocument.Database;
         // Each neighbour parcel is read once, however many segments it borders.
         var lidos = new Dictionary<string, DadosConfrontante>();
         foreach (var (seg, viz) in vizinhos)
         {
             if (!lidos.TryGetValue(viz.DwgHandle, out var dados))
             {
-                if (!idPorHandle.TryGetValue(viz.DwgHandle, out var vizId)) continue;
+                if (!db.TryGetObjectId(new Handle(Convert.ToInt64(viz.DwgHandle, 16)), out var vizId)) continue;
                 dados = LerDadosConfrontantePorId(vizId);
                 lidos[viz.DwgHandle] = dados;
             }
