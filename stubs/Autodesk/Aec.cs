@@ -36,13 +36,9 @@ namespace Autodesk.Aec.DatabaseServices
             nod.SetAt(Nome, d);
             return d;
         }
-        public ObjectId RootObjectId => Raiz(true).ObjectId;
         public bool Has(string name, Transaction tr) => Raiz(false).Contains(name);
-        public bool Has(ObjectId id, Transaction tr) => Raiz(false).Contains(id);
         public ObjectId GetAt(string name) => Raiz(false).GetAt(name);
         public void AddNewRecord(string name, DBObject record) => Raiz(true).SetAt(name, record);
-        public ObjectIdCollection Records => new(Raiz(false).Select(e => e.Value).ToArray());
-        public IEnumerable<string> NamesInUse => Raiz(false).Select(e => e.Key);
     }
 }
 
@@ -60,11 +56,8 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
     public partial class PropertyDefinition
     {
         public string Name { get; set; } = "";
-        public string Description { get; set; } = "";
         public DataType DataType { get; set; } = DataType.Text;
         public object? DefaultData { get; set; } = "";
-        public bool IsVisible { get; set; } = true;
-        public bool IsReadOnly { get; set; }
         public int Id { get; internal set; }
         public void SetToStandard(Database db) { }
         public void SubSetDatabaseDefaults(Database db) { }
@@ -78,18 +71,13 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
         public PropertyDefinition this[int i] => _defs[i];
         public void Add(PropertyDefinition d) { d.Id = _proximoId++; _defs.Add(d); }
         public void RemoveAt(int i) => _defs.RemoveAt(i);
-        public void Remove(PropertyDefinition d) => _defs.Remove(d);
-        public bool Contains(string name) => _defs.Any(d => d.Name == name);
-        public int IndexOf(string name) => _defs.FindIndex(d => d.Name == name);
         public IEnumerator<PropertyDefinition> GetEnumerator() => _defs.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public partial class PropertySetDefinition : Autodesk.Aec.DatabaseServices.DictionaryRecord
     {
-        public string Description { get; set; } = "";
         public bool AppliesToAll { get; private set; }
-        public bool IsStyle { get; private set; }
         public System.Collections.Specialized.StringCollection AppliesToFilter { get; private set; } = new();
         public PropertyDefinitionCollection Definitions { get; } = new();
         public void SetToStandard(Database db) { }
@@ -106,14 +94,6 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
     {
         public const string NomeDicionario = "AEC_PROPERTY_SET_DEFS";
         public DictionaryPropertySetDefinitions(Database db) : base(db, NomeDicionario) { }
-    }
-
-    public partial class PropertySetData
-    {
-        internal PropertySetData(int id, object? v) { Id = id; Value = v; }
-        public int Id { get; }
-        public object? GetData() => Value;
-        internal object? Value { get; set; }
     }
 
     public partial class PropertySet : DBObject
@@ -138,7 +118,6 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
             if (!Def.Definitions.Any(x => x.Id == id)) throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidIndex);
             _valores[id] = value;
         }
-        public List<PropertySetData> PropertySetData => Def.Definitions.Select(d => new PropertySetData(d.Id, GetAt(d.Id))).ToList();
     }
 
     public static partial class PropertyDataServices
@@ -160,22 +139,6 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
             obj.Database!.AddObject(ps, obj.ObjectId);
             Lista(obj).Add(ps);
         }
-
-        public static void RemovePropertySet(DBObject obj, ObjectId propertySetDefinitionId)
-        {
-            foreach (var p in Lista(obj).Where(p => p.PropertySetDefinition == propertySetDefinitionId).ToList())
-            {
-                p.Erase();
-                Lista(obj).Remove(p);
-            }
-        }
-
-        public static ObjectId GetPropertySet(DBObject obj, ObjectId propertySetDefinitionId)
-            => Lista(obj).FirstOrDefault(p => !p.IsErased && p.PropertySetDefinition == propertySetDefinitionId)?.ObjectId
-               ?? throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.KeyNotFound);
-
-        public static bool IsPropertySetApplicable(DBObject obj, ObjectId propertySetDefinitionId)
-            => ((PropertySetDefinition)propertySetDefinitionId.Obj!).AplicaA(obj);
     }
 }
 
@@ -184,8 +147,5 @@ namespace Autodesk.Aec.Geometry
     /// <summary>AEC 2D profile vertex (kept so the namespace the plug-in imports exists).</summary>
     public readonly struct Profile2dVertex
     {
-        public Profile2dVertex(double x, double y) { X = x; Y = y; }
-        public double X { get; }
-        public double Y { get; }
     }
 }

@@ -7,8 +7,6 @@ using Autodesk.AutoCAD.EditorInput;
 
 namespace Autodesk.AutoCAD.ApplicationServices
 {
-    public enum DocumentLockMode { NotLocked = 0, AutoWrite = 1, ProtectedAutoWrite = 2, Read = 4, Write = 8, ExclusiveWrite = 16 }
-
     public sealed partial class DocumentLock : IDisposable
     {
         private readonly Document _doc;
@@ -23,16 +21,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public string Name { get; }
         public Database Database { get; }
         public Editor Editor { get; }
-        public bool IsLocked => Travas > 0;
-        public bool IsActive => Core.Application.DocumentManager.MdiActiveDocument == this;
         public DocumentLock LockDocument() => new(this);
-        public DocumentLock LockDocument(DocumentLockMode mode, string globalCommandName, string localCommandName, bool promptIfFails) => new(this);
         /// <summary>Commands sent here are queued; the start program runs them after the current one.</summary>
         public List<string> ComandosEnviados { get; } = new();
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
             => ComandosEnviados.Add(command);
-        public event EventHandler? CommandEnded;
-        internal void RaiseCommandEnded() => CommandEnded?.Invoke(this, EventArgs.Empty);
     }
 
     public partial class DocumentCollectionEventArgs : EventArgs
@@ -41,16 +34,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Document? Document { get; }
     }
 
-    public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
-
     public partial class DocumentCollection : IEnumerable
     {
         private readonly List<Document> _docs = new();
         public Document? MdiActiveDocument { get; set; }
-        public int Count => _docs.Count;
-        public event DocumentCollectionEventHandler? DocumentActivated;
-        public event DocumentCollectionEventHandler? DocumentCreated;
-        public event DocumentCollectionEventHandler? DocumentToBeDestroyed;
 
         /// <summary>Opens (in memory) the drawing with this name and makes it active. Not part of the host API.</summary>
         public Document Abrir(string name)
@@ -59,15 +46,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
             _docs.Add(d);
             MdiActiveDocument = d;
             HostApplicationServices.WorkingDatabase = d.Database;
-            DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(d));
-            DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(d));
             return d;
         }
 
         /// <summary>Closes the drawing. Not part of the host API.</summary>
         public void Fechar(Document d)
         {
-            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(d));
             _docs.Remove(d);
             if (MdiActiveDocument == d) MdiActiveDocument = _docs.LastOrDefault();
         }
@@ -77,9 +61,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public partial class SystemVariableChangedEventArgs : EventArgs
     {
-        public SystemVariableChangedEventArgs(string name, bool changed) { Name = name; Changed = changed; }
         public string Name { get; }
-        public bool Changed { get; }
     }
 
     public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
@@ -89,15 +71,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
         public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
-        public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
-        public static bool? ShowModalWindow(System.Windows.Window w) => Core.Application.ShowModalWindow(w);
-        public static bool? ShowModalWindow(IntPtr owner, System.Windows.Window w) => Core.Application.ShowModalWindow(w);
         public static void ShowModelessWindow(System.Windows.Window w) => Core.Application.ShowModelessWindow(w);
-        public static void ShowAlertDialog(string message) => Core.Application.ShowAlertDialog(message);
-        public static IntPtr MainWindowHandle => IntPtr.Zero;
-        public static event EventHandler? Idle { add => Core.Application.Idle += value; remove => Core.Application.Idle -= value; }
-        public static event SystemVariableChangedEventHandler? SystemVariableChanged
-        { add => Core.Application.SystemVariableChanged += value; remove => Core.Application.SystemVariableChanged -= value; }
     }
 }
 
@@ -130,14 +104,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             return _vars.TryGetValue(name, out var v) ? v : throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, name);
         }
 
-        public static void SetSystemVariable(string name, object value)
-        {
-            _vars[name] = value;
-            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name, true));
-        }
-
         public static void ShowModelessWindow(System.Windows.Window w) => w.Show();
-        public static bool? ShowModalWindow(System.Windows.Window w) => w.ShowDialog();
-        public static void ShowAlertDialog(string message) => Console.WriteLine(message);
     }
 }

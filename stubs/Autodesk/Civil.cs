@@ -46,7 +46,6 @@ namespace Autodesk.Civil.ApplicationServices
         public StylesRoot Styles { get; }
         public ObjectIdCollection GetSiteIds() => new(Sites.Where(s => !s.IsErased).ToArray());
         public ObjectIdCollection GetAlignmentIds() => new(Alinhamentos.Where(s => !s.IsErased).ToArray());
-        public ObjectIdCollection GetSitelessAlignmentIds() => GetAlignmentIds();
     }
 }
 
@@ -56,7 +55,6 @@ namespace Autodesk.Civil.DatabaseServices
     public abstract partial class Entity : Autodesk.Aec.DatabaseServices.Entity
     {
         public virtual string Name { get; set; } = "";
-        public virtual string Description { get; set; } = "";
         public ObjectId StyleId { get; set; }
         public string StyleName => StyleId.IsNull ? "" : ((StyleBase)Internos.GetObjectInterno(StyleId)).Name;
         public ObjectId LabelStyleId { get; set; }
@@ -77,7 +75,6 @@ namespace Autodesk.Civil.DatabaseServices
         public override string Name { get => PointName; set => PointName = value; }
         public string RawDescription { get; set; } = "";
         public string FullDescription => RawDescription;
-        public string DescriptionFormat { get; set; } = "$*";
         public double Easting { get; set; }
         public double Northing { get; set; }
         public double Elevation { get; set; }
@@ -85,14 +82,6 @@ namespace Autodesk.Civil.DatabaseServices
         public double Latitude { get; set; }
         public double Longitude { get; set; }
         public double LabelRotation { get; set; }
-        public bool IsLabelDragged => false;
-        public bool IsLabelPinned => false;
-        public void ResetLabel() { }
-        public void ApplyDescriptionKeys() { }
-        public override void TransformBy(Matrix3d m)
-        {
-            var p = Location.TransformBy(m); Easting = p.X; Northing = p.Y; Elevation = p.Z;
-        }
         protected override IEnumerable<Point3d> ExtentsPoints() { yield return Location; }
     }
 
@@ -103,7 +92,6 @@ namespace Autodesk.Civil.DatabaseServices
         internal CogoPointCollection(Database db) { _db = db; }
         private IEnumerable<CogoPoint> Vivos => _pontos.Where(p => !p.IsErased);
         public int Count => Vivos.Count();
-        public ObjectId this[int i] => Vivos.ElementAt(i).ObjectId;
 
         private uint ProximoNumero() => Vivos.Any() ? Vivos.Max(p => p.PointNumber) + 1 : 1;
 
@@ -121,11 +109,6 @@ namespace Autodesk.Civil.DatabaseServices
             _pontos.Add(cp);
             return cp.ObjectId;
         }
-        public void Remove(ObjectId id) { if (_pontos.FirstOrDefault(p => p.ObjectId == id) is { } p) p.Erase(); }
-        public void Remove(CogoPoint p) => p.Erase();
-        public bool Contains(uint pointNumber) => Vivos.Any(p => p.PointNumber == pointNumber);
-        public ObjectId GetPointByPointNumber(uint n) => Vivos.FirstOrDefault(p => p.PointNumber == n)?.ObjectId
-            ?? throw new AutoCAD.Runtime.Exception(ErrorStatus.KeyNotFound);
         public IEnumerator<ObjectId> GetEnumerator() => Vivos.Select(p => p.ObjectId).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -171,13 +154,9 @@ namespace Autodesk.Civil.DatabaseServices
         private StandardPointGroupQuery? _query;
         private uint[] _numeros = Array.Empty<uint>();
         public string Name { get; set; } = "";
-        public string Description { get; set; } = "";
         public ObjectId PointStyleId { get; set; }
         public ObjectId PointLabelStyleId { get; set; }
-        public bool IsPointStyleOverridden { get; set; }
-        public int PointsCount => _numeros.Length;
         public void SetQuery(PointGroupQuery q) { _query = q as StandardPointGroupQuery; Update(); }
-        public PointGroupQuery? GetQuery() => _query;
         public void Update()
         {
             var civ = ApplicationServices.CivilApplication.GetCivilDocument(Database!);
@@ -185,7 +164,6 @@ namespace Autodesk.Civil.DatabaseServices
                 .Where(p => _query != null && _query.Inclui(p)).Select(p => p.PointNumber).ToArray();
         }
         public uint[] GetPointNumbers() { Update(); return _numeros; }
-        public bool ContainsPoint(uint pointNumber) => GetPointNumbers().Contains(pointNumber);
     }
 
     public partial class PointGroupCollection : IEnumerable<ObjectId>
@@ -194,10 +172,7 @@ namespace Autodesk.Civil.DatabaseServices
         private readonly List<PointGroup> _grupos = new();
         internal PointGroupCollection(Database db) { _db = db; }
         private IEnumerable<PointGroup> Vivos => _grupos.Where(g => !g.IsErased);
-        public int Count => Vivos.Count();
         public bool Contains(string name) => Vivos.Any(g => g.Name == name);
-        public ObjectId this[string name] => Vivos.FirstOrDefault(g => g.Name == name)?.ObjectId ?? throw new AutoCAD.Runtime.Exception(ErrorStatus.KeyNotFound, name);
-        public ObjectId this[int i] => Vivos.ElementAt(i).ObjectId;
         public ObjectId Add(string name)
         {
             if (Contains(name)) throw new AutoCAD.Runtime.Exception(ErrorStatus.DuplicateKey, name);
@@ -213,11 +188,8 @@ namespace Autodesk.Civil.DatabaseServices
     public partial class Site : DBObject
     {
         internal readonly List<ObjectId> Parcelas = new();
-        internal readonly List<ObjectId> Alinhamentos = new();
         public string Name { get; set; } = "";
-        public string Description { get; set; } = "";
         public ObjectIdCollection GetParcelIds() => new(Parcelas.Where(p => !p.IsErased).ToArray());
-        public ObjectIdCollection GetAlignmentIds() => new(Alinhamentos.Where(p => !p.IsErased).ToArray());
 
         public static ObjectId Create(ApplicationServices.CivilDocument civilDoc, string siteName)
         {
@@ -250,7 +222,6 @@ namespace Autodesk.Civil.DatabaseServices
         public double Area => _contorno.Area;
         public double Perimeter => _contorno.Length;
         public override Curve BaseCurve => _contorno;
-        public string TaxId { get; set; } = "";
         protected override IEnumerable<Point3d> ExtentsPoints()
         {
             var x = _contorno.GeometricExtents; yield return x.MinPoint; yield return x.MaxPoint;
@@ -264,15 +235,12 @@ namespace Autodesk.Civil.DatabaseServices
             private readonly Parcel _p;
             internal AcadParcel(Parcel p) { _p = p; }
             public AcadParcelLoops ParcelLoops => new(_p);
-            public double Area => _p.Area;
-            public string Name => _p.Name;
         }
 
         public sealed partial class AcadParcelLoops : IEnumerable
         {
             private readonly List<AcadParcelLoop> _loops;
             internal AcadParcelLoops(Parcel p) { _loops = new() { new AcadParcelLoop(p._contorno) }; }
-            public int Count => _loops.Count;
             [System.Runtime.CompilerServices.IndexerName("Indice")] public AcadParcelLoop this[int i] => _loops[i];
             public AcadParcelLoop Item(int i) => _loops[i];
             public IEnumerator GetEnumerator() => _loops.GetEnumerator();
@@ -289,9 +257,6 @@ namespace Autodesk.Civil.DatabaseServices
                     _v.Add(new AcadParcelVertex(a.X, a.Y, b.X, b.Y, pl.GetBulgeAt(i)));
                 }
             }
-            public int Count => _v.Count;
-            [System.Runtime.CompilerServices.IndexerName("Indice")] public AcadParcelVertex this[int i] => _v[i];
-            public AcadParcelVertex Item(int i) => _v[i];
             public IEnumerator GetEnumerator() => _v.GetEnumerator();
         }
 
@@ -303,9 +268,6 @@ namespace Autodesk.Civil.DatabaseServices
         private readonly Polyline _eixo;
         internal Alignment(Polyline eixo) { _eixo = eixo; }
         public override Curve BaseCurve => _eixo;
-        public double Length => _eixo.Length;
-        public double StartingStation => 0;
-        public double EndingStation => _eixo.Length;
 
         /// <summary>Station along the path and signed offset (positive to the right).</summary>
         public void StationOffset(double easting, double northing, ref double station, ref double offset)
@@ -325,8 +287,6 @@ namespace Autodesk.Civil.DatabaseServices
             double cross = dir.X * v.Y - dir.Y * v.X;
             offset = -Math.Sign(cross) * v.Length;
         }
-
-        public void PointLocation(double station, double offset, ref double easting, ref double northing) => throw new NotSupportedException();
 
         /// <summary>Creates an alignment along a polyline. Not part of the host API: for the start program and tests.</summary>
         public static ObjectId CriarDePolyline(ApplicationServices.CivilDocument civ, Polyline eixo, string nome)
@@ -349,7 +309,6 @@ namespace Autodesk.Civil.DatabaseServices.Styles
     public abstract partial class StyleBase : DBObject
     {
         public string Name { get; set; } = "";
-        public string Description { get; set; } = "";
     }
 
     public partial class PointStyle : StyleBase { }
@@ -364,11 +323,8 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         private readonly List<StyleBase> _estilos = new();
         internal StyleCollectionBase(Database db, Func<StyleBase> fabrica) { _db = db; _fabrica = fabrica; }
         private IEnumerable<StyleBase> Vivos => _estilos.Where(s => !s.IsErased);
-        public int Count => Vivos.Count();
-        public bool Contains(string name) => Vivos.Any(s => s.Name == name);
         public ObjectId this[string name] => Vivos.FirstOrDefault(s => s.Name == name)?.ObjectId
             ?? throw new ArgumentException($"Estilo '{name}' não existe.");
-        public ObjectId this[int i] => Vivos.ElementAt(i).ObjectId;
         public ObjectId Add(string name)
         {
             var s = _fabrica(); s.Name = name;

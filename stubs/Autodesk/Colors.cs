@@ -12,9 +12,7 @@ namespace Autodesk.AutoCAD.Colors
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
         public static Color FromColorIndex(ColorMethod method, short index) => new(method, index, 0, 0, 0);
-        public static Color FromRgb(byte r, byte g, byte b) => new(ColorMethod.ByColor, -1, r, g, b);
         public override string ToString() => ColorMethod == ColorMethod.ByColor ? $"{Red},{Green},{Blue}" : ColorIndex.ToString();
     }
 }

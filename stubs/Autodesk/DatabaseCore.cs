@@ -18,8 +18,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Equals(Handle o) => o.Value == Value;
         public override bool Equals(object? o) => o is Handle h && h.Value == Value;
         public override int GetHashCode() => Value.GetHashCode();
-        public static bool operator ==(Handle a, Handle b) => a.Value == b.Value;
-        public static bool operator !=(Handle a, Handle b) => a.Value != b.Value;
     }
 
     public readonly struct ObjectId : IEquatable<ObjectId>, IComparable<ObjectId>
@@ -30,12 +28,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNull => Obj == null;
         public bool IsValid => Obj != null;
         public bool IsErased => Obj?.IsErased ?? false;
-        public bool IsEffectivelyErased => IsErased;
         public Handle Handle => Obj?.Handle ?? default;
-        public Database? Database => Obj?.Database;
-        public RXClass ObjectClass => RXClass.GetClass(Obj?.GetType() ?? typeof(DBObject));
-        public long OldIdPtr => Obj == null ? 0 : Obj.Handle.Value;
-        [Obsolete] public DBObject GetObject(OpenMode mode) => Obj ?? throw new Runtime.Exception(ErrorStatus.NullObjectId);
         public bool Equals(ObjectId o) => ReferenceEquals(o.Obj, Obj);
         public override bool Equals(object? o) => o is ObjectId i && Equals(i);
         public override int GetHashCode() => Obj?.GetHashCode() ?? 0;
@@ -54,16 +47,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class DBObject : Runtime.DisposableWrapper
     {
         public ObjectId ObjectId { get; internal set; }
-        public ObjectId Id => ObjectId;
         public Handle Handle { get; internal set; }
         public Database? Database { get; internal set; }
         public ObjectId OwnerId { get; internal set; }
         public bool IsErased { get; internal set; }
-        public bool IsNewObject => ObjectId.IsNull;
         public bool IsWriteEnabled { get; internal set; } = true;
-        public bool IsReadEnabled => true;
-        public ObjectId ExtensionDictionary { get; internal set; }
-        public ResultBuffer? XData { get; set; }
 
         public void Erase() => Erase(true);
         public virtual void Erase(bool erasing)
@@ -72,14 +60,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Database?.CurrentTransaction?.NoteErased(this, erasing);
         }
         public void UpgradeOpen() { IsWriteEnabled = true; }
-        public void DowngradeOpen() { }
-        public void CreateExtensionDictionary()
-        {
-            if (!ExtensionDictionary.IsNull || Database == null) return;
-            var d = new DBDictionary();
-            Database.AddObject(d, ObjectId);
-            ExtensionDictionary = d.ObjectId;
-        }
         public RXClass GetRXClass() => RXClass.GetClass(GetType());
     }
 
@@ -120,7 +100,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public string Filename { get; set; } = "";
-        public string OriginalFileName => Filename;
         public TransactionManager TransactionManager { get; }
         public ObjectId BlockTableId { get; }
         public ObjectId LayerTableId { get; }
@@ -129,11 +108,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId CurrentSpaceId { get; set; }
         public ObjectId Clayer { get; set; }
         public ObjectId Textstyle { get; set; }
-        public double Textsize { get; set; } = 2.5;
-        public int Pdmode { get; set; }
-        public double Pdsize { get; set; }
-        public Point3d Extmin { get; set; }
-        public Point3d Extmax { get; set; }
 
         /// <summary>Every live object of the drawing (not part of the host API; for the start program and tests).</summary>
         public IEnumerable<DBObject> Objects => _objetos.Values.Where(o => !o.IsErased);
@@ -150,23 +124,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal void RemoveObject(DBObject obj) => _objetos.Remove(obj.Handle.Value);
 
-        public ObjectId GetObjectId(bool createIfNotFound, Handle objHandle, int identifier)
-        {
-            if (_objetos.TryGetValue(objHandle.Value, out var o)) return o.ObjectId;
-            throw new Runtime.Exception(ErrorStatus.KeyNotFound, $"Handle {objHandle} não existe.");
-        }
-
         public bool TryGetObjectId(Handle objHandle, out ObjectId id)
         {
             id = _objetos.TryGetValue(objHandle.Value, out var o) ? o.ObjectId : ObjectId.Null;
             return !id.IsNull;
         }
 
-        public void SaveAs(string fileName, DwgVersion version) { Filename = fileName; }
         public void Dispose() { }
     }
-
-    public enum DwgVersion { Current = 0, AC1032 = 33 }
 
     public partial class TransactionManager
     {
@@ -174,14 +139,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly Stack<Transaction> _pilha = new();
         internal TransactionManager(Database db) { _db = db; }
         public Transaction StartTransaction() { var t = new Transaction(_db, this); _pilha.Push(t); return t; }
-        public Transaction StartOpenCloseTransaction() => StartTransaction();
         public Transaction? TopTransaction => _pilha.Count > 0 ? _pilha.Peek() : null;
-        public int NumberOfActiveTransactions => _pilha.Count;
-        public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
-            => (TopTransaction ?? throw new Runtime.Exception(ErrorStatus.NotApplicable, "Sem transação.")).GetObject(id, mode, openErased);
-        public void QueueForGraphicsFlush() { }
-        public void FlushGraphics() { }
         internal void End(Transaction t)
         {
             if (_pilha.Count > 0 && _pilha.Peek() == t) _pilha.Pop();
@@ -201,10 +159,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal Transaction(Database db, TransactionManager tm) { _db = db; _tm = tm; }
 
-        public TransactionManager TransactionManager => _tm;
-
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayers)
         {
             if (_fim) throw new Runtime.Exception(ErrorStatus.NotApplicable, "Transação encerrada.");
@@ -252,7 +207,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public abstract partial class SymbolTableRecord : DBObject
     {
         public string Name { get; set; } = "";
-        public bool IsDependent => false;
     }
 
     public abstract partial class SymbolTable : DBObject, IEnumerable<ObjectId>
@@ -260,7 +214,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<SymbolTableRecord> _registros = new();
         private IEnumerable<SymbolTableRecord> Vivos => _registros.Where(r => !r.IsErased);
         public bool Has(string name) => Vivos.Any(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
-        public bool Has(ObjectId id) => Vivos.Any(r => r.ObjectId == id);
         public ObjectId this[string name] => Vivos.FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase))?.ObjectId
             ?? throw new Runtime.Exception(ErrorStatus.KeyNotFound, name);
         public ObjectId Add(SymbolTableRecord rec)
@@ -277,24 +230,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class BlockTable : SymbolTable { }
     public partial class LayerTable : SymbolTable { }
     public partial class TextStyleTable : SymbolTable { }
-    public partial class LinetypeTable : SymbolTable { }
 
     public partial class LayerTableRecord : SymbolTableRecord
     {
         public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
-        public bool IsOff { get; set; }
-        public bool IsFrozen { get; set; }
-        public bool IsLocked { get; set; }
-        public bool IsPlottable { get; set; } = true;
-        public ObjectId LinetypeObjectId { get; set; }
-        public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
-        public string Description { get; set; } = "";
     }
 
     public partial class TextStyleTableRecord : SymbolTableRecord
     {
-        public string FileName { get; set; } = "arial.ttf";
-        public double TextSize { get; set; }
     }
 
     public partial class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
@@ -303,10 +246,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public const string PaperSpace = "*Paper_Space";
         private readonly List<Entity> _entidades = new();
         public bool IsLayout { get; set; }
-        public bool IsAnonymous => Name.StartsWith("*") && !IsLayout;
-        public bool IsFromExternalReference => false;
-        public bool HasAttributeDefinitions => _entidades.Any(e => e is AttributeDefinition && !e.IsErased);
-        public Point3d Origin { get; set; }
         public ObjectId AppendEntity(Entity ent)
         {
             if (Database == null) throw new Runtime.Exception(ErrorStatus.NotApplicable);
@@ -319,14 +258,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public IEnumerator<ObjectId> GetEnumerator() => _entidades.Where(e => !e.IsErased).Select(e => e.ObjectId).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool includeErased)
-        {
-            var ids = new ObjectIdCollection();
-            if (Database == null) return ids;
-            foreach (var o in Database.Objects.OfType<BlockReference>())
-                if (o.BlockTableRecord == ObjectId) ids.Add(o.ObjectId);
-            return ids;
-        }
     }
 
     // ── Dictionaries ─────────────────────────────────────────────────────
@@ -340,9 +271,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
     {
         private readonly Dictionary<string, ObjectId> _itens = new(StringComparer.OrdinalIgnoreCase);
-        public int Count => _itens.Count(kv => !kv.Value.IsErased);
         public bool Contains(string key) => _itens.TryGetValue(key, out var id) && !id.IsErased;
-        public bool Contains(ObjectId id) => _itens.Values.Contains(id);
         public ObjectId GetAt(string key) => Contains(key) ? _itens[key] : throw new Runtime.Exception(ErrorStatus.KeyNotFound, key);
         public ObjectId SetAt(string key, DBObject value)
         {
@@ -351,16 +280,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _itens[key] = value.ObjectId;
             return value.ObjectId;
         }
-        public void Remove(string key) => _itens.Remove(key);
-        public void Remove(ObjectId id) { foreach (var k in _itens.Where(kv => kv.Value == id).Select(kv => kv.Key).ToList()) _itens.Remove(k); }
         public string NameAt(ObjectId id) => _itens.FirstOrDefault(kv => kv.Value == id).Key;
         public IEnumerator<DBDictionaryEntry> GetEnumerator() => _itens.Where(kv => !kv.Value.IsErased).Select(kv => new DBDictionaryEntry(kv.Key, kv.Value)).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public partial class Xrecord : DBObject
-    {
-        public ResultBuffer? Data { get; set; }
     }
 
     public enum DxfCode
@@ -376,21 +298,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public short TypeCode { get; }
         public object? Value { get; }
     }
-
-    public partial class ResultBuffer : IEnumerable<TypedValue>, IDisposable
-    {
-        private readonly List<TypedValue> _valores = new();
-        public ResultBuffer() { }
-        public ResultBuffer(params TypedValue[] values) { _valores.AddRange(values); }
-        public void Add(TypedValue v) => _valores.Add(v);
-        public TypedValue[] AsArray() => _valores.ToArray();
-        public IEnumerator<TypedValue> GetEnumerator() => _valores.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public void Dispose() { }
-    }
-
-    public partial class RegAppTable : SymbolTable { }
-    public partial class RegAppTableRecord : SymbolTableRecord { }
 
     public enum LineWeight { ByLayer = -1, ByBlock = -2, ByLineWeightDefault = -3, LineWeight000 = 0, LineWeight013 = 13, LineWeight018 = 18, LineWeight025 = 25, LineWeight030 = 30, LineWeight035 = 35, LineWeight050 = 50, LineWeight070 = 70 }
 

@@ -18,16 +18,12 @@ namespace Autodesk.AutoCAD.EditorInput
         public Keyword(string globalName, string localName) { GlobalName = globalName; LocalName = localName; }
         public string GlobalName { get; }
         public string LocalName { get; }
-        public string DisplayName => LocalName;
     }
 
     public partial class KeywordCollection : List<Keyword>
     {
         public string? Default { get; set; }
         public void Add(string name) => Add(new Keyword(name, name));
-        public void Add(string globalName, string localName) => Add(new Keyword(globalName, localName));
-        public void Add(string globalName, string localName, string displayName) => Add(new Keyword(globalName, localName));
-        public void Add(string globalName, string localName, string displayName, bool visible, bool enabled) => Add(new Keyword(globalName, localName));
         internal string? Achar(string texto) =>
             this.FirstOrDefault(k => k.LocalName.Equals(texto, StringComparison.OrdinalIgnoreCase) || k.GlobalName.Equals(texto, StringComparison.OrdinalIgnoreCase))?.GlobalName
             ?? this.FirstOrDefault(k => k.LocalName.StartsWith(texto, StringComparison.OrdinalIgnoreCase))?.GlobalName;
@@ -38,7 +34,6 @@ namespace Autodesk.AutoCAD.EditorInput
         protected PromptOptions(string message) { Message = message; }
         public string Message { get; set; }
         public KeywordCollection Keywords { get; } = new();
-        public bool AppendKeywordsToMessage { get; set; } = true;
         public void SetMessageAndKeywords(string messageAndKeywords, string globalKeywords)
         {
             Message = messageAndKeywords;
@@ -57,12 +52,10 @@ namespace Autodesk.AutoCAD.EditorInput
     public partial class PromptPointOptions : PromptOptions
     {
         public PromptPointOptions(string message) : base(message) { }
-        public PromptPointOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords) { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
         public bool AllowNone { get; set; }
         public bool UseBasePoint { get; set; }
         public Point3d BasePoint { get; set; }
         public bool UseDashedLine { get; set; }
-        public bool AllowArbitraryInput { get; set; }
     }
 
     public partial class PromptCornerOptions : PromptPointOptions
@@ -70,25 +63,14 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptCornerOptions(string message, Point3d basePoint) : base(message) { BasePoint = basePoint; }
     }
 
-    public partial class PromptDistanceOptions : PromptPointOptions
-    {
-        public PromptDistanceOptions(string message) : base(message) { }
-        public double DefaultValue { get; set; }
-        public bool UseDefaultValue { get; set; }
-        public bool AllowNegative { get; set; }
-        public bool AllowZero { get; set; } = true;
-    }
-
     public partial class PromptDoubleOptions : PromptOptions
     {
         public PromptDoubleOptions(string message) : base(message) { }
-        public PromptDoubleOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords) { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
         public double DefaultValue { get; set; }
         public bool UseDefaultValue { get; set; }
         public bool AllowNone { get; set; }
         public bool AllowNegative { get; set; } = true;
         public bool AllowZero { get; set; } = true;
-        public bool AllowArbitraryInput { get; set; }
     }
 
     public partial class PromptIntegerOptions : PromptOptions
@@ -103,36 +85,21 @@ namespace Autodesk.AutoCAD.EditorInput
         public int UpperLimit { get; set; } = int.MaxValue;
     }
 
-    public partial class PromptStringOptions : PromptOptions
-    {
-        public PromptStringOptions(string message) : base(message) { }
-        public bool AllowSpaces { get; set; }
-        public string DefaultValue { get; set; } = "";
-        public bool UseDefaultValue { get; set; }
-    }
-
     public partial class PromptEntityOptions : PromptOptions
     {
         private readonly List<(Type t, bool exact)> _permitidas = new();
         public PromptEntityOptions(string message) : base(message) { }
         public bool AllowNone { get; set; }
-        public bool AllowObjectOnLockedLayer { get; set; }
         public string RejectMessage { get; private set; } = "";
         public void SetRejectMessage(string message) => RejectMessage = message;
         public void AddAllowedClass(Type type, bool exactMatch) => _permitidas.Add((type, exactMatch));
-        public void RemoveAllowedClass(Type type) => _permitidas.RemoveAll(p => p.t == type);
         internal bool Permite(Type t) => _permitidas.Count == 0 || _permitidas.Any(p => p.exact ? p.t == t : p.t.IsAssignableFrom(t));
     }
 
     public partial class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; } = "";
-        public string MessageForRemoval { get; set; } = "";
         public bool SingleOnly { get; set; }
-        public bool SinglePickInSpace { get; set; }
-        public bool AllowDuplicates { get; set; }
-        public bool RejectObjectsOnLockedLayers { get; set; }
-        public KeywordCollection Keywords { get; } = new();
     }
 
     public partial class PromptResult
@@ -178,7 +145,6 @@ namespace Autodesk.AutoCAD.EditorInput
         private readonly List<ObjectId> _ids;
         internal SelectionSet(List<ObjectId> ids) { _ids = ids; }
         public int Count => _ids.Count;
-        public SelectedObject this[int i] => new(_ids[i]);
         public ObjectId[] GetObjectIds() => _ids.ToArray();
         public IEnumerator<SelectedObject> GetEnumerator() => _ids.Select(i => new SelectedObject(i)).GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -212,15 +178,9 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         private readonly Document _doc;
         internal Editor(Document doc) { _doc = doc; }
-        public Document Document => _doc;
-        public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
 
         public void WriteMessage(string message) => Console.Write(message);
-        public void WriteMessage(string message, params object[] parameter) => Console.Write(string.Format(message, parameter));
-        public void Regen() { }
         public void UpdateScreen() { }
-        public void SetImpliedSelection(ObjectId[] ids) { }
-        public PromptSelectionResult SelectImplied() => new(PromptStatus.Error, null);
 
         /// <summary>Writes the prompt and reads one answer line; null is end of input (Cancel).</summary>
         private static string? Ler(string mensagem)
@@ -246,13 +206,6 @@ namespace Autodesk.AutoCAD.EditorInput
             return true;
         }
 
-        public PromptResult GetKeywords(string message, params string[] globalKeywords)
-        {
-            var o = new PromptKeywordOptions(message);
-            foreach (var k in globalKeywords) o.Keywords.Add(k);
-            return GetKeywords(o);
-        }
-
         public PromptResult GetKeywords(PromptKeywordOptions o)
         {
             var l = Ler(o.Message);
@@ -276,17 +229,7 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         public PromptPointResult GetCorner(PromptCornerOptions o) => GetPoint(o);
-        public PromptPointResult GetCorner(string message, Point3d basePoint) => GetPoint(new PromptCornerOptions(message, basePoint));
 
-        public PromptDoubleResult GetDistance(PromptDistanceOptions o)
-        {
-            var l = Ler(o.Message);
-            if (l == null) return new(PromptStatus.Cancel, 0);
-            if (l.Length == 0) return o.UseDefaultValue ? new(PromptStatus.OK, o.DefaultValue) : new(PromptStatus.None, 0);
-            return TentarNumero(l, out var v) ? new(PromptStatus.OK, v) : new(PromptStatus.Error, 0);
-        }
-
-        public PromptDoubleResult GetDouble(string message) => GetDouble(new PromptDoubleOptions(message));
         public PromptDoubleResult GetDouble(PromptDoubleOptions o)
         {
             var l = Ler(o.Message);
@@ -301,7 +244,6 @@ namespace Autodesk.AutoCAD.EditorInput
             return kw != null ? new(PromptStatus.Keyword, 0, kw) : new(PromptStatus.Error, 0);
         }
 
-        public PromptIntegerResult GetInteger(string message) => GetInteger(new PromptIntegerOptions(message));
         public PromptIntegerResult GetInteger(PromptIntegerOptions o)
         {
             var l = Ler(o.Message);
@@ -316,22 +258,12 @@ namespace Autodesk.AutoCAD.EditorInput
             return kw != null ? new(PromptStatus.Keyword, 0, kw) : new(PromptStatus.Error, 0);
         }
 
-        public PromptResult GetString(string message) => GetString(new PromptStringOptions(message));
-        public PromptResult GetString(PromptStringOptions o)
-        {
-            var l = Ler(o.Message);
-            if (l == null) return new(PromptStatus.Cancel, "");
-            if (l.Length == 0 && o.UseDefaultValue) return new(PromptStatus.OK, o.DefaultValue);
-            return new(PromptStatus.OK, l);
-        }
-
         private ObjectId? PorHandle(string texto)
         {
             if (!long.TryParse(texto, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var h)) return null;
             return _doc.Database.TryGetObjectId(new Handle(h), out var id) ? id : null;
         }
 
-        public PromptEntityResult GetEntity(string message) => GetEntity(new PromptEntityOptions(message));
         public PromptEntityResult GetEntity(PromptEntityOptions o)
         {
             while (true)
@@ -352,9 +284,7 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
-        public PromptSelectionResult GetSelection() => GetSelection(new PromptSelectionOptions(), null);
         public PromptSelectionResult GetSelection(SelectionFilter? filter) => GetSelection(new PromptSelectionOptions(), filter);
-        public PromptSelectionResult GetSelection(PromptSelectionOptions o) => GetSelection(o, null);
         public PromptSelectionResult GetSelection(PromptSelectionOptions o, SelectionFilter? filter)
         {
             var l = Ler(string.IsNullOrEmpty(o.MessageForAdding) ? "\nSelecione objetos: " : o.MessageForAdding);
@@ -368,13 +298,6 @@ namespace Autodesk.AutoCAD.EditorInput
                     .Select(PorHandle).Where(i => i != null && !i.Value.IsErased).Select(i => i!.Value.Obj!);
             var ids = candidatos.Where(c => filter == null || filter.Aceita(c)).Select(c => c.ObjectId).Distinct().ToList();
             if (o.SingleOnly && ids.Count > 1) ids = ids.Take(1).ToList();
-            return ids.Count == 0 ? new(PromptStatus.Error, null) : new(PromptStatus.OK, new SelectionSet(ids));
-        }
-
-        public PromptSelectionResult SelectAll() => SelectAll(null);
-        public PromptSelectionResult SelectAll(SelectionFilter? filter)
-        {
-            var ids = EntidadesDoModelo().Where(c => filter == null || filter.Aceita(c)).Select(c => c.ObjectId).ToList();
             return ids.Count == 0 ? new(PromptStatus.Error, null) : new(PromptStatus.OK, new SelectionSet(ids));
         }
 

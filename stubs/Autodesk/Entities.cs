@@ -11,7 +11,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private string _layer = "0";
         public ObjectId BlockId { get; internal set; }
-        public string BlockName => BlockId.Obj is BlockTableRecord b ? b.Name : "";
         public string Layer
         {
             get => _layer;
@@ -30,10 +29,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal bool CamadaDefinida { get; private set; }
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
         public int ColorIndex { get => Color.ColorIndex; set => Color = Color.FromColorIndex(ColorMethod.ByAci, (short)value); }
-        public string Linetype { get; set; } = "ByLayer";
         public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
-        public double LinetypeScale { get; set; } = 1;
-        public bool Visible { get; set; } = true;
         public virtual Extents3d GeometricExtents
         {
             get
@@ -45,12 +41,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
         protected virtual IEnumerable<Point3d> ExtentsPoints() => Enumerable.Empty<Point3d>();
-        public virtual void TransformBy(Matrix3d m) { }
-        public void Highlight() { }
-        public void Unhighlight() { }
-        public void SetDatabaseDefaults() { }
-        public void SetDatabaseDefaults(Database db) { }
-        public virtual Entity Clone() => (Entity)MemberwiseClone();
     }
 
     public abstract partial class Curve : Entity
@@ -85,7 +75,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             return s;
         }
-        public double GetDistAtPoint(Point3d p) => GetDistanceAtParameter(GetParameterAtPoint(p));
         public virtual Point3d GetClosestPointTo(Point3d p, bool extend) => GetPointAtParameter(GetParameterAtPoint(p));
         public Vector3d GetFirstDerivative(double param)
         {
@@ -93,7 +82,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             double a = Math.Max(StartParam, param - h), b = Math.Min(EndParam, param + h);
             return (GetPointAtParameter(b) - GetPointAtParameter(a)) / (b - a);
         }
-        public Vector3d GetFirstDerivative(Point3d p) => GetFirstDerivative(GetParameterAtPoint(p));
         protected override IEnumerable<Point3d> ExtentsPoints()
         {
             int n = 64;
@@ -103,12 +91,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class Line : Curve
     {
-        public Line() { }
         public Line(Point3d start, Point3d end) { StartPoint = start; EndPoint = end; }
         public new Point3d StartPoint { get; set; }
         public new Point3d EndPoint { get; set; }
         public double Length => StartPoint.GetDistanceTo(EndPoint);
-        public double Angle { get { var a = Math.Atan2(EndPoint.Y - StartPoint.Y, EndPoint.X - StartPoint.X); return a < 0 ? a + 2 * Math.PI : a; } }
         public override double EndParam => Length;
         public override Point3d GetPointAtParameter(double t)
             => Length == 0 ? StartPoint : StartPoint + (EndPoint - StartPoint) * (t / Length);
@@ -125,20 +111,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (!extend) t = Math.Clamp(t, 0, 1);
             return StartPoint + v * t;
         }
-        public override void TransformBy(Matrix3d m) { StartPoint = StartPoint.TransformBy(m); EndPoint = EndPoint.TransformBy(m); }
-    }
-
-    public partial class Circle : Curve
-    {
-        public Circle() { }
-        public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Radius = radius; }
-        public Point3d Center { get; set; }
-        public double Radius { get; set; }
-        public override double EndParam => 2 * Math.PI;
-        public override bool Closed { get => true; set { } }
-        public override double Area => Math.PI * Radius * Radius;
-        public override Point3d GetPointAtParameter(double t) => new(Center.X + Radius * Math.Cos(t), Center.Y + Radius * Math.Sin(t), Center.Z);
-        public override void TransformBy(Matrix3d m) { Center = Center.TransformBy(m); }
     }
 
     /// <summary>Lightweight polyline: 2D vertices with bulges at an elevation.</summary>
@@ -147,23 +119,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<(Point2d pt, double bulge, double sw, double ew)> _v = new();
         public int NumberOfVertices => _v.Count;
         public double Elevation { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double ConstantWidth { get; set; }
-        public bool Plinegen { get; set; }
         public override bool Closed { get; set; }
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
             => _v.Insert(index, (pt, bulge, startWidth, endWidth));
-        public void RemoveVertexAt(int index) => _v.RemoveAt(index);
         public Point2d GetPoint2dAt(int i) => _v[i].pt;
         public Point3d GetPoint3dAt(int i) => new(_v[i].pt.X, _v[i].pt.Y, Elevation);
         public double GetBulgeAt(int i) => _v[i].bulge;
-        public void SetBulgeAt(int i, double b) => _v[i] = (_v[i].pt, b, _v[i].sw, _v[i].ew);
-        public void SetPointAt(int i, Point2d p) => _v[i] = (p, _v[i].bulge, _v[i].sw, _v[i].ew);
-        public double GetStartWidthAt(int i) => _v[i].sw;
-        public double GetEndWidthAt(int i) => _v[i].ew;
-        public SegmentType GetSegmentType(int i)
-            => _v.Count < 2 || (!Closed && i >= _v.Count - 1) ? SegmentType.Empty : _v[i].bulge == 0 ? SegmentType.Line : SegmentType.Arc;
-        public LineSegment2d GetLineSegment2dAt(int i) => new(_v[i].pt, _v[(i + 1) % _v.Count].pt);
         public override double EndParam => _v.Count == 0 ? 0 : Closed ? _v.Count : _v.Count - 1;
 
         private int Segmentos => _v.Count < 2 ? 0 : Closed ? _v.Count : _v.Count - 1;
@@ -300,21 +261,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             res.Add(nova);
             return res;
         }
-
-        public override void TransformBy(Matrix3d m)
-        {
-            for (int i = 0; i < _v.Count; i++)
-            {
-                var p = new Point3d(_v[i].pt.X, _v[i].pt.Y, 0).TransformBy(m);
-                _v[i] = (new Point2d(p.X, p.Y), _v[i].bulge, _v[i].sw, _v[i].ew);
-            }
-        }
     }
 
-    public enum SegmentType { Line = 0, Arc = 1, Coincident = 2, Point = 3, Empty = 4 }
-
     public enum Poly3dType { SimplePoly = 0, QuadSplinePoly = 1, CubicSplinePoly = 2 }
-    public enum Poly2dType { SimplePoly = 0, FitCurvePoly = 1, QuadSplinePoly = 2, CubicSplinePoly = 3 }
 
     /// <summary>Base of the heavy polylines whose vertices are sub-objects.</summary>
     public abstract partial class PolylineWithVertices<TV> : Curve, IEnumerable where TV : Entity
@@ -333,13 +282,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var a = Pos(Vertices[i]); var b = Pos(Vertices[(i + 1) % Vertices.Count]);
             return a + (b - a) * f;
         }
-        public double Length => Enumerable.Range(0, Segmentos).Sum(i => Pos(Vertices[i]).GetDistanceTo(Pos(Vertices[(i + 1) % Vertices.Count])));
-        public ObjectId AppendVertex(TV v)
-        {
-            if (Database != null) Database.AddObject(v, ObjectId);
-            Vertices.Add(v);
-            return v.ObjectId;
-        }
         internal void Ligar()
         {
             if (Database == null) return;
@@ -350,22 +292,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class PolylineVertex3d : Entity
     {
-        public PolylineVertex3d() { }
         public PolylineVertex3d(Point3d p) { Position = p; }
         public Point3d Position { get; set; }
     }
 
     public partial class Vertex2d : Entity
     {
-        public Vertex2d() { }
-        public Vertex2d(Point3d p, double bulge, double sw, double ew, double tangent) { Position = p; Bulge = bulge; }
         public Point3d Position { get; set; }
-        public double Bulge { get; set; }
     }
 
     public partial class Polyline3d : PolylineWithVertices<PolylineVertex3d>
     {
-        public Polyline3d() { }
         public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed)
         {
             foreach (var p in vertices) Vertices.Add(new PolylineVertex3d(p));
@@ -376,17 +313,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class Polyline2d : PolylineWithVertices<Vertex2d>
     {
-        public Polyline2d() { }
-        public Polyline2d(Poly2dType type, Point3dCollection vertices, double elevation, bool closed, double sw, double ew, DoubleCollection? bulges)
-        {
-            foreach (var p in vertices) Vertices.Add(new Vertex2d(p, 0, 0, 0, 0));
-            Closed = closed; Elevation = elevation;
-        }
-        public double Elevation { get; set; }
         protected override Point3d Pos(Vertex2d v) => v.Position;
     }
-
-    public partial class DoubleCollection : List<double> { }
 
     public partial class DBObjectCollection : List<DBObject>, IDisposable
     {
@@ -409,38 +337,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Height { get; set; } = 2.5;
         public double Rotation { get; set; }
         public double WidthFactor { get; set; } = 1;
-        public double Oblique { get; set; }
-        public ObjectId TextStyleId { get; set; }
         public TextHorizontalMode HorizontalMode { get; set; }
         public TextVerticalMode VerticalMode { get; set; }
-        public AttachmentPoint Justify { get; set; } = AttachmentPoint.BaseLeft;
-        public bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
-        public void AdjustAlignment(Database db) { }
         protected override IEnumerable<Point3d> ExtentsPoints()
         {
             yield return Position;
             yield return new Point3d(Position.X + Height * WidthFactor * 0.8 * TextString.Length, Position.Y + Height, Position.Z);
         }
-        public override void TransformBy(Matrix3d m) { Position = Position.TransformBy(m); AlignmentPoint = AlignmentPoint.TransformBy(m); }
-    }
-
-    public partial class AttributeDefinition : DBText
-    {
-        public string Tag { get; set; } = "";
-        public string Prompt { get; set; } = "";
-        public bool Constant { get; set; }
-        public bool Invisible { get; set; }
     }
 
     public partial class AttributeReference : DBText
     {
         public string Tag { get; set; } = "";
-        public bool Invisible { get; set; }
-        public void SetAttributeFromBlock(AttributeDefinition def, Matrix3d blockTransform)
-        {
-            Tag = def.Tag; TextString = def.TextString; Height = def.Height; Rotation = def.Rotation;
-            Position = def.Position.TransformBy(blockTransform); Layer = def.Layer; Invisible = def.Invisible;
-        }
     }
 
     public partial class AttributeCollection : IEnumerable<ObjectId>
@@ -448,8 +356,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal readonly List<AttributeReference> Itens = new();
         private readonly BlockReference _dono;
         internal AttributeCollection(BlockReference dono) { _dono = dono; }
-        public int Count => Itens.Count;
-        public ObjectId this[int i] => Itens[i].ObjectId;
         public ObjectId AppendAttribute(AttributeReference att)
         {
             if (_dono.Database != null && att.ObjectId.IsNull) _dono.Database.AddObject(att, _dono.ObjectId);
@@ -478,9 +384,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public Point3d Position { get; set; }
         public ObjectId BlockTableRecord { get; set; }
-        public ObjectId DynamicBlockTableRecord => BlockTableRecord;
-        public bool IsDynamicBlock => false;
-        public string Name => BlockTableRecord.Obj is BlockTableRecord b ? b.Name : "";
         public double Rotation { get; set; }
         public Scale3d ScaleFactors { get; set; } = new(1);
         public AttributeCollection AttributeCollection { get; }
@@ -498,19 +401,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         yield return ext.MaxPoint.TransformBy(BlockTransform);
                     }
         }
-        public override void TransformBy(Matrix3d m) { Position = Position.TransformBy(m); }
     }
 
     public partial class MText : Entity
     {
         public Point3d Location { get; set; }
         public string Contents { get; set; } = "";
-        public string Text => Contents;
         public double TextHeight { get; set; } = 2.5;
         public double Width { get; set; }
         public double Rotation { get; set; }
         public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
-        public ObjectId TextStyleId { get; set; }
         public double LineSpacingFactor { get; set; } = 1;
         /// <summary>Height of the laid-out text: its paragraphs, wrapped at Width (character width taken as 0.8 × height).</summary>
         public double ActualHeight
@@ -527,45 +427,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
         protected override IEnumerable<Point3d> ExtentsPoints() { yield return Location; }
-        public override void TransformBy(Matrix3d m) { Location = Location.TransformBy(m); }
-    }
-
-    public partial class DBPoint : Entity
-    {
-        public DBPoint() { }
-        public DBPoint(Point3d p) { Position = p; }
-        public Point3d Position { get; set; }
-        protected override IEnumerable<Point3d> ExtentsPoints() { yield return Position; }
-    }
-
-    public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
-    [Flags] public enum HatchLoopTypes { Default = 0, External = 1, Polyline = 2, Derived = 4, Textbox = 8, Outermost = 16 }
-
-    public partial class Hatch : Entity
-    {
-        public string PatternName { get; private set; } = "";
-        public HatchPatternType PatternType { get; private set; }
-        public double PatternScale { get; set; } = 1;
-        public double PatternAngle { get; set; }
-        public bool Associative { get; set; }
-        public List<ObjectIdCollection> Loops { get; } = new();
-        public int NumberOfLoops => Loops.Count;
-        public void SetHatchPattern(HatchPatternType type, string name) { PatternType = type; PatternName = name; }
-        public void AppendLoop(HatchLoopTypes type, ObjectIdCollection ids) => Loops.Add(ids);
-        public void EvaluateHatch(bool underEstimateNumLines) { }
-        protected override IEnumerable<Point3d> ExtentsPoints()
-        {
-            foreach (var l in Loops) foreach (var id in l) if (id.Obj is Entity e) { var x = e.GeometricExtents; yield return x.MinPoint; yield return x.MaxPoint; }
-        }
     }
 
     public partial class Solid : Entity
     {
         private readonly Point3d[] _p = new Point3d[4];
-        public Solid() { }
         public Solid(Point3d a, Point3d b, Point3d c, Point3d d) { _p[0] = a; _p[1] = b; _p[2] = c; _p[3] = d; }
         public Point3d GetPointAt(short i) => _p[i];
-        public void SetPointAt(short i, Point3d p) => _p[i] = p;
         protected override IEnumerable<Point3d> ExtentsPoints() => _p;
     }
 }

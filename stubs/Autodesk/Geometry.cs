@@ -17,16 +17,8 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d(double x, double y) { X = x; Y = y; }
         public double X { get; }
         public double Y { get; }
-        public static Point2d Origin => new(0, 0);
         public double GetDistanceTo(Point2d p) => Math.Sqrt((p.X - X) * (p.X - X) + (p.Y - Y) * (p.Y - Y));
-        public Vector2d GetVectorTo(Point2d p) => new(p.X - X, p.Y - Y);
-        public Point3d Convert3d() => new(X, Y, 0);
         public bool IsEqualTo(Point2d p) => GetDistanceTo(p) <= Tolerance.Global.EqualPoint;
-        public bool IsEqualTo(Point2d p, Tolerance t) => GetDistanceTo(p) <= t.EqualPoint;
-        public Point2d Add(Vector2d v) => new(X + v.X, Y + v.Y);
-        public static Point2d operator +(Point2d p, Vector2d v) => new(p.X + v.X, p.Y + v.Y);
-        public static Point2d operator -(Point2d p, Vector2d v) => new(p.X - v.X, p.Y - v.Y);
-        public static Vector2d operator -(Point2d a, Point2d b) => new(a.X - b.X, a.Y - b.Y);
         public static bool operator ==(Point2d a, Point2d b) => a.X == b.X && a.Y == b.Y;
         public static bool operator !=(Point2d a, Point2d b) => !(a == b);
         public bool Equals(Point2d o) => this == o;
@@ -44,14 +36,9 @@ namespace Autodesk.AutoCAD.Geometry
         public static Point3d Origin => new(0, 0, 0);
         public double GetDistanceTo(Point3d p) => Math.Sqrt((p.X - X) * (p.X - X) + (p.Y - Y) * (p.Y - Y) + (p.Z - Z) * (p.Z - Z));
         public double DistanceTo(Point3d p) => GetDistanceTo(p);
-        public Vector3d GetVectorTo(Point3d p) => new(p.X - X, p.Y - Y, p.Z - Z);
-        public Point2d Convert2d(Plane plane) => new(X, Y);
         public bool IsEqualTo(Point3d p) => GetDistanceTo(p) <= Tolerance.Global.EqualPoint;
-        public bool IsEqualTo(Point3d p, Tolerance t) => GetDistanceTo(p) <= t.EqualPoint;
-        public Point3d Add(Vector3d v) => this + v;
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
         public static Point3d operator +(Point3d p, Vector3d v) => new(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-        public static Point3d operator -(Point3d p, Vector3d v) => new(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
@@ -61,25 +48,6 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => $"({X},{Y},{Z})";
     }
 
-    public readonly struct Vector2d
-    {
-        public Vector2d(double x, double y) { X = x; Y = y; }
-        public double X { get; }
-        public double Y { get; }
-        public double Length => Math.Sqrt(X * X + Y * Y);
-        public double Angle { get { var a = Math.Atan2(Y, X); return a < 0 ? a + 2 * Math.PI : a; } }
-        public Vector2d GetNormal() { var l = Length; return l == 0 ? this : new(X / l, Y / l); }
-        public Vector2d GetPerpendicularVector() => new(-Y, X);
-        public double DotProduct(Vector2d v) => X * v.X + Y * v.Y;
-        public static Vector2d XAxis => new(1, 0);
-        public static Vector2d YAxis => new(0, 1);
-        public static Vector2d operator *(Vector2d v, double s) => new(v.X * s, v.Y * s);
-        public static Vector2d operator *(double s, Vector2d v) => new(v.X * s, v.Y * s);
-        public static Vector2d operator +(Vector2d a, Vector2d b) => new(a.X + b.X, a.Y + b.Y);
-        public static Vector2d operator -(Vector2d a, Vector2d b) => new(a.X - b.X, a.Y - b.Y);
-        public static Vector2d operator -(Vector2d a) => new(-a.X, -a.Y);
-    }
-
     public readonly struct Vector3d
     {
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
@@ -87,29 +55,11 @@ namespace Autodesk.AutoCAD.Geometry
         public double Y { get; }
         public double Z { get; }
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public static Vector3d XAxis => new(1, 0, 0);
-        public static Vector3d YAxis => new(0, 1, 0);
         public static Vector3d ZAxis => new(0, 0, 1);
         public Vector3d GetNormal() { var l = Length; return l == 0 ? this : new(X / l, Y / l, Z / l); }
-        public Vector3d CrossProduct(Vector3d v) => new(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
-        public double GetAngleTo(Vector3d v) { var d = DotProduct(v) / (Length * v.Length); return Math.Acos(Math.Clamp(d, -1, 1)); }
-        public Vector2d Convert2d(Plane plane) => new(X, Y);
-        public Vector3d TransformBy(Matrix3d m) => m.Apply(this);
         public static Vector3d operator *(Vector3d v, double s) => new(v.X * s, v.Y * s, v.Z * s);
-        public static Vector3d operator *(double s, Vector3d v) => new(v.X * s, v.Y * s, v.Z * s);
         public static Vector3d operator /(Vector3d v, double s) => new(v.X / s, v.Y / s, v.Z / s);
-        public static Vector3d operator +(Vector3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Vector3d operator -(Vector3d a, Vector3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Vector3d operator -(Vector3d a) => new(-a.X, -a.Y, -a.Z);
-    }
-
-    public partial class Plane
-    {
-        public Plane() { }
-        public Plane(Point3d origin, Vector3d normal) { Origin = origin; Normal = normal; }
-        public Point3d Origin { get; }
-        public Vector3d Normal { get; } = Vector3d.ZAxis;
     }
 
     /// <summary>Affine transform in the XY plane with a Z offset (rotation about Z, scale, translation).</summary>
@@ -118,7 +68,6 @@ namespace Autodesk.AutoCAD.Geometry
         private readonly double a, b, c, d, tx, ty, tz;
         private Matrix3d(double a, double b, double c, double d, double tx, double ty, double tz)
         { this.a = a; this.b = b; this.c = c; this.d = d; this.tx = tx; this.ty = ty; this.tz = tz; }
-        public static Matrix3d Identity => new(1, 0, 0, 1, 0, 0, 0);
         public static Matrix3d Displacement(Vector3d v) => new(1, 0, 0, 1, v.X, v.Y, v.Z);
         public static Matrix3d Rotation(double ang, Vector3d axis, Point3d center)
         {
@@ -127,7 +76,6 @@ namespace Autodesk.AutoCAD.Geometry
         }
         public static Matrix3d Scaling(double s, Point3d center) => new(s, 0, 0, s, center.X * (1 - s), center.Y * (1 - s), 0);
         internal Point3d Apply(Point3d p) => new(a * p.X + b * p.Y + tx, c * p.X + d * p.Y + ty, p.Z + tz);
-        internal Vector3d Apply(Vector3d v) => new(a * v.X + b * v.Y, c * v.X + d * v.Y, v.Z);
         public static Matrix3d operator *(Matrix3d m, Matrix3d n) =>
             new(m.a * n.a + m.b * n.c, m.a * n.b + m.b * n.d, m.c * n.a + m.d * n.c, m.c * n.b + m.d * n.d,
                 m.a * n.tx + m.b * n.ty + m.tx, m.c * n.tx + m.d * n.ty + m.ty, n.tz + m.tz);
@@ -136,16 +84,5 @@ namespace Autodesk.AutoCAD.Geometry
     public partial class Point3dCollection : Collection<Point3d>
     {
         public Point3dCollection() { }
-        public Point3dCollection(Point3d[] pts) { foreach (var p in pts) Add(p); }
-    }
-
-    public partial class Point2dCollection : Collection<Point2d> { }
-
-    public partial class LineSegment2d
-    {
-        public LineSegment2d(Point2d s, Point2d e) { StartPoint = s; EndPoint = e; }
-        public Point2d StartPoint { get; }
-        public Point2d EndPoint { get; }
-        public double Length => StartPoint.GetDistanceTo(EndPoint);
     }
 }

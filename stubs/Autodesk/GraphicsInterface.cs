@@ -13,7 +13,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public List<DBObject> Transients { get; } = new();
         public bool AddTransient(DBObject d, TransientDrawingMode mode, int subMode, IntegerCollection viewports) { Transients.Add(d); return true; }
         public bool EraseTransient(DBObject d, IntegerCollection viewports) => Transients.Remove(d);
-        public void UpdateTransient(DBObject d, IntegerCollection viewports) { }
     }
 }
 

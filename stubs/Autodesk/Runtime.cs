@@ -6,13 +6,8 @@ namespace Autodesk.AutoCAD.Runtime
     public partial class CommandMethodAttribute : Attribute
     {
         public CommandMethodAttribute(string globalName) { GlobalName = globalName; }
-        public CommandMethodAttribute(string globalName, CommandFlags flags) { GlobalName = globalName; Flags = flags; }
         public string GlobalName { get; }
-        public CommandFlags Flags { get; }
     }
-
-    [Flags]
-    public enum CommandFlags { Modal = 0, Transparent = 1, UsePickSet = 2, Redraw = 4, Session = 0x200000 }
 
     [AttributeUsage(AttributeTargets.Assembly)]
     public partial class ExtensionApplicationAttribute : Attribute
@@ -31,7 +26,6 @@ namespace Autodesk.AutoCAD.Runtime
 
     public partial class Exception : System.Exception
     {
-        public Exception() : this(ErrorStatus.NotApplicable) { }
         public Exception(ErrorStatus status) : base(status.ToString()) { ErrorStatus = status; }
         public Exception(ErrorStatus status, string message) : base(message) { ErrorStatus = status; }
         public ErrorStatus ErrorStatus { get; }
@@ -42,7 +36,6 @@ namespace Autodesk.AutoCAD.Runtime
     {
         private RXClass(System.Type t) { Type = t; }
         public System.Type Type { get; }
-        public string Name => Type.Name;
         private static readonly Dictionary<string, string> _dxf = new()
         {
             ["Polyline"] = "LWPOLYLINE", ["Polyline2d"] = "POLYLINE", ["Polyline3d"] = "POLYLINE", ["DBText"] = "TEXT",
@@ -51,11 +44,8 @@ namespace Autodesk.AutoCAD.Runtime
         };
         public string DxfName => _dxf.TryGetValue(Type.Name, out var n) ? n : Type.Name.ToUpperInvariant();
         public static RXClass GetClass(System.Type t) => new(t);
-        public bool IsDerivedFrom(RXClass other) => other.Type.IsAssignableFrom(Type);
         public override bool Equals(object? obj) => obj is RXClass c && c.Type == Type;
         public override int GetHashCode() => Type.GetHashCode();
-        public static bool operator ==(RXClass? a, RXClass? b) => a?.Type == b?.Type;
-        public static bool operator !=(RXClass? a, RXClass? b) => !(a == b);
     }
 
     public abstract partial class DisposableWrapper : IDisposable

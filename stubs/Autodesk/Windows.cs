@@ -23,7 +23,6 @@ namespace Autodesk.Windows
         public string Id { get; set; } = "";
         public string Title { get; set; } = "";
         public string Name { get; set; } = "";
-        public bool IsActive { get; set; }
         public ObservableCollection<RibbonPanel> Panels { get; } = new();
     }
 
@@ -40,7 +39,6 @@ namespace Autodesk.Windows
         public bool ShowText { get; set; }
         public bool ShowImage { get; set; }
         public ImageSource? Image { get; set; }
-        public ImageSource? LargeImage { get; set; }
         public RibbonItemSize Size { get; set; }
         // Kept boxed: a field of a WPF value type would make this class unloadable where WPF has no runtime.
         private object? _orientacao;
