@@ -28,13 +28,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             => ComandosEnviados.Add(command);
     }
 
-    public partial class DocumentCollectionEventArgs : EventArgs
-    {
-        public DocumentCollectionEventArgs(Document? d) { Document = d; }
-        public Document? Document { get; }
-    }
-
-    public partial class DocumentCollection : IEnumerable
+    public partial class DocumentCollection
     {
         private readonly List<Document> _docs = new();
         public Document? MdiActiveDocument { get; set; }
@@ -45,7 +39,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             var d = new Document(name);
             _docs.Add(d);
             MdiActiveDocument = d;
-            HostApplicationServices.WorkingDatabase = d.Database;
             return d;
         }
 
@@ -55,8 +48,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             _docs.Remove(d);
             if (MdiActiveDocument == d) MdiActiveDocument = _docs.LastOrDefault();
         }
-
-        public IEnumerator GetEnumerator() => _docs.GetEnumerator();
     }
 
     public partial class SystemVariableChangedEventArgs : EventArgs

@@ -38,7 +38,6 @@ namespace Autodesk.Civil.DatabaseServices
                     p.Name = $"Property : {p.Number}";
                     Internos.ModelSpace(_s.Database!).AppendEntity(p);
                     _s.Parcelas.Add(p.ObjectId);
-                    p.SiteId = _s.ObjectId;
                 }
                 if (eraseExisting) pl.Erase();
             }

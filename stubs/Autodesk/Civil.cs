@@ -74,7 +74,6 @@ namespace Autodesk.Civil.DatabaseServices
         public string PointName { get => _nome; set => _nome = value ?? ""; }
         public override string Name { get => PointName; set => PointName = value; }
         public string RawDescription { get; set; } = "";
-        public string FullDescription => RawDescription;
         public double Easting { get; set; }
         public double Northing { get; set; }
         public double Elevation { get; set; }
@@ -97,8 +96,6 @@ namespace Autodesk.Civil.DatabaseServices
 
         public ObjectId Add(Point3d location, bool useNextPointNumber) => Add(location, "", useNextPointNumber);
         public ObjectId Add(Point3d location, string description, bool useNextPointNumber)
-            => Add(location, description, useNextPointNumber, false, false);
-        public ObjectId Add(Point3d location, string description, bool useNextPointNumber, bool useNextPointName, bool applyDescriptionKey)
         {
             var cp = new CogoPoint
             {
@@ -118,12 +115,7 @@ namespace Autodesk.Civil.DatabaseServices
     public partial class StandardPointGroupQuery : PointGroupQuery
     {
         public string IncludeNumbers { get; set; } = "";
-        public string ExcludeNumbers { get; set; } = "";
-        public string IncludeRawDescriptions { get; set; } = "";
-        public string IncludeFullDescriptions { get; set; } = "";
         public string IncludeNames { get; set; } = "";
-        public string ExcludeNames { get; set; } = "";
-        public bool IncludeAllPoints { get; set; }
 
         private static bool CasaNumero(string lista, uint n)
         {
@@ -141,12 +133,7 @@ namespace Autodesk.Civil.DatabaseServices
                 System.Text.RegularExpressions.Regex.IsMatch(v, "^" + System.Text.RegularExpressions.Regex.Escape(p).Replace("\\*", ".*").Replace("\\?", ".") + "$",
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase));
 
-        internal bool Inclui(CogoPoint p)
-        {
-            bool inc = IncludeAllPoints || CasaNumero(IncludeNumbers, p.PointNumber) || CasaTexto(IncludeRawDescriptions, p.RawDescription)
-                       || CasaTexto(IncludeFullDescriptions, p.FullDescription) || CasaTexto(IncludeNames, p.PointName);
-            return inc && !CasaNumero(ExcludeNumbers, p.PointNumber) && !CasaTexto(ExcludeNames, p.PointName);
-        }
+        internal bool Inclui(CogoPoint p) => CasaNumero(IncludeNumbers, p.PointNumber) || CasaTexto(IncludeNames, p.PointName);
     }
 
     public partial class PointGroup : DBObject
@@ -208,7 +195,6 @@ namespace Autodesk.Civil.DatabaseServices
             var p = new Parcel(contorno) { Name = nome, Number = Parcelas.Count + 1, StyleId = styleId };
             Internos.ModelSpace(Database!).AppendEntity(p);
             Parcelas.Add(p.ObjectId);
-            p.SiteId = ObjectId;
             return p.ObjectId;
         }
     }
@@ -218,7 +204,6 @@ namespace Autodesk.Civil.DatabaseServices
         private readonly Polyline _contorno;
         internal Parcel(Polyline contorno) { _contorno = contorno; }
         public int Number { get; set; }
-        public ObjectId SiteId { get; internal set; }
         public double Area => _contorno.Area;
         public double Perimeter => _contorno.Length;
         public override Curve BaseCurve => _contorno;
@@ -237,13 +222,12 @@ namespace Autodesk.Civil.DatabaseServices
             public AcadParcelLoops ParcelLoops => new(_p);
         }
 
-        public sealed partial class AcadParcelLoops : IEnumerable
+        public sealed partial class AcadParcelLoops
         {
             private readonly List<AcadParcelLoop> _loops;
             internal AcadParcelLoops(Parcel p) { _loops = new() { new AcadParcelLoop(p._contorno) }; }
             [System.Runtime.CompilerServices.IndexerName("Indice")] public AcadParcelLoop this[int i] => _loops[i];
             public AcadParcelLoop Item(int i) => _loops[i];
-            public IEnumerator GetEnumerator() => _loops.GetEnumerator();
         }
 
         public sealed partial class AcadParcelLoop : IEnumerable
@@ -253,14 +237,14 @@ namespace Autodesk.Civil.DatabaseServices
             {
                 for (int i = 0; i < pl.NumberOfVertices; i++)
                 {
-                    var a = pl.GetPoint2dAt(i); var b = pl.GetPoint2dAt((i + 1) % pl.NumberOfVertices);
-                    _v.Add(new AcadParcelVertex(a.X, a.Y, b.X, b.Y, pl.GetBulgeAt(i)));
+                    var a = pl.GetPoint2dAt(i);
+                    _v.Add(new AcadParcelVertex(a.X, a.Y, pl.GetBulgeAt(i)));
                 }
             }
             public IEnumerator GetEnumerator() => _v.GetEnumerator();
         }
 
-        public sealed record AcadParcelVertex(double StartX, double StartY, double EndX, double EndY, double Bulge);
+        public sealed record AcadParcelVertex(double StartX, double StartY, double Bulge);
     }
 
     public partial class Alignment : Entity
@@ -313,8 +297,6 @@ namespace Autodesk.Civil.DatabaseServices.Styles
 
     public partial class PointStyle : StyleBase { }
     public partial class LabelStyle : StyleBase { }
-    public partial class ParcelStyle : StyleBase { }
-    public partial class AlignmentStyle : StyleBase { }
 
     public partial class StyleCollectionBase : IEnumerable<ObjectId>
     {
@@ -337,8 +319,6 @@ namespace Autodesk.Civil.DatabaseServices.Styles
     }
 
     public partial class PointStyleCollection : StyleCollectionBase { internal PointStyleCollection(Database db) : base(db, () => new PointStyle()) { } }
-    public partial class ParcelStyleCollection : StyleCollectionBase { internal ParcelStyleCollection(Database db) : base(db, () => new ParcelStyle()) { } }
-    public partial class AlignmentStyleCollection : StyleCollectionBase { internal AlignmentStyleCollection(Database db) : base(db, () => new AlignmentStyle()) { } }
     public partial class LabelStyleCollection : StyleCollectionBase { internal LabelStyleCollection(Database db) : base(db, () => new LabelStyle()) { } }
 
     public partial class LabelStylesPointLabelStylesRoot
@@ -357,12 +337,9 @@ namespace Autodesk.Civil.DatabaseServices.Styles
     {
         internal StylesRoot(Database db)
         {
-            PointStyles = new PointStyleCollection(db); ParcelStyles = new ParcelStyleCollection(db);
-            AlignmentStyles = new AlignmentStyleCollection(db); LabelStyles = new LabelStylesRoot(db);
+            PointStyles = new PointStyleCollection(db); LabelStyles = new LabelStylesRoot(db);
         }
         public PointStyleCollection PointStyles { get; }
-        public ParcelStyleCollection ParcelStyles { get; }
-        public AlignmentStyleCollection AlignmentStyles { get; }
         public LabelStylesRoot LabelStyles { get; }
     }
 }

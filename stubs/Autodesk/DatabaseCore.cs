@@ -20,7 +20,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override int GetHashCode() => Value.GetHashCode();
     }
 
-    public readonly struct ObjectId : IEquatable<ObjectId>, IComparable<ObjectId>
+    public readonly struct ObjectId : IEquatable<ObjectId>
     {
         internal ObjectId(DBObject obj) { Obj = obj; }
         internal DBObject? Obj { get; }
@@ -32,7 +32,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Equals(ObjectId o) => ReferenceEquals(o.Obj, Obj);
         public override bool Equals(object? o) => o is ObjectId i && Equals(i);
         public override int GetHashCode() => Obj?.GetHashCode() ?? 0;
-        public int CompareTo(ObjectId o) => Handle.Value.CompareTo(o.Handle.Value);
         public static bool operator ==(ObjectId a, ObjectId b) => a.Equals(b);
         public static bool operator !=(ObjectId a, ObjectId b) => !a.Equals(b);
         public override string ToString() => $"({Handle})";
@@ -51,48 +50,37 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Database? Database { get; internal set; }
         public ObjectId OwnerId { get; internal set; }
         public bool IsErased { get; internal set; }
-        public bool IsWriteEnabled { get; internal set; } = true;
 
-        public void Erase() => Erase(true);
-        public virtual void Erase(bool erasing)
+        public void Erase()
         {
-            IsErased = erasing;
-            Database?.CurrentTransaction?.NoteErased(this, erasing);
+            IsErased = true;
+            Database?.CurrentTransaction?.NoteErased(this, true);
         }
-        public void UpgradeOpen() { IsWriteEnabled = true; }
+        public void UpgradeOpen() { }
         public RXClass GetRXClass() => RXClass.GetClass(GetType());
     }
 
     /// <summary>The drawing: every object by handle, the symbol tables and system variables.</summary>
-    public partial class Database : IDisposable
+    public partial class Database
     {
         private readonly Dictionary<long, DBObject> _objetos = new();
         private long _proximoHandle = 0x10;
         internal Transaction? CurrentTransaction => TransactionManager.TopTransaction;
 
-        public Database() : this(true, false) { }
-        public Database(bool buildDefaultDrawing, bool noDocument)
+        public Database()
         {
             TransactionManager = new TransactionManager(this);
             var bt = new BlockTable();
             AddObject(bt, ObjectId.Null);
             BlockTableId = bt.ObjectId;
-            var ms = new BlockTableRecord { Name = BlockTableRecord.ModelSpace, IsLayout = true };
+            var ms = new BlockTableRecord { Name = BlockTableRecord.ModelSpace };
             bt.Add(ms);
-            var ps = new BlockTableRecord { Name = BlockTableRecord.PaperSpace, IsLayout = true };
-            bt.Add(ps);
             var lt = new LayerTable();
             AddObject(lt, ObjectId.Null);
             LayerTableId = lt.ObjectId;
             var l0 = new LayerTableRecord { Name = "0" };
             lt.Add(l0);
             Clayer = l0.ObjectId;
-            var ts = new TextStyleTable();
-            AddObject(ts, ObjectId.Null);
-            TextStyleTableId = ts.ObjectId;
-            var st = new TextStyleTableRecord { Name = "Standard" };
-            ts.Add(st);
-            Textstyle = st.ObjectId;
             var nod = new DBDictionary();
             AddObject(nod, ObjectId.Null);
             NamedObjectsDictionaryId = nod.ObjectId;
@@ -103,11 +91,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TransactionManager TransactionManager { get; }
         public ObjectId BlockTableId { get; }
         public ObjectId LayerTableId { get; }
-        public ObjectId TextStyleTableId { get; }
         public ObjectId NamedObjectsDictionaryId { get; }
         public ObjectId CurrentSpaceId { get; set; }
         public ObjectId Clayer { get; set; }
-        public ObjectId Textstyle { get; set; }
 
         /// <summary>Every live object of the drawing (not part of the host API; for the start program and tests).</summary>
         public IEnumerable<DBObject> Objects => _objetos.Values.Where(o => !o.IsErased);
@@ -129,8 +115,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             id = _objetos.TryGetValue(objHandle.Value, out var o) ? o.ObjectId : ObjectId.Null;
             return !id.IsNull;
         }
-
-        public void Dispose() { }
     }
 
     public partial class TransactionManager
@@ -159,14 +143,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal Transaction(Database db, TransactionManager tm) { _db = db; _tm = tm; }
 
-        public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayers)
+        public DBObject GetObject(ObjectId id, OpenMode mode)
         {
             if (_fim) throw new Runtime.Exception(ErrorStatus.NotApplicable, "Transação encerrada.");
             if (id.IsNull) throw new Runtime.Exception(ErrorStatus.NullObjectId, "eNullObjectId");
             var o = id.Obj!;
-            if (o.IsErased && !openErased) throw new Runtime.Exception(ErrorStatus.WasErased, "eWasErased");
-            o.IsWriteEnabled = mode == OpenMode.ForWrite;
+            if (o.IsErased) throw new Runtime.Exception(ErrorStatus.WasErased, "eWasErased");
             return o;
         }
 
@@ -198,18 +180,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override void Dispose() { if (!_fim) Abort(); base.Dispose(); }
     }
 
-    public static partial class HostApplicationServices
-    {
-        public static Database WorkingDatabase { get; set; } = null!;
-    }
-
     // ── Symbol tables ────────────────────────────────────────────────────
     public abstract partial class SymbolTableRecord : DBObject
     {
         public string Name { get; set; } = "";
     }
 
-    public abstract partial class SymbolTable : DBObject, IEnumerable<ObjectId>
+    public abstract partial class SymbolTable : DBObject
     {
         private readonly List<SymbolTableRecord> _registros = new();
         private IEnumerable<SymbolTableRecord> Vivos => _registros.Where(r => !r.IsErased);
@@ -223,29 +200,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _registros.Add(rec);
             return rec.ObjectId;
         }
-        public IEnumerator<ObjectId> GetEnumerator() => Vivos.Select(r => r.ObjectId).ToList().GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public partial class BlockTable : SymbolTable { }
     public partial class LayerTable : SymbolTable { }
-    public partial class TextStyleTable : SymbolTable { }
 
     public partial class LayerTableRecord : SymbolTableRecord
     {
         public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
     }
 
-    public partial class TextStyleTableRecord : SymbolTableRecord
-    {
-    }
-
     public partial class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
     {
         public const string ModelSpace = "*Model_Space";
-        public const string PaperSpace = "*Paper_Space";
         private readonly List<Entity> _entidades = new();
-        public bool IsLayout { get; set; }
         public ObjectId AppendEntity(Entity ent)
         {
             if (Database == null) throw new Runtime.Exception(ErrorStatus.NotApplicable);
@@ -263,8 +231,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     // ── Dictionaries ─────────────────────────────────────────────────────
     public readonly struct DBDictionaryEntry
     {
-        public DBDictionaryEntry(string key, ObjectId value) { Key = key; Value = value; }
-        public string Key { get; }
+        public DBDictionaryEntry(ObjectId value) { Value = value; }
         public ObjectId Value { get; }
     }
 
@@ -281,7 +248,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return value.ObjectId;
         }
         public string NameAt(ObjectId id) => _itens.FirstOrDefault(kv => kv.Value == id).Key;
-        public IEnumerator<DBDictionaryEntry> GetEnumerator() => _itens.Where(kv => !kv.Value.IsErased).Select(kv => new DBDictionaryEntry(kv.Key, kv.Value)).ToList().GetEnumerator();
+        public IEnumerator<DBDictionaryEntry> GetEnumerator() => _itens.Where(kv => !kv.Value.IsErased).Select(kv => new DBDictionaryEntry(kv.Value)).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 

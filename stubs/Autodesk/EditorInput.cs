@@ -46,7 +46,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptKeywordOptions(string message) : base(message) { }
         public PromptKeywordOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords) { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
         public bool AllowNone { get; set; }
-        public bool AllowArbitraryInput { get; set; }
     }
 
     public partial class PromptPointOptions : PromptOptions
@@ -76,13 +75,9 @@ namespace Autodesk.AutoCAD.EditorInput
     public partial class PromptIntegerOptions : PromptOptions
     {
         public PromptIntegerOptions(string message) : base(message) { }
-        public int DefaultValue { get; set; }
-        public bool UseDefaultValue { get; set; }
         public bool AllowNone { get; set; }
         public bool AllowNegative { get; set; } = true;
         public bool AllowZero { get; set; } = true;
-        public int LowerLimit { get; set; } = int.MinValue;
-        public int UpperLimit { get; set; } = int.MaxValue;
     }
 
     public partial class PromptEntityOptions : PromptOptions
@@ -99,7 +94,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public partial class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; } = "";
-        public bool SingleOnly { get; set; }
     }
 
     public partial class PromptResult
@@ -129,9 +123,8 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public partial class PromptEntityResult : PromptResult
     {
-        internal PromptEntityResult(PromptStatus s, ObjectId id, Point3d p, string kw = "") : base(s, kw) { ObjectId = id; PickedPoint = p; }
+        internal PromptEntityResult(PromptStatus s, ObjectId id, string kw = "") : base(s, kw) { ObjectId = id; }
         public ObjectId ObjectId { get; }
-        public Point3d PickedPoint { get; }
     }
 
     public partial class SelectedObject
@@ -214,7 +207,7 @@ namespace Autodesk.AutoCAD.EditorInput
                 return o.Keywords.Default != null ? new(PromptStatus.OK, o.Keywords.Default) : new(o.AllowNone ? PromptStatus.None : PromptStatus.Error, "");
             var kw = o.Keywords.Achar(l);
             if (kw != null) return new(PromptStatus.OK, kw);
-            return o.AllowArbitraryInput ? new(PromptStatus.OK, l) : new(PromptStatus.Error, "");
+            return new(PromptStatus.Error, "");
         }
 
         public PromptPointResult GetPoint(string message) => GetPoint(new PromptPointOptions(message));
@@ -248,10 +241,10 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             var l = Ler(o.Message);
             if (l == null) return new(PromptStatus.Cancel, 0);
-            if (l.Length == 0) return o.UseDefaultValue ? new(PromptStatus.OK, o.DefaultValue) : new(PromptStatus.None, 0);
+            if (l.Length == 0) return new(PromptStatus.None, 0);
             if (int.TryParse(l, NumberStyles.Integer, CultureInfo.InvariantCulture, out var v))
             {
-                if ((!o.AllowNegative && v < 0) || (!o.AllowZero && v == 0) || v < o.LowerLimit || v > o.UpperLimit) return new(PromptStatus.Error, v);
+                if ((!o.AllowNegative && v < 0) || (!o.AllowZero && v == 0)) return new(PromptStatus.Error, v);
                 return new(PromptStatus.OK, v);
             }
             var kw = o.Keywords.Achar(l);
@@ -269,18 +262,15 @@ namespace Autodesk.AutoCAD.EditorInput
             while (true)
             {
                 var l = Ler(o.Message);
-                if (l == null) return new(PromptStatus.Cancel, ObjectId.Null, default);
-                if (l.Length == 0) return new(o.AllowNone ? PromptStatus.None : PromptStatus.Error, ObjectId.Null, default);
+                if (l == null) return new(PromptStatus.Cancel, ObjectId.Null);
+                if (l.Length == 0) return new(o.AllowNone ? PromptStatus.None : PromptStatus.Error, ObjectId.Null);
                 var kw = o.Keywords.Achar(l);
-                if (kw != null && PorHandle(l) == null) return new(PromptStatus.Keyword, ObjectId.Null, default, kw);
+                if (kw != null && PorHandle(l) == null) return new(PromptStatus.Keyword, ObjectId.Null, kw);
                 var id = PorHandle(l);
-                if (id == null || id.Value.IsErased) return new(PromptStatus.Error, ObjectId.Null, default);
+                if (id == null || id.Value.IsErased) return new(PromptStatus.Error, ObjectId.Null);
                 var obj = id.Value.Obj!;
                 if (!o.Permite(obj.GetType())) { WriteMessage(o.RejectMessage); continue; }
-                Point3d picked = default;
-                if (obj is Entity e) { try { var x = e.GeometricExtents; picked = x.MinPoint; } catch { } }
-                if (obj is Curve c) picked = c.StartPoint;
-                return new(PromptStatus.OK, id.Value, picked);
+                return new(PromptStatus.OK, id.Value);
             }
         }
 
@@ -297,7 +287,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 candidatos = l.Split(new[] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries)
                     .Select(PorHandle).Where(i => i != null && !i.Value.IsErased).Select(i => i!.Value.Obj!);
             var ids = candidatos.Where(c => filter == null || filter.Aceita(c)).Select(c => c.ObjectId).Distinct().ToList();
-            if (o.SingleOnly && ids.Count > 1) ids = ids.Take(1).ToList();
             return ids.Count == 0 ? new(PromptStatus.Error, null) : new(PromptStatus.OK, new SelectionSet(ids));
         }
 

@@ -21,11 +21,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (Database != null)
                 {
                     var lt = (LayerTable)Database.LayerTableId.Obj!;
-                    LayerId = lt.Has(value) ? lt[value] : throw new Runtime.Exception(Runtime.ErrorStatus.KeyNotFound, $"Layer {value} não existe.");
+                    if (!lt.Has(value)) throw new Runtime.Exception(Runtime.ErrorStatus.KeyNotFound, $"Layer {value} não existe.");
                 }
             }
         }
-        public ObjectId LayerId { get; set; }
         internal bool CamadaDefinida { get; private set; }
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
         public int ColorIndex { get => Color.ColorIndex; set => Color = Color.FromColorIndex(ColorMethod.ByAci, (short)value); }
@@ -316,10 +315,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected override Point3d Pos(Vertex2d v) => v.Position;
     }
 
-    public partial class DBObjectCollection : List<DBObject>, IDisposable
-    {
-        public void Dispose() { }
-    }
+    public partial class DBObjectCollection : List<DBObject> { }
 
     public enum TextHorizontalMode { TextLeft = 0, TextCenter = 1, TextRight = 2, TextAlign = 3, TextMid = 4, TextFit = 5 }
     public enum TextVerticalMode { TextBase = 0, TextBottom = 1, TextVerticalMid = 2, TextTop = 3 }
@@ -336,13 +332,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string TextString { get; set; } = "";
         public double Height { get; set; } = 2.5;
         public double Rotation { get; set; }
-        public double WidthFactor { get; set; } = 1;
         public TextHorizontalMode HorizontalMode { get; set; }
         public TextVerticalMode VerticalMode { get; set; }
         protected override IEnumerable<Point3d> ExtentsPoints()
         {
             yield return Position;
-            yield return new Point3d(Position.X + Height * WidthFactor * 0.8 * TextString.Length, Position.Y + Height, Position.Z);
+            yield return new Point3d(Position.X + Height * 0.8 * TextString.Length, Position.Y + Height, Position.Z);
         }
     }
 
@@ -368,11 +363,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class Scale3d
     {
-        public Scale3d(double s) : this(s, s, s) { }
-        public Scale3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public Scale3d(double s) { X = s; }
         public double X { get; }
-        public double Y { get; }
-        public double Z { get; }
     }
 
     public partial class BlockReference : Entity

@@ -50,7 +50,6 @@ namespace Autodesk.AutoCAD.Runtime
 
     public abstract partial class DisposableWrapper : IDisposable
     {
-        public bool IsDisposed { get; private set; }
-        public virtual void Dispose() { IsDisposed = true; }
+        public virtual void Dispose() { }
     }
 }
