@@ -145,7 +145,5 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
 namespace Autodesk.Aec.Geometry
 {
     /// <summary>AEC 2D profile vertex (kept so the namespace the plug-in imports exists).</summary>
-    public readonly struct Profile2dVertex
-    {
-    }
+    public readonly struct Profile2dVertex { }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the host's API (AutoCAD .NET, Autodesk.AutoCAD.ApplicationServices[.Core]): the
 // application, its documents and system variables. One document is active at a time; the start
 // program (stubs/AcadHost) and tests open it with DocumentCollection.Abrir. Not Autodesk code.
-using System.Collections;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 

@@ -1,7 +1,7 @@
 // Stand-in for the host's API (Civil 3D .NET: Autodesk.Civil.*): the Civil document of a drawing
 // with its CogoPoints (names, numbers, descriptions, elevation, styles, label rotation), point
 // groups and their queries, sites and parcels (a parcel is built from a closed polyline: name,
-// number, area, perimeter, style, BaseCurve), alignments, and point/label/parcel styles by name.
+// number, area, perimeter, style, BaseCurve), alignments, and point/label styles by name.
 // Not Autodesk code.
 using System.Collections;
 using Autodesk.AutoCAD.ApplicationServices;

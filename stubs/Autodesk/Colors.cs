@@ -1,4 +1,4 @@
-// Stand-in for the host's API (AutoCAD .NET, Autodesk.AutoCAD.Colors): ACI and true colours.
+// Stand-in for the host's API (AutoCAD .NET, Autodesk.AutoCAD.Colors): ACI colours.
 // Not Autodesk code.
 namespace Autodesk.AutoCAD.Colors
 {
@@ -6,13 +6,9 @@ namespace Autodesk.AutoCAD.Colors
 
     public sealed partial class Color
     {
-        private Color(ColorMethod m, short index, byte r, byte g, byte b) { ColorMethod = m; ColorIndex = index; Red = r; Green = g; Blue = b; }
+        private Color(ColorMethod m, short index) { ColorMethod = m; ColorIndex = index; }
         public ColorMethod ColorMethod { get; }
         public short ColorIndex { get; }
-        public byte Red { get; }
-        public byte Green { get; }
-        public byte Blue { get; }
-        public static Color FromColorIndex(ColorMethod method, short index) => new(method, index, 0, 0, 0);
-        public override string ToString() => ColorMethod == ColorMethod.ByColor ? $"{Red},{Green},{Blue}" : ColorIndex.ToString();
+        public static Color FromColorIndex(ColorMethod method, short index) => new(method, index);
     }
 }

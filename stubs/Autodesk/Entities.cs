@@ -1,6 +1,6 @@
 // Stand-in for the host's API (AutoCAD .NET, Autodesk.AutoCAD.DatabaseServices): the entities the
 // plug-in makes or reads, with the curve geometry it calls (lightweight polylines with bulges,
-// 2D/3D polylines, lines, texts, block references with attributes, hatches). Not Autodesk code.
+// 2D/3D polylines, lines, texts, block references with attributes). Not Autodesk code.
 using System.Collections;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
@@ -361,12 +361,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public partial class Scale3d
-    {
-        public Scale3d(double s) { X = s; }
-        public double X { get; }
-    }
-
     public partial class BlockReference : Entity
     {
         public BlockReference(Point3d position, ObjectId blockTableRecord)
@@ -377,9 +371,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Position { get; set; }
         public ObjectId BlockTableRecord { get; set; }
         public double Rotation { get; set; }
-        public Scale3d ScaleFactors { get; set; } = new(1);
         public AttributeCollection AttributeCollection { get; }
-        public Matrix3d BlockTransform => Matrix3d.Displacement(Position - Point3d.Origin) * Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin) * Matrix3d.Scaling(ScaleFactors.X, Point3d.Origin);
+        public Matrix3d BlockTransform => Matrix3d.Displacement(Position - Point3d.Origin) * Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin);
         protected override IEnumerable<Point3d> ExtentsPoints()
         {
             yield return Position;
@@ -403,7 +396,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Width { get; set; }
         public double Rotation { get; set; }
         public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
-        public double LineSpacingFactor { get; set; } = 1;
         /// <summary>Height of the laid-out text: its paragraphs, wrapped at Width (character width taken as 0.8 × height).</summary>
         public double ActualHeight
         {
@@ -415,7 +407,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     double larg = par.Length * TextHeight * 0.8;
                     linhas += Width > 0 ? Math.Max(1, (int)Math.Ceiling(larg / Width)) : 1;
                 }
-                return TextHeight + (linhas - 1) * TextHeight * 5.0 / 3.0 * LineSpacingFactor;
+                return TextHeight + (linhas - 1) * TextHeight * 5.0 / 3.0;
             }
         }
         protected override IEnumerable<Point3d> ExtentsPoints() { yield return Location; }

@@ -62,7 +62,7 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector3d operator /(Vector3d v, double s) => new(v.X / s, v.Y / s, v.Z / s);
     }
 
-    /// <summary>Affine transform in the XY plane with a Z offset (rotation about Z, scale, translation).</summary>
+    /// <summary>Affine transform in the XY plane with a Z offset (rotation about Z, translation).</summary>
     public readonly struct Matrix3d
     {
         private readonly double a, b, c, d, tx, ty, tz;
@@ -74,7 +74,6 @@ namespace Autodesk.AutoCAD.Geometry
             double cs = Math.Cos(ang), sn = Math.Sin(ang);
             return new(cs, -sn, sn, cs, center.X - cs * center.X + sn * center.Y, center.Y - sn * center.X - cs * center.Y, 0);
         }
-        public static Matrix3d Scaling(double s, Point3d center) => new(s, 0, 0, s, center.X * (1 - s), center.Y * (1 - s), 0);
         internal Point3d Apply(Point3d p) => new(a * p.X + b * p.Y + tx, c * p.X + d * p.Y + ty, p.Z + tz);
         public static Matrix3d operator *(Matrix3d m, Matrix3d n) =>
             new(m.a * n.a + m.b * n.c, m.a * n.b + m.b * n.d, m.c * n.a + m.d * n.c, m.c * n.b + m.d * n.d,
