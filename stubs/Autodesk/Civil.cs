@@ -1,7 +1,7 @@
 // Stand-in for the host's API (Civil 3D .NET: Autodesk.Civil.*): the Civil document of a drawing
 // with its CogoPoints (names, numbers, descriptions, elevation, styles, label rotation), point
 // groups and their queries, sites and parcels (a parcel is built from a closed polyline: name,
-// number, area, perimeter, style, BaseCurve), alignments, and point/label/parcel styles by name.
+// number, area, perimeter, style, BaseCurve), alignments, and point/label styles by name.
 // Not Autodesk code.
 using System.Collections;
 using Autodesk.AutoCAD.ApplicationServices;
@@ -46,7 +46,6 @@ namespace Autodesk.Civil.ApplicationServices
         public StylesRoot Styles { get; }
         public ObjectIdCollection GetSiteIds() => new(Sites.Where(s => !s.IsErased).ToArray());
         public ObjectIdCollection GetAlignmentIds() => new(Alinhamentos.Where(s => !s.IsErased).ToArray());
-        public ObjectIdCollection GetSitelessAlignmentIds() => GetAlignmentIds();
     }
 }
 
@@ -56,7 +55,6 @@ namespace Autodesk.Civil.DatabaseServices
     public abstract partial class Entity : Autodesk.Aec.DatabaseServices.Entity
     {
         public virtual string Name { get; set; } = "";
-        public virtual string Description { get; set; } = "";
         public ObjectId StyleId { get; set; }
         public string StyleName => StyleId.IsNull ? "" : ((StyleBase)Internos.GetObjectInterno(StyleId)).Name;
         public ObjectId LabelStyleId { get; set; }
@@ -76,8 +74,6 @@ namespace Autodesk.Civil.DatabaseServices
         public string PointName { get => _nome; set => _nome = value ?? ""; }
         public override string Name { get => PointName; set => PointName = value; }
         public string RawDescription { get; set; } = "";
-        public string FullDescription => RawDescription;
-        public string DescriptionFormat { get; set; } = "$*";
         public double Easting { get; set; }
         public double Northing { get; set; }
         public double Elevation { get; set; }
@@ -85,14 +81,6 @@ namespace Autodesk.Civil.DatabaseServices
         public double Latitude { get; set; }
         public double Longitude { get; set; }
         public double LabelRotation { get; set; }
-        public bool IsLabelDragged => false;
-        public bool IsLabelPinned => false;
-        public void ResetLabel() { }
-        public void ApplyDescriptionKeys() { }
-        public override void TransformBy(Matrix3d m)
-        {
-            var p = Location.TransformBy(m); Easting = p.X; Northing = p.Y; Elevation = p.Z;
-        }
         protected override IEnumerable<Point3d> ExtentsPoints() { yield return Location; }
     }
 
@@ -103,14 +91,11 @@ namespace Autodesk.Civil.DatabaseServices
         internal CogoPointCollection(Database db) { _db = db; }
         private IEnumerable<CogoPoint> Vivos => _pontos.Where(p => !p.IsErased);
         public int Count => Vivos.Count();
-        public ObjectId this[int i] => Vivos.ElementAt(i).ObjectId;
 
         private uint ProximoNumero() => Vivos.Any() ? Vivos.Max(p => p.PointNumber) + 1 : 1;
 
         public ObjectId Add(Point3d location, bool useNextPointNumber) => Add(location, "", useNextPointNumber);
         public ObjectId Add(Point3d location, string description, bool useNextPointNumber)
-            => Add(location, description, useNextPointNumber, false, false);
-        public ObjectId Add(Point3d location, string description, bool useNextPointNumber, bool useNextPointName, bool applyDescriptionKey)
         {
             var cp = new CogoPoint
             {
@@ -121,11 +106,6 @@ namespace Autodesk.Civil.DatabaseServices
             _pontos.Add(cp);
             return cp.ObjectId;
         }
-        public void Remove(ObjectId id) { if (_pontos.FirstOrDefault(p => p.ObjectId == id) is { } p) p.Erase(); }
-        public void Remove(CogoPoint p) => p.Erase();
-        public bool Contains(uint pointNumber) => Vivos.Any(p => p.PointNumber == pointNumber);
-        public ObjectId GetPointByPointNumber(uint n) => Vivos.FirstOrDefault(p => p.PointNumber == n)?.ObjectId
-            ?? throw new AutoCAD.Runtime.Exception(ErrorStatus.KeyNotFound);
         public IEnumerator<ObjectId> GetEnumerator() => Vivos.Select(p => p.ObjectId).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -135,12 +115,7 @@ namespace Autodesk.Civil.DatabaseServices
     public partial class StandardPointGroupQuery : PointGroupQuery
     {
         public string IncludeNumbers { get; set; } = "";
-        public string ExcludeNumbers { get; set; } = "";
-        public string IncludeRawDescriptions { get; set; } = "";
-        public string IncludeFullDescriptions { get; set; } = "";
         public string IncludeNames { get; set; } = "";
-        public string ExcludeNames { get; set; } = "";
-        public bool IncludeAllPoints { get; set; }
 
         private static bool CasaNumero(string lista, uint n)
         {
@@ -158,12 +133,7 @@ namespace Autodesk.Civil.DatabaseServices
                 System.Text.RegularExpressions.Regex.IsMatch(v, "^" + System.Text.RegularExpressions.Regex.Escape(p).Replace("\\*", ".*").Replace("\\?", ".") + "$",
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase));
 
-        internal bool Inclui(CogoPoint p)
-        {
-            bool inc = IncludeAllPoints || CasaNumero(IncludeNumbers, p.PointNumber) || CasaTexto(IncludeRawDescriptions, p.RawDescription)
-                       || CasaTexto(IncludeFullDescriptions, p.FullDescription) || CasaTexto(IncludeNames, p.PointName);
-            return inc && !CasaNumero(ExcludeNumbers, p.PointNumber) && !CasaTexto(ExcludeNames, p.PointName);
-        }
+        internal bool Inclui(CogoPoint p) => CasaNumero(IncludeNumbers, p.PointNumber) || CasaTexto(IncludeNames, p.PointName);
     }
 
     public partial class PointGroup : DBObject
@@ -171,13 +141,9 @@ namespace Autodesk.Civil.DatabaseServices
         private StandardPointGroupQuery? _query;
         private uint[] _numeros = Array.Empty<uint>();
         public string Name { get; set; } = "";
-        public string Description { get; set; } = "";
         public ObjectId PointStyleId { get; set; }
         public ObjectId PointLabelStyleId { get; set; }
-        public bool IsPointStyleOverridden { get; set; }
-        public int PointsCount => _numeros.Length;
         public void SetQuery(PointGroupQuery q) { _query = q as StandardPointGroupQuery; Update(); }
-        public PointGroupQuery? GetQuery() => _query;
         public void Update()
         {
             var civ = ApplicationServices.CivilApplication.GetCivilDocument(Database!);
@@ -185,7 +151,6 @@ namespace Autodesk.Civil.DatabaseServices
                 .Where(p => _query != null && _query.Inclui(p)).Select(p => p.PointNumber).ToArray();
         }
         public uint[] GetPointNumbers() { Update(); return _numeros; }
-        public bool ContainsPoint(uint pointNumber) => GetPointNumbers().Contains(pointNumber);
     }
 
     public partial class PointGroupCollection : IEnumerable<ObjectId>
@@ -194,10 +159,7 @@ namespace Autodesk.Civil.DatabaseServices
         private readonly List<PointGroup> _grupos = new();
         internal PointGroupCollection(Database db) { _db = db; }
         private IEnumerable<PointGroup> Vivos => _grupos.Where(g => !g.IsErased);
-        public int Count => Vivos.Count();
         public bool Contains(string name) => Vivos.Any(g => g.Name == name);
-        public ObjectId this[string name] => Vivos.FirstOrDefault(g => g.Name == name)?.ObjectId ?? throw new AutoCAD.Runtime.Exception(ErrorStatus.KeyNotFound, name);
-        public ObjectId this[int i] => Vivos.ElementAt(i).ObjectId;
         public ObjectId Add(string name)
         {
             if (Contains(name)) throw new AutoCAD.Runtime.Exception(ErrorStatus.DuplicateKey, name);
@@ -213,11 +175,8 @@ namespace Autodesk.Civil.DatabaseServices
     public partial class Site : DBObject
     {
         internal readonly List<ObjectId> Parcelas = new();
-        internal readonly List<ObjectId> Alinhamentos = new();
         public string Name { get; set; } = "";
-        public string Description { get; set; } = "";
         public ObjectIdCollection GetParcelIds() => new(Parcelas.Where(p => !p.IsErased).ToArray());
-        public ObjectIdCollection GetAlignmentIds() => new(Alinhamentos.Where(p => !p.IsErased).ToArray());
 
         public static ObjectId Create(ApplicationServices.CivilDocument civilDoc, string siteName)
         {
@@ -236,7 +195,6 @@ namespace Autodesk.Civil.DatabaseServices
             var p = new Parcel(contorno) { Name = nome, Number = Parcelas.Count + 1, StyleId = styleId };
             Internos.ModelSpace(Database!).AppendEntity(p);
             Parcelas.Add(p.ObjectId);
-            p.SiteId = ObjectId;
             return p.ObjectId;
         }
     }
@@ -246,11 +204,9 @@ namespace Autodesk.Civil.DatabaseServices
         private readonly Polyline _contorno;
         internal Parcel(Polyline contorno) { _contorno = contorno; }
         public int Number { get; set; }
-        public ObjectId SiteId { get; internal set; }
         public double Area => _contorno.Area;
         public double Perimeter => _contorno.Length;
         public override Curve BaseCurve => _contorno;
-        public string TaxId { get; set; } = "";
         protected override IEnumerable<Point3d> ExtentsPoints()
         {
             var x = _contorno.GeometricExtents; yield return x.MinPoint; yield return x.MaxPoint;
@@ -264,18 +220,14 @@ namespace Autodesk.Civil.DatabaseServices
             private readonly Parcel _p;
             internal AcadParcel(Parcel p) { _p = p; }
             public AcadParcelLoops ParcelLoops => new(_p);
-            public double Area => _p.Area;
-            public string Name => _p.Name;
         }
 
-        public sealed partial class AcadParcelLoops : IEnumerable
+        public sealed partial class AcadParcelLoops
         {
             private readonly List<AcadParcelLoop> _loops;
             internal AcadParcelLoops(Parcel p) { _loops = new() { new AcadParcelLoop(p._contorno) }; }
-            public int Count => _loops.Count;
             [System.Runtime.CompilerServices.IndexerName("Indice")] public AcadParcelLoop this[int i] => _loops[i];
             public AcadParcelLoop Item(int i) => _loops[i];
-            public IEnumerator GetEnumerator() => _loops.GetEnumerator();
         }
 
         public sealed partial class AcadParcelLoop : IEnumerable
@@ -285,17 +237,14 @@ namespace Autodesk.Civil.DatabaseServices
             {
                 for (int i = 0; i < pl.NumberOfVertices; i++)
                 {
-                    var a = pl.GetPoint2dAt(i); var b = pl.GetPoint2dAt((i + 1) % pl.NumberOfVertices);
-                    _v.Add(new AcadParcelVertex(a.X, a.Y, b.X, b.Y, pl.GetBulgeAt(i)));
+                    var a = pl.GetPoint2dAt(i);
+                    _v.Add(new AcadParcelVertex(a.X, a.Y, pl.GetBulgeAt(i)));
                 }
             }
-            public int Count => _v.Count;
-            [System.Runtime.CompilerServices.IndexerName("Indice")] public AcadParcelVertex this[int i] => _v[i];
-            public AcadParcelVertex Item(int i) => _v[i];
             public IEnumerator GetEnumerator() => _v.GetEnumerator();
         }
 
-        public sealed record AcadParcelVertex(double StartX, double StartY, double EndX, double EndY, double Bulge);
+        public sealed record AcadParcelVertex(double StartX, double StartY, double Bulge);
     }
 
     public partial class Alignment : Entity
@@ -303,9 +252,6 @@ namespace Autodesk.Civil.DatabaseServices
         private readonly Polyline _eixo;
         internal Alignment(Polyline eixo) { _eixo = eixo; }
         public override Curve BaseCurve => _eixo;
-        public double Length => _eixo.Length;
-        public double StartingStation => 0;
-        public double EndingStation => _eixo.Length;
 
         /// <summary>Station along the path and signed offset (positive to the right).</summary>
         public void StationOffset(double easting, double northing, ref double station, ref double offset)
@@ -325,8 +271,6 @@ namespace Autodesk.Civil.DatabaseServices
             double cross = dir.X * v.Y - dir.Y * v.X;
             offset = -Math.Sign(cross) * v.Length;
         }
-
-        public void PointLocation(double station, double offset, ref double easting, ref double northing) => throw new NotSupportedException();
 
         /// <summary>Creates an alignment along a polyline. Not part of the host API: for the start program and tests.</summary>
         public static ObjectId CriarDePolyline(ApplicationServices.CivilDocument civ, Polyline eixo, string nome)
@@ -349,13 +293,10 @@ namespace Autodesk.Civil.DatabaseServices.Styles
     public abstract partial class StyleBase : DBObject
     {
         public string Name { get; set; } = "";
-        public string Description { get; set; } = "";
     }
 
     public partial class PointStyle : StyleBase { }
     public partial class LabelStyle : StyleBase { }
-    public partial class ParcelStyle : StyleBase { }
-    public partial class AlignmentStyle : StyleBase { }
 
     public partial class StyleCollectionBase : IEnumerable<ObjectId>
     {
@@ -364,11 +305,8 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         private readonly List<StyleBase> _estilos = new();
         internal StyleCollectionBase(Database db, Func<StyleBase> fabrica) { _db = db; _fabrica = fabrica; }
         private IEnumerable<StyleBase> Vivos => _estilos.Where(s => !s.IsErased);
-        public int Count => Vivos.Count();
-        public bool Contains(string name) => Vivos.Any(s => s.Name == name);
         public ObjectId this[string name] => Vivos.FirstOrDefault(s => s.Name == name)?.ObjectId
             ?? throw new ArgumentException($"Estilo '{name}' não existe.");
-        public ObjectId this[int i] => Vivos.ElementAt(i).ObjectId;
         public ObjectId Add(string name)
         {
             var s = _fabrica(); s.Name = name;
@@ -381,8 +319,6 @@ namespace Autodesk.Civil.DatabaseServices.Styles
     }
 
     public partial class PointStyleCollection : StyleCollectionBase { internal PointStyleCollection(Database db) : base(db, () => new PointStyle()) { } }
-    public partial class ParcelStyleCollection : StyleCollectionBase { internal ParcelStyleCollection(Database db) : base(db, () => new ParcelStyle()) { } }
-    public partial class AlignmentStyleCollection : StyleCollectionBase { internal AlignmentStyleCollection(Database db) : base(db, () => new AlignmentStyle()) { } }
     public partial class LabelStyleCollection : StyleCollectionBase { internal LabelStyleCollection(Database db) : base(db, () => new LabelStyle()) { } }
 
     public partial class LabelStylesPointLabelStylesRoot
@@ -401,12 +337,9 @@ namespace Autodesk.Civil.DatabaseServices.Styles
     {
         internal StylesRoot(Database db)
         {
-            PointStyles = new PointStyleCollection(db); ParcelStyles = new ParcelStyleCollection(db);
-            AlignmentStyles = new AlignmentStyleCollection(db); LabelStyles = new LabelStylesRoot(db);
+            PointStyles = new PointStyleCollection(db); LabelStyles = new LabelStylesRoot(db);
         }
         public PointStyleCollection PointStyles { get; }
-        public ParcelStyleCollection ParcelStyles { get; }
-        public AlignmentStyleCollection AlignmentStyles { get; }
         public LabelStylesRoot LabelStyles { get; }
     }
 }
