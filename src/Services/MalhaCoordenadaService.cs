@@ -530,7 +530,7 @@ public static class MalhaCoordenadaService
     /// <summary>
     /// Garante que layer existe; cria se nao existir.
     /// </summary>
-    private static void EnsureLayer(Database db, Transaction tr, string name, short color)
+    internal static void EnsureLayer(Database db, Transaction tr, string name, short color)
     {
         // Opened for read first and upgraded only when a layer has to be added; an existing layer
         // keeps its current colour.
