@@ -1,7 +1,7 @@
 /*
  * Reads the active drawing's Civil 3D Sites, Parcels and CogoPoints for the rural jobs, each call
  * under a document lock and a single read transaction. It lists parcels (with handle, style and
- * Site), reads a parcel's corners with the CogoPoint standing on each one and that point's "SIGEF"
+ * Site) and the figures of each gleba's parcel for the templates, reads a parcel's corners with the CogoPoint standing on each one and that point's "SIGEF"
  * property set, reads the boundary type drawn along each segment, and maps each perimeter segment
  * to the neighbour parcel that shares both its ends (the matching is CivilReaderUrbano's; the
  * neighbour's registry and owner fields come from PropertySetService.ImportarDoCivil). It also
@@ -82,6 +82,35 @@ public static class CivilReader
             tr.Commit();
         }
         return resultado;
+    }
+
+    /// <summary>
+    /// Dados da parcela de cada gleba (achada pelo DwgHandle) para os tokens {{c3d.*}} dos
+    /// templates, chaveados pelo Id da gleba; gleba sem parcela no desenho fica de fora.
+    /// </summary>
+    public static Dictionary<int, CivilParcelData> LerDadosParcelas(IEnumerable<Gleba> glebas)
+    {
+        var dados = new Dictionary<int, CivilParcelData>();
+        var parcelas = ListarParcelasPorSite();
+        var doc = Application.DocumentManager.MdiActiveDocument;
+        using (doc.LockDocument())
+        using (var tr = doc.Database.TransactionManager.StartTransaction())
+        {
+            foreach (var g in glebas)
+            {
+                var p = parcelas.FirstOrDefault(x => !string.IsNullOrEmpty(g.DwgHandle)
+                    && string.Equals(x.handle, g.DwgHandle, StringComparison.OrdinalIgnoreCase));
+                if (p.prId.IsNull || tr.GetObject(p.prId, OpenMode.ForRead) is not Parcel parcela) continue;
+                dados[g.Id] = new CivilParcelData
+                {
+                    ParcelName = p.parcelName, ParcelStyle = p.estilo, SiteName = p.siteName,
+                    ParcelNumber = parcela.Number, ParcelArea = parcela.Area,
+                    ParcelAreaHa = parcela.Area / 10_000.0, ParcelPerimeter = parcela.Perimeter,
+                };
+            }
+            tr.Commit();
+        }
+        return dados;
     }
 
     /// <summary>Todos os CogoPoints do desenho (Nome, Este, Norte, Cota, Descrição).</summary>

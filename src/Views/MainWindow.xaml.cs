@@ -1739,6 +1739,7 @@ namespace TopoSuite.Views
                     Perfil         = PerfilService.Carregar(),
                     Glebas         = _glebas.Select(g => (g, DatabaseService.ListarVerticesGleba(g.Id))).ToList(),
                     DecCoordenadas = stg.DecCoordenadas, DecCota = stg.DecCota, FonteUtm = !stg.ModoGeografico,
+                    DadosParcelas  = CivilReader.LerDadosParcelas(_glebas),
                 };
                 DocxWriter.Save(TemplateRenderer.RenderFile(win.TemplateSelecionadoCaminho!, dados), dlgSave.FileName);
                 Log($"Documento do template salvo: {dlgSave.FileName}");

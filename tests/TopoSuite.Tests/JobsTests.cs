@@ -168,12 +168,41 @@ public class JobsTests
     public void ListarTemplates_CriaAPastaELeONomeDoCabecalho() => ComPasta("XDG_DOCUMENTS_DIR", pasta =>
     {
         var dir = Path.Combine(pasta, "TopoSuite", "Templates");
-        Assert.Empty(TemplateRenderer.ListarTemplates());
-        Assert.True(Directory.Exists(dir));
+        // The first call makes the folder and seeds it with the template shipped beside the plug-in.
+        Assert.Equal(new[] { ("Memorial Descritivo", Path.Combine(dir, "Memorial_Descritivo.tmpl")) }, TemplateRenderer.ListarTemplates());
+        File.Delete(Path.Combine(dir, "Memorial_Descritivo.tmpl"));
         File.WriteAllText(Path.Combine(dir, "b.tmpl"), "// Nome: Memorial Padrão\n{{imovel.nome}}");
         File.WriteAllText(Path.Combine(dir, "a.tmpl"), "sem cabeçalho");
         File.WriteAllText(Path.Combine(dir, "c.txt"), "// Nome: ignorado");
         Assert.Equal(new[] { ("a", Path.Combine(dir, "a.tmpl")), ("Memorial Padrão", Path.Combine(dir, "b.tmpl")) },
             TemplateRenderer.ListarTemplates());
     });
+
+    [Fact]
+    public void TemplateDistribuido_DuasGlebasComDadosDaParcela()
+    {
+        var (d, a, b) = DuasParcelas();
+        using var _ = d;
+        // Two glebas on parcels A and B, as MainWindow hands them to the renderer.
+        var glebas = new[] { (1, a, E), (2, b, E + 100) }.Select(g =>
+            (new Gleba { Id = g.Item1, NomeGleba = "Gleba " + g.Item1, MeridianoCentral = "-45", Hemisferio = "Sul", DwgHandle = g.Item2.Handle.ToString() },
+             new[] { (g.Item3, N), (g.Item3 + 100, N), (g.Item3 + 100, N + 100), (g.Item3, N + 100) }
+                 .Select((v, i) => new VerticeGleba { Ordem = i + 1, Codigo = $"V{g.Item1}-{i + 1}", Este = v.Item1, Norte = v.Item2 }).ToList())).ToList();
+        var dados = new TemplateRenderer.RenderData
+        {
+            Imovel = new Imovel { NomeImovel = "Fazenda Alfa", NumeroDocumento = "1234", Municipio = "Campinas", UF = "SP" },
+            Proprietarios = { new Proprietario { Nome = "João Silva", Cpf = "123.456.789-09" } },
+            Glebas = glebas, FonteUtm = true,
+            DadosParcelas = CivilReader.LerDadosParcelas(glebas.Select(g => g.Item1)),
+        };
+        var tmpl = Path.Combine(Path.GetDirectoryName(typeof(TemplateRenderer).Assembly.Location)!, "Templates", "Memorial_Descritivo.tmpl");
+        var texto = string.Join("\n", TemplateRenderer.RenderFile(tmpl, dados).Select(p => string.Concat(p.Runs.Select(r => r.Text))));
+
+        Assert.DoesNotContain("{{", texto);
+        Assert.Contains("Parcela: A (Site 1)", texto);
+        Assert.Contains("Parcela: B (Site 1)", texto);
+        Assert.Contains("Área UTM: 1,0000 ha (10.000,00 m²)", texto);
+        Assert.Contains("Área SGL: 1,0008 ha", texto);
+        Assert.Contains("Proprietários: João Silva, CPF: 123.456.789-09", texto);
+    }
 }
