@@ -808,10 +808,10 @@ public static class CsvSigefImportService
         if (string.IsNullOrEmpty(pythonPath)) return "__NO_PYTHON__";
 
         // The script reads the PDF as latin-1 text and decodes each stream ending in "~>" as
-        // ASCII85, then zlib. It collects the strings shown by Tj and TJ operators, one per line,
-        // and skips streams that fail to decode. Octal escapes become characters and escaped
-        // parentheses are unescaped before the result is written as UTF-8, matching
-        // StandardOutputEncoding.
+        // ASCII85, then zlib. It collects the strings shown by Tj and TJ operators, one per line
+        // (a backslash escape such as \( or \) stays inside its string), and skips streams that
+        // fail to decode. Octal escapes become characters and escaped parentheses are unescaped
+        // before the result is written as UTF-8, matching StandardOutputEncoding.
         const string pythonCode = """
 import sys,re,zlib,base64
 with open(sys.argv[1],'rb') as f: data=f.read()
@@ -822,9 +822,9 @@ for m in matches:
  try:
   d=base64.a85decode(m.group(1).encode('latin-1'),adobe=True)
   t=zlib.decompress(d).decode('latin-1',errors='replace')
-  for tj in re.finditer(r'\(([^)]*)\)\s*Tj',t): texts.append(tj.group(1))
+  for tj in re.finditer(r'\(((?:\\.|[^\\)])*)\)\s*Tj',t): texts.append(tj.group(1))
   for tja in re.finditer(r'\[([^\]]*)\]\s*TJ',t):
-   for inner in re.finditer(r'\(([^)]*)\)',tja.group(1)): texts.append(inner.group(1))
+   for inner in re.finditer(r'\(((?:\\.|[^\\)])*)\)',tja.group(1)): texts.append(inner.group(1))
  except: pass
 r='\n'.join(texts)
 r=re.sub(r'\\(\d{3})',lambda m:chr(int(m.group(1),8)),r)

@@ -359,6 +359,7 @@ namespace TopoSuite.Views
                 im.NomeImovel = string.IsNullOrWhiteSpace(imoveis.NomeImovel) ? entry.Name : imoveis.NomeImovel;
                 im.TipoDocumento = string.IsNullOrWhiteSpace(imoveis.TipoDocumento) ? "Matrícula" : imoveis.TipoDocumento;
                 im.NumeroDocumento = imoveis.NumeroDocumento;
+                im.CnsCartorio = imoveis.CnsCartorio;
                 im.ComarcaCartorio = imoveis.ComarcaCartorio;
                 im.Municipio = imoveis.Municipio;
                 im.UF = imoveis.UF;
@@ -440,6 +441,7 @@ namespace TopoSuite.Views
                 NomeImovel = src.NomeImovel + " (cópia)",
                 TipoDocumento = src.TipoDocumento,
                 NumeroDocumento = src.NumeroDocumento,
+                CnsCartorio = src.CnsCartorio,
                 ComarcaCartorio = src.ComarcaCartorio,
                 Municipio = src.Municipio,
                 UF = src.UF,

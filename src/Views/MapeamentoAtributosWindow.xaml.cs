@@ -89,19 +89,19 @@ namespace TopoSuite.Views
         }
 
         /// <summary>
-        /// Scans tags in list order and candidates in array order, taking the first tag that equals
-        /// or contains any candidate; the tag is upper-cased and the candidates are already upper
-        /// case. Example for north with tags PT, NORTE, ESTE: PT matches nothing, NORTE matches, so
-        /// index 1 plus offset 1 selects item 2. Short candidates such as N or E match any tag
-        /// containing that letter. With no match the earlier selection stays.
+        /// Tries the candidates in array order (their priority), each against every tag in list
+        /// order, taking the first tag that equals or contains it; the tag is upper-cased and the
+        /// candidates are already upper case. Example for north with tags PONTO, NORTE, ESTE: NORTE
+        /// matches the second tag before the one-letter N is tried, so index 1 plus offset 1
+        /// selects item 2. With no match the earlier selection stays.
         /// </summary>
         private void PreSelecionarTag(ComboBox cmb, string[] candidatos, int offset)
         {
-            for (int i = 0; i < _tags.Count; i++)
+            foreach (var cand in candidatos)
             {
-                var t = _tags[i].ToUpperInvariant();
-                foreach (var cand in candidatos)
+                for (int i = 0; i < _tags.Count; i++)
                 {
+                    var t = _tags[i].ToUpperInvariant();
                     if (t == cand || t.Contains(cand))
                     {
                         cmb.SelectedIndex = i + offset;

@@ -73,6 +73,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         {
             ["DWGPREFIX"] = "", ["DWGNAME"] = "Drawing1.dwg", ["INSUNITS"] = (short)6, ["LUNITS"] = (short)2,
             ["LUPREC"] = (short)4, ["CANNOSCALEVALUE"] = 1.0, ["ACADVER"] = "25.0s", ["WSCURRENT"] = "Civil 3D",
+            ["VIEWTWIST"] = 0.0, // plan view, no twist
         };
 
         public static DocumentCollection DocumentManager { get; } = new();
