@@ -5,7 +5,9 @@
  * WmsCacheService; consecutive failures make FallbackPolicy switch to the fallback provider and the
  * page is rebuilt. After each pan or zoom the page reports its view; the checked layers of
  * CamadasWmsRegistry are fetched from WfsFeatureService for the states UfDetector finds at the
- * view's centre and sent to the page as GeoJSON. On close, mode, layers and view go to the settings.
+ * view's centre and sent to the page as GeoJSON; a layer with no endpoint (municipal limit) is only
+ * switched on in the page, which fetches the municipality under the mouse from OSM itself. On close,
+ * mode, layers and view go to the settings.
  */
 using System;
 using System.Collections.Generic;
@@ -144,7 +146,7 @@ namespace TopoSuite.Views.Mapa
             html, body, #mapa { margin: 0; height: 100%; }</style>
             <script>{{LerRecurso("TopoSuite.Resources.leaflet.js")}}</script>
             </head><body><div id="mapa"></div><script>
-            var cfg = {{cfg}}, camadas = {}, zoom = { maxZoom: 19 };
+            var cfg = {{cfg}}, camadas = {}, zoom = { maxZoom: 19 }, sobMouse = {}, pausa;
             var mapa = L.map('mapa', zoom);
             cfg.fundo.forEach(function (u) { L.tileLayer(u, zoom).addTo(mapa); });
             mapa.fitBounds([[cfg.bbox[1], cfg.bbox[0]], [cfg.bbox[3], cfg.bbox[2]]]);
@@ -154,13 +156,28 @@ namespace TopoSuite.Views.Mapa
                 maxLon: b.getEast(), maxLat: b.getNorth(), zoom: mapa.getZoom() });
             }
             mapa.on('moveend', avisar);
-            // {id, cor, geojson}: substitui a camada; geojson null só a remove.
+            // {id, cor, mouse, geojson}: substitui a camada; geojson null só a remove. mouse liga
+            // a busca sob o ponteiro (camada sem endpoint) e mantém o que ela já desenhou.
             chrome.webview.addEventListener('message', function (e) {
               var m = e.data;
-              if (camadas[m.id]) mapa.removeLayer(camadas[m.id]);
-              camadas[m.id] = m.geojson && L.geoJSON(m.geojson, { style: { color: m.cor, weight: 2, fillOpacity: 0.1 } })
-                .bindPopup(function (l) { return l.feature.properties.nome || ''; }).addTo(mapa);
+              sobMouse[m.id] = m.mouse && m.cor;
+              if (!m.mouse) desenhar(m.id, m.cor, m.geojson);
             });
+            function desenhar(id, cor, geojson) {
+              if (camadas[id]) mapa.removeLayer(camadas[id]);
+              camadas[id] = geojson && L.geoJSON(geojson, { style: { color: cor, weight: 2, fillOpacity: 0.1 } })
+                .bindPopup(function (l) { return l.feature.properties.nome || l.feature.properties.name || ''; }).addTo(mapa);
+            }
+            // Município sob o ponteiro (pausa ou clique): reverse do Nominatim (OSM) com o contorno.
+            function municipio(e) {
+              if (!sobMouse.municipio) return;
+              fetch('https://nominatim.openstreetmap.org/reverse?format=geojson&zoom=10&polygon_geojson=1&lat='
+                + e.latlng.lat + '&lon=' + e.latlng.lng)
+                .then(function (r) { return r.json(); })
+                .then(function (gj) { if (sobMouse.municipio) desenhar('municipio', sobMouse.municipio, gj); });
+            }
+            mapa.on('click', municipio);
+            mapa.on('mousemove', function (e) { clearTimeout(pausa); pausa = setTimeout(function () { municipio(e); }, 800); });
             avisar();
             </script></body></html>
             """;
@@ -214,7 +231,10 @@ namespace TopoSuite.Views.Mapa
             foreach (var c in CamadasWmsRegistry.Todas)
             {
                 string? geojson = null;
-                if (_ativas.Contains(c.Id) && _zoom >= c.ZoomMinimo)
+                bool ativa = _ativas.Contains(c.Id) && _zoom >= c.ZoomMinimo;
+                // Sem endpoint (limite municipal) a página busca sozinha: só recebe se está ativa.
+                bool mouse = ativa && string.IsNullOrEmpty(c.Endpoint);
+                if (ativa && !mouse)
                 {
                     TxtStatus.Text = "Buscando " + c.Nome + "...";
                     var partes = new List<string>();
@@ -227,7 +247,8 @@ namespace TopoSuite.Views.Mapa
                 }
                 if (cts.IsCancellationRequested) return;
                 WebView.CoreWebView2.PostWebMessageAsJson("{\"id\":" + WfsFeatureService.JsonStr(c.Id) +
-                    ",\"cor\":" + WfsFeatureService.JsonStr(c.Cor) + ",\"geojson\":" + (geojson ?? "null") + "}");
+                    ",\"cor\":" + WfsFeatureService.JsonStr(c.Cor) + ",\"mouse\":" + (mouse ? "true" : "false") +
+                    ",\"geojson\":" + (geojson ?? "null") + "}");
             }
             TxtStatus.Text = "Provedor: " + _politica.Atual;
         }
