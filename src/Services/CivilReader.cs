@@ -1,21 +1,20 @@
 /*
  * Reads the active drawing's Civil 3D Sites, Parcels and CogoPoints for the rural jobs, each call
  * under a document lock and a single read transaction. It lists parcels (with handle, style and
- * Site) and the figures of each gleba's parcel for the templates, reads a parcel's corners with the CogoPoint standing on each one and that point's "SIGEF"
- * property set, reads the boundary type drawn along each segment, and maps each perimeter segment
- * to the neighbour parcel that shares both its ends (the matching is CivilReaderUrbano's; the
- * neighbour's registry and owner fields come from PropertySetService.ImportarDoCivil). It also
- * computes UTM grid distance and azimuth and formats a neighbour's description text.
+ * Site) and the figures of each gleba's parcel for the templates, reads a parcel's corners with
+ * the CogoPoint standing on each one and that point's "SIGEF" property set, reads the boundary
+ * type drawn along each segment, and maps each perimeter segment to the neighbour parcel that
+ * shares both its ends (the matching is CivilReaderUrbano's; the neighbour's registry and owner
+ * fields come from PropertySetService.ImportarDoCivil). It also computes UTM grid distance and
+ * azimuth and formats a neighbour's description text.
  */
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.Aec.PropertyData.DatabaseServices;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using TopoSuite.Models;
@@ -48,40 +47,14 @@ public static class CivilReader
     /// </summary>
     public static List<(ObjectId prId, string siteName, string parcelName, string handle, string estilo)> ListarParcelasPorSite()
     {
-        var resultado = new List<(ObjectId, string, string, string, string)>();
         var doc = Application.DocumentManager.MdiActiveDocument;
-        var civilDoc = CivilApplication.ActiveDocument;
-
         using (doc.LockDocument())
         using (var tr = doc.Database.TransactionManager.StartTransaction())
         {
-            foreach (ObjectId siteId in civilDoc.GetSiteIds())
-            {
-                Site? site;
-                try { site = tr.GetObject(siteId, OpenMode.ForRead) as Site; }
-                catch { continue; }
-                if (site == null) continue;
-                string siteName = "";
-                try { siteName = site.Name ?? ""; } catch { }
-
-                foreach (ObjectId pid in site.GetParcelIds())
-                {
-                    Parcel? parcela;
-                    try { parcela = tr.GetObject(pid, OpenMode.ForRead) as Parcel; }
-                    catch { continue; }
-                    if (parcela == null) continue;
-
-                    string handle = "", nome = "", estilo = "";
-                    try { handle = parcela.Handle.ToString(); } catch { }
-                    try { nome = parcela.Name ?? ""; } catch { }
-                    // A parcel without a style, or whose style cannot be read, lists an empty style.
-                    try { estilo = parcela.StyleName ?? ""; } catch { }
-                    resultado.Add((pid, siteName, nome, handle, estilo));
-                }
-            }
+            var resultado = ParcelasPorSite(tr).Select(p => (p.Id, p.Site, p.Nome, p.Handle, p.Estilo)).ToList();
             tr.Commit();
+            return resultado;
         }
-        return resultado;
     }
 
     /// <summary>
@@ -91,21 +64,21 @@ public static class CivilReader
     public static Dictionary<int, CivilParcelData> LerDadosParcelas(IEnumerable<Gleba> glebas)
     {
         var dados = new Dictionary<int, CivilParcelData>();
-        var parcelas = ListarParcelasPorSite();
         var doc = Application.DocumentManager.MdiActiveDocument;
         using (doc.LockDocument())
         using (var tr = doc.Database.TransactionManager.StartTransaction())
         {
+            var parcelas = ParcelasPorSite(tr);
             foreach (var g in glebas)
             {
                 var p = parcelas.FirstOrDefault(x => !string.IsNullOrEmpty(g.DwgHandle)
-                    && string.Equals(x.handle, g.DwgHandle, StringComparison.OrdinalIgnoreCase));
-                if (p.prId.IsNull || tr.GetObject(p.prId, OpenMode.ForRead) is not Parcel parcela) continue;
+                    && string.Equals(x.Handle, g.DwgHandle, StringComparison.OrdinalIgnoreCase));
+                if (p.Parcela == null) continue;
                 dados[g.Id] = new CivilParcelData
                 {
-                    ParcelName = p.parcelName, ParcelStyle = p.estilo, SiteName = p.siteName,
-                    ParcelNumber = parcela.Number, ParcelArea = parcela.Area,
-                    ParcelAreaHa = parcela.Area / 10_000.0, ParcelPerimeter = parcela.Perimeter,
+                    ParcelName = p.Nome, ParcelStyle = p.Estilo, SiteName = p.Site,
+                    ParcelNumber = p.Parcela.Number, ParcelArea = p.Parcela.Area,
+                    ParcelAreaHa = p.Parcela.Area / 10_000.0, ParcelPerimeter = p.Parcela.Perimeter,
                 };
             }
             tr.Commit();
@@ -227,15 +200,15 @@ public static class CivilReader
             foreach (var v in VerticesDaParcela(tr, parcelId))
             {
                 var cp = PontoNoVertice(pontos, v.X, v.Y);
-                var ps = cp == null ? null : PropertySetPorNome(tr, cp, "SIGEF");
+                var ps = cp == null ? null : PropertySetService.BuscarPropertySet(tr, cp, "SIGEF");
                 if (ps == null) continue;
                 var chave = ((long)Math.Round(v.X * 1000.0), (long)Math.Round(v.Y * 1000.0));
                 resultado[chave] = (
-                    Numero(Texto(ps, "02-SIGMA_E")),
-                    Numero(Texto(ps, "03-SIGMA_N")),
-                    Numero(Texto(ps, "04-SIGMA_Z")),
-                    Texto(ps, "01-MÉTODO_DE_POSICIONAMENTO"),
-                    Numero(Texto(ps, "05-COTA")));
+                    CsvSigefImportService.ParseDecimalVirgula(PropertySetService.TentarLer(ps, "02-SIGMA_E")),
+                    CsvSigefImportService.ParseDecimalVirgula(PropertySetService.TentarLer(ps, "03-SIGMA_N")),
+                    CsvSigefImportService.ParseDecimalVirgula(PropertySetService.TentarLer(ps, "04-SIGMA_Z")),
+                    PropertySetService.TentarLer(ps, "01-MÉTODO_DE_POSICIONAMENTO").Trim(),
+                    CsvSigefImportService.ParseDecimalVirgula(PropertySetService.TentarLer(ps, "05-COTA")));
             }
             tr.Commit();
         }
@@ -414,10 +387,44 @@ public static class CivilReader
     // ── Auxiliares (dentro da transação do chamador) ──────────
 
     /// <summary>
+    /// Parcelas de todos os Sites, na ordem dos Sites e das parcelas de cada um. Site ou parcela
+    /// que não abre fica de fora; nome, handle ou estilo ilegível fica vazio.
+    /// </summary>
+    private static List<(ObjectId Id, Parcel Parcela, string Site, string Nome, string Handle, string Estilo)> ParcelasPorSite(Transaction tr)
+    {
+        var resultado = new List<(ObjectId, Parcel, string, string, string, string)>();
+        foreach (ObjectId siteId in CivilApplication.ActiveDocument.GetSiteIds())
+        {
+            Site? site;
+            try { site = tr.GetObject(siteId, OpenMode.ForRead) as Site; }
+            catch { continue; }
+            if (site == null) continue;
+            string siteName = "";
+            try { siteName = site.Name ?? ""; } catch { }
+
+            foreach (ObjectId pid in site.GetParcelIds())
+            {
+                Parcel? parcela;
+                try { parcela = tr.GetObject(pid, OpenMode.ForRead) as Parcel; }
+                catch { continue; }
+                if (parcela == null) continue;
+
+                string handle = "", nome = "", estilo = "";
+                try { handle = parcela.Handle.ToString(); } catch { }
+                try { nome = parcela.Name ?? ""; } catch { }
+                // A parcel without a style, or whose style cannot be read, lists an empty style.
+                try { estilo = parcela.StyleName ?? ""; } catch { }
+                resultado.Add((pid, parcela, siteName, nome, handle, estilo));
+            }
+        }
+        return resultado;
+    }
+
+    /// <summary>
     /// Vértices da BaseCurve amostrada nos parâmetros inteiros, como em CivilReaderUrbano; o
     /// último ponto que repete o primeiro é descartado (1 mm).
     /// </summary>
-    private static List<(double X, double Y)> VerticesDaParcela(Transaction tr, ObjectId parcelId)
+    internal static List<(double X, double Y)> VerticesDaParcela(Transaction tr, ObjectId parcelId)
     {
         var vs = new List<(double X, double Y)>();
         if (tr.GetObject(parcelId, OpenMode.ForRead) is not Parcel parcela) return vs;
@@ -446,28 +453,6 @@ public static class CivilReader
     /// <summary>O primeiro CogoPoint a até 1 mm do vértice, ou null.</summary>
     private static CogoPoint? PontoNoVertice(List<CogoPoint> pontos, double e, double n)
         => pontos.FirstOrDefault(p => Math.Abs(p.Easting - e) < TolPonto && Math.Abs(p.Northing - n) < TolPonto);
-
-    private static PropertySet? PropertySetPorNome(Transaction tr, DBObject obj, string nome)
-    {
-        foreach (ObjectId psId in PropertyDataServices.GetPropertySets(obj))
-        {
-            if (!psId.IsValid || psId.IsErased) continue;
-            if (tr.GetObject(psId, OpenMode.ForRead) is PropertySet ps &&
-                string.Equals(ps.PropertySetDefinitionName?.Trim(), nome, StringComparison.OrdinalIgnoreCase))
-                return ps;
-        }
-        return null;
-    }
-
-    private static string Texto(PropertySet ps, string campo)
-    {
-        try { return ps.GetAt(ps.PropertyNameToId(campo))?.ToString()?.Trim() ?? ""; }
-        catch { return ""; }
-    }
-
-    /// <summary>Texto numérico com ponto ou vírgula decimal ("0,05" = 0.05); vazio ou inválido dá 0.</summary>
-    private static double Numero(string s)
-        => double.TryParse(s.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
 
     private static bool SobreCurva(Curve c, Point3d p)
     {

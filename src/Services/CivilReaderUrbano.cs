@@ -261,52 +261,10 @@ public static class CivilReaderUrbano
     /// Lista parcelas do drawing que estão dentro de sites (quadras) com seus dados.
     /// </summary>
     public static List<(ObjectId Id, string Handle, string ColunaName, string Name)> ListarParcelasComSite()
-    {
         // Unlike the segment reader, no parcel is excluded here. Order follows the Sites, then the
-        // parcels within each Site.
-        var resultado = new List<(ObjectId, string, string, string)>();
-
-        var doc = Application.DocumentManager.MdiActiveDocument;
-        var civilDoc = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument;
-
-        using (doc.LockDocument())
-        using (var tr = doc.Database.TransactionManager.StartTransaction())
-        {
-            foreach (ObjectId colId in civilDoc.GetSiteIds())
-            {
-                Autodesk.Civil.DatabaseServices.Site? col;
-                try { col = tr.GetObject(colId, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Site; }
-                catch { continue; }
-                if (col == null) continue;
-
-                string colName = "";
-                // The Site name is read once and shared by all of that Site's parcels, and is
-                // empty if reading it throws.
-                try { colName = col.Name ?? ""; } catch { }
-
-                foreach (ObjectId pid in col.GetParcelIds())
-                {
-                    Autodesk.Civil.DatabaseServices.Parcel? parcela;
-                    try { parcela = tr.GetObject(pid, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Parcel; }
-                    catch { continue; }
-                    if (parcela == null) continue;
-
-                    string handle = "";
-                    try { handle = parcela.Handle.ToString(); } catch { }
-                    string name = "";
-                    try { name = parcela.Name ?? ""; } catch { }
-
-                    // Parcels that fail to open are left out, while handle or name failures only
-                    // produce empty strings.
-                    resultado.Add((pid, handle, colName, name));
-                }
-            }
-
-            tr.Commit();
-        }
-
-        return resultado;
-    }
+        // parcels within each Site; parcels that fail to open are left out, while handle or name
+        // failures only produce empty strings (CivilReader's listing, without the style).
+        => CivilReader.ListarParcelasPorSite().Select(p => (p.prId, p.handle, p.siteName, p.parcelName)).ToList();
 
     /// <summary>
     /// Tipo is either "parcela" or "alinhamento". Parcel results fill DwgHandle, ParcelName and the

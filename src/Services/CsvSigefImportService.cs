@@ -905,7 +905,7 @@ sys.stdout.buffer.write(r.encode('utf-8'))
 
     // --- Helpers de parse ----------------------------------------------------
 
-    private static double ParseDecimalVirgula(string s)
+    internal static double ParseDecimalVirgula(string s)
     {
         // Accepts a decimal comma: " 1,5 " gives 1.5. Blank or unparseable text gives 0, as does a
         // value with both separators such as "1.234,5", which becomes "1.234.5".

@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Colors;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using TopoSuite.Models;
@@ -249,7 +248,6 @@ namespace TopoSuite.Services
             // Starts where the type changes, so a run that passes the first vertex stays whole.
             int ini = Enumerable.Range(0, n).FirstOrDefault(i => Tipo(i) != Tipo(i + n - 1));
             using var tr = db.TransactionManager.StartTransaction();
-            var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
             for (int k = 0; k < n; )
             {
                 string tipo = Tipo(ini + k);
@@ -257,12 +255,7 @@ namespace TopoSuite.Services
                 while (fim + 1 < n && Tipo(ini + fim + 1) == tipo) fim++;
                 if (tipo.StartsWith("LA") || tipo.StartsWith("LN"))
                 {
-                    if (!lt.Has(tipo))
-                    {
-                        lt.UpgradeOpen();
-                        var ltr = new LayerTableRecord { Name = tipo };
-                        lt.Add(ltr); tr.AddNewlyCreatedDBObject(ltr, true);
-                    }
+                    MalhaCoordenadaService.EnsureLayer(db, tr, tipo, 7);
                     // A run over every segment is the closed outline; any other run is open and
                     // ends on the vertex after its last segment.
                     bool todos = fim - k + 1 == n;
@@ -283,13 +276,7 @@ namespace TopoSuite.Services
         {
             int n = 0;
             using var tr = db.TransactionManager.StartTransaction();
-            var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
-            if (!lt.Has(LAYER_VIZINHOS))
-            {
-                lt.UpgradeOpen();
-                var ltr = new LayerTableRecord { Name = LAYER_VIZINHOS, Color = Color.FromColorIndex(ColorMethod.ByAci, 4) };
-                lt.Add(ltr); tr.AddNewlyCreatedDBObject(ltr, true);
-            }
+            MalhaCoordenadaService.EnsureLayer(db, tr, LAYER_VIZINHOS, 4);
             foreach (var (_, vertices) in dados.Glebas)
             {
                 if (vertices.Count < 3) continue;

@@ -1153,7 +1153,7 @@ namespace TopoSuite.Services
         /// skipped, and null means no match. The mode parameter lets ObterOuAnexar get the set for
         /// write.
         /// </summary>
-        private static PropertySet BuscarPropertySet(
+        internal static PropertySet BuscarPropertySet(
             Autodesk.AutoCAD.DatabaseServices.Transaction tr,
             Autodesk.AutoCAD.DatabaseServices.Entity entity,
             string nomeGrupo,
@@ -1338,7 +1338,7 @@ namespace TopoSuite.Services
         /// Returns empty for a missing field, a null value or any read error, so callers cannot
         /// tell these cases apart. Non-string values come back through ToString.
         /// </summary>
-        private static string TentarLer(PropertySet ps, string campo)
+        internal static string TentarLer(PropertySet ps, string campo)
         {
             try
             {

@@ -1,7 +1,7 @@
 /*
  * Exports parcels and CogoPoints picked in the drawing to KML/KMZ or ESRI shapefiles, and imports
  * KML/KMZ and shapefiles back into the drawing, for ShapeKmlWindow. The selection methods read each
- * item once in UTM (CivilReader.LerVerticesXY, ExportarPontosTxtService.LerCogoPoints) and convert
+ * item once in UTM (CivilReader.VerticesDaParcela, ExportarPontosTxtService.LerCogoPoints) and convert
  * it to lat/lon with CoordConverter, so the KML writer uses lat/lon and the shapefile writer the
  * drawing's UTM coordinates. The formats are written and read from their
  * public specifications: KML 2.2 (OGC) through System.Xml.Linq, KMZ as a zip whose doc.kml is the
@@ -59,7 +59,7 @@ namespace TopoSuite.Services
                 foreach (var id in ids)
                 {
                     if (tr.GetObject(id, OpenMode.ForRead) is not Parcel parcel) continue;
-                    var vertices = CivilReader.LerVerticesXY(id).Select(p =>
+                    var vertices = CivilReader.VerticesDaParcela(tr, id).Select(p =>
                     {
                         var (lat, lon) = CoordConverter.UtmParaLatLon(p.X, p.Y, zona, hemisfSul);
                         return (p.X, p.Y, lat, lon);

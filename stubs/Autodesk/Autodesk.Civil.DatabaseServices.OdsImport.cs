@@ -34,10 +34,7 @@ namespace Autodesk.Civil.DatabaseServices
                     var contorno = new Polyline { Closed = true };
                     for (int i = 0; i < pl.NumberOfVertices; i++)
                         contorno.AddVertexAt(i, pl.GetPoint2dAt(i), pl.GetBulgeAt(i), 0, 0);
-                    var p = new Parcel(contorno) { Number = _s.Parcelas.Count + 1 };
-                    p.Name = $"Property : {p.Number}";
-                    Internos.ModelSpace(_s.Database!).AppendEntity(p);
-                    _s.Parcelas.Add(p.ObjectId);
+                    _s.CriarParcela(contorno, $"Property : {_s.Parcelas.Count + 1}");
                 }
                 if (eraseExisting) pl.Erase();
             }

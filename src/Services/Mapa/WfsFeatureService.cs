@@ -33,7 +33,7 @@ namespace TopoSuite.Services.Mapa
         /// </summary>
         private static readonly HttpClient _http = CriarHttp();
 
-        private static HttpClient CriarHttp()
+        internal static HttpClient CriarHttp()
         {
             var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd(

@@ -30,7 +30,8 @@ namespace TopoSuite.Views.Mapa
         // Falhas seguidas de tile antes de trocar pro provedor alternativo.
         private const int LIMITE_FALHAS = 5;
 
-        private static readonly HttpClient _http = CriarHttp();
+        private static readonly HttpClient _http = WfsFeatureService.CriarHttp();
+        private static readonly JsonSerializerOptions _json = new(JsonSerializerDefaults.Web);
 
         private readonly PluginSettings _settings = PluginSettings.Carregar();
         private readonly HashSet<string> _ativas;
@@ -64,14 +65,6 @@ namespace TopoSuite.Views.Mapa
                 PainelCamadas.Children.Add(chk);
             }
             Loaded += OnLoaded;
-        }
-
-        private static HttpClient CriarHttp()
-        {
-            var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-            http.DefaultRequestHeaders.UserAgent.ParseAdd(
-                "Mozilla/5.0 (Windows NT 10.0; Win64; x64) TopoSuite/1.0");
-            return http;
         }
 
         private FallbackPolicy CriarPolitica() => new(LIMITE_FALHAS,
@@ -210,8 +203,7 @@ namespace TopoSuite.Views.Mapa
 
         private async void OnVista(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
         {
-            var v = JsonSerializer.Deserialize<Vista>(e.WebMessageAsJson,
-                new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+            var v = JsonSerializer.Deserialize<Vista>(e.WebMessageAsJson, _json)!;
             _bbox = new BboxCalculator.BboxLatLon(v.MinLon, v.MinLat, v.MaxLon, v.MaxLat);
             _zoom = v.Zoom;
             await AtualizarCamadasAsync();
