@@ -46,11 +46,12 @@ public class Imovel
         set
         {
             // Inverse of get: "X-SP" (or the list's "X/SP") splits at the last separator when a
-            // two-letter UF follows it; anything else is taken as the municipality alone.
+            // state abbreviation follows it; anything else ("Xangri-Lá") is the municipality alone.
             string t = (value ?? "").Trim();
             int i = t.LastIndexOfAny(new[] { '-', '/' });
             string uf = i >= 0 ? t[(i + 1)..].Trim() : "";
-            bool temUf = uf.Length == 2 && uf.All(char.IsLetter);
+            bool temUf = TopoSuite.Services.SigefSearchService.ListaUfs
+                .Any(x => x.cod.Equals(uf, StringComparison.OrdinalIgnoreCase));
             Municipio = temUf ? t[..i].Trim() : t;
             UF = temUf ? uf.ToUpperInvariant() : "";
         }

@@ -70,6 +70,9 @@ public class SigefTests
         Assert.Equal("Campinas/SP", MunicipiosBrasilService.MatchExato("campinas/sp"));
         Assert.True(MunicipiosBrasilService.TryCorrigir("Jaboticabl/SP", out var corrigido, out var dist));
         Assert.Equal(("Jaboticabal/SP", 1), (corrigido, dist));
+        // A hyphenated name with no state stays whole in the property's municipality.
+        var semUf = new Imovel { MunicipioUf = "Xangri-Lá" };
+        Assert.Equal(("Xangri-Lá", ""), (semUf.Municipio, semUf.UF));
     }
 
     [Fact]

@@ -261,8 +261,12 @@ namespace TopoSuite.Views.Mapa
 
         private void BtnConfig_Click(object sender, RoutedEventArgs e)
         {
-            var janela = new ConfigMapaFundoWindow(_settings) { Owner = this };
+            // Settings read now, so the dialog's save keeps what other windows wrote meanwhile.
+            var atuais = PluginSettings.Carregar();
+            var janela = new ConfigMapaFundoWindow(atuais) { Owner = this };
             if (janela.ShowDialog() != true) return;
+            _settings.ProvedorMapaPreferido = atuais.ProvedorMapaPreferido;
+            _settings.ProvedorMapaFallback = atuais.ProvedorMapaFallback;
             _politica = CriarPolitica();
             Recarregar();
         }
