@@ -97,7 +97,7 @@ namespace TopoSuite.Services {
                             // count as applied, so a second run over unchanged points reports 0
                             // applied.
                             if (pt.StyleId == styleId &&
-                                pt.LabelStyleId == labelStyleId &&
+                                (labelStyleId.IsNull || pt.LabelStyleId == labelStyleId) &&
                                 string.Equals(pt.Layer, targetLayer,
                                     StringComparison.OrdinalIgnoreCase))
                             {
