@@ -52,21 +52,23 @@ public static class CamposPadrao
                 return padrao;
 
         // Word step: "casado" gives {CASADO}, and "Casado(a)" tokenizes to {CASADO} because the
-        // lone "A" is dropped, so the score is 1. A score must be strictly greater to replace the
-        // current best, so on a tie the earlier list entry is kept.
+        // lone "A" is dropped, so the score is 1. When several options tie at the best score, the
+        // text is ambiguous and is returned trimmed but otherwise as typed.
         var palavras = Tokenizar(sem);
         if (palavras.Count > 0)
         {
             string? melhor = null;
             int melhorScore = 0;
+            bool empate = false;
             foreach (var padrao in valoresPadrao)
             {
                 var palavrasPadrao = Tokenizar(RemoverAcentos(padrao).ToUpperInvariant());
                 var score = palavras.Count(t => palavrasPadrao.Contains(t));
-                if (score > melhorScore) { melhorScore = score; melhor = padrao; }
+                if (score > melhorScore) { melhorScore = score; melhor = padrao; empate = false; }
+                else if (score > 0 && score == melhorScore) empate = true;
             }
             if (melhor is not null && melhorScore >= 1)
-                return melhor;
+                return empate ? original : melhor;
         }
 
         // This step is only reached when no word is shared with any option, so it is what handles

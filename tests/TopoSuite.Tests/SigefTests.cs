@@ -76,6 +76,13 @@ public class SigefTests
     }
 
     [Fact]
+    public void CamposPadrao_RegimeAmbiguoFicaComoDigitado()
+    {
+        Assert.Equal("Comunhão Universal de Bens", CamposPadrao.NormalizarRegimeBens("comunhao universal"));
+        Assert.Equal("Comunhão de Bens", CamposPadrao.NormalizarRegimeBens(" Comunhão de Bens "));
+    }
+
+    [Fact]
     public void CsvSigef_ClassificaPareiaELe()
     {
         var pasta = Directory.CreateTempSubdirectory().FullName;
