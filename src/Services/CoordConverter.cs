@@ -31,11 +31,17 @@ namespace TopoSuite.Services
 
             double abs = Math.Abs(graus);
             // Degrees and minutes are truncated, never rounded. Example: 14.8765 gives gr 14, mi
-            // 52.59, min 52 and seg about 35.4.
+            // 52.59, min 52 and seg about 35.4. Seconds that would print as 60 carry into the
+            // minutes (and the minutes into the degrees).
             int    gr  = (int)abs;
             double mi  = (abs - gr) * 60;
             int    min = (int)mi;
             double seg = (mi - min) * 60;
+            if (Math.Round(seg, Math.Min(Math.Max(decimaisSegundos, 0), 15), MidpointRounding.AwayFromZero) >= 60)
+            {
+                seg = 0;
+                if (++min == 60) { min = 0; gr++; }
+            }
 
             // With no decimals, seconds are rounded to a two-digit integer. Otherwise they are
             // formatted in invariant culture and the point becomes a comma, so 35.4 with 2

@@ -1780,6 +1780,8 @@ public static class MemorialDescritivoService
         double m2 = (dec - g) * 60;
         int mi = (int)m2;
         double s  = (m2 - mi) * 60;
+        // Seconds that would print as 60,000 carry into the minutes, as in CoordConverter.ParaGMS.
+        if (Math.Round(s, 3, MidpointRounding.AwayFromZero) >= 60) { s = 0; if (++mi == 60) { mi = 0; g++; } }
         string hemi = neg ? (isLat ? "S" : "W") : (isLat ? "N" : "E");
         string sStr = s.ToString("F3", System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',');
         return $"{g}°{mi:D2}'{sStr}\"{hemi}";

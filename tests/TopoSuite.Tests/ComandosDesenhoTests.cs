@@ -430,6 +430,9 @@ public class RegrasDesenhoTests
         Assert.Equal(500000, CoordConverter.LatLonParaUtm(-15, -45, 23, true).Easting, 6);
         Assert.Equal("14 52 35,40 S", CoordConverter.ParaGMS(-14.8765, true, 2));
         Assert.Equal("47 55 45 W", CoordConverter.ParaGMS(-47.9292, false, 0));
+        // Seconds that round to 60 carry into the minutes and degrees.
+        Assert.Equal("11 00 00,00 N", CoordConverter.ParaGMS(10.9999999, true, 2));
+        Assert.Equal("11°00'0,000\"N", MemorialDescritivoService.DecimalParaGms(10.99999999, true));
     }
 
     [Fact]
