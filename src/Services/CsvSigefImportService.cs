@@ -215,6 +215,8 @@ public static class CsvSigefImportService
             pdfData = ExtrairDadosPdf(caminhoPdf);
             if (pdfData.ErroPython)
                 dados.AvisoPdf = "Python não encontrado (sistema nem LibreOffice). Dados do memorial não foram extraídos.";
+            else if (pdfData.Parcelas.Count == 0 && string.IsNullOrEmpty(pdfData.Denominacao))
+                dados.AvisoPdf = "Não foi possível extrair dados do memorial PDF.";
         }
         catch
         {
