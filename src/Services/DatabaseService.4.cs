@@ -61,6 +61,11 @@ namespace TopoSuite.Services
             // The using declaration keeps this one connection for the delete and for every insert.
             // It is disposed only when the method returns, after the PsetSyncService call.
             using var conn = AbrirConexao();
+            // The delete and the inserts run in one transaction, so an insert that fails leaves the
+            // stored owners as they were.
+            using (var inicio = conn.CreateCommand()) { inicio.CommandText = "BEGIN"; inicio.ExecuteNonQuery(); }
+            try
+            {
             // Deleting first is what makes this a replacement rather than a merge. The INSERT
             // below never writes the id column, so each saved row's id comes from the table and
             // the p.Id of the caller's objects is left unchanged.
@@ -196,6 +201,15 @@ INSERT INTO proprietarios_urbanos (
                 cmd.Parameters.AddWithValue("@paiconjrepesp",p.NomePaiConjugeRepEspolio);
                 cmd.Parameters.AddWithValue("@maeconjrepesp",p.NomeMaeConjugeRepEspolio);
                 cmd.ExecuteNonQuery();
+            }
+            using (var fim = conn.CreateCommand()) { fim.CommandText = "COMMIT"; fim.ExecuteNonQuery(); }
+            }
+            catch
+            {
+                using var desfaz = conn.CreateCommand();
+                desfaz.CommandText = "ROLLBACK";
+                try { desfaz.ExecuteNonQuery(); } catch (SqliteException) { }
+                throw;
             }
             // Runs once, after every insert, with the property id. An empty list still triggers
             // it. SalvarSegmentosLoteUrbano makes no such call.

@@ -65,6 +65,10 @@ public class UrbanoTests
 
         Assert.Equal("Casa Azul", DatabaseService.ObterImovelUrbanoPorHandle(c.H(c.Lote1)).NomeImovel);
         Assert.Equal(new[] { "Ana", "Bruno" }, DatabaseService.ListarProprietariosUrbanos(im.Id).Select(p => p.Nome));
+        // A replacement whose second insert fails leaves the stored owners as they were.
+        Assert.ThrowsAny<Exception>(() => DatabaseService.SalvarProprietariosUrbanos(im.Id,
+            new List<ProprietarioUrbano> { new() { Tipo = "PF", Nome = "Caio" }, new() { Tipo = "PF", Nome = null! } }));
+        Assert.Equal(new[] { "Ana", "Bruno" }, DatabaseService.ListarProprietariosUrbanos(im.Id).Select(p => p.Nome));
         Assert.Equal(new[] { "FRENTE", "DIREITO" }, DatabaseService.ListarSegmentosLoteUrbano(im.Id).Select(s => s.Tipo));
         Assert.Equal("Carla", DatabaseService.ListarConfrontanteProprietariosUrbanos(
             Assert.Single(DatabaseService.ListarConfrontantesUrbanos(im.Id)).Id).Single().Nome);
