@@ -334,7 +334,7 @@ public static class MalhaCoordenadaService
             // Edges with the same X at both ends are skipped, which avoids dividing by zero; the
             // edges next to them still supply the crossing.
             if (Math.Abs(b.X - a.X) < Epsilon) continue;       // vertical, sem interseccao valida
-            if (e < min - Epsilon || e > max + Epsilon) continue;
+            if (e < min || e >= max) continue;
 
             // Parameter along the edge: for edge (0,0)-(10,20) and e = 5, t = 0.5 and the crossing
             // is at y = 10.
@@ -344,20 +344,12 @@ public static class MalhaCoordenadaService
             double y = a.Y + t * (b.Y - a.Y);
             resultado.Add(y);
         }
-        double espacamentoDedup(List<double> n) => 1e-3;
 
-        // Sorting before de-duplication lets a single pass compare each value with the last one
-        // kept.
+        // Values are kept as found: the half-open edge test gives a vertex shared by two edges
+        // one crossing where the outline passes it and zero or two where it only touches, so the
+        // sorted values pair into inside spans.
         resultado.Sort();
-        List<double> rapido1 = [];
-        for (int i = 0; i < resultado.Count; i++)
-        {
-            // Values within 1e-3 are merged, so a vertex shared by two edges yields one crossing
-            // instead of two and does not shift the pairing.
-            if (rapido1.Count > 0 && Math.Abs(resultado[i] - rapido1[^1]) < espacamentoDedup(resultado)) continue;
-            rapido1.Add(resultado[i]);
-        }
-        return rapido1;
+        return resultado;
     }
 
     /// <summary>
@@ -372,9 +364,9 @@ public static class MalhaCoordenadaService
             double max = Math.Max(a.Y, b.Y);
 
             // Mirrors InterseccoesVerticais: horizontal edges are skipped, the rest are solved for
-            // x at the given y and merged within 1e-3.
+            // x at the given y with the same half-open test.
             if (Math.Abs(b.Y - a.Y) < Epsilon) continue;       // horizontal, sem interseccao valida
-            if (n < min - Epsilon || n > max + Epsilon) continue;
+            if (n < min || n >= max) continue;
 
             double t = (n - a.Y) / (b.Y - a.Y);
             if (t < -Epsilon || t > 1 + Epsilon) continue;
@@ -384,13 +376,7 @@ public static class MalhaCoordenadaService
         }
 
         resultado.Sort();
-        List<double> rapido2 = [];
-        for (int i = 0; i < resultado.Count; i++)
-        {
-            if (rapido2.Count > 0 && Math.Abs(resultado[i] - rapido2[^1]) < 1e-3) continue;
-            rapido2.Add(resultado[i]);
-        }
-        return rapido2;
+        return resultado;
     }
 
     /// <summary>

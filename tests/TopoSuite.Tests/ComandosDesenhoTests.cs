@@ -286,6 +286,13 @@ public class ComandosDesenhoTests
         Assert.Equal(new[] { 0.0, 40 }, MalhaCoordenadaService.InterseccoesVerticais(segs, 10));
         Assert.Equal(new[] { 0.0, 20 }, MalhaCoordenadaService.InterseccoesVerticais(segs, 30));
         Assert.Equal(new[] { 0.0, 20 }, MalhaCoordenadaService.InterseccoesHorizontais(segs, 30));
+        // A notch whose tip lies on a grid value: the line passes it and keeps both spans.
+        var entalhe = MalhaCoordenadaService.ConstruirSegmentos(new List<Point2d>
+            { new(0, 0), new(10, 0), new(10, 10), new(5, 5), new(0, 10), new(0, 0) });
+        Assert.Equal(new[] { 0.0, 5, 5, 10 }, MalhaCoordenadaService.InterseccoesHorizontais(entalhe, 5));
+        var ponta = MalhaCoordenadaService.ConstruirSegmentos(new List<Point2d>
+            { new(0, 0), new(10, 0), new(10, 10), new(0, 10), new(5, 5), new(0, 0) });
+        Assert.Equal(new[] { 0.0, 10 }, MalhaCoordenadaService.InterseccoesVerticais(ponta, 5));
 
         // Labels sit just inside the outline at each end of a line, whatever the view twist.
         foreach (var twist in new[] { 0.0, 0.3 })
