@@ -171,7 +171,11 @@ namespace TopoSuite.Services.Mapa
                 }
                 return AssentamentosGmlParaGeoJson(body);
             }
-            catch (OperationCanceledException) { return null; }
+            catch (OperationCanceledException ex)
+            {
+                PluginLogger.Erro("WfsFeatureService.BuscarAssentamentos excedeu o tempo limite", ex);
+                return null;
+            }
             catch (Exception ex)
             {
                 PluginLogger.Erro("WfsFeatureService.BuscarAssentamentos falhou", ex);
@@ -345,7 +349,8 @@ namespace TopoSuite.Services.Mapa
                     + "&bbox=" + Uri.EscapeDataString(bbox);
 
                 // Unlike the settlement request, this one honours ct; cancellation surfaces as
-                // OperationCanceledException and becomes null below.
+                // OperationCanceledException and becomes null below, while a client timeout is
+                // logged like any other failure.
                 using var resp = await _http.GetAsync(url, ct);
                 var body = await resp.Content.ReadAsStringAsync(ct);
 
@@ -365,7 +370,7 @@ namespace TopoSuite.Services.Mapa
                 // passes through MesclarGeoJson.
                 return body;
             }
-            catch (OperationCanceledException) { return null; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { return null; }
             catch (Exception ex)
             {
                 PluginLogger.Erro("WfsFeatureService.BuscarCar falhou", ex);
