@@ -2,7 +2,7 @@
  * Builds a boundary description document from a property, its owners, its parcels and their
  * vertices, an optional contractor profile and the neighbouring owners, then saves it as DOCX.
  * GerarDocx drives everything. It turns each parcel's vertices into segments with
- * MontarSegmentosGeo, which rounds coordinates to printed precision and derives azimuths,
+ * MontarSegmentosGeo (MontarSegmentosUtm when UTM is asked for), which rounds coordinates to printed precision and derives azimuths,
  * distances, perimeter and local-plane area from those rounded values. It then appends headed
  * sections of DocxParagraph runs in a fixed order and hands the list to DocxWriter. Shared helpers
  * print numbers with a comma decimal separator. Template-based body builders and a standalone area
@@ -99,8 +99,11 @@ public static class MemorialDescritivoService
                 throw new InvalidOperationException($"Gleba \"{glb.NomeGleba}\" precisa de pelo menos 3 vértices.");
 
             // decCoord is the caller's value, or 2 for UTM sources and 3 otherwise when the caller
-            // passed a negative number; the area comes back in square metres of the local plane.
-            var (segs, areaSgl, perimetro) = MontarSegmentosGeo(glb, verts, azimutComSegundos, casasDecimaisDistancia, decCoord, decCota, fonteUtm);
+            // passed a negative number; the area comes back in square metres of the local plane
+            // (of the UTM plane when usarUtm, whose segments carry E/N coordinates).
+            var (segs, areaSgl, perimetro) = usarUtm
+                ? MontarSegmentosUtm(glb, verts, azimutComSegundos, casasDecimaisDistancia, decCoord, decCota)
+                : MontarSegmentosGeo(glb, verts, azimutComSegundos, casasDecimaisDistancia, decCoord, decCota, fonteUtm);
             // Converted to hectares by dividing by 10 000: 123 456.7 m² becomes 12.34567 ha, later
             // printed as 12,3457 with four decimals.
             glebasSeg.Add((glb, verts, segs, areaSgl / 10_000.0, perimetro));
@@ -319,8 +322,9 @@ public static class MemorialDescritivoService
             si++;
 
             string sistGeodesico = "SIRGAS 2000";
-            // usarUtm only changes the wording of these labels and the coordinate layout inside
-            // BuildCorpo; the system reference text is fixed.
+            // usarUtm changes the wording of these labels and the coordinate layout inside
+            // BuildCorpo (its segments come from MontarSegmentosUtm); the system reference text is
+            // fixed.
             string coordenadas = usarUtm ? "Coordenadas UTM e altitude geodésica" : "Latitude, longitude e altitude geodésicas";
             string areaLabel = usarUtm ? "Área (UTM): " : "Área (SGL): ";
 
