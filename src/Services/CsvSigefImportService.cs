@@ -853,11 +853,11 @@ sys.stdout.buffer.write(r.encode('utf-8'))
 
             using var proc = Process.Start(psi);
             if (proc == null) return "";
-            // ReadToEnd returns only once the script closes its output, so the 15-second
-            // WaitForExit runs after the text has already been read.
-            var output = proc.StandardOutput.ReadToEnd();
-            proc.WaitForExit(15000);
-            return output;
+            // The output is read while the script runs, so a script that stalls is stopped after
+            // 15 seconds and gives no text.
+            var output = proc.StandardOutput.ReadToEndAsync();
+            if (!proc.WaitForExit(15000)) { try { proc.Kill(); } catch { } return ""; }
+            return output.Result;
         }
         catch
         {

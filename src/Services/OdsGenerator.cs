@@ -95,7 +95,8 @@ namespace TopoSuite.Services
                 // every sheet after the first. It writes non-empty values at 8 pt, mirrors each
                 // one into any form control anchored on that cell, and finally stores and closes
                 // the document. Empty values are skipped, so those cells keep the template's
-                // content. Files are written as UTF-8 without a byte order mark.
+                // content, except header cells on a cloned sheet, which are cleared. Files are
+                // written as UTF-8 without a byte order mark.
                 File.WriteAllText(scriptPath, PythonScript, new UTF8Encoding(false));
                 // The script receives this file's path as argv[1] and reads it as UTF-8 with
                 // json.load; compact output is enough because nothing else reads it.
@@ -378,9 +379,15 @@ namespace TopoSuite.Services
                 ?? throw new InvalidOperationException("Não foi possível iniciar o Python do LibreOffice.");
 
             // The captured output is kept only to build the error message below.
-            string stdout = proc.StandardOutput.ReadToEnd();
-            string stderr = proc.StandardError.ReadToEnd();
-            proc.WaitForExit(120_000); // timeout de 2 min
+            var stdoutTask = proc.StandardOutput.ReadToEndAsync();
+            var stderrTask = proc.StandardError.ReadToEndAsync();
+            if (!proc.WaitForExit(120_000)) // timeout de 2 min
+            {
+                try { proc.Kill(); } catch { }
+                throw new InvalidOperationException("Tempo limite excedido ao executar o script Python ao preencher ODS.");
+            }
+            string stdout = stdoutTask.Result;
+            string stderr = stderrTask.Result;
 
             // A nonzero exit code, such as 1 from an uncaught exception in the script, becomes an
             // exception carrying stderr and then stdout. When both are empty, the exit code and
@@ -461,7 +468,8 @@ def main():
         # Preenche abas de perimetro
         for perm_i, perm in enumerate(params['perimetros']):
             name = perm['name']
-            if not sheets.hasByName(name):
+            cloned = not sheets.hasByName(name)
+            if cloned:
                 # Insere logo após o último perimetro já criado
                 insert_pos = perm1_idx + perm_i
                 sheets.copyByName("perimetro_1", name, insert_pos)
@@ -503,16 +511,18 @@ def main():
                                 continue
                             addr = shape.Anchor.CellAddress
                             if addr.Row == item['row'] and addr.Column == item['col']:
-                                ctrl = shape.Control
+                                form_ctrl = shape.Control
                                 try:
-                                    ctrl.Text = value
+                                    form_ctrl.Text = value
                                 except Exception:
                                     try:
-                                        ctrl.CurrentValue = float(value)
+                                        form_ctrl.CurrentValue = float(value)
                                     except Exception:
                                         pass
                     except Exception:
                         pass
+                elif cloned and item['row'] < 11:
+                    sheet.getCellByPosition(item['col'], item['row']).clearContents(7)
                 if item['row'] >= 11:
                     data_rows.append(item['row'])
             # Aplica fonte 8pt em todas as linhas de vértices de uma vez
