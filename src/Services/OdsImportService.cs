@@ -223,7 +223,8 @@ namespace TopoSuite.Services
                     lat = ParseGms(Get(rows, r, 3));
                     // The zone follows 6-degree bands counted from -180, e.g. longitude -47.5
                     // gives floor(132.5 / 6) + 1 = 23. Each vertex uses its own longitude here,
-                    // and the southern flag comes from the sign of its latitude.
+                    // and the southern flag comes from the sign of its latitude; after the loop the
+                    // vertices are projected again in the parcel's zone and hemisphere.
                     int    fusoAuto = (int)Math.Floor((lon + 180.0) / 6.0) + 1;
                     bool   isSul    = lat < 0;
                     var utm = CoordConverter.LatLonParaUtm(lat, lon, fusoAuto, isSul);
@@ -258,14 +259,21 @@ namespace TopoSuite.Services
             {
                 // In degree mode the sheet's meridian and hemisphere are replaced by values
                 // derived from the mean position. Continuing the example, zone 23 gives (22 * 6) -
-                // 180 + 3 = -45, and a negative mean latitude gives "Sul". In UTM mode the row 8
-                // values are kept, or -45 and "Sul" when those cells are blank.
+                // 180 + 3 = -45, and a negative mean latitude gives "Sul"; every vertex is then
+                // projected in that zone and hemisphere. In UTM mode the row 8 values are kept, or
+                // -45 and "Sul" when those cells are blank.
                 double lonMed = vertices.Average(v => v.Longitude);
                 double latMed = vertices.Average(v => v.Latitude);
                 int fuso = (int)Math.Floor((lonMed + 180.0) / 6.0) + 1;
                 int merid = ((fuso - 1) * 6) - 180 + 3;
                 gleba.MeridianoCentral = merid.ToString();
                 gleba.Hemisferio = latMed < 0 ? "Sul" : "Norte";
+                foreach (var v in vertices)
+                {
+                    var utm = CoordConverter.LatLonParaUtm(v.Latitude, v.Longitude, fuso, latMed < 0);
+                    v.Este  = utm.Item1;
+                    v.Norte = utm.Item2;
+                }
             }
 
             return (gleba, vertices);
@@ -332,7 +340,7 @@ namespace TopoSuite.Services
             // never filled stay null, which Get reads as an empty string.
             const int MaxCols = 20;
             var rows = new List<string[]>();
-            foreach (var node in table.Elements(NsTable + "table-row"))
+            foreach (var node in table.Descendants(NsTable + "table-row"))
             {
                 int repeats = 1;
                 if (int.TryParse(node.Attribute(NsTable + "number-rows-repeated")?.Value, out int rr))
@@ -341,7 +349,7 @@ namespace TopoSuite.Services
                 var cells   = new string[MaxCols];
                 int cellIdx = 0;
 
-                foreach (var cell in node.Elements(NsTable + "table-cell"))
+                foreach (var cell in node.Elements().Where(e => e.Name == NsTable + "table-cell" || e.Name == NsTable + "covered-table-cell"))
                 {
                     if (cellIdx >= MaxCols) break;
                     int cellRep = 1;
@@ -440,7 +448,8 @@ namespace TopoSuite.Services
 
             // e.g. "8 6 52.9013 S" gives 8 + 6/60 + 52.9013/3600 ≈ 8.114695, which the S then
             // negates to about -8.114695.
-            double dd = graus + minutos / 60.0 + segundos / 3600.0;
+            double dd = Math.Abs(graus) + minutos / 60.0 + segundos / 3600.0;
+            if (partes[0].StartsWith('-')) dd = -dd;
 
             // Hemisfério: última parte pode ser S/N/W/E
             if (partes.Length >= 4)

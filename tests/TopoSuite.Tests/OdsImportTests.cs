@@ -115,6 +115,8 @@ public class OdsImportTests
         Assert.Equal(("PJ", "Agro Ltda"), (DatabaseService.ListarProprietarios(imovel.Id)[0].Tipo, DatabaseService.ListarProprietarios(imovel.Id)[0].Nome));
         Assert.Equal("Sitio Beta", Assert.Single(DatabaseService.ListarConfrontantes(imovel.Id)).NomeImovel);
         Assert.Equal((4, 1, 1), (r.CogoPointsCriados, r.GlebasSalvas, r.ParcelasCriadas));
+        // A negative degree with no hemisphere letter makes the whole angle negative.
+        Assert.Equal(-8.114695, OdsImportService.ParseGms("-8 6 52.9013"), 6);
     }
 
     private static string ContentXml()
