@@ -152,7 +152,8 @@ namespace TopoSuite.Services
                 }
                 // Short-circuit order matters: if Este fails, Norte is never parsed and n is never
                 // read.
-                if (!tryDouble(ColEste, out double e) || !tryDouble(ColNorte, out double n))
+                if (string.IsNullOrWhiteSpace(campo(ColEste)) || string.IsNullOrWhiteSpace(campo(ColNorte))
+                    || !tryDouble(ColEste, out double e) || !tryDouble(ColNorte, out double n))
                 {
                     PluginLogger.Erro($"PontosImport: este/norte invalido na linha '{linha}'");
                     return null;

@@ -468,6 +468,7 @@ public class RegrasDesenhoTests
         Assert.Null(PontosImportService.ParseLinha(";1;2;3", br));
         Assert.Null(PontosImportService.ParseLinha("P2;x;2;3", br));
         Assert.Equal(0, PontosImportService.ParseLinha("P3;1;2;abc", br)!.Z);
+        Assert.Null(PontosImportService.ParseLinha("P5;;7500000,5;10", br));
 
         var ponto = new PontosImportService.ImportConfig(',', '.', new[] { "Nome", "Ignorar", "Este", "Norte", "Metodo" }, false);
         var p = PontosImportService.ParseLinha("P4,lixo,1.5,2.5, PG2 ", ponto)!;
