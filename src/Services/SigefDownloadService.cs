@@ -155,7 +155,7 @@ namespace TopoSuite.Services
 
             void OnDownloadStarting(object sender, CoreWebView2DownloadStartingEventArgs args)
             {
-                // Set first so that the delayed fallback, which reads this flag from a background
+                // Set first so that the delayed fallback, which reads this flag from a delayed
                 // continuation, does not dump the page over the file.
                 downloadIniciado = true;
                 // Sends the file to the exact path that the caller later validates; Handled
@@ -211,7 +211,7 @@ namespace TopoSuite.Services
                                 tcs.TrySetResult(false); // Indica que foi fallback
                             });
                         }
-                    });
+                    }, TaskScheduler.FromCurrentSynchronizationContext());
                 }
             }
 
@@ -282,11 +282,11 @@ namespace TopoSuite.Services
                 // Usa fetch JS para baixar como blob (fica na sessão correta)
                 var urlEscapada = System.Text.Json.JsonSerializer.Serialize(url);
                 // The URL is inserted as a JSON-serialized string, so any quotes and backslashes
-                // in it form a valid JavaScript literal. The script's return value ('ok', 'http_'
-                // plus the status, or 'err_...') is not read, so a failed fetch starts no download
-                // and the wait ends only by timeout. The a.download name is overridden by
-                // ResultFilePath, and the blob URL is revoked after 8 s.
-                var js = $@"(async () => {{
+                // in it form a valid JavaScript literal. The script's result ('ok', 'http_' plus
+                // the status, or 'err_...') is left in window.__tsPdf for the wait below. The
+                // a.download name is overridden by ResultFilePath, and the blob URL is revoked
+                // after 8 s.
+                var js = $@"window.__tsPdf = ''; (async () => {{
   try {{
     const r = await fetch({urlEscapada}, {{ credentials: 'include' }});
     if (!r.ok) return 'http_' + r.status;
@@ -299,11 +299,20 @@ namespace TopoSuite.Services
     setTimeout(() => {{ URL.revokeObjectURL(a.href); a.remove(); }}, 8000);
     return 'ok';
   }} catch (e) {{ return 'err_' + e; }}
-}})();";
+}})().then(r => {{ window.__tsPdf = r; }});";
 
                 // Awaits only the script call; the arrival of the file is signalled separately
-                // through tcs.
+                // through tcs. ExecuteScriptAsync does not wait for the promise (web messages are
+                // off in the login window), so a failed fetch is read back from the page and ends
+                // the wait with its error.
                 await _webView.ExecuteScriptAsync(js);
+                while (await Task.WhenAny(tcs.Task, Task.Delay(500)) != tcs.Task)
+                {
+                    var estado = System.Text.Json.JsonSerializer.Deserialize<string>(
+                        await _webView.ExecuteScriptAsync("window.__tsPdf || ''")) ?? "";
+                    if (estado.StartsWith("http_") || estado.StartsWith("err_"))
+                        tcs.TrySetException(new Exception($"Falha ao baixar PDF: {estado}"));
+                }
                 await tcs.Task;
             }
             finally
