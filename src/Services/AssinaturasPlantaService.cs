@@ -306,9 +306,12 @@ namespace TopoSuite.Services
                 BlockTableRecord msRecOrig = (BlockTableRecord)tr.GetObject(
                     bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
 
-                // The block name carries the date and time down to the second, so each run defines
-                // a new block instead of reusing an earlier one.
-                string blockName = $"ASSINATURAS_{System.DateTime.Now:yyyyMMdd_HHmmss}";
+                // The block name carries the date and time down to the second (with a _2, _3...
+                // suffix when that name is taken), so each run defines a new block instead of
+                // reusing an earlier one.
+                string baseBlockName = $"ASSINATURAS_{System.DateTime.Now:yyyyMMdd_HHmmss}";
+                string blockName = baseBlockName;
+                for (int n = 2; bt.Has(blockName); n++) blockName = $"{baseBlockName}_{n}";
                 var tblRec = new BlockTableRecord { Name = blockName };
                 bt.UpgradeOpen();
                 bt.Add(tblRec);

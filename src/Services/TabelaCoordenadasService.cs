@@ -380,9 +380,12 @@ namespace TopoSuite.Services
                     foreach (var w in colWidths) tableWidth += w;
 
                     // Create new block record
-                    string newBlockName = $"TABELA_COORD_{DateTime.Now:yyyyMMdd_HHmmss}";
-                    // The block name carries the current time to the second, and the record is
-                    // added to the block table before any entity is appended to it.
+                    string baseBlockName = $"TABELA_COORD_{DateTime.Now:yyyyMMdd_HHmmss}";
+                    string newBlockName = baseBlockName;
+                    for (int n = 2; bt.Has(newBlockName); n++) newBlockName = $"{baseBlockName}_{n}";
+                    // The block name carries the current time to the second (with a _2, _3... suffix
+                    // when that name is taken), and the record is added to the block table before
+                    // any entity is appended to it.
                     BlockTableRecord btr = new BlockTableRecord();
                     btr.Name = newBlockName;
                     bt.Add(btr);

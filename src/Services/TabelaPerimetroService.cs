@@ -475,8 +475,11 @@ namespace TopoSuite.Services
                     double larguraTotal = colW.Sum();
                     double gapBloco     = h * 1.5;
                     // The timestamp ties all blocks of one run together, and the two-digit suffix
-                    // numbers them within it, e.g. _01, _02.
+                    // numbers them within it, e.g. _01, _02. A timestamp already used in the
+                    // drawing gets a _2, _3... suffix.
                     string ts           = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+                    string tsBase       = ts;
+                    for (int n = 2; bt.Has($"TABELA_PERIMETRO_{ts}_01"); n++) ts = $"{tsBase}_{n}";
 
                     for (int bi = 0; bi < chunks.Count; bi++)
                     {
