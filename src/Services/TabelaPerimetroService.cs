@@ -133,9 +133,10 @@ namespace TopoSuite.Services
                 var p2 = pr2.Value;
 
                 // Absolute differences let P2 lie on any side of P1; the table is inserted with
-                // its top-left corner at P1 either way.
+                // its top-left corner at the rectangle's top-left corner either way.
                 double larguraDisp = Math.Abs(p2.X - p1.X);
                 double alturaDisp  = Math.Abs(p2.Y - p1.Y);
+                p1 = new Point3d(Math.Min(p1.X, p2.X), Math.Max(p1.Y, p2.Y), p1.Z);
 
                 double gap = alturaTexto * 1.5;
 
@@ -669,7 +670,15 @@ namespace TopoSuite.Services
 
             // O formato "F<n>" preserva os zeros à direita.
             // Ex: casas=2, segF=59,93057... → "F2" formata "59,93".
-            string segStr = segF.ToString($"F{Math.Max(0, casasSegundos)}",
+            string fmtSeg = $"F{Math.Max(0, casasSegundos)}";
+            if (double.Parse(segF.ToString(fmtSeg, CultureInfo.InvariantCulture),
+                             CultureInfo.InvariantCulture) >= 60.0)
+            {
+                segF = 0;
+                m++;
+                if (m >= 60) { m = 0; g++; }
+            }
+            string segStr = segF.ToString(fmtSeg,
                                           CultureInfo.InvariantCulture)
                                  .Replace('.', ',');
 
