@@ -4,8 +4,8 @@
  * top-level variables and conditionals and turns the lines into formatted paragraphs. Block
  * expansion resolves tokens against the current owner, neighbour or parcel. Parcel expansion
  * computes each boundary description, queues it in a shared list and leaves a marker line in the
- * text. TextToParagraphs later swaps the markers for the queued paragraphs in order, so the
- * markers and the list must stay in step.
+ * text. Each marker carries the index of its queued paragraph, and TextToParagraphs later swaps
+ * the markers for the paragraphs at those indices.
  */
 using System;
 using System.Collections.Generic;
@@ -51,7 +51,8 @@ internal static class TemplateRenderer
     private static readonly Regex RxVar = new(@"\{\{(\w+)\.(\w+)\}\}", RegexOptions.Compiled);
     /// <summary>
     /// Control characters keep the markers from colliding with template text. Each marker is
-    /// recognised only when it stands alone on a line.
+    /// recognised only when it stands alone on a line; a memorial marker is followed by its
+    /// paragraph's index and a closing control character.
     /// </summary>
     private const string MEMORIAL_MARKER = "\x01MEMORIAL_RICH\x01";
     private const string PAGEBREAK_MARKER = "\x01PAGEBREAK\x01";
@@ -497,12 +498,13 @@ internal static class TemplateRenderer
         text = text.Replace("{{gleba.PerimetroSgl}}", perimStr);
         text = text.Replace("{{gleba.Area}}", areaStr);
         text = text.Replace("{{gleba.Perimetro}}", perimStr);
-        // Paragraphs are queued in parcel order, which is the order in which TextToParagraphs
-        // meets the markers.
+        // Paragraphs are queued in parcel order, and each marker carries the index of its own
+        // paragraph, so a marker lost later cannot shift the others.
         if (text.Contains("{{gleba.Memorial}}"))
         {
+            int memIndex = memoriaisRicos.Count;
             memoriaisRicos.Add(memoRicoForGleba);
-            text = text.Replace("{{gleba.Memorial}}", MEMORIAL_MARKER);
+            text = text.Replace("{{gleba.Memorial}}", MEMORIAL_MARKER + memIndex + "\x01");
         }
         return text;
     }
@@ -559,18 +561,19 @@ internal static class TemplateRenderer
         var paragraphs = new List<DocxParagraph>();
         // CRLF is normalised so a stray \r cannot stop a marker line from matching.
         var lines = text.Replace("\r\n", "\n").Split('\n');
-        int memIdx = 0;
-
         foreach (var raw in lines)
         {
             var line = raw.TrimEnd();
 
-            // Each marker takes the next queued paragraph in order; a marker with nothing left in
-            // the queue is dropped.
-            if (line.Trim() == MEMORIAL_MARKER)
+            // Each marker takes the queued paragraph at the index it carries; a marker whose index
+            // is not in the queue is dropped.
+            var marcador = line.Trim();
+            if (marcador.Length > MEMORIAL_MARKER.Length && marcador.StartsWith(MEMORIAL_MARKER) && marcador.EndsWith('\x01')
+                && int.TryParse(marcador[MEMORIAL_MARKER.Length..^1], System.Globalization.NumberStyles.None,
+                                System.Globalization.CultureInfo.InvariantCulture, out var memIdx))
             {
                 if (memIdx < memoriaisRicos.Count)
-                    paragraphs.Add(memoriaisRicos[memIdx++]);
+                    paragraphs.Add(memoriaisRicos[memIdx]);
                 continue;
             }
 
