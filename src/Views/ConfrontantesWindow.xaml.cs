@@ -1005,11 +1005,20 @@ namespace TopoSuite.Views
                 CargoRepresentante = p.CargoRepresentante, NacionalidadeRepresentante = p.NacionalidadeRepresentante,
                 ProfissaoRepresentante = p.ProfissaoRepresentante, EstadoCivilRepresentante = p.EstadoCivilRepresentante,
                 EnderecoRepresentante = p.EnderecoRepresentante, Falecido = p.Falecido,
+                RegimeBensRepresentante = p.RegimeBensRepresentante, ConjugeRepresentante = p.ConjugeRepresentante,
+                CpfConjugeRepresentante = p.CpfConjugeRepresentante, RgConjugeRepresentante = p.RgConjugeRepresentante,
+                NacConjugeRepresentante = p.NacConjugeRepresentante, ProfConjugeRepresentante = p.ProfConjugeRepresentante,
+                NomePaiConjugeRep = p.NomePaiConjugeRep, NomeMaeConjugeRep = p.NomeMaeConjugeRep,
                 TipoRepresentacao = p.TipoRepresentacao,
                 NomeRepEspolio = p.NomeRepEspolio, CpfRepEspolio = p.CpfRepEspolio,
                 RgRepEspolio = p.RgRepEspolio, NacionalidadeRepEspolio = p.NacionalidadeRepEspolio,
                 ProfissaoRepEspolio = p.ProfissaoRepEspolio, EstadoCivilRepEspolio = p.EstadoCivilRepEspolio,
                 EnderecoRepEspolio = p.EnderecoRepEspolio,
+                RegimeBensRepEspolio = p.RegimeBensRepEspolio, NomePaiRepEspolio = p.NomePaiRepEspolio,
+                NomeMaeRepEspolio = p.NomeMaeRepEspolio, ConjugeRepEspolio = p.ConjugeRepEspolio,
+                CpfConjugeRepEspolio = p.CpfConjugeRepEspolio, RgConjugeRepEspolio = p.RgConjugeRepEspolio,
+                NacConjugeRepEspolio = p.NacConjugeRepEspolio, ProfConjugeRepEspolio = p.ProfConjugeRepEspolio,
+                NomePaiConjugeRepEspolio = p.NomePaiConjugeRepEspolio, NomeMaeConjugeRepEspolio = p.NomeMaeConjugeRepEspolio,
             };
 
             try
@@ -1057,6 +1066,10 @@ namespace TopoSuite.Views
                 CargoRepresentante = cp.CargoRepresentante, NacionalidadeRepresentante = cp.NacionalidadeRepresentante,
                 ProfissaoRepresentante = cp.ProfissaoRepresentante, EstadoCivilRepresentante = cp.EstadoCivilRepresentante,
                 EnderecoRepresentante = cp.EnderecoRepresentante, Falecido = cp.Falecido,
+                RegimeBensRepresentante = cp.RegimeBensRepresentante, ConjugeRepresentante = cp.ConjugeRepresentante,
+                CpfConjugeRepresentante = cp.CpfConjugeRepresentante, RgConjugeRepresentante = cp.RgConjugeRepresentante,
+                NacConjugeRepresentante = cp.NacConjugeRepresentante, ProfConjugeRepresentante = cp.ProfConjugeRepresentante,
+                NomePaiConjugeRep = cp.NomePaiConjugeRep, NomeMaeConjugeRep = cp.NomeMaeConjugeRep,
                 TipoRepresentacao = cp.TipoRepresentacao,
                 NomeRepEspolio = cp.NomeRepEspolio, CpfRepEspolio = cp.CpfRepEspolio,
                 RgRepEspolio = cp.RgRepEspolio, NacionalidadeRepEspolio = cp.NacionalidadeRepEspolio,
@@ -1089,6 +1102,10 @@ namespace TopoSuite.Views
             cp.CargoRepresentante = r.CargoRepresentante; cp.NacionalidadeRepresentante = r.NacionalidadeRepresentante;
             cp.ProfissaoRepresentante = r.ProfissaoRepresentante; cp.EstadoCivilRepresentante = r.EstadoCivilRepresentante;
             cp.EnderecoRepresentante = r.EnderecoRepresentante; cp.Falecido = r.Falecido;
+            cp.RegimeBensRepresentante = r.RegimeBensRepresentante; cp.ConjugeRepresentante = r.ConjugeRepresentante;
+            cp.CpfConjugeRepresentante = r.CpfConjugeRepresentante; cp.RgConjugeRepresentante = r.RgConjugeRepresentante;
+            cp.NacConjugeRepresentante = r.NacConjugeRepresentante; cp.ProfConjugeRepresentante = r.ProfConjugeRepresentante;
+            cp.NomePaiConjugeRep = r.NomePaiConjugeRep; cp.NomeMaeConjugeRep = r.NomeMaeConjugeRep;
             cp.TipoRepresentacao = r.TipoRepresentacao;
             cp.NomeRepEspolio = r.NomeRepEspolio; cp.CpfRepEspolio = r.CpfRepEspolio;
             cp.RgRepEspolio = r.RgRepEspolio; cp.NacionalidadeRepEspolio = r.NacionalidadeRepEspolio;
