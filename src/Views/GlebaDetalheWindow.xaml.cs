@@ -60,6 +60,7 @@ public partial class GlebaDetalheWindow : Window
     /// BtnSalvar_Click reads Selecionado from it to store the tract's owner links.
     /// </summary>
     private List<ProprietarioCheck> _proprietariosCheck = new();
+    private bool _falhaLeituraVertices;
 
     /// <summary>Disparado quando a detecção automática atualiza/cria confrontantes a partir do Civil 3D.</summary>
     public event System.Action? ConfrontantesAtualizados;
@@ -225,7 +226,7 @@ public partial class GlebaDetalheWindow : Window
             var itens = DatabaseService.ListarVerticesGleba(_gleba.Id);
             foreach (var v in itens) _vertices.Add(v);
         }
-        catch { /* DB não disponível */ }
+        catch { /* DB não disponível */ _falhaLeituraVertices = true; }
         // Runs even when loading failed, so the GMS columns always match the current rows.
         RegenerarGMS();
     }
@@ -272,6 +273,7 @@ public partial class GlebaDetalheWindow : Window
         _vertices.Clear();
         foreach (var v in resultado.Vertices)
             _vertices.Add(v);
+        _falhaLeituraVertices = false;
 
         TxtStatusParcela.Text = $"Vinculada: {parcela.Nome}";
         // The header is rebuilt from _gleba after the service call, so it shows whatever values
@@ -317,9 +319,9 @@ public partial class GlebaDetalheWindow : Window
             // a conversion.
             if (v.Este <= 0 || v.Norte <= 0) { v.LatGMS = ""; v.LonGMS = ""; continue; }
             double lat, lon;
-            // If the conversion throws, the row falls back to 0, 0 rather than stopping the loop.
+            // If the conversion throws, the row gets blank GMS strings rather than stopping the loop.
             try { (lat, lon) = CoordConverter.UtmParaLatLon(v.Este, v.Norte, zona, sul); }
-            catch { lat = 0; lon = 0; }
+            catch { v.LatGMS = ""; v.LonGMS = ""; continue; }
 
             // Results outside ±90 latitude or ±180 longitude are blanked rather than shown.
             if (lat < -90 || lat > 90 || lon < -180 || lon > 180) { v.LatGMS = ""; v.LonGMS = ""; continue; }
@@ -595,6 +597,12 @@ public partial class GlebaDetalheWindow : Window
         DatabaseService.SalvarProprietariosGleba(_gleba.Id, idsSel);
 
         // Persistir no banco
+        if (_falhaLeituraVertices)
+        {
+            MessageBox.Show("Os vértices salvos não puderam ser lidos; eles não foram regravados.",
+                "SIGEF", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         try
         {
             // Replaces the stored set: every stored vertex of the tract is deleted, then each grid
