@@ -73,9 +73,10 @@ namespace TopoSuite.Views
 
         public ImovelWindow()
         {
-            // Starts from a blank Imovel without syncing or calling PreencherFormulario.
+            // Starts from a blank Imovel without syncing.
             InitializeComponent();
             _imovel = new Imovel();
+            PreencherFormulario();
         }
 
         private void PreencherFormulario()
