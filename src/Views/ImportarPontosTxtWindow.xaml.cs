@@ -92,6 +92,7 @@ namespace TopoSuite.Views
             _atualizando = false;
 
             // Run explicitly because the restore above was done with events suppressed.
+            VerificarConflito();
             AtualizarPreview();
             ValidarObrigatorios();
         }
