@@ -300,7 +300,7 @@ namespace TopoSuite.Views
                     1 => string.IsNullOrWhiteSpace(nomeImovel) ? nome : nomeImovel,
                     2 => string.IsNullOrWhiteSpace(doc) ? nome : $"{nome} - {doc}",
                     3 => string.IsNullOrWhiteSpace(nomeImovel) ? nome : $"{nomeImovel} - {nome}",
-                    4 => s.DescritivoOverride ?? "",
+                    4 => "",
                     _ => nome
                 };
 
