@@ -680,7 +680,7 @@ namespace TopoSuite.Views
                 {
                     Id = _loteIdAtual,
                     DwgHandle = _handleAtual,
-                    NomeParcela = (CmbParcela.SelectedItem as ParcelItem)?.Nome ?? "",
+                    NomeParcela = _parcelasTodas.FirstOrDefault(p => p.Handle == _handleAtual)?.Nome ?? "",
                     NomeImovel = TxtNomeImovel.Text.Trim(),
                     Matricula = TxtMatricula.Text.Trim(),
                     TipoDocumento = (CmbTipoDocumento.Text ?? "").Trim(),
