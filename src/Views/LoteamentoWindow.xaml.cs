@@ -680,7 +680,10 @@ namespace TopoSuite.Views
                 MessageBoxButton.OK, MessageBoxImage.Information);
 
             // Recarrega o imóvel selecionado para exibir o novo endereço
+            var selecionado = LstLotes.SelectedItem as ImovelUrbano;
             CarregarLotes();
+            if (selecionado != null)
+                LstLotes.SelectedItem = _lotes.FirstOrDefault(l => l.Id == selecionado.Id);
             if (LstLotes.SelectedItem is ImovelUrbano im2)
                 AtualizarCards(im2);
         }
