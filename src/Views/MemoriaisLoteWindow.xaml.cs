@@ -96,15 +96,20 @@ namespace TopoSuite.Views
 
         private static string NaturalKey(ImovelUrbano im)
         {
-            // Rebuilds the string, turning every single digit into a six-character group: "A12"
-            // becomes "A000001000002". Runs of digits are not treated as one number.
+            // Rebuilds the string, turning every run of digits into one number padded to six
+            // characters: "A12" becomes "A000012".
             static string ml(string? s)
             {
                 var sb = new StringBuilder();
-                foreach (var c in s ?? "")
-                    sb.Append(char.IsDigit(c)
-                        ? c.ToString().PadLeft(6, '0')
-                        : c.ToString());
+                string t = s ?? "";
+                for (int i = 0; i < t.Length; i++)
+                {
+                    if (!char.IsDigit(t[i])) { sb.Append(t[i]); continue; }
+                    int j = i;
+                    while (j < t.Length && char.IsDigit(t[j])) j++;
+                    sb.Append(t.Substring(i, j - i).PadLeft(6, '0'));
+                    i = j - 1;
+                }
                 return sb.ToString();
             }
             // Quadra is compared before Lote because it comes first in the key, and the separator
@@ -258,6 +263,7 @@ namespace TopoSuite.Views
 
             // Loaded once and shared by every lot in the batch.
             var perfil = PerfilService.Carregar();
+            var usados = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var imovel in imoveis)
             {
@@ -277,10 +283,13 @@ namespace TopoSuite.Views
                         continue;
                     }
 
-                    // The name comes only from quadra and lote, so two lots whose sanitized names
-                    // match map to the same path.
-                    string nomeArquivo =
-                        $"Memorial_{SanitizarNome(imovel.SiteName)}_{SanitizarNome(imovel.NomeParcela)}.docx";
+                    // The name comes only from quadra and lote; when two lots' sanitized names
+                    // match, later ones get a numeric suffix.
+                    string nomeBase =
+                        $"Memorial_{SanitizarNome(imovel.SiteName)}_{SanitizarNome(imovel.NomeParcela)}";
+                    string nomeArquivo = nomeBase + ".docx";
+                    for (int n = 2; !usados.Add(nomeArquivo); n++)
+                        nomeArquivo = $"{nomeBase}_{n}.docx";
                     string caminhoFinal = Path.Combine(pasta, nomeArquivo);
 
                     MemorialUrbanoAdapter.GerarDocx(
@@ -348,6 +357,7 @@ namespace TopoSuite.Views
 
             int gerados = 0, comProblema = 0;
             var listaPbs = new List<string>();
+            Action? assinarUltimo = null;
 
             foreach (var imovel in imoveis)
             {
@@ -368,7 +378,8 @@ namespace TopoSuite.Views
                     // lots, including the last.
                     var opcoesCopia = opcoes;
                     // The current lot is compared with the list's last element, so only that lot
-                    // keeps signatures when AssinaturaUnicaNoFim is set.
+                    // keeps signatures when AssinaturaUnicaNoFim is set; if it is not generated,
+                    // the last generated file is rewritten with signatures after the loop.
                     bool? ultimo = (imovel == imoveis.Last());
                     if (opcoes.AssinaturaUnicaNoFim && !ultimo.GetValueOrDefault())
                     {
@@ -387,6 +398,9 @@ namespace TopoSuite.Views
                     MemorialUrbanoAdapter.GerarDocx(
                         imovel, proprietarios, segmentos, perfil,
                         opcoesCopia, caminhoFinal);
+                    assinarUltimo = ReferenceEquals(opcoesCopia, opcoes) ? null
+                        : () => MemorialUrbanoAdapter.GerarDocx(
+                            imovel, proprietarios, segmentos, perfil, opcoes, caminhoFinal);
 
                     gerados++;
                 }
@@ -394,6 +408,16 @@ namespace TopoSuite.Views
                 {
                     comProblema++;
                     listaPbs.Add($"{imovel.DisplayNome} — {ex.Message}");
+                }
+            }
+
+            if (assinarUltimo != null)
+            {
+                try { assinarUltimo(); }
+                catch (Exception ex)
+                {
+                    comProblema++;
+                    listaPbs.Add($"Assinaturas — {ex.Message}");
                 }
             }
 
