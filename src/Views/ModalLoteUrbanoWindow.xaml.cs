@@ -29,7 +29,7 @@ namespace TopoSuite.Views
         {
             get => _selecionada;
             // Raises the change notification on every assignment, even when the value is the same.
-            set { _selecionada = value; Notify(nameof(Selecionada)); }
+            set { _selecionada = value; Notify(nameof(Selecionada)); Notify(nameof(OrdemFmt)); }
         }
 
         private int _ordem;
