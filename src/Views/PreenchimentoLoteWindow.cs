@@ -190,7 +190,7 @@ namespace TopoSuite.Views
                 foreach (var (campo, valor) in campos)
                 {
                     string atual = Ler(im, campo);
-                    bool podeSobrescrever = sobrescrever || string.IsNullOrWhiteSpace(atual);
+                    bool podeSobrescrever = string.IsNullOrWhiteSpace(atual) ? !string.IsNullOrWhiteSpace(valor) : sobrescrever;
                     if (podeSobrescrever)
                     {
                         Escrever(im, campo, valor);
