@@ -59,7 +59,8 @@ namespace TopoSuite.Views
             // reading RbPF alone tells which type is active.
             bool isPF = RbPF.IsChecked == true;
             GrpPF.Visibility = isPF ? Visibility.Visible : Visibility.Collapsed;
-            GrpConjuge.Visibility = isPF ? Visibility.Visible : Visibility.Collapsed;
+            if (isPF && CmbEstadoCivil != null) AtualizarVisibilidadeConjuge();
+            else GrpConjuge.Visibility = Visibility.Collapsed;
             GrpEspolio.Visibility = isPF ? Visibility.Visible : Visibility.Collapsed;
             GrpPJ.Visibility = isPF ? Visibility.Collapsed : Visibility.Visible;
         }
@@ -151,7 +152,7 @@ namespace TopoSuite.Views
             => AtualizarVisibilidadeConjuge();
 
         /// <summary>
-        /// Shared by the SelectionChanged handler and CarregarDados.
+        /// Shared by the SelectionChanged handler, RbTipo_Changed and CarregarDados.
         /// </summary>
         private void AtualizarVisibilidadeConjuge()
         {
