@@ -58,7 +58,8 @@ namespace TopoSuite.Views
         }
 
         /// <summary>
-        /// PF shows the person and spouse groups, PJ shows only the company group, and the estate
+        /// PF shows the person group and, when the marital status allows, the spouse group, PJ
+        /// shows only the company group, and the estate
         /// group appears only for a PF marked deceased. Example: if PJ is checked while ChkFalecido
         /// is still ticked from earlier, falecido is false because it requires isPF, so GrpEspolio
         /// collapses.
@@ -68,7 +69,7 @@ namespace TopoSuite.Views
             if (GrpPF == null || GrpPJ == null) return;           // XAML ainda não inicializado
             bool isPF = RbPF.IsChecked == true;
             GrpPF.Visibility       = isPF  ? Visibility.Visible : Visibility.Collapsed;
-            GrpConjuge.Visibility  = isPF  ? Visibility.Visible : Visibility.Collapsed;
+            if (isPF) AtualizarVisibilidadeConjuge(); else GrpConjuge.Visibility = Visibility.Collapsed;
             bool falecido = isPF && ChkFalecido != null && ChkFalecido.IsChecked == true;
             GrpEspolio.Visibility  = falecido ? Visibility.Visible : Visibility.Collapsed;
             GrpPJ.Visibility       = isPF  ? Visibility.Collapsed : Visibility.Visible;
