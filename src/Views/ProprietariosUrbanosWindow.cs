@@ -95,7 +95,11 @@ namespace TopoSuite.Views
                 // therefore mutate _proprietarios first and save afterwards.
                 DatabaseService.SalvarProprietariosUrbanos(_imovel.Id, _proprietarios.ToList());
             }
-            catch { }
+            catch (System.Exception ex)
+            {
+                MessageBox.Show($"Erro ao salvar proprietários:\n{ex.Message}",
+                    "Lote Urbano", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void GarantirUmResponsavel()
