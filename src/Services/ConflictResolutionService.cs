@@ -282,9 +282,9 @@ public static class ConflictResolutionService
             {
                 psetProp.ImovelId = imovelId;
                 psetProp.Responsavel = false;
-                // The new owner goes after the existing ones. For example, with two owners already
-                // listed, its Ordem is 2, and it is not marked as responsible.
-                psetProp.Ordem = bancoPropostos.Count;
+                // The new owner goes after the existing ones. For example, with owners listed at
+                // Ordem 0 and 2, its Ordem is 3, and it is not marked as responsible.
+                psetProp.Ordem = bancoPropostos.Count == 0 ? 0 : bancoPropostos.Max(x => x.Ordem) + 1;
                 DatabaseService.SalvarProprietario(psetProp);
                 idVinc = psetProp.Id;
                 AvisarSeCpfImportadoForInvalido(psetProp);

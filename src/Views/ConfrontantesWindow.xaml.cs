@@ -984,13 +984,13 @@ namespace TopoSuite.Views
             if (win.ShowDialog() != true || win.Resultado == null) return;
 
             var p = win.Resultado;
-            // Ordem is the current row count, so with three owners the new one gets 3 and sorts
-            // last.
+            // Ordem is one above the highest listed, so with owners at 0 and 2 the new one gets 3
+            // and sorts last.
             var cp = new ConfrontanteProprietario
             {
                 ConfrontanteId = _selecionado.Id,
                 Tipo = p.Tipo,
-                Ordem = _confProps.Count,
+                Ordem = _confProps.Count == 0 ? 0 : _confProps.Max(x => x.Ordem) + 1,
                 Responsavel = p.Responsavel,
                 Nome = p.Nome, Cpf = p.Cpf, Rg = p.Rg,
                 Nacionalidade = p.Nacionalidade, Endereco = p.Endereco,

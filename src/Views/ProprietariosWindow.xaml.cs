@@ -2,8 +2,8 @@
  * Lists the owners of one property, keeps the grid and the database in step, and imports owners
  * either from linked drawing parcels or from another property. Every change follows the same
  * order: save through DatabaseService first, then touch the ObservableCollection, so the grid only
- * shows rows whose save did not throw. New rows always get Ordem equal to the current count,
- * giving zero-based positions in insertion order. The responsible flag is kept to one owner by
+ * shows rows whose save did not throw. New rows get Ordem one above the highest listed (0 when
+ * the list is empty), giving positions in insertion order. The responsible flag is kept to one owner by
  * ChkResponsavel_Checked, which rewrites every row. GarantirUmResponsavel re-marks the first row
  * after a removal.
  */
@@ -115,9 +115,9 @@ namespace TopoSuite.Views
 
             var proprietario = win.Resultado;
             proprietario.ImovelId = _imovel.Id;
-            // Example: with 2 owners already listed, the new one gets Ordem 2, right after the
-            // last.
-            proprietario.Ordem = _proprietarios.Count;
+            // Example: with owners listed at Ordem 0 and 2, the new one gets Ordem 3, right after
+            // the last.
+            proprietario.Ordem = _proprietarios.Count == 0 ? 0 : _proprietarios.Max(x => x.Ordem) + 1;
             proprietario.Responsavel = _proprietarios.Count == 0; // primeiro da lista vira responsável por padrão
 
             try
@@ -208,9 +208,9 @@ namespace TopoSuite.Views
                 foreach (var p in encontrados)
                 {
                     p.ImovelId = _imovel.Id;
-                    // _proprietarios.Count grows with each Add below, so the owners found get
-                    // consecutive Ordem values after the existing rows.
-                    p.Ordem = _proprietarios.Count;
+                    // _proprietarios grows with each Add below, so the owners found get
+                    // consecutive Ordem values after the highest existing one.
+                    p.Ordem = _proprietarios.Count == 0 ? 0 : _proprietarios.Max(x => x.Ordem) + 1;
                     // Only the first one saved becomes responsible, and only if the list was
                     // empty. Owners saved before an exception stay saved and listed.
                     p.Responsavel = _proprietarios.Count == 0;
@@ -368,7 +368,7 @@ namespace TopoSuite.Views
                 {
                     ImovelId        = _imovel.Id,
                     Tipo            = original.Tipo,
-                    Ordem           = _proprietarios.Count,
+                    Ordem           = _proprietarios.Count == 0 ? 0 : _proprietarios.Max(x => x.Ordem) + 1,
                     Responsavel     = _proprietarios.Count == 0 && importados == 0,
                     Nome            = original.Nome,
                     Cpf             = original.Cpf,
