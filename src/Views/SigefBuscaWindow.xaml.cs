@@ -1,7 +1,8 @@
 /*
  * Lets the user define a latitude/longitude search box, either from the property's vertices plus a
  * margin in metres or from a rectangle picked in the drawing, and then query certified parcels for
- * one state inside that box. The box lives in four shared fields plus a flag; every path that sets
+ * one state inside that box. The box lives in four shared fields plus two flags (box set, box
+ * picked as a rectangle, which a search then keeps); every path that sets
  * them also infers the state and refreshes the on-screen summary. A search fills an observable
  * collection bound to the grid, and the three action buttons work on its checked rows. They
  * download each parcel's files and import them, draw the parcel outlines as closed polylines in
@@ -50,6 +51,7 @@ namespace TopoSuite.Views
         /// screen.
         /// </summary>
         private bool _bboxDefinido;
+        private bool _bboxDoRetangulo;
 
         /// <summary>
         /// The state list shows each entry as upper-case code, an em dash, then the name.
@@ -136,9 +138,9 @@ namespace TopoSuite.Views
 
             // Margem em metros → graus
             double metrosParaMargem;
-            // The margin is parsed with invariant culture, so a comma decimal fails. Any
-            // unparsable text falls back to 500 m.
-            if (!double.TryParse(TxtMargem.Text, NumberStyles.Any,
+            // The margin is parsed with invariant culture, with a comma read as the decimal
+            // separator. Any unparsable text falls back to 500 m.
+            if (!double.TryParse(TxtMargem.Text.Replace(',', '.'), NumberStyles.Float,
                 CultureInfo.InvariantCulture, out metrosParaMargem))
                 metrosParaMargem = 500;
 
@@ -262,6 +264,7 @@ namespace TopoSuite.Views
                     _bboxEast = Math.Max(lonW, lonE);
                     _bboxNorth = Math.Max(latSW, latNE);
                     _bboxDefinido = true;
+                    _bboxDoRetangulo = true;
 
                     // Infereir UF
                     string uf = SigefSearchService.InferirUf(
@@ -305,7 +308,7 @@ namespace TopoSuite.Views
             }
 
             // Recalcula bbox com margem atual (se tiver vértices)
-            if (_vertices != null && _vertices.Count >= 2)
+            if (_vertices != null && _vertices.Count >= 2 && !_bboxDoRetangulo)
                 CalcularBboxDosVertices();
 
             string uf = ObterUfSelecionada();
