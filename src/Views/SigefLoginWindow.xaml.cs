@@ -25,6 +25,7 @@ namespace TopoSuite.Views
         /// dispose the browser.
         /// </summary>
         private bool _logado;
+        private bool _baixando;
         private readonly string _uuidBaixar; // se preenchido, baixa os arquivos logo após o login
 
         /// <summary>Resultado do download pós-login (preenchido apenas quando a janela foi aberta pra baixar).</summary>
@@ -134,6 +135,7 @@ namespace TopoSuite.Views
             TxtStatus.Text            = "Baixando arquivos do SIGEF (vértices, limites e memorial)…";
             TxtStatus.Foreground      = (System.Windows.Media.Brush)FindResource("TextSecondaryBrush");
 
+            _baixando = true;
             try
             {
                 ResultadoDownload = await SigefDownloadService.BaixarArquivos(_uuidBaixar);
@@ -144,6 +146,10 @@ namespace TopoSuite.Views
                 // shows "Erro desconhecido.".
                 PluginLogger.Erro("SigefLoginWindow: download falhou", ex);
                 ResultadoDownload = null;
+            }
+            finally
+            {
+                _baixando = false;
             }
 
             // The null-conditional check makes a null result count as failure.
@@ -179,6 +185,14 @@ namespace TopoSuite.Views
         {
             DialogResult = false;
             Close();
+        }
+
+        protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+        {
+            // The window stays open while the download is awaited.
+            if (_baixando)
+                e.Cancel = true;
+            base.OnClosing(e);
         }
 
         protected override void OnClosed(System.EventArgs e)
