@@ -164,13 +164,6 @@ namespace TopoSuite.Views
                 ("doc.SistemaGeodesico", "Sistema Geodésico", "doc", false),
                 ("doc.TipoCoordenadas", "Tipo Coordenadas", "doc", false),
                 ("doc.NotaTecnica", "Nota Técnica", "doc", false),
-                ("c3d.ParcelName", "Parcel Name", "c3d", false),
-                ("c3d.ParcelArea", "Área UTM (m²)", "c3d", false),
-                ("c3d.ParcelAreaHa", "Área UTM (ha)", "c3d", false),
-                ("c3d.ParcelPerimeter", "Perímetro UTM", "c3d", false),
-                ("c3d.ParcelStyle", "Estilo Parcela", "c3d", false),
-                ("c3d.ParcelNumber", "Número Parcela", "c3d", false),
-                ("c3d.SiteName", "Nome do Site", "c3d", false),
             },
             ["Memorial"] = new()
             {
@@ -551,11 +544,13 @@ namespace TopoSuite.Views
     function enterSubEditor(subName) {{
         if (currentLevel === 'main') {{
             mainContent = document.getElementById('editor').innerHTML;
+        }} else {{
+            subContents[currentLevel] = document.getElementById('editor').innerHTML;
         }}
         currentLevel = subName;
         document.getElementById('sub-editor-bar').style.display = 'block';
         document.getElementById('sub-name').textContent = subName;
-        document.getElementById('editor').innerHTML = subContents[subName] || '<p>Edite o sub-template aqui...</p>';
+        document.getElementById('editor').innerHTML = subContents[subName] || '';
     }}
 
     function exitSubEditor() {{
@@ -599,7 +594,7 @@ namespace TopoSuite.Views
         }});
 
         // Condicionais: {{{{#se cat.campo}}}} ... {{{{/se}}}}
-        html = html.replace(/\{{\{{#se\s+(\w+\.\w+)\}}\}}/g, function(m, varName) {{
+        html = html.replace(/\{{\{{#se\s+(\w+(?:\.\w+)+)\}}\}}/g, function(m, varName) {{
             let info = VAR_MAP[varName];
             let display = info ? info.d : varName;
             return `<span class='cond-start' data-cond='${{varName}}' contenteditable='false'>SE ${{display}}</span>`;
@@ -609,7 +604,7 @@ namespace TopoSuite.Views
         }});
 
         // Variaveis: {{{{cat.campo}}}}
-        html = html.replace(/\{{\{{(\w+\.\w+)\}}\}}/g, function(m, varName) {{
+        html = html.replace(/\{{\{{(\w+(?:\.\w+)+)\}}\}}/g, function(m, varName) {{
             return makeChipHtml(varName);
         }});
 
@@ -725,7 +720,9 @@ namespace TopoSuite.Views
         document.getElementById('editor').innerHTML = mainContent;
     }}
 
+    var memorialSemTrecho = false;
     function getContent() {{
+        memorialSemTrecho = false;
         // Garante que o nivel atual esta salvo
         if (currentLevel !== 'main') {{
             subContents[currentLevel] = document.getElementById('editor').innerHTML;
@@ -754,6 +751,9 @@ namespace TopoSuite.Views
                 result += '\n{{{{@memorial:trecho}}}}\n' + trecho;
                 result += '\n{{{{@memorial:fechamento}}}}\n' + fechamento;
                 result += '\n{{{{/@memorial}}}}';
+            }} else if (memTmpl) {{
+                // Without the marker the parts cannot be told apart; the save reports it.
+                memorialSemTrecho = true;
             }}
         }}
 
@@ -986,7 +986,7 @@ namespace TopoSuite.Views
                 _nivel = EditLevel.Memorial;
                 CarregarVariaveis(EditLevel.Memorial);
                 TbNivel.Text = "gleba.Memorial";
-                await WebEditor.ExecuteScriptAsync("exitSubEditor()");
+                await WebEditor.ExecuteScriptAsync("exitSubEditor(); enterSubEditor('memorial')");
             }
             else if (_nivel == EditLevel.Memorial)
             {
@@ -1095,7 +1095,11 @@ namespace TopoSuite.Views
                 var tmpl = $"// Nome: {nome}\n{html}";
                 // Writes UTF-8, the same encoding CarregarTemplateNoEditor reads with.
                 File.WriteAllText(_templates[idx].caminho, tmpl, Encoding.UTF8);
-                MessageBox.Show("Template salvo!", "Editor", MessageBoxButton.OK, MessageBoxImage.Information);
+                if (await WebEditor.ExecuteScriptAsync("memorialSemTrecho") == "true")
+                    MessageBox.Show("Template salvo sem o memorial: falta a linha ---TRECHO--- que separa início, trecho e fechamento.",
+                        "Editor", MessageBoxButton.OK, MessageBoxImage.Warning);
+                else
+                    MessageBox.Show("Template salvo!", "Editor", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
@@ -1144,9 +1148,11 @@ namespace TopoSuite.Views
             File.WriteAllText(path, $"// Nome: {nome}\n\n", Encoding.UTF8);
             CarregarTemplates();
             // Finds the new file by full path, since indexes changed in the reload; selecting it
-            // raises CmbTemplate_Changed and loads it into the editor.
+            // raises CmbTemplate_Changed and loads it into the editor, except at index 0, which is
+            // already selected and so is loaded directly.
             var idx = _templates.FindIndex(t => t.caminho == path);
             if (idx >= 0) CmbTemplate.SelectedIndex = idx;
+            if (idx == 0) CarregarTemplateNoEditor();
         }
 
         /// <summary>
@@ -1177,6 +1183,7 @@ namespace TopoSuite.Views
             CarregarTemplates();
             var newIdx = _templates.FindIndex(t => t.caminho == path);
             if (newIdx >= 0) CmbTemplate.SelectedIndex = newIdx;
+            if (newIdx == 0) CarregarTemplateNoEditor();
         }
 
         /// <summary>
@@ -1193,9 +1200,9 @@ namespace TopoSuite.Views
             // always shows what is on disk.
             try { File.Delete(_templates[idx].caminho); } catch { }
             // The reload selects the first remaining template; _loading suppresses the change
-            // event, so the editor keeps showing the previous content until another selection is
-            // made.
+            // event, so that template is loaded into the editor explicitly.
             CarregarTemplates();
+            CarregarTemplateNoEditor();
         }
 
         // =====================================================
