@@ -305,14 +305,14 @@ namespace TopoSuite.Views
             {
                 try
                 {
-                    var endEd = Application.DocumentManager.MdiActiveDocument.Editor;
+                    var ed = Application.DocumentManager.MdiActiveDocument.Editor;
                     var ppo = new PromptPointOptions("\nClique próximo ao vértice que será o primeiro: ")
                     {
                         AllowNone = true
                     };
 
                     this.Hide();
-                    var ppr = endEd.GetPoint(ppo);
+                    var ppr = ed.GetPoint(ppo);
                     this.Show();
                     this.Activate();
 

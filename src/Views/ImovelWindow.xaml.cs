@@ -160,12 +160,12 @@ namespace TopoSuite.Views
                 ?? "Particular";
 
             // Normaliza o tipo de documento digitado
-            string tipoDocBruto = string.IsNullOrWhiteSpace(CmbTipoDocumento.Text)
+            string tipoDocNormalizado = string.IsNullOrWhiteSpace(CmbTipoDocumento.Text)
                 ? "Matrícula"
                 : CamposPadrao.NormalizarTipoDocumento(CmbTipoDocumento.Text.Trim()) ?? "Matrícula";
             // Blank input, a null from NormalizarTipoDocumento or a whitespace result all end up
             // as Matrícula.
-            _imovel.TipoDocumento    = string.IsNullOrWhiteSpace(tipoDocBruto) ? "Matrícula" : tipoDocBruto;
+            _imovel.TipoDocumento    = string.IsNullOrWhiteSpace(tipoDocNormalizado) ? "Matrícula" : tipoDocNormalizado;
             _imovel.NumeroDocumento  = TxtNumeroDocumento.Text.Trim();
             _imovel.CnsCartorio      = TxtCns.Text.Trim();
             _imovel.ComarcaCartorio  = TxtComarca.Text.Trim();

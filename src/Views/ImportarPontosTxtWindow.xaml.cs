@@ -264,14 +264,14 @@ namespace TopoSuite.Views
             else
             {
                 // Preview genérico com exemplos
-                var exVal = dec == ',' ? "622926,180"  : "622926.180";
+                var exEste = dec == ',' ? "622926,180"  : "622926.180";
                 var exNor = dec == ',' ? "6755473,529" : "6755473.529";
                 var exCot = dec == ',' ? "845,320"     : "845.320";
 
                 var exemplos = new Dictionary<string, string>
                 {
                     ["Nome"]      = "P-001",
-                    ["Este"]      = exVal,
+                    ["Este"]      = exEste,
                     ["Norte"]     = exNor,
                     ["Cota"]      = exCot,
                     ["Descricao"] = "MARCO",

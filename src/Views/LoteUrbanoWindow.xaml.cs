@@ -1637,7 +1637,7 @@ namespace TopoSuite.Views
 
             var segs = new List<TabelaCoordenadasService.SegmentoTabela>();
             double distTotal = 0;
-            double areaHa    = 0;
+            double areaM2    = 0;
 
             // In SGL mode the rows reuse the grid's lengths, which are arc lengths for curved
             // edges, and the area is computed from latitude and longitude.
@@ -1672,7 +1672,7 @@ namespace TopoSuite.Views
                     }).ToList();
                     // The area is built from geographic coordinates only, as new vertices without
                     // UTM values. On failure it stays 0.
-                    areaHa = MemorialDescritivoService.CalcularAreaSgl(verticesLatLon, 0, true, 3, 2, false);
+                    areaM2 = MemorialDescritivoService.CalcularAreaSgl(verticesLatLon, 0, true, 3, 2, false);
                 }
                 catch { }
             }
@@ -1714,7 +1714,7 @@ namespace TopoSuite.Views
 
                 // This area is read from the parcel in the drawing, not from the stored value, and
                 // stays 0 on failure.
-                try { areaHa = CivilReader.LerAreaPerimetroParcela(_parcelIdAtual).areaM2; }
+                try { areaM2 = CivilReader.LerAreaPerimetroParcela(_parcelIdAtual).areaM2; }
                 catch { }
             }
 
@@ -1742,7 +1742,7 @@ namespace TopoSuite.Views
                     try
                     {
                         TabelaCoordenadasService.GerarDocx(
-                            segs, nomeImovel, areaHa, distTotal,
+                            segs, nomeImovel, areaM2, distTotal,
                             dlgOpcoes.AzimutComSegundos,
                             dlgOpcoes.CasasDecimaisDist,
                             dlgOpcoes.CasasDecimaisCoord,
@@ -1778,7 +1778,7 @@ namespace TopoSuite.Views
                     if (ptRes.Status == Autodesk.AutoCAD.EditorInput.PromptStatus.OK)
                     {
                         TabelaCoordenadasService.InserirNoModel(
-                            segs, nomeImovel, areaHa, distTotal,
+                            segs, nomeImovel, areaM2, distTotal,
                             dlgOpcoes.AzimutComSegundos,
                             dlgOpcoes.CasasDecimaisDist,
                             dlgOpcoes.CasasDecimaisCoord,

@@ -320,7 +320,7 @@ namespace TopoSuite.Views
         private void CriarImovelDeParcela(Autodesk.AutoCAD.DatabaseServices.ObjectId parcelId)
         {
             // Tenta ler PropertySet compatível para pré-popular campos
-            var setImported = PropertySetUrbanoService.ImportarDoCivil(parcelId);
+            var dadosImportados = PropertySetUrbanoService.ImportarDoCivil(parcelId);
             // Resolve o site + handle + nome da parcela
             var lista = CivilReaderUrbano.ListarParcelasComSite();
             // entry is a value, so no match yields its default, whose Id is null. Nothing is
@@ -351,21 +351,21 @@ namespace TopoSuite.Views
                 NomeImovel = entry.Name,
                 Externo = false
             };
-            if (setImported != null)
+            if (dadosImportados != null)
             {
-                var (imoveis, props) = setImported.Value;
+                var (imovelImportado, props) = dadosImportados.Value;
                 // Blank imported values fall back: the name to the parcel name, and the document
                 // type to "Matrícula".
-                im.NomeImovel = string.IsNullOrWhiteSpace(imoveis.NomeImovel) ? entry.Name : imoveis.NomeImovel;
-                im.TipoDocumento = string.IsNullOrWhiteSpace(imoveis.TipoDocumento) ? "Matrícula" : imoveis.TipoDocumento;
-                im.NumeroDocumento = imoveis.NumeroDocumento;
-                im.CnsCartorio = imoveis.CnsCartorio;
-                im.ComarcaCartorio = imoveis.ComarcaCartorio;
-                im.Municipio = imoveis.Municipio;
-                im.UF = imoveis.UF;
-                im.Endereco = imoveis.Endereco;
-                im.InscricaoMunicipal = imoveis.InscricaoMunicipal;
-                im.Observacoes = imoveis.Observacoes;
+                im.NomeImovel = string.IsNullOrWhiteSpace(imovelImportado.NomeImovel) ? entry.Name : imovelImportado.NomeImovel;
+                im.TipoDocumento = string.IsNullOrWhiteSpace(imovelImportado.TipoDocumento) ? "Matrícula" : imovelImportado.TipoDocumento;
+                im.NumeroDocumento = imovelImportado.NumeroDocumento;
+                im.CnsCartorio = imovelImportado.CnsCartorio;
+                im.ComarcaCartorio = imovelImportado.ComarcaCartorio;
+                im.Municipio = imovelImportado.Municipio;
+                im.UF = imovelImportado.UF;
+                im.Endereco = imovelImportado.Endereco;
+                im.InscricaoMunicipal = imovelImportado.InscricaoMunicipal;
+                im.Observacoes = imovelImportado.Observacoes;
                 // Owners need the new lot's Id, so they are saved only after the lot itself.
                 int newId = DatabaseService.SalvarImovelUrbano(im);
                 if (props.Count > 0) DatabaseService.SalvarProprietariosUrbanos(newId, props);
@@ -513,10 +513,10 @@ namespace TopoSuite.Views
         private void BtnGerenciarProprietarios_Click(object sender, RoutedEventArgs e)
         {
             if (!(LstLotes.SelectedItem is ImovelUrbano im)) return;
-            var owner = new Views.ProprietariosUrbanosWindow(im, mostrarImportarDeOutroImovel: true);
-            owner.Owner = this;
+            var win = new Views.ProprietariosUrbanosWindow(im, mostrarImportarDeOutroImovel: true);
+            win.Owner = this;
             // Modal. The cards are redrawn for the same lot whatever the dialog returns.
-            owner.ShowDialog();
+            win.ShowDialog();
             AtualizarCards(im); // re-render
         }
 
@@ -606,8 +606,8 @@ namespace TopoSuite.Views
         private void BtnPreencherLadosLote_Click(object sender, RoutedEventArgs e)
         {
             // Works only on the lots currently listed, meaning the selected block or all lots.
-            var ladosList = _lotes.ToList();
-            if (ladosList.Count == 0) { MessageBox.Show("Sem imóveis na seleção atual."); return; }
+            var lotes = _lotes.ToList();
+            if (lotes.Count == 0) { MessageBox.Show("Sem imóveis na seleção atual."); return; }
 
             // Settings are loaded on each click, so changes saved in BtnConfigs apply from the
             // next run.
@@ -621,7 +621,7 @@ namespace TopoSuite.Views
             // detector unchanged.
             bool sobrescrever = resp == MessageBoxResult.Yes;
 
-            var res = DetectorLadosService.Detectar(ladosList, sobrescrever,
+            var res = DetectorLadosService.Detectar(lotes, sobrescrever,
                 settings.LayerFrente, settings.LayerFundos);
 
             var msg = new System.Text.StringBuilder();
@@ -649,8 +649,8 @@ namespace TopoSuite.Views
 
         private void BtnPreencherEnderecosLote_Click(object sender, RoutedEventArgs e)
         {
-            var enderecoLista = _lotes.ToList();
-            if (enderecoLista.Count == 0) { MessageBox.Show("Sem imóveis na seleção atual."); return; }
+            var lotes = _lotes.ToList();
+            if (lotes.Count == 0) { MessageBox.Show("Sem imóveis na seleção atual."); return; }
 
             var settings = PluginSettings.Carregar();
 
@@ -662,7 +662,7 @@ namespace TopoSuite.Views
 
             // The search offset and the address template come from the settings. Pending items are
             // reported with the same 20-item cap as for sides.
-            var res = DetectorEnderecoService.Detectar(enderecoLista, sobrescrever,
+            var res = DetectorEnderecoService.Detectar(lotes, sobrescrever,
                 settings.OffsetBuscaAlinhamento, settings.TemplateEndereco);
 
             var msg = new System.Text.StringBuilder();
@@ -691,17 +691,17 @@ namespace TopoSuite.Views
         private void BtnPreencherDadosLote_Click(object sender, RoutedEventArgs e)
         {
             // Se há imóveis listados pela quadra atual, opera sobre eles; senão, todos.
-            var dadosSrc = _lotes.Count > 0
+            var lotes = _lotes.Count > 0
                 ? _lotes.ToList()
                 : DatabaseService.ListarImoveisUrbanos();
             // Reached empty only when no lots are listed and the database returns none either.
-            if (dadosSrc.Count == 0)
+            if (lotes.Count == 0)
             {
                 MessageBox.Show("Nenhum imóvel cadastrado. Cadastre pelo menos um antes.",
                     "Preenchimento em Lote", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            var win = new Views.PreenchimentoLoteWindow(dadosSrc) { Owner = this };
+            var win = new Views.PreenchimentoLoteWindow(lotes) { Owner = this };
             // Only a confirmed dialog reloads the list.
             if (win.ShowDialog() == true)
                 CarregarLotes();

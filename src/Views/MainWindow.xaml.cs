@@ -698,8 +698,8 @@ namespace TopoSuite.Views
                 // this drawing does not contain ends the method silently; text that is not
                 // hexadecimal throws and is logged by the catch below.
                 long h = Convert.ToInt64(g.DwgHandle, 16);
-                var adhMgd = new Autodesk.AutoCAD.DatabaseServices.Handle(h);
-                if (!db.TryGetObjectId(adhMgd, out var pid) || pid.IsNull) return;
+                var handle = new Autodesk.AutoCAD.DatabaseServices.Handle(h);
+                if (!db.TryGetObjectId(handle, out var pid) || pid.IsNull) return;
 
                 var analise = ConflictResolutionService.Analisar(g.ImovelId, g.Id, pid);
                 // No analysis or no differences means there is nothing to import.
@@ -1112,7 +1112,7 @@ namespace TopoSuite.Views
                 var perfil      = PerfilService.Carregar();
                 // Each neighbour is paired with its own owner list for the signature and
                 // description sections.
-                var confrontantesComVertices = DatabaseService.ListarConfrontantes(_imovelSelecionado.Id)
+                var confrontantesComProprietarios = DatabaseService.ListarConfrontantes(_imovelSelecionado.Id)
                     .Select(c => (c, DatabaseService.ListarConfrontanteProprietarios(c.Id)))
                     .ToList();
                 // Settings are read again rather than reusing stgTimbrado, so decimals and
@@ -1127,7 +1127,7 @@ namespace TopoSuite.Views
                     azimutComSegundos: false, caminhoDestino: dlgSaveMem.FileName,
                     decCoordenadas: stgMem.DecCoordenadas, decCota: stgMem.DecCota, fonteUtm: !stgMem.ModoGeografico,
                     perfil: perfil,
-                    confrontantes: confrontantesComVertices,
+                    confrontantes: confrontantesComProprietarios,
                     descricaoAreaManual: usarTextoManual ? _imovelSelecionado.DescricaoAreaManual : null,
                     incluirConjugesAssinatura: incluirConj,
                     papelTimbrado: papelTimbrado,
@@ -2021,7 +2021,7 @@ namespace TopoSuite.Views
             int calculadas = 0, puladas = 0;
             // The last argument of CalcularAreaSgl receives the negation of ModoGeografico, the
             // same value passed as fonteUtm and usarUtmCoordenadas elsewhere.
-            bool usarGeografico = !stg.ModoGeografico;
+            bool fonteUtm = !stg.ModoGeografico;
             foreach (var gleba in glebas)
             {
                 var vertices = DatabaseService.ListarVerticesGleba(gleba.Id);
@@ -2042,7 +2042,7 @@ namespace TopoSuite.Views
                 double haFinal = MemorialDescritivoService.CalcularAreaSgl(
                     vertices, zona, sul,
                     stg.DecCoordenadas, stg.DecCota,
-                    usarGeografico) / 10000.0;
+                    fonteUtm) / 10000.0;
 
                 gleba.AreaSgl = haFinal.ToString("F4", new System.Globalization.CultureInfo("pt-BR"));
                 DatabaseService.SalvarGleba(gleba);
