@@ -269,8 +269,7 @@ namespace TopoSuite.Views
                 // The property must be saved first, because the returned id is the key that links
                 // the owner. If the owner save below throws, the property row has already been
                 // written and the dialog stays open.
-                int id = DatabaseService.SalvarConfrontanteUrbano(_confrontante);
-                _prop.ConfrontanteUrbanoId = id;
+                _prop.ConfrontanteUrbanoId = DatabaseService.SalvarConfrontanteUrbano(_confrontante);
 
                 bool pJ = RbPJ.IsChecked == true;
                 _prop.Tipo = pJ ? "PJ" : "PF";

@@ -171,7 +171,7 @@ public partial class GlebaDetalheWindow : Window
             // turns into an error message.
             var ed = AcadApp.DocumentManager.MdiActiveDocument.Editor;
 
-            // Esconde a JanelaWindow pra liberar o Editor pra interação do clique
+            // Esconde a janela pra liberar o Editor pra interação do clique
             Hide();
             // AddAllowedClass with true accepts only objects whose class is exactly Civil Parcel,
             // and the reject message is shown for anything else.

@@ -180,8 +180,7 @@ namespace TopoSuite.Views
                                 NomeImovel = con.ParcelName,
                                 Externo = true
                             };
-                            int id = DatabaseService.SalvarImovelUrbano(imovelVizinho);
-                            imovelVizinho.Id = id;
+                            imovelVizinho.Id = DatabaseService.SalvarImovelUrbano(imovelVizinho);
                         }
                         seg.ConfrontanteImovelUrbanoId = imovelVizinho.Id;
                     }

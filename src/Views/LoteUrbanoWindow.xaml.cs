@@ -1111,9 +1111,8 @@ namespace TopoSuite.Views
             try
             {
                 var win = new ConfrontantesUrbanosWindow(_imovelUrbanoIdAtual) { Owner = this };
-                bool? dialogResult = win.ShowDialog();
                 // Grid descriptions are refreshed only when the dialog reports a saved result.
-                if (dialogResult == true)
+                if (win.ShowDialog() == true)
                     AtualizarDescritivosDoGridAposEdicao();
             }
             catch (System.Exception ex)

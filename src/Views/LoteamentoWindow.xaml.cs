@@ -127,8 +127,7 @@ namespace TopoSuite.Views
 
         private void LstLotes_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var im = LstLotes.SelectedItem as ImovelUrbano;
-            AtualizarCards(im);
+            AtualizarCards(LstLotes.SelectedItem as ImovelUrbano);
         }
 
         /// <summary>
@@ -273,8 +272,7 @@ namespace TopoSuite.Views
         private void BtnNovoManual_Click(object sender, RoutedEventArgs e)
         {
             var win = new Views.ImovelUrbanoWindow { Owner = this };
-            bool? result = win.ShowDialog();
-            if (result != true) return;
+            if (win.ShowDialog() != true) return;
             // Runs only after a confirmed save. It reloads blocks, since a new block name may
             // appear, then reselects the saved lot by the Id the dialog reports.
             CarregarQuadras();
@@ -373,8 +371,7 @@ namespace TopoSuite.Views
             }
             else
             {
-                int newId = DatabaseService.SalvarImovelUrbano(im);
-                im.Id = newId;
+                im.Id = DatabaseService.SalvarImovelUrbano(im);
             }
 
             // Reloads so the new block and lot are listed before SelecionarLotePorId searches
@@ -468,8 +465,7 @@ namespace TopoSuite.Views
             // Edits the selected lot. Only a confirmed save reloads the current block's lots and
             // reselects the saved lot.
             var win = new Views.ImovelUrbanoWindow(im) { Owner = this };
-            bool? result = win.ShowDialog();
-            if (result != true) return;
+            if (win.ShowDialog() != true) return;
             CarregarLotes();
             SelecionarLotePorId(win.ImovelIdSalvo);
         }

@@ -766,7 +766,7 @@ namespace TopoSuite.Views
 
             // Janela já aberta para essa gleba → traz ao topo e atualiza
             if (_glebaDetalheWindows.TryGetValue(gleba.Id, out var existente)
-                && ((System.Windows.Window)existente).IsLoaded)
+                && existente.IsLoaded)
             {
                 TrazerAoTopo(existente);
                 return;
