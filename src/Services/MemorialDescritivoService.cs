@@ -726,7 +726,7 @@ public static class MemorialDescritivoService
         // get the full civil qualification. Names are printed as stored, without
         // FormatarNomeProprio.
         if (p.Tipo == "PJ")
-        {   // MGE-16
+        {
             var spj = new StringBuilder();
             spj.Append(p.Nome);
             if (!string.IsNullOrWhiteSpace(p.Cnpj)) spj.Append($", CNPJ: {p.Cnpj}");
@@ -795,7 +795,7 @@ public static class MemorialDescritivoService
         // The period closes the qualification before any estate representation is appended.
         s.Append('.');
 
-        // MGE-17 — representação do espólio
+        // Representação do espólio
         if (p.Falecido && !string.IsNullOrWhiteSpace(p.NomeRepEspolio))
         {
             // Estate representation goes after the period on a new line, labelled 'INVENTARIANTE'
@@ -809,7 +809,7 @@ public static class MemorialDescritivoService
         return s.ToString();
     }
 
-    // ── Versão Rich do formatador de qualificação (FW-17) ─────────────────
+    // ── Versão Rich do formatador de qualificação ────────────────────────
     internal static DocxParagraph FormatarQualificacaoCompletaRich(Proprietario p)
     {
         // Builds the same clauses as the plain formatter, but as runs with names bold and
@@ -851,7 +851,7 @@ public static class MemorialDescritivoService
                 if (!string.IsNullOrWhiteSpace(p.CargoRepresentante))
                     para.Add($", na qualidade de {p.CargoRepresentante.ToLowerInvariant()}", fontSize: 12);
 
-                // Cônjuge do representante (FW-17)
+                // Cônjuge do representante
                 if (!string.IsNullOrWhiteSpace(p.ConjugeRepresentante))
                 {
                     // A representative's spouse takes precedence over their marital status; only
@@ -909,7 +909,7 @@ public static class MemorialDescritivoService
                 if (!string.IsNullOrWhiteSpace(p.RgRepEspolio))
                     para.Add($" e do RG nº {p.RgRepEspolio}", fontSize: 12);
 
-                // Cônjuge do representante do espólio (FW-17)
+                // Cônjuge do representante do espólio
                 if (!string.IsNullOrWhiteSpace(p.ConjugeRepEspolio))
                 {
                     para.Add(", casado(a)", fontSize: 12);
@@ -1183,7 +1183,7 @@ public static class MemorialDescritivoService
         // segs must not be empty.
         var p = new DocxParagraph { Justified = true };
 
-        // Mesmo formato que os segmentos seguintes (D1-E766).
+        // Mesmo formato que os segmentos seguintes.
         var seg0 = segs[0];
         p.Add("Inicia-se a descrição deste perímetro no vértice ", fontSize: 11);
         p.Add(seg0.DeCod, bold: true, fontSize: 11);
@@ -1452,10 +1452,10 @@ public static class MemorialDescritivoService
         return (cns, mat, desc);
     }
 
-    // FW-E: parágrafo "Rótulo Valor" reutilizável (label bold + valor normal)
+    // Parágrafo "Rótulo Valor" reutilizável (label bold + valor normal)
     internal static DocxParagraph AtribPar(string label, string valor, int fontSize = 12)
     {
-        // MGE-13 — justificado igual ao demais parágrafos do memorial
+        // Justificado igual ao demais parágrafos do memorial
         var p = new DocxParagraph { Justified = true };
         // Label run bold, value run plain, both in the same font size.
         p.Add(label, bold: true, fontSize: fontSize);
@@ -1463,7 +1463,7 @@ public static class MemorialDescritivoService
         return p;
     }
 
-    // MGE-18 — lista proprietários; usa FormatarNomeProprio em Nome e inventariante
+    // Lista proprietários; usa FormatarNomeProprio em Nome e inventariante
     internal static string FormatarProprietarios(List<Proprietario> props)
     {
         // No linked owners prints a dash instead of an empty string.
@@ -1550,7 +1550,7 @@ public static class MemorialDescritivoService
     internal static string AltStr(double alt) =>
         alt.ToString("F2", System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',');
 
-    // FW-B — Converte Lat/Lon GRS80 para coordenadas ECEF (X, Y, Z em metros)
+    // Converte Lat/Lon GRS80 para coordenadas ECEF (X, Y, Z em metros)
     internal static (double X, double Y, double Z) GeoParaEcef(double latDeg, double lonDeg, double altM)
     {
         // Degrees are converted to radians before the trigonometry.
@@ -1564,7 +1564,7 @@ public static class MemorialDescritivoService
                 (N * (1.0 - GrsE2) + altM) * sinLat);
     }
 
-    // FW-B — Converte ECEF (X, Y, Z) de volta para Lat/Lon geodésica (radianos)
+    // Converte ECEF (X, Y, Z) de volta para Lat/Lon geodésica (radianos)
     // Algoritmo iterativo (10 iterações)
     internal static (double LatRad, double LonRad) EcefParaGeo(double X, double Y, double Z)
     {
@@ -1585,7 +1585,7 @@ public static class MemorialDescritivoService
         return (lat, lon);
     }
 
-    // FW-B — Converte ECEF para ENU (Leste-Norte-Up) com referência (X0,Y0,Z0,lat0Rad,lon0Rad)
+    // Converte ECEF para ENU (Leste-Norte-Up) com referência (X0,Y0,Z0,lat0Rad,lon0Rad)
     internal static (double E, double N, double U) EcefParaEnu(
         double X, double Y, double Z,
         double X0, double Y0, double Z0, double lat0Rad, double lon0Rad)
@@ -1602,7 +1602,7 @@ public static class MemorialDescritivoService
                  cosLat * cosLon * dX + cosLat * sinLon * dY + sinLat * dZ);
     }
 
-    // FW-D — Algoritmo de Vincenty Inverso para GRS80
+    // Algoritmo de Vincenty Inverso para GRS80
     // Retorna azimute geodésico F→T como ângulo de bússola (0–360°)
     internal static double VincentyAzimuth(double latDeg1, double lonDeg1, double latDeg2, double lonDeg2)
     {
@@ -1653,7 +1653,7 @@ public static class MemorialDescritivoService
     }
 
     /// <summary>
-    /// FW-C — Calcula a área no Sistema Geodésico Local (SGL) pelo método Shoelace.
+    /// Calcula a área no Sistema Geodésico Local (SGL) pelo método Shoelace.
     /// Quando <paramref name="zona"/> > 0 e o vértice tem Este/Norte, converte UTM em lat/lon;
     /// caso contrário usa Latitude/Longitude do vértice. Os pontos são levados a ECEF e ENU antes do cálculo.
     /// </summary>
@@ -1732,7 +1732,7 @@ public static class MemorialDescritivoService
         return Math.Abs(s) / 2.0;
     }
 
-    // FW-B helper — Decimal → GMS → back-to-decimal com N casas decimais de segundos
+    // Helper — Decimal → GMS → back-to-decimal com N casas decimais de segundos
     internal static double GmsRoundTrip(double dec, int decimaisSegundos = 3)
     {
         // Works on the absolute value and restores the sign at the end, so southern and western
@@ -1752,7 +1752,7 @@ public static class MemorialDescritivoService
         return Math.Round(dec < 0 ? -res : res, 8);
     }
 
-    // FW-B helper — Azimute circular (0–360°) → DD°MM[']SS["]
+    // Helper — Azimute circular (0–360°) → DD°MM[']SS["]
     internal static string FormatarAzimute(double azDeg, bool comSegundos)
     {
         // Normalises into 0–360 so that slightly negative inputs also format correctly.

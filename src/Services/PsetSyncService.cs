@@ -64,8 +64,8 @@ namespace TopoSuite.Services
                     if (string.IsNullOrWhiteSpace(gleba.DwgHandle)) continue;
                     if (!TryResolverParcela(gleba.DwgHandle, out var parcelId)) continue;
 
-                    // Item 13: subset de proprietarios vinculados a este imovel
-                    // pra esta gleba. Se nao ha vinculos (imovel legado pre-085),
+                    // Subset de proprietarios vinculados a este imovel
+                    // pra esta gleba. Se nao ha vinculos (imovel legado),
                     // exporta todos os imovel-level como antes.
                     var listaParaCivil = proprietarios;
                     try
@@ -162,7 +162,7 @@ namespace TopoSuite.Services
             {
                 var conf = DatabaseService.ObterConfrontanteUrbano(confUrbId);
                 if (conf == null) return;
-                // Item 14 (2026-05-13) + refactor 085: confrontante urbano agora
+                // Confrontante urbano
                 // armazena o mesmo formato do harvest em mapas/savers (handle nivel-edge
                 // OU 'AL:uuid'). Como confrontantes_urbanos nao tem coluna alinhamento_id,
                 // o parse estruturado seria via JSON do handle — extra-complexo pra um
@@ -202,7 +202,7 @@ namespace TopoSuite.Services
         }
 
         // ─────────────────────────────────────────────────────────────
-        // Civil 3D → SIGEF (item 13a, paridade urbana)
+        // Civil 3D → SIGEF (paridade urbana)
         // ─────────────────────────────────────────────────────────────
 
         /// <summary>
@@ -313,7 +313,7 @@ namespace TopoSuite.Services
                     // below runs either way.
                     if (anyTocado) DatabaseService.SalvarConfrontante(conf);
 
-                    // Item 14: merge contra confrontante_proprietarios via paridade SIGEF.
+                    // Merge contra confrontante_proprietarios via paridade SIGEF.
                     // Reusa match-por-CPF/CNPJ/Nome da paridade — casa melhor que cast cego
                     // (1-pra-1), protege o lote quando ha N proprietarios e tambem evita
                     // wipe quando CAD traz dados de PF e o existente sao PJ (match falha
@@ -416,7 +416,7 @@ namespace TopoSuite.Services
         }
 
         /// <summary>
-        /// Item 13a urbano. Le Parts (Area Tag) TS_SIGEF da parcela vinculada e
+        /// Urbano. Le Parts (Area Tag) TS_SIGEF da parcela vinculada e
         /// sobrescreve em imoveis_urbanos os campos que o PSet traz preenchidos,
         /// mesma regra do imovel rural.
         /// </summary>
