@@ -1,5 +1,0 @@
-namespace TopoSuite.Services;
-
-public static partial class DatabaseService
-{
-}
