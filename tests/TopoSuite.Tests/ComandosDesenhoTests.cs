@@ -1,4 +1,4 @@
-// Tests of the drawing commands (jobs 6–22), each through the service code its TP_ command runs
+// Tests of the drawing commands, each through the service code its TP_ command runs
 // after the licence check, on the host stand-in with prompts fed on standard input.
 using System.Globalization;
 using Autodesk.Aec.PropertyData.DatabaseServices;

@@ -1,4 +1,4 @@
-// Test helper: a drawing on the host stand-in, in a temp folder, with the objects the jobs read.
+// Test helper: a drawing on the host stand-in, in a temp folder, with the objects the commands read.
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;

@@ -1,4 +1,4 @@
-// Map viewer (job 23): the services VisualizadorMapaWindow calls.
+// Map viewer: the services VisualizadorMapaWindow calls.
 using System.Text.Json;
 using TopoSuite.Services;
 using TopoSuite.Services.Mapa;

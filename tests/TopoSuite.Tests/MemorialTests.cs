@@ -1,4 +1,4 @@
-// Rural .docx jobs below the licence check: consent letters (GerarCartas), SGL and UTM memorial bodies.
+// Rural .docx documents below the licence check: consent letters (GerarCartas), SGL and UTM memorial bodies.
 // The rectangle is 50 × 100 m in UTM 23S (MC -45°), its sides at grid azimuths 36°52'12" + k·90°.
 // Expected SGL figures were computed apart (PROJ for UTM → SIRGAS 2000, GeographicLib for the
 // geodesic azimuths, ECEF chords and the local-plane area at the centroid): convergence turns the

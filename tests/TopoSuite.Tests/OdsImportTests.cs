@@ -1,4 +1,4 @@
-// Job 29 (import ODS) and the SIGEF imports that end in OdsImportCivilService: data → project rows,
+// ODS import and the SIGEF imports that end in OdsImportCivilService: data → project rows,
 // CogoPoints with the SIGEF property set, parcels; replacement; import as neighbour; an .ods read.
 using System.IO.Compression;
 using Autodesk.Aec.PropertyData.DatabaseServices;

@@ -1,4 +1,4 @@
-// Rural property (SIGEF) jobs: database rows synced to parcel property sets, municipalities,
+// Rural property (SIGEF) features: database rows synced to parcel property sets, municipalities,
 // SIGEF CSV import, SGL area, parcel naming, signatures block, WFS GML2 parsing, conflict analysis.
 using Autodesk.AutoCAD.DatabaseServices;
 using TopoSuite.Models;

@@ -1,4 +1,4 @@
-// Urban lots (jobs 41-50): DatabaseService rows with PsetSyncService on the parcel, the neighbour reader,
+// Urban lots: DatabaseService rows with PsetSyncService on the parcel, the neighbour reader,
 // neighbour detection, address detection and the memorial adapter, on two lots beside a street.
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;

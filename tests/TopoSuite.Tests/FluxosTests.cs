@@ -1,5 +1,5 @@
-// One test per job not covered elsewhere: profile (5), new property from parcels (24), CPF (26),
-// neighbour divergence (27), drawing → database sync (28), SIGEF download checks (39), templates (40).
+// The features not covered elsewhere: profile, new property from parcels, CPF, neighbour
+// divergence, drawing → database sync, SIGEF download checks, templates.
 using Autodesk.AutoCAD.DatabaseServices;
 using TopoSuite.Models;
 using TopoSuite.Services;
@@ -7,7 +7,7 @@ using TopoSuite.Services;
 namespace TopoSuite.Tests;
 
 [Collection("Host")]
-public class JobsTests
+public class FluxosTests
 {
     const double E = 500000, N = 7000000;
 
