@@ -98,7 +98,7 @@ namespace TopoSuite.Views
         {
             // Rebuilds the string, turning every run of digits into one number padded to six
             // characters: "A12" becomes "A000012".
-            static string ml(string? s)
+            static string PadDigitos(string? s)
             {
                 var sb = new StringBuilder();
                 string t = s ?? "";
@@ -114,7 +114,7 @@ namespace TopoSuite.Views
             }
             // Quadra is compared before Lote because it comes first in the key, and the separator
             // keeps the two parts from running into each other.
-            return ml(im.SiteName) + "|" + ml(im.NomeParcela);
+            return PadDigitos(im.SiteName) + "|" + PadDigitos(im.NomeParcela);
         }
 
         private void ChkImovel_Changed(object sender, RoutedEventArgs e)
@@ -237,7 +237,7 @@ namespace TopoSuite.Views
             // An open-file dialog serves as a folder picker: with CheckFileExists and
             // ValidateNames off, the user can accept the placeholder name, and only its directory
             // is used.
-            var sfd = new Microsoft.Win32.OpenFileDialog
+            var dlg = new Microsoft.Win32.OpenFileDialog
             {
                 Title            = "Escolha uma pasta (selecione qualquer arquivo dentro dela)",
                 FileName         = "Selecione_a_pasta",
@@ -248,9 +248,9 @@ namespace TopoSuite.Views
             };
             // Cancelling the dialog returns without closing, so the user can change options and
             // press Gerar again.
-            if (sfd.ShowDialog() != true) return;
+            if (dlg.ShowDialog() != true) return;
 
-            string pasta = Path.GetDirectoryName(sfd.FileName) ?? "";
+            string pasta = Path.GetDirectoryName(dlg.FileName) ?? "";
             if (!Directory.Exists(pasta))
             {
                 MessageBox.Show("Pasta inválida.", "Gerar Memoriais",
@@ -380,8 +380,8 @@ namespace TopoSuite.Views
                     // The current lot is compared with the list's last element, so only that lot
                     // keeps signatures when AssinaturaUnicaNoFim is set; if it is not generated,
                     // the last generated file is rewritten with signatures after the loop.
-                    bool? ultimo = (imovel == imoveis.Last());
-                    if (opcoes.AssinaturaUnicaNoFim && !ultimo.GetValueOrDefault())
+                    bool ultimo = imovel == imoveis.Last();
+                    if (opcoes.AssinaturaUnicaNoFim && !ultimo)
                     {
                         // Não emitir assinaturas até o último
                         opcoesCopia = ClonarOpcoes(opcoes);

@@ -41,8 +41,7 @@ namespace TopoSuite.Views
 
             CmbTipoDoc.ItemsSource = new[] { "Matrícula", "Transcrição" };
 
-            var lista = candidatos.ToList();
-            foreach (var im in lista.OrderBy(NaturalKey))
+            foreach (var im in candidatos.OrderBy(NaturalKey))
             {
                 _itens.Add(new ItemImovel
                 {
@@ -53,8 +52,7 @@ namespace TopoSuite.Views
                 });
             }
 
-            var modelos = DatabaseService.ListarImoveisUrbanos(false).ToList();
-            CmbModelo.ItemsSource = modelos;
+            CmbModelo.ItemsSource = DatabaseService.ListarImoveisUrbanos(false);
 
             AtualizarContador();
         }

@@ -99,7 +99,7 @@ namespace TopoSuite.Views
             if (_vertices == null || _vertices.Count < 2) return;
 
             // Converte UTM → lat/lon se necessário
-            var lats = new List<(double lat, double lon)>();
+            var pontosLatLon = new List<(double lat, double lon)>();
 
             // If any easting exceeds 10000, all vertices are read as UTM metres. Otherwise each is
             // read as geographic degrees.
@@ -112,7 +112,7 @@ namespace TopoSuite.Views
                 foreach (var v in _vertices)
                 {
                     var (lat, lon) = CoordConverter.UtmParaLatLon(v.Este, v.Norte, zona, sul);
-                    lats.Add((lat, lon));
+                    pontosLatLon.Add((lat, lon));
                 }
             }
             else
@@ -123,18 +123,18 @@ namespace TopoSuite.Views
                     // are taken as already being latitude/longitude in degrees. Vertices with both
                     // pairs zero are dropped.
                     if (v.Latitude != 0 && v.Longitude != 0)
-                        lats.Add((v.Latitude, v.Longitude));
+                        pontosLatLon.Add((v.Latitude, v.Longitude));
                     else if (v.Este != 0 && v.Norte != 0)
-                        lats.Add((v.Norte, v.Este)); // graus decimais
+                        pontosLatLon.Add((v.Norte, v.Este)); // graus decimais
                 }
             }
 
-            if (lats.Count < 2) return;
+            if (pontosLatLon.Count < 2) return;
 
-            double minLat = lats.Min(p => p.lat);
-            double maxLat = lats.Max(p => p.lat);
-            double minLon = lats.Min(p => p.lon);
-            double maxLon = lats.Max(p => p.lon);
+            double minLat = pontosLatLon.Min(p => p.lat);
+            double maxLat = pontosLatLon.Max(p => p.lat);
+            double minLon = pontosLatLon.Min(p => p.lon);
+            double maxLon = pontosLatLon.Max(p => p.lon);
 
             // Margem em metros → graus
             double metrosParaMargem;
@@ -332,15 +332,15 @@ namespace TopoSuite.Views
                 // The query runs on a pool thread to keep the window responsive. After the await,
                 // execution is back on the UI thread, which lets the bound collection be changed
                 // safely.
-                var beacons = await System.Threading.Tasks.Task.Run(() =>
+                var parcelas = await System.Threading.Tasks.Task.Run(() =>
                     SigefSearchService.BuscarPorBbox(_bboxWest, _bboxSouth, _bboxEast, _bboxNorth, uf));
 
-                foreach (var b in beacons)
+                foreach (var b in parcelas)
                     _resultados.Add(b);
 
-                TxtResultCount.Text = beacons.Count == 0
+                TxtResultCount.Text = parcelas.Count == 0
                     ? "Nenhuma parcela encontrada na região."
-                    : $"{beacons.Count} parcela(s) encontrada(s).";
+                    : $"{parcelas.Count} parcela(s) encontrada(s).";
             }
             catch (System.Threading.Tasks.TaskCanceledException)
             {

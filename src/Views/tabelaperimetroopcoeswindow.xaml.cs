@@ -67,13 +67,13 @@ public partial class TabelaPerimetroOpcoesWindow : Window
 
         // SGL mode hides the distance, azimuth and area controls and forces their values, so
         // Resultado still carries those fixed choices.
-        var dados = sgl ? Visibility.Collapsed : Visibility.Visible;
-        LblCasasDist.Visibility = dados;
-        CmbCasasDist.Visibility = dados;
-        LblAzimute.Visibility = dados;
-        CmbAzimute.Visibility = dados;
-        LblArea.Visibility = dados;
-        CmbUnidadeArea.Visibility = dados;
+        var visibilidade = sgl ? Visibility.Collapsed : Visibility.Visible;
+        LblCasasDist.Visibility = visibilidade;
+        CmbCasasDist.Visibility = visibilidade;
+        LblAzimute.Visibility = visibilidade;
+        CmbAzimute.Visibility = visibilidade;
+        LblArea.Visibility = visibilidade;
+        CmbUnidadeArea.Visibility = visibilidade;
 
         if (sgl)
         {
