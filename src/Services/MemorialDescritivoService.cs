@@ -1010,10 +1010,10 @@ public static class MemorialDescritivoService
         int zona = CoordConverter.ZonaDeMeridianoCentral(gleba.MeridianoCentral);
         bool hemisfSul = gleba.Hemisferio.Equals("Sul", StringComparison.OrdinalIgnoreCase);
 
-        // gEnu holds latitude and gNenu longitude in decimal degrees after rounding, and gAlt the
+        // latArred holds latitude and lonArred longitude in decimal degrees after rounding, and altArred the
         // rounded altitude; every later figure is computed from these rounded values, never from
         // the stored ones.
-        var gEnu = new double[n]; var gNenu = new double[n]; var gAlt = new double[n];
+        var latArred = new double[n]; var lonArred = new double[n]; var altArred = new double[n];
 
         for (int i = 0; i < n; i++)
         {
@@ -1031,23 +1031,23 @@ public static class MemorialDescritivoService
                 lat = latF; lon = lonF;
                 // Twelve decimals of a degree are far below millimetre level, so this only trims
                 // floating-point noise.
-                gEnu[i] = Math.Round(lat, 12); gNenu[i] = Math.Round(lon, 12);
+                latArred[i] = Math.Round(lat, 12); lonArred[i] = Math.Round(lon, 12);
             }
             else
             {
                 // Latitude and longitude are rounded at the seconds level to decCoordenadas
                 // decimals; with 3 decimals, 12.34567 seconds becomes 12.346 seconds.
-                gEnu[i] = GmsRoundTrip(lat, decCoordenadas);
-                gNenu[i] = GmsRoundTrip(lon, decCoordenadas);
+                latArred[i] = GmsRoundTrip(lat, decCoordenadas);
+                lonArred[i] = GmsRoundTrip(lon, decCoordenadas);
             }
             // Altitude is rounded to decCota decimals before it enters ECEF or the distances.
-            gAlt[i] = Math.Round(vertices[i].Altitude, decCota);
+            altArred[i] = Math.Round(vertices[i].Altitude, decCota);
         }
 
         // Points are moved to Earth-centred Cartesian coordinates; their mean is the origin of the
         // local plane, and the geodetic position of that mean fixes the plane's orientation.
         var ecef = new (double X, double Y, double Z)[n];
-        for (int j = 0; j < n; j++) ecef[j] = GeoParaEcef(gEnu[j], gNenu[j], gAlt[j]);
+        for (int j = 0; j < n; j++) ecef[j] = GeoParaEcef(latArred[j], lonArred[j], altArred[j]);
         double x0 = ecef.Average(p => p.X), y0 = ecef.Average(p => p.Y), z0 = ecef.Average(p => p.Z);
         var (cLatRad, cLonRad) = EcefParaGeo(x0, y0, z0);
 
@@ -1067,17 +1067,17 @@ public static class MemorialDescritivoService
             int nx = (s + 1) % n;
             
             // Azimute geodésico elipsoidal (Vincenty)
-            double azGeo = VincentyAzimuth(gEnu[s], gNenu[s], gEnu[nx], gNenu[nx]);
+            double azGeo = VincentyAzimuth(latArred[s], lonArred[s], latArred[nx], lonArred[nx]);
             
             // Distância: corda ECEF descontada a diferença de altitude
             double dx = ecef[nx].X-ecef[s].X, dy = ecef[nx].Y-ecef[s].Y, dz = ecef[nx].Z-ecef[s].Z;
             // Altitude difference taken from the rounded altitudes, the same values used to build
             // the ECEF points.
-            double dAlt = gAlt[nx]-gAlt[s];
+            double dAlt = altArred[nx]-altArred[s];
             // The horizontal distance is the 3D chord with the altitude difference removed by
             // Pythagoras, and a negative remainder from rounding is clamped to zero. Example: a
             // chord of 100.05 m with a 3 m rise gives sqrt(10010.0025 − 9) ≈ 100.005 m.
-            double distPdf = Math.Sqrt(Math.Max(dx*dx + dy*dy + dz*dz - dAlt*dAlt, 0.0));
+            double distHorizontal = Math.Sqrt(Math.Max(dx*dx + dy*dy + dz*dz - dAlt*dAlt, 0.0));
 
             // Stores display text: uppercased vertex codes, DMS strings, altitudes, azimuth and
             // distance, plus the starting vertex's confrontation and limit type; DistNum keeps the
@@ -1086,17 +1086,17 @@ public static class MemorialDescritivoService
             {
                 DeCod      = vertices[s].Codigo.ToUpperInvariant(),
                 ParaCod    = vertices[nx].Codigo.ToUpperInvariant(),
-                Coord1     = DecimalParaGms(gEnu[s], true),
-                Coord2     = DecimalParaGms(gNenu[s], false),
-                AltFmt     = AltStr(gAlt[s]),
-                ProxCoord1 = DecimalParaGms(gEnu[nx], true),
-                ProxCoord2 = DecimalParaGms(gNenu[nx], false),
-                ProxAltFmt = AltStr(gAlt[nx]),
+                Coord1     = DecimalParaGms(latArred[s], true),
+                Coord2     = DecimalParaGms(lonArred[s], false),
+                AltFmt     = AltStr(altArred[s]),
+                ProxCoord1 = DecimalParaGms(latArred[nx], true),
+                ProxCoord2 = DecimalParaGms(lonArred[nx], false),
+                ProxAltFmt = AltStr(altArred[nx]),
                 AzFmt      = FormatarAzimute(azGeo, azimutComSegundos),
-                DistFmt    = FormatarDistancia(distPdf, casasDist),
+                DistFmt    = FormatarDistancia(distHorizontal, casasDist),
                 Confronto  = BuildConfronto(vertices[s]),
                 TipoLimite = NormalizarTipoLimite(vertices[s].TipoLimite),
-                DistNum    = distPdf
+                DistNum    = distHorizontal
             });
         }
 
@@ -1120,7 +1120,7 @@ public static class MemorialDescritivoService
         bool hemisfSul = gleba.Hemisferio.Equals("Sul", StringComparison.OrdinalIgnoreCase);
 
         // Fonte UTM: arredonda E/N primeiro, converte para lat/lon e analisa pelo resultado exato (E-UTM).
-        var gEnu = new double[n]; var gNenu = new double[n]; var gAlt = new double[n];
+        var latArred = new double[n]; var lonArred = new double[n]; var altArred = new double[n];
 
         for (int i = 0; i < n; i++)
         {
@@ -1129,13 +1129,13 @@ public static class MemorialDescritivoService
             double eR = Math.Round(vertices[i].Este, decCoordenadas);
             double nR = Math.Round(vertices[i].Norte, decCoordenadas);
             var (lat, lon) = CoordConverter.UtmParaLatLon(eR, nR, zona, hemisfSul);
-            gEnu[i]  = Math.Round(lat,  12);
-            gNenu[i] = Math.Round(lon,  12);
-            gAlt[i]  = Math.Round(vertices[i].Altitude, decCota);
+            latArred[i]  = Math.Round(lat,  12);
+            lonArred[i] = Math.Round(lon,  12);
+            altArred[i]  = Math.Round(vertices[i].Altitude, decCota);
         }
 
         var ecef = new (double X, double Y, double Z)[n];
-        for (int j = 0; j < n; j++) ecef[j] = GeoParaEcef(gEnu[j], gNenu[j], gAlt[j]);
+        for (int j = 0; j < n; j++) ecef[j] = GeoParaEcef(latArred[j], lonArred[j], altArred[j]);
         double x0 = ecef.Average(p => p.X), y0 = ecef.Average(p => p.Y), z0 = ecef.Average(p => p.Z);
         var (cLatRad, cLonRad) = EcefParaGeo(x0, y0, z0);
 
@@ -1148,10 +1148,10 @@ public static class MemorialDescritivoService
         for (int s = 0; s < n; s++)
         {
             int nx = (s + 1) % n;
-            double az   = VincentyAzimuth(gEnu[s], gNenu[s], gEnu[nx], gNenu[nx]);
+            double az   = VincentyAzimuth(latArred[s], lonArred[s], latArred[nx], lonArred[nx]);
             
             double dx   = ecef[nx].X-ecef[s].X, dy = ecef[nx].Y-ecef[s].Y, dz = ecef[nx].Z-ecef[s].Z;
-            double dAlt = gAlt[nx]-gAlt[s];
+            double dAlt = altArred[nx]-altArred[s];
             double dist = Math.Sqrt(Math.Max(dx*dx + dy*dy + dz*dz - dAlt*dAlt, 0.0));
             // Coordinate text comes from the stored E/N with two decimals in Brazilian format.
             segs.Add(new Segmento
@@ -1160,10 +1160,10 @@ public static class MemorialDescritivoService
                 ParaCod    = vertices[nx].Codigo.ToUpperInvariant(),
                 Coord1     = NumBr(vertices[s].Este, 2),  // exibe E arredondado (E-UTM)
                 Coord2     = NumBr(vertices[s].Norte, 2), // exibe N arredondado (N-UTM)
-                AltFmt     = AltStr(gAlt[s]),
+                AltFmt     = AltStr(altArred[s]),
                 ProxCoord1 = NumBr(vertices[nx].Este, 2),
                 ProxCoord2 = NumBr(vertices[nx].Norte, 2),
-                ProxAltFmt = AltStr(gAlt[nx]),
+                ProxAltFmt = AltStr(altArred[nx]),
                 AzFmt      = FormatarAzimute(az, azimutComSegundos),
                 DistFmt    = FormatarDistancia(dist, casasDist),
                 Confronto  = BuildConfronto(vertices[s]),
@@ -1707,9 +1707,9 @@ public static class MemorialDescritivoService
         var ecef = new (double X, double Y, double Z)[n];
         for (int i = 0; i < n; i++) ecef[i] = GeoParaEcef(lat[i], lon[i], alt[i]);
         double x0 = ecef.Average(p => p.X), y0 = ecef.Average(p => p.Y), z0 = ecef.Average(p => p.Z);
-        var (cLatRad2, cLonRad2) = EcefParaGeo(x0, y0, z0);
+        var (cLatRad, cLonRad) = EcefParaGeo(x0, y0, z0);
         var enu = new (double E, double N, double U)[n];
-        for (int i = 0; i < n; i++) enu[i] = EcefParaEnu(ecef[i].X, ecef[i].Y, ecef[i].Z, x0, y0, z0, cLatRad2, cLonRad2);
+        for (int i = 0; i < n; i++) enu[i] = EcefParaEnu(ecef[i].X, ecef[i].Y, ecef[i].Z, x0, y0, z0, cLatRad, cLonRad);
 
         return AreaShoelace(enu.Select(p => p.E).ToArray(), enu.Select(p => p.N).ToArray());
     }

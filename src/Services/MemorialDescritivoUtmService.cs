@@ -256,9 +256,9 @@ namespace TopoSuite.Services
                 int numGleba = ExtrairNumero(gleba.NomeGleba);
                 string numCap = numGleba.ToString("D2");
 
-                var homp = new DocxParagraph { Justified = false };
-                homp.Add($"{nextItem}.  MEMORIAL DESCRITIVO GLEBA {numCap}", bold: true, size: 14);
-                paragraphs.Add(homp);
+                var pTituloGleba = new DocxParagraph { Justified = false };
+                pTituloGleba.Add($"{nextItem}.  MEMORIAL DESCRITIVO GLEBA {numCap}", bold: true, size: 14);
+                paragraphs.Add(pTituloGleba);
                 nextItem++;
 
                 // The UTM zone comes from the central meridian. Any hemisphere text other than
@@ -336,7 +336,7 @@ namespace TopoSuite.Services
                 // The modulo closes the ring. With four vertices the segments are 0→1, 1→2, 2→3
                 // and 3→0, so the last segment returns to the starting vertex.
                 int j = (i + 1) % n;
-                var (distM, azRad) = CivilReader.CalcularSegmentoUtm(
+                var (distM, azDeg) = CivilReader.CalcularSegmentoUtm(
                     vertices[i].Este, vertices[i].Norte,
                     vertices[j].Este, vertices[j].Norte);
 
@@ -353,7 +353,7 @@ namespace TopoSuite.Services
                     ProxCoord1    = NumBr(vertices[j].Este, casasCoord),
                     ProxCoord2    = NumBr(vertices[j].Norte, casasCoord),
                     ProxAltFmt    = NumBr(Math.Round(vertices[j].Altitude, decCota), decCota),
-                    AzFmt         = FormatarAzimute(azRad, azimuteComSegundos),
+                    AzFmt         = FormatarAzimute(azDeg, azimuteComSegundos),
                     DistFmt       = FormatarDistancia(distM, casasDist),
                     Confronto     = BuildConfronto(vertices[i]),
                     TipoLimite    = NormalizarTipoLimite(vertices[i].TipoLimite),
@@ -514,13 +514,13 @@ namespace TopoSuite.Services
             // a named profile is supplied.
             if (perfil != null && !string.IsNullOrWhiteSpace(perfil.Nome))
             {
-                var headL = new DocxParagraph { Centered = true, Justified = false, SpacingAfterPt = 0, NoFirstLineIndent = true };
-                headL.Add("RESPONSÁVEL TÉCNICO:", bold: true, size: 11);
-                paragraphs.Add(headL);
+                var pRTh = new DocxParagraph { Centered = true, Justified = false, SpacingAfterPt = 0, NoFirstLineIndent = true };
+                pRTh.Add("RESPONSÁVEL TÉCNICO:", bold: true, size: 11);
+                paragraphs.Add(pRTh);
 
-                var pdl = new DocxParagraph { Justified = true };
-                pdl.Add("Declaro, sob as penas da lei, que procedi pessoalmente à realização do levantamento topográfico desta área. A precisão dos azimutes, distâncias e coordenadas, conforme apresentados nesta planta e no memorial anexo, é de minha única responsabilidade, considerando que sou o autor do levantamento topográfico.", size: 11);
-                paragraphs.Add(pdl);
+                var pRTtxt = new DocxParagraph { Justified = true };
+                pRTtxt.Add("Declaro, sob as penas da lei, que procedi pessoalmente à realização do levantamento topográfico desta área. A precisão dos azimutes, distâncias e coordenadas, conforme apresentados nesta planta e no memorial anexo, é de minha única responsabilidade, considerando que sou o autor do levantamento topográfico.", size: 11);
+                paragraphs.Add(pRTtxt);
 
                 // Two empty paragraphs followed by a bottom-bordered one form the signature line.
                 // Every signature block below uses this pattern.
@@ -550,9 +550,9 @@ namespace TopoSuite.Services
             header.Add("PROPRIETÁRIOS:", bold: true, size: 11);
             paragraphs.Add(header);
 
-            var idPro = new DocxParagraph { Justified = true };
-            idPro.Add("Declaramos, sob as penas da lei, que as informações referentes às divisas do imóvel e aos dados dos confrontantes apresentados nesta planta e no memorial descritivo em anexo são de nossa exclusiva responsabilidade. Confirmamos que acompanhamos a medição do terreno, fornecendo ao responsável técnico os dados necessários para a elaboração deste documento, sendo ele responsável apenas pela exatidão dos azimutes, distâncias e coordenadas conforme levantamento topográfico por ele realizado.", size: 11);
-            paragraphs.Add(idPro);
+            var pDeclAnu = new DocxParagraph { Justified = true };
+            pDeclAnu.Add("Declaramos, sob as penas da lei, que as informações referentes às divisas do imóvel e aos dados dos confrontantes apresentados nesta planta e no memorial descritivo em anexo são de nossa exclusiva responsabilidade. Confirmamos que acompanhamos a medição do terreno, fornecendo ao responsável técnico os dados necessários para a elaboração deste documento, sendo ele responsável apenas pela exatidão dos azimutes, distâncias e coordenadas conforme levantamento topográfico por ele realizado.", size: 11);
+            paragraphs.Add(pDeclAnu);
 
             // One signature block per owner, in list order.
             foreach (var prop in proprietarios)
@@ -580,20 +580,20 @@ namespace TopoSuite.Services
                     {
                         // The representation type defaults to "Inventariante" when blank.
                         string tipR = string.IsNullOrWhiteSpace(prop.TipoRepresentacao) ? "Inventariante" : FormatarNomeProprio(prop.TipoRepresentacao);
-                        var irP = new DocxParagraph { Centered = true, Justified = false, SpacingAfterPt = 0, NoFirstLineIndent = true };
+                        var pRepEsp = new DocxParagraph { Centered = true, Justified = false, SpacingAfterPt = 0, NoFirstLineIndent = true };
                         string irText = $"{tipR}: {FormatarNomeProprio(prop.NomeRepEspolio)}";
                         if (!string.IsNullOrWhiteSpace(prop.CpfRepEspolio)) irText += $", CPF: {prop.CpfRepEspolio}";
-                        irP.Add(irText, size: 11);
-                        paragraphs.Add(irP);
+                        pRepEsp.Add(irText, size: 11);
+                        paragraphs.Add(pRepEsp);
                     }
                 }
                 else
                 {
-                    var ipP = new DocxParagraph { Centered = true, Justified = false, SpacingAfterPt = 0, NoFirstLineIndent = true };
+                    var pNomeProp = new DocxParagraph { Centered = true, Justified = false, SpacingAfterPt = 0, NoFirstLineIndent = true };
                     var cpText = FormatarNomeProprio(prop.Nome);
                     if (!string.IsNullOrWhiteSpace(prop.Cpf)) cpText += $", CPF: {prop.Cpf}";
-                    ipP.Add(cpText, size: 11);
-                    paragraphs.Add(ipP);
+                    pNomeProp.Add(cpText, size: 11);
+                    paragraphs.Add(pNomeProp);
                 }
 
                 // Spouse signature lines require the flag, a living owner and a spouse name.
@@ -614,12 +614,12 @@ namespace TopoSuite.Services
             // header is written.
             if (confrontantes == null || confrontantes.Count == 0) return;
 
-            var termsP = new DocxParagraph { Centered = true, Justified = false, SpacingAfterPt = 0, SpacingBeforePt = 18, NoFirstLineIndent = true };
-            termsP.Add("CONFRONTANTES:", bold: true, size: 11); paragraphs.Add(termsP);
+            var pConfHeader = new DocxParagraph { Centered = true, Justified = false, SpacingAfterPt = 0, SpacingBeforePt = 18, NoFirstLineIndent = true };
+            pConfHeader.Add("CONFRONTANTES:", bold: true, size: 11); paragraphs.Add(pConfHeader);
 
-            var idCgP = new DocxParagraph { Justified = true };
-            idCgP.Add("Concordamos com as medidas apresentadas neste memorial e na planta anexa no tocante aos espaços em que o referido imóvel faz confrontação com o imóvel de nossa propriedade. Estamos cientes de que nos termos do §10 do artigo 213 da LRP, nossa anuência supre a participação do cônjuge e de eventuais outros condôminos titulares de nosso imóvel.", size: 11);
-            paragraphs.Add(idCgP);
+            var pDeclConf = new DocxParagraph { Justified = true };
+            pDeclConf.Add("Concordamos com as medidas apresentadas neste memorial e na planta anexa no tocante aos espaços em que o referido imóvel faz confrontação com o imóvel de nossa propriedade. Estamos cientes de que nos termos do §10 do artigo 213 da LRP, nossa anuência supre a participação do cônjuge e de eventuais outros condôminos titulares de nosso imóvel.", size: 11);
+            paragraphs.Add(pDeclConf);
 
             // We ignore those that don't sign (NaoAssina = true)
             var activeConfrontantes = confrontantes.Where(c => !c.Conf.NaoAssina).ToList();
@@ -697,11 +697,11 @@ namespace TopoSuite.Services
                     if (!string.IsNullOrWhiteSpace(prop.NomeRepEspolio))
                     {
                         string tipR = string.IsNullOrWhiteSpace(prop.TipoRepresentacao) ? "Inventariante" : FormatarNomeProprio(prop.TipoRepresentacao);
-                        var irP = new DocxParagraph { Centered = true, Justified = false, SpacingAfterPt = 0, NoFirstLineIndent = true, LineSpacingSingle = true };
+                        var pRepEsp = new DocxParagraph { Centered = true, Justified = false, SpacingAfterPt = 0, NoFirstLineIndent = true, LineSpacingSingle = true };
                         string irText = $"{tipR}: {FormatarNomeProprio(prop.NomeRepEspolio)}";
                         if (!string.IsNullOrWhiteSpace(prop.CpfRepEspolio)) irText += $", CPF: {prop.CpfRepEspolio}";
-                        irP.Add(irText, size: 11);
-                        paragraphs.Add(irP);
+                        pRepEsp.Add(irText, size: 11);
+                        paragraphs.Add(pRepEsp);
                     }
                 }
                 else

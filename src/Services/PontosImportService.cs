@@ -213,7 +213,7 @@ namespace TopoSuite.Services
 
             // Criar pontos Cogo em lotes (_PointAdd via DB direto é inviável; usamos API CivilDocument
             // mas em transações curtas para evitar travamento)
-            var createdIds = new List<uint>();
+            var numerosDoGrupo = new List<uint>();
             // ObjectIds paralelo para aplicar propset APENAS nos pontos criados.
             var createdObjIds = new List<ObjectId>();
             // Keyed by point number rather than ObjectId, so the metadata stage must first read
@@ -247,7 +247,7 @@ namespace TopoSuite.Services
                             // existing property set data is left untouched.
                             if (checkResult.Acao == CogoPointDedupService.Acao.Reusar && checkResult.Existente != null)
                             {
-                                createdIds.Add(checkResult.Existente.PointNumber);
+                                numerosDoGrupo.Add(checkResult.Existente.PointNumber);
                                 reutilizados++;
                                 continue;
                             }
@@ -279,7 +279,7 @@ namespace TopoSuite.Services
                             // Registra no mapa de deduplicação local (evita duplicatas dentro do mesmo arquivo)
                             CogoPointDedupService.RegistrarCriado(mapaExistente, p.Name, cpId, cp.PointNumber, p.E, p.N, p.Z);
 
-                            createdIds.Add(cp.PointNumber);
+                            numerosDoGrupo.Add(cp.PointNumber);
                             createdObjIds.Add(cpId);
                             metadadosNovos[cp.PointNumber] = (p.SigE, p.SigN, p.SigZ, p.Z, p.Metodo ?? "");
                             criados++;
@@ -328,9 +328,9 @@ namespace TopoSuite.Services
             // Preencher campos do PSet com dados do CSV.
             if (metadadosNovos.Count > 0 && createdObjIds.Count > 0)
             {
-                // Despite its name, this maps ObjectId to point number. It is filled in one
-                // read-only transaction so the write batches below can find each point's metadata.
-                var mapNumeroParaOid = new Dictionary<ObjectId, uint>();
+                // Filled in one read-only transaction so the write batches below can find each
+                // point's metadata.
+                var mapOidParaNumero = new Dictionary<ObjectId, uint>();
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
                     foreach (var oid in createdObjIds)
@@ -339,7 +339,7 @@ namespace TopoSuite.Services
                         try
                         {
                             var cp = tr.GetObject(oid, OpenMode.ForRead) as CogoPoint;
-                            if (cp != null) mapNumeroParaOid[oid] = cp.PointNumber;
+                            if (cp != null) mapOidParaNumero[oid] = cp.PointNumber;
                         }
                         catch {}
                     }
@@ -358,7 +358,7 @@ namespace TopoSuite.Services
                             foreach (var oid in slice)
                             {
                                 if (!oid.IsValid || oid.IsErased) continue;
-                                if (!mapNumeroParaOid.TryGetValue(oid, out var num)) continue;
+                                if (!mapOidParaNumero.TryGetValue(oid, out var num)) continue;
                                 if (!metadadosNovos.TryGetValue(num, out var md)) continue;
                                 try
                                 {
@@ -419,7 +419,7 @@ namespace TopoSuite.Services
             }
 
             // Criar PointGroup com os pontos (com nome único).
-            if (createdIds.Count > 0 && !string.IsNullOrEmpty(groupName))
+            if (numerosDoGrupo.Count > 0 && !string.IsNullOrEmpty(groupName))
             {
                 try
                 {
@@ -444,7 +444,7 @@ namespace TopoSuite.Services
                     if (pg != null)
                     {
                         var query = new Autodesk.Civil.DatabaseServices.StandardPointGroupQuery
-                        { IncludeNumbers = string.Join(",", createdIds) };
+                        { IncludeNumbers = string.Join(",", numerosDoGrupo) };
                         pg.SetQuery(query);
                         // Estilo "PADRÃO" do C3D (estilo ponto)
                         try

@@ -348,9 +348,9 @@ namespace TopoSuite.Services
             var civilDoc = CivilApplication.ActiveDocument;
             var db = doc.Database;
 
-            // nImovel counts CogoPoints and nParcela counts parcels that got at least one new set;
+            // nCogoPoints counts CogoPoints and nParcela counts parcels that got at least one new set;
             // they become the first two items of the returned tuple.
-            int nImovel = 0, nParcela = 0;
+            int nCogoPoints = 0, nParcela = 0;
             var camposPorGrupo = new Dictionary<string, int>();
 
             // Creating definitions and attaching them happen in one transaction under the document
@@ -411,7 +411,7 @@ namespace TopoSuite.Services
                             // A point is counted only when at least one definition was newly
                             // attached, so points that already had all of them add nothing.
                             if (AplicarDefinicoes(tr, ent, psdIdsCogo))
-                                nImovel++;
+                                nCogoPoints++;
                         }
                     }
 
@@ -462,7 +462,7 @@ namespace TopoSuite.Services
                     // exception that escapes this block disposes the transaction without
                     // committing it.
                     tr.Commit();
-                    return (nImovel, nParcela, camposPorGrupo);
+                    return (nCogoPoints, nParcela, camposPorGrupo);
                 }
             }
         }
@@ -955,12 +955,12 @@ namespace TopoSuite.Services
                 diag.AppendLine($"Handle da parcela: {entity.Handle}");
                 diag.AppendLine($"PropertySets encontrados: {allIds.Count}");
 
-                foreach (ObjectId need in allIds)
+                foreach (ObjectId psId in allIds)
                 {
-                    if (!need.IsValid || need.IsErased) continue;
+                    if (!psId.IsValid || psId.IsErased) continue;
                     try
                     {
-                        var eps = tr.GetObject(need, OpenMode.ForRead)
+                        var eps = tr.GetObject(psId, OpenMode.ForRead)
                             as Autodesk.Aec.PropertyData.DatabaseServices.PropertySet;
                         if (eps is not null)
                             diag.AppendLine($"  → \"{eps.PropertySetDefinitionName}\"");

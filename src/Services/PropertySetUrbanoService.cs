@@ -172,7 +172,7 @@ namespace TopoSuite.Services
             };
 
         // ---------- APLICAR ----------
-        public static (int aplicadas, int nomeImovel, Dictionary<string, int> camposFaltantes)
+        public static (int aplicadas, int nomesPreenchidos, Dictionary<string, int> camposRemovidos)
             AplicarAoDesenho()
         {
             // Needs an active drawing that is also a Civil 3D document, since sites and parcels
@@ -181,11 +181,11 @@ namespace TopoSuite.Services
             var cdoc = CivilApplication.ActiveDocument;
             var db = doc.Database;
 
-            // aplicadas counts parcels that received at least one new property set; nomeImovel
+            // aplicadas counts parcels that received at least one new property set; nomesPreenchidos
             // counts parcels whose property name was filled from the parcel name.
             int aplicadas = 0;
-            int nomeImovel = 0;
-            var faltantes = new Dictionary<string, int>();
+            int nomesPreenchidos = 0;
+            var removidosPorGrupo = new Dictionary<string, int>();
 
             // Every change, including definitions created or repaired below, commits together at
             // the end; the early return also commits, so definition work is kept even when no
@@ -193,11 +193,11 @@ namespace TopoSuite.Services
             using (doc.LockDocument())
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                // If repair throws, faltantes stays the empty dictionary, and changes made before
+                // If repair throws, removidosPorGrupo stays the empty dictionary, and changes made before
                 // the exception still commit with the rest.
                 try
                 {
-                    faltantes = GarantirDefinicoes(tr, db);
+                    removidosPorGrupo = GarantirDefinicoes(tr, db);
                 }
                 catch { }
 
@@ -207,7 +207,7 @@ namespace TopoSuite.Services
                 if (psdIds.Count == 0)
                 {
                     tr.Commit();
-                    return (0, 0, faltantes);
+                    return (0, 0, removidosPorGrupo);
                 }
 
                 // Parcels are reached only through sites, so a parcel outside any site returned
@@ -237,7 +237,7 @@ namespace TopoSuite.Services
                             aplicadas++;
 
                         // Fills the name only while the field is blank. Example: parcel named "
-                        // Lote 12 " with an empty field stores "Lote 12" and adds 1 to nomeImovel;
+                        // Lote 12 " with an empty field stores "Lote 12" and adds 1 to nomesPreenchidos;
                         // a field that already has text, or a parcel name that trims to empty, is
                         // left alone.
                         var parcel = entity as Parcel;
@@ -250,7 +250,7 @@ namespace TopoSuite.Services
                                 if (!string.IsNullOrEmpty(nome))
                                 {
                                     SetValor(psImovel, F_U_NOME_IMOVEL, nome);
-                                    nomeImovel++;
+                                    nomesPreenchidos++;
                                 }
                             }
                         }
@@ -258,7 +258,7 @@ namespace TopoSuite.Services
                 }
 
                 tr.Commit();
-                return (aplicadas, nomeImovel, faltantes);
+                return (aplicadas, nomesPreenchidos, removidosPorGrupo);
             }
         }
 
@@ -272,11 +272,11 @@ namespace TopoSuite.Services
         private static Dictionary<string, int> GarantirDefinicoes(Transaction tr, Database db)
         {
             var dictDef = new DictionaryPropertySetDefinitions(db);
-            var faltantes = new Dictionary<string, int>();
+            var removidosPorGrupo = new Dictionary<string, int>();
 
             foreach (var (nomeGrupo, camposEsperados) in CamposEsperadosUrbanos)
             {
-                faltantes[nomeGrupo] = 0;
+                removidosPorGrupo[nomeGrupo] = 0;
 
                 PropertySetDefinition psd;
                 ObjectId existingId;
@@ -337,16 +337,16 @@ namespace TopoSuite.Services
 
                 // Holds the expected names; the case-insensitive comparison keeps a property named
                 // with different case instead of deleting and re-adding it.
-                var camposExistentes = new HashSet<string>(camposEsperados, StringComparer.OrdinalIgnoreCase);
+                var esperados = new HashSet<string>(camposEsperados, StringComparer.OrdinalIgnoreCase);
                 // Walks backwards so RemoveAt does not shift the indices still to be visited.
                 for (int i = psd.Definitions.Count - 1; i >= 0; i--)
                 {
                     var d = psd.Definitions[i];
                     var nome = d.Name;
-                    if (!camposExistentes.Contains(nome))
+                    if (!esperados.Contains(nome))
                     {
                         psd.Definitions.RemoveAt(i);
-                        faltantes[nomeGrupo]++;
+                        removidosPorGrupo[nomeGrupo]++;
                     }
                 }
 
@@ -371,7 +371,7 @@ namespace TopoSuite.Services
                 }
             }
 
-            return faltantes;
+            return removidosPorGrupo;
         }
 
         /// <summary>

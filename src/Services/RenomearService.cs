@@ -79,21 +79,21 @@ namespace TopoSuite.Services
                         pts.Reverse();
 
                     // 3) Encontra o vértice inicial: maior Y, depois maior X
-                    int swIdx = 0;
-                    double minY = double.MinValue;
+                    int idxInicio = 0;
+                    double maxNorte = double.MinValue;
                     for (int i = 0; i < pts.Count; i++)
                     {
-                        // minY actually tracks the highest northing seen so far. A point within
+                        // maxNorte tracks the highest northing seen so far. A point within
                         // 0.001 of it replaces the current pick only if it lies further east.
-                        if (pts[i].N > minY || (Math.Abs(pts[i].N - minY) < 0.001 && pts[i].E > pts[swIdx].E))
+                        if (pts[i].N > maxNorte || (Math.Abs(pts[i].N - maxNorte) < 0.001 && pts[i].E > pts[idxInicio].E))
                         {
-                            minY = pts[i].N;
-                            swIdx = i;
+                            maxNorte = pts[i].N;
+                            idxInicio = i;
                         }
                     }
                     // Rotates the list so the chosen corner comes first while keeping the
-                    // clockwise order; for example, swIdx 2 on [a,b,c,d] yields [c,d,a,b].
-                    var rotacionado = pts.Skip(swIdx).Concat(pts.Take(swIdx)).ToList();
+                    // clockwise order; for example, idxInicio 2 on [a,b,c,d] yields [c,d,a,b].
+                    var rotacionado = pts.Skip(idxInicio).Concat(pts.Take(idxInicio)).ToList();
 
                     // 4) Lista todos os CogoPoints do desenho e separa os que pertencem a ela
                     var candidatos = new List<VerticeRenomeado>();
@@ -163,7 +163,7 @@ namespace TopoSuite.Services
 
             // Start vertex is the one with the highest northing, with ties broken by highest
             // easting. Here the comparison is exact, not within 0.001.
-            var sw = vertices.OrderByDescending(v => v.Norte).ThenByDescending(v => v.Este).First();
+            var verticeInicial = vertices.OrderByDescending(v => v.Norte).ThenByDescending(v => v.Este).First();
 
             // Ângulo do azimute do centroide até o vértice
             // (atan2(E, N) → 0 = Norte, cresce pro Leste)
@@ -179,7 +179,7 @@ namespace TopoSuite.Services
                 return a;
             }
 
-            double anguloInicio = Azimute(sw);
+            double anguloInicio = Azimute(verticeInicial);
 
             // Diferença relativa em relação ao ângulo do vértice inicial,
             // normalizada para o intervalo [0, 2π).
@@ -209,7 +209,7 @@ namespace TopoSuite.Services
             if (prefixo == null) return 0;
 
             bool achouInicio = false;
-            int q = 0;
+            int preenchidos = 0;
             foreach (var v in vertices)
             {
                 if (!achouInicio)
@@ -226,9 +226,9 @@ namespace TopoSuite.Services
                 // The D format only pads to a minimum width, so with width 4 the names past 9999
                 // simply grow to five digits.
                 v.NomeNovo = prefixo + n.ToString("D" + width);
-                q++;
+                preenchidos++;
             }
-            return q;
+            return preenchidos;
         }
 
         /// <summary>

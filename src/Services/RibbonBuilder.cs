@@ -15,8 +15,6 @@ using System.Windows.Media.Imaging;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Windows;
 
-using ribbonCommandHandler = TopoSuite.Services.RibbonCommandHandler;
-
 namespace TopoSuite.Services;
 
 internal static class RibbonBuilder
@@ -301,7 +299,7 @@ internal static class RibbonBuilder
                 Title = texto,
                 Content = descricao,
             },
-            CommandHandler = ribbonCommandHandler.Instance,
+            CommandHandler = RibbonCommandHandler.Instance,
             CommandParameter = comandoTp, // RibbonCommandItem.CommandParameter
         };
 

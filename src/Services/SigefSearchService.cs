@@ -238,11 +238,11 @@ namespace TopoSuite.Services
                     return uf;
 
                 // Distância ao centro do bbox como desempate
-                var cx = (south + north) / 2.0;
-                var cy = (west  + east)  / 2.0;
-                // cx is the box's mid-latitude and cy its mid-longitude. The squared distance in
+                var latCentro = (south + north) / 2.0;
+                var lonCentro = (west  + east)  / 2.0;
+                // latCentro is the box's mid-latitude and lonCentro its mid-longitude. The squared distance in
                 // degrees is compared without a square root, since only the ordering matters.
-                var dist = (lat - cx) * (lat - cx) + (lon - cy) * (lon - cy);
+                var dist = (lat - latCentro) * (lat - latCentro) + (lon - lonCentro) * (lon - lonCentro);
                 if (dist < melhorDist) { melhorDist = dist; melhorUf = uf; }
             }
 

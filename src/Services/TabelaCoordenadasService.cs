@@ -308,10 +308,10 @@ namespace TopoSuite.Services
 
                     // All sizes scale with the text height. Example: alturaTexto = 2.5 gives
                     // padding 3.75, data rows 8.75, header and footer rows 6.25 and an estimated
-                    // character width of 1.75. headerRowHeight serves only as horizontal padding,
+                    // character width of 1.75. padding serves only as horizontal padding,
                     // and the header row itself is drawn with bottomRowHeight.
                     double rowHeight = alturaTexto;
-                    double headerRowHeight = rowHeight * 1.5;
+                    double padding = rowHeight * 1.5;
                     double dataRowHeight = rowHeight * 3.5;
                     double bottomRowHeight = rowHeight * 2.5;
                     int numCols = 5;
@@ -373,7 +373,7 @@ namespace TopoSuite.Services
                         // Width is the character estimate plus one padding, and the text is later
                         // given colWidths minus that padding. Example: 10 characters at charWidth
                         // 1.75 plus 3.75 gives 21.25, leaving 17.5 for text.
-                        colWidths[i] = maxChars[i] * charWidth + headerRowHeight;
+                        colWidths[i] = maxChars[i] * charWidth + padding;
                     }
 
                     double tableWidth = 0;
@@ -443,7 +443,7 @@ namespace TopoSuite.Services
                         // Header text is centred half a header row below the top edge, and its
                         // MText width is reduced by the padding so wrapping stays inside the cell.
                         double cy = yPositions[0] - bottomRowHeight / 2.0;
-                        AddMText(btr, tr, layerName, cx, cy, colWidths[j] - headerRowHeight, alturaTexto, colNames[j], AttachmentPoint.MiddleCenter, true);
+                        AddMText(btr, tr, layerName, cx, cy, colWidths[j] - padding, alturaTexto, colNames[j], AttachmentPoint.MiddleCenter, true);
                         currentX += colWidths[j];
                     }
 
@@ -481,7 +481,7 @@ namespace TopoSuite.Services
                         for (int j = 0; j < numCols; j++)
                         {
                             double cx = currentX + colWidths[j] / 2.0;
-                            AddMText(btr, tr, layerName, cx, cy, colWidths[j] - headerRowHeight, alturaTexto, rowVals[j], AttachmentPoint.MiddleCenter, false);
+                            AddMText(btr, tr, layerName, cx, cy, colWidths[j] - padding, alturaTexto, rowVals[j], AttachmentPoint.MiddleCenter, false);
                             currentX += colWidths[j];
                         }
                     }
@@ -495,15 +495,15 @@ namespace TopoSuite.Services
                     // widths of the preceding columns plus half its own, and columns 0 and 1 stay
                     // empty. bcy is measured from the footer's top edge, yPositions[totalRows -
                     // 1].
-                    AddMText(btr, tr, layerName, cx1, bcy, colWidths[2] - headerRowHeight, alturaTexto, "Perímetro:", AttachmentPoint.MiddleCenter, true);
+                    AddMText(btr, tr, layerName, cx1, bcy, colWidths[2] - padding, alturaTexto, "Perímetro:", AttachmentPoint.MiddleCenter, true);
 
                     // Perímetro value
                     double cx2 = colWidths[0] + colWidths[1] + colWidths[2] + colWidths[3] / 2.0;
-                    AddMText(btr, tr, layerName, cx2, bcy, colWidths[3] - headerRowHeight, alturaTexto, FmtDist(perimetro, casasDecimaisDist), AttachmentPoint.MiddleCenter, true);
+                    AddMText(btr, tr, layerName, cx2, bcy, colWidths[3] - padding, alturaTexto, FmtDist(perimetro, casasDecimaisDist), AttachmentPoint.MiddleCenter, true);
 
                     // Area
                     double cx3 = colWidths[0] + colWidths[1] + colWidths[2] + colWidths[3] + colWidths[4] / 2.0;
-                    AddMText(btr, tr, layerName, cx3, bcy, colWidths[4] - headerRowHeight, alturaTexto, areaStr, AttachmentPoint.MiddleCenter, true);
+                    AddMText(btr, tr, layerName, cx3, bcy, colWidths[4] - padding, alturaTexto, areaStr, AttachmentPoint.MiddleCenter, true);
 
                     // Insert BlockReference into ModelSpace
                     BlockReference brRef = new BlockReference(posicao, btr.ObjectId);

@@ -71,7 +71,7 @@ internal static class TemplateRenderer
         /// </summary>
         public List<(Confrontante Conf, List<ConfrontanteProprietario> Props)> Confrontantes { get; set; } = new();
         public PerfilProfissional Perfil { get; set; } = new();
-        public List<(Gleba Gba, List<VerticeGleba> Vertices)> Glebas { get; set; } = new();
+        public List<(Gleba Gleba, List<VerticeGleba> Vertices)> Glebas { get; set; } = new();
         /// <summary>
         /// Decimal places for coordinates and elevations. These values and FonteUtm are passed
         /// straight to MontarSegmentosGeo.
