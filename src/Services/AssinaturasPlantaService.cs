@@ -243,9 +243,9 @@ namespace TopoSuite.Services
             double rotacao = Math.Atan2(psrDir.Value.Y - basePt.Y, psrDir.Value.X - basePt.X) + Math.PI / 2.0;
 
             // Altura no MODELO = altura em PAPEL (mm) * escala de plotagem / 1000
-            double alturaTextoMm = opcoes.AlturaTextoPapel * opcoes.EscalaPlotagem / 1000.0;
+            double alturaTexto = opcoes.AlturaTextoPapel * opcoes.EscalaPlotagem / 1000.0;
             // Largura do MText proporcional a altura do texto (quebra automatica de linha)
-            double larguraTextoMm = alturaTextoMm * 55.0;
+            double larguraTexto = alturaTexto * 55.0;
             // Largura (colunas) de UMA assinatura: nome(~48 cols) + matricula na mesma
             // linha (~25 cols) cabe em 60 caracteres com folga.
             int larguraColunas = 60;
@@ -303,7 +303,7 @@ namespace TopoSuite.Services
                 // O conteudo fica num BlockTableRecord proprio
                 // e apenas uma referencia (com Rotation) e inserida no ModelSpace
                 BlockTable bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
-                BlockTableRecord msRecOrig = (BlockTableRecord)tr.GetObject(
+                BlockTableRecord espacoModelo = (BlockTableRecord)tr.GetObject(
                     bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
 
                 // The block name carries the date and time down to the second (with a _2, _3...
@@ -323,64 +323,64 @@ namespace TopoSuite.Services
                 // middle of the text. The clicked point therefore becomes that spot and the
                 // rotation turns about it.
                 mt.Location = Point3d.Origin;
-                mt.TextHeight = alturaTextoMm;
+                mt.TextHeight = alturaTexto;
                 mt.Contents = sb.ToString();
                 mt.Attachment = AttachmentPoint.TopCenter; // eixo do texto no topo, centralizado
                 mt.Rotation = 0.0;
 
                 // Largura fixa:
                 // os parágrafos são preenchidos (\pxqj;) com quebra automática nesta largura
-                mt.Width = larguraTextoMm;
+                mt.Width = larguraTexto;
                 mt.Layer = "0"; // MTexts usados em blocos sempre na layer 0
                 tblRec.AppendEntity(mt);
                 tr.AddNewlyCreatedDBObject(mt, true);
 
                 // Polyline ao redor do texto (altura e largura se ajustam ao conteudo, ja que e calculada apos inserir o MText)
-                double paddingPlanta = alturaTextoMm * 3.0; // Espaço de folga (passo de seguranca)
-                double paddingHorizontal = alturaTextoMm * 2.0; // Quina cortada de ambos os lados
-                double fullWidth = larguraTextoMm + (paddingPlanta * 2);
+                double paddingPlanta = alturaTexto * 3.0; // Espaço de folga (passo de seguranca)
+                double paddingHorizontal = alturaTexto * 2.0; // Quina cortada de ambos os lados
+                double fullWidth = larguraTexto + (paddingPlanta * 2);
                 // ActualHeight is read after Contents and Width are set, so the frame height
                 // follows the wrapped text.
                 double fullHeight = mt.ActualHeight + (paddingPlanta * 2);// Aproveita a altura real do texto posicionado
-                double cxNeg = 0.0;
+                double centroX = 0.0;
                 // The text runs from y = 0 down to y = -ActualHeight, so the frame is centred at
                 // half that height and horizontally on x = 0.
-                double cyNeg = -(mt.ActualHeight / 2.0);
+                double centroY = -(mt.ActualHeight / 2.0);
                 double halfWidth = fullWidth / 2.0;
                 double halfHeight = fullHeight / 2.0;
-                // Example with 2.0-unit text and ActualHeight 40: padding is 6, cyNeg = -20 and
+                // Example with 2.0-unit text and ActualHeight 40: padding is 6, centroY = -20 and
                 // fullHeight = 52. That puts top at 6 and bottom at -46, 6 units beyond each edge
                 // of the text, while left and right are ±61.
-                double top = cyNeg + halfHeight;
-                double bottom = cyNeg - halfHeight;
-                double left = cxNeg - halfWidth;
-                double right = cxNeg + halfWidth;
+                double top = centroY + halfHeight;
+                double bottom = centroY - halfHeight;
+                double left = centroX - halfWidth;
+                double right = centroX + halfWidth;
                 // A bulge of tan(π/8) makes a 90° arc, so each corner segment is a quarter circle
                 // joining points set paddingHorizontal in from the corner.
                 double tan22_5 = Math.Tan(Math.PI / 8.0);
-                var pNeg = new Polyline();
+                var moldura = new Polyline();
                 // The vertices go clockwise from the top-left. Each odd vertex carries the bulge
                 // of the corner arc that leaves it, and the straight edges start at the even
                 // vertices.
-                pNeg.AddVertexAt(0, new Point2d(left + paddingHorizontal, top), 0, 0, 0);
-                pNeg.AddVertexAt(1, new Point2d(right - paddingHorizontal, top), tan22_5, 0, 0);
-                pNeg.AddVertexAt(2, new Point2d(right, top - paddingHorizontal), 0, 0, 0);
-                pNeg.AddVertexAt(3, new Point2d(right, bottom + paddingHorizontal), tan22_5, 0, 0);
-                pNeg.AddVertexAt(4, new Point2d(right - paddingHorizontal, bottom), 0, 0, 0);
-                pNeg.AddVertexAt(5, new Point2d(left + paddingHorizontal, bottom), tan22_5, 0, 0);
-                pNeg.AddVertexAt(6, new Point2d(left, bottom + paddingHorizontal), 0, 0, 0);
-                pNeg.AddVertexAt(7, new Point2d(left, top - paddingHorizontal), tan22_5, 0, 0);
-                pNeg.Closed = true;
-                pNeg.Layer = "0"; // idem
-                tblRec.AppendEntity(pNeg);
-                tr.AddNewlyCreatedDBObject(pNeg, true);
+                moldura.AddVertexAt(0, new Point2d(left + paddingHorizontal, top), 0, 0, 0);
+                moldura.AddVertexAt(1, new Point2d(right - paddingHorizontal, top), tan22_5, 0, 0);
+                moldura.AddVertexAt(2, new Point2d(right, top - paddingHorizontal), 0, 0, 0);
+                moldura.AddVertexAt(3, new Point2d(right, bottom + paddingHorizontal), tan22_5, 0, 0);
+                moldura.AddVertexAt(4, new Point2d(right - paddingHorizontal, bottom), 0, 0, 0);
+                moldura.AddVertexAt(5, new Point2d(left + paddingHorizontal, bottom), tan22_5, 0, 0);
+                moldura.AddVertexAt(6, new Point2d(left, bottom + paddingHorizontal), 0, 0, 0);
+                moldura.AddVertexAt(7, new Point2d(left, top - paddingHorizontal), tan22_5, 0, 0);
+                moldura.Closed = true;
+                moldura.Layer = "0"; // idem
+                tblRec.AppendEntity(moldura);
+                tr.AddNewlyCreatedDBObject(moldura, true);
 
                 // Referencia inserida no ponto clicado, girada no eixo da horizontal ate esse ponto
                 var br = new BlockReference(basePt, tblRec.ObjectId);
             
                 br.Rotation = rotacao;
                 br.Layer = "0"; // idem
-                msRecOrig.AppendEntity(br);
+                espacoModelo.AppendEntity(br);
                 tr.AddNewlyCreatedDBObject(br, true);
 
                 tr.Commit();

@@ -264,18 +264,18 @@ namespace TopoSuite.Services
                 CivilDocument civilDoc = CivilApplication.ActiveDocument;
 
                 // Obter dicionário de conjuntos de propriedades SIGEF
-                ObjectId sigefDictId = ObjectId.Null;
+                ObjectId sigefDefId = ObjectId.Null;
                 try
                 {
                     var aecDb = new Autodesk.Aec.PropertyData.DatabaseServices.DictionaryPropertySetDefinitions(db);
                     // GetAt throws when no SIGEF entry exists; the catch then leaves the id Null,
                     // which disables both property set passes below.
-                    sigefDictId = ((Dictionary)aecDb).GetAt("SIGEF");
+                    sigefDefId = ((Dictionary)aecDb).GetAt("SIGEF");
                 }
                 catch { }
                 // An erased definition is treated the same as a missing one.
-                if (!sigefDictId.IsNull && sigefDictId.IsErased)
-                    sigefDictId = ObjectId.Null;
+                if (!sigefDefId.IsNull && sigefDefId.IsErased)
+                    sigefDefId = ObjectId.Null;
 
                 // Nomes já existentes
                 var nomesExistentes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -320,12 +320,12 @@ namespace TopoSuite.Services
                             BlockReference blockRef = tr.GetObject(id, OpenMode.ForRead) as BlockReference;
                             if (blockRef == null) continue;
 
-                            // x holds the northing and y the easting. A null tag makes the
-                            // insertion point supply the value (Y for north, X for east).
+                            // A null tag makes the insertion point supply the value (Y for
+                            // north, X for east).
                             // Otherwise the attribute text is parsed, and a missing attribute or
                             // unparseable text yields 0.0.
-                            double x = tagNorte == null ? blockRef.Position.Y : ParseDouble(LerAtributo(blockRef, tagNorte, tr));
-                            double y = tagEste == null ? blockRef.Position.X : ParseDouble(LerAtributo(blockRef, tagEste, tr));
+                            double norte = tagNorte == null ? blockRef.Position.Y : ParseDouble(LerAtributo(blockRef, tagNorte, tr));
+                            double este = tagEste == null ? blockRef.Position.X : ParseDouble(LerAtributo(blockRef, tagEste, tr));
                             double z = 0.0;
 
                             // UsarPosicaoZ takes priority over any elevation tag; with neither
@@ -354,7 +354,7 @@ namespace TopoSuite.Services
                             // and its Y field is north. For a block whose north tag reads 7500000
                             // and whose east tag reads 350000, the stored tuple is (name, 350000,
                             // 7500000, z, desc).
-                            pontosParaCriar.Add((nome, y, x, z, desc));
+                            pontosParaCriar.Add((nome, este, norte, z, desc));
                         }
                         catch { }
                     }
@@ -377,15 +377,15 @@ namespace TopoSuite.Services
                 // Criar CogoPoints em lotes
                 for (int lote = 0; lote < pontosParaCriar.Count; lote += LOTE)
                 {
-                    var bloco = pontosParaCriar.Skip(lote).Take(LOTE).ToList();
+                    var pontosDoLote = pontosParaCriar.Skip(lote).Take(LOTE).ToList();
 
                     using (Transaction tr = db.TransactionManager.StartTransaction())
                     {
-                        // The deconstruction names the fields in the order they were stored, so y
-                        // is the easting and x the northing, and the point is placed at (east,
+                        // The deconstruction names the fields in the order they were stored, so este
+                        // is the easting and norte the northing, and the point is placed at (east,
                         // north, z). Continuing the example, the point lands at X=350000,
                         // Y=7500000.
-                        foreach (var (nome, y, x, z, desc) in bloco)
+                        foreach (var (nome, este, norte, z, desc) in pontosDoLote)
                         {
                             try
                             {
@@ -398,7 +398,7 @@ namespace TopoSuite.Services
                                 while (nomesExistentes.Contains(nomeUsar))
                                 { nomeUsar = $"{nome} ({sufixo++})"; }
 
-                                ObjectId cogoId = civilDoc.CogoPoints.Add(new Point3d(y, x, z), true);
+                                ObjectId cogoId = civilDoc.CogoPoints.Add(new Point3d(este, norte, z), true);
                                 CogoPoint cp = tr.GetObject(cogoId, OpenMode.ForWrite) as CogoPoint;
                                 // A point that was added but does not open as a CogoPoint counts
                                 // as an error and is not tracked. Any exception also costs one
@@ -426,7 +426,7 @@ namespace TopoSuite.Services
                 }
 
                 // Adicionar conjunto SIGEF (em transações separadas)
-                if (!sigefDictId.IsNull && criadosIds.Count > 0)
+                if (!sigefDefId.IsNull && criadosIds.Count > 0)
                 {
                     // The SIGEF set is attached only after all points exist, in batches of LOTE.
                     // An exception in one batch's transaction skips only that batch.
@@ -446,7 +446,7 @@ namespace TopoSuite.Services
                                         CogoPoint cp = tr2.GetObject(cogoId, OpenMode.ForWrite) as CogoPoint;
                                         if (cp != null)
                                         {
-                                            PropertyDataServices.AddPropertySet(cp, sigefDictId);
+                                            PropertyDataServices.AddPropertySet(cp, sigefDefId);
                                         }
                                     }
                                     catch { }
@@ -459,7 +459,7 @@ namespace TopoSuite.Services
                 }
 
                 // Preencher 05-COTA no SIGEF com a cota do ponto
-                if (criadosIds.Count > 0 && !sigefDictId.IsNull)
+                if (criadosIds.Count > 0 && !sigefDefId.IsNull)
                 {
                     // The elevation field is written in a further pass, which reads back the sets
                     // attached and committed by the previous pass.

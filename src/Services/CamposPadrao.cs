@@ -43,18 +43,18 @@ public static class CamposPadrao
         if (string.IsNullOrWhiteSpace(valor)) return "";
 
         var original = valor.Trim();
-        var sem = RemoverAcentos(original).ToUpperInvariant();
+        var semAcentos = RemoverAcentos(original).ToUpperInvariant();
 
         // Exact step: "viuvo(a)" matches "Viúvo(a)" because accents are removed from both sides
         // and case is ignored.
         foreach (var padrao in valoresPadrao)
-            if (RemoverAcentos(padrao).Equals(sem, System.StringComparison.OrdinalIgnoreCase))
+            if (RemoverAcentos(padrao).Equals(semAcentos, System.StringComparison.OrdinalIgnoreCase))
                 return padrao;
 
         // Word step: "casado" gives {CASADO}, and "Casado(a)" tokenizes to {CASADO} because the
         // lone "A" is dropped, so the score is 1. When several options tie at the best score, the
         // text is ambiguous and is returned trimmed but otherwise as typed.
-        var palavras = Tokenizar(sem);
+        var palavras = Tokenizar(semAcentos);
         if (palavras.Count > 0)
         {
             string? melhor = null;

@@ -309,9 +309,9 @@ namespace TopoSuite.Services
             // signs too, or the neighbour's spouse is included. Example: retificando excluded,
             // neighbour a living individual with a spouse and spouses enabled gives true; a PJ
             // neighbour gives false.
-            bool proxReconhecendoPl = (opcoes.IncluirProprietarioRetificando) || temConjugeConfrontante;
+            bool declaracaoPlural = (opcoes.IncluirProprietarioRetificando) || temConjugeConfrontante;
             body.Append(DocxWriter.RenderParagraphXml(
-                BuildDeclaracaoProfissional(perfil, imovel, proxReconhecendoPl)));
+                BuildDeclaracaoProfissional(perfil, imovel, declaracaoPlural)));
 
             // 6. Fecho fixo
             var fecho = new DocxParagraph
@@ -320,7 +320,7 @@ namespace TopoSuite.Services
             };
             // The closing sentence follows the same plural flag as the declaration, so "we" and
             // "I" never mix within one letter.
-            if (proxReconhecendoPl)
+            if (declaracaoPlural)
                 fecho.Add("Concordamos com essa demarcação, expressa na planta e no memorial descritivo, ambos em anexo, e reconhecemos esta descrição como o limite legal entre nossas propriedades.", false, false, false, 11);
             else
                 fecho.Add("Concordo com essa demarcação, expressa na planta e no memorial descritivo, ambos em anexo, e reconheço esta descrição como o limite legal entre os imóveis.", false, false, false, 11);
@@ -403,15 +403,15 @@ namespace TopoSuite.Services
             {
                 // Defaults the representation type to Inventariante when none is recorded, so the
                 // legend always names a role.
-                string gerundio = Fmt(string.IsNullOrWhiteSpace(prop.TipoRepresentacao) ? "Inventariante" : prop.TipoRepresentacao);
+                string tipoRep = Fmt(string.IsNullOrWhiteSpace(prop.TipoRepresentacao) ? "Inventariante" : prop.TipoRepresentacao);
                 // For an estate the representative signs, the deceased is named only in the
                 // legend, and the spouse of the representative (not of the deceased) fills the
                 // second cell.
                 return new InfoAssinatura(
                     Nome: Fmt(prop.NomeRepEspolio),
-                    Legenda: $"{gerundio} do Espólio de {Fmt(prop.Nome)}",
+                    Legenda: $"{tipoRep} do Espólio de {Fmt(prop.Nome)}",
                     ConjugeNome: incluirConjuges ? Fmt(prop.ConjugeRepEspolio ?? "") : "",
-                    ConjugeLegenda: $"Cônjuge do(a) {gerundio}");
+                    ConjugeLegenda: $"Cônjuge do(a) {tipoRep}");
             }
 
             // A PJ or deceased owner never gets a spouse name, so BuildTabelaAssinaturas sees an
@@ -437,12 +437,12 @@ namespace TopoSuite.Services
             // without one falls through and signs under their own name with no spouse.
             if (prop.Falecido && !string.IsNullOrWhiteSpace(prop.NomeRepEspolio))
             {
-                string gerundio = Fmt(string.IsNullOrWhiteSpace(prop.TipoRepresentacao) ? "Inventariante" : prop.TipoRepresentacao);
+                string tipoRep = Fmt(string.IsNullOrWhiteSpace(prop.TipoRepresentacao) ? "Inventariante" : prop.TipoRepresentacao);
                 return new InfoAssinatura(
                     Nome: Fmt(prop.NomeRepEspolio),
-                    Legenda: $"{gerundio} do Espólio de {Fmt(prop.Nome)}",
+                    Legenda: $"{tipoRep} do Espólio de {Fmt(prop.Nome)}",
                     ConjugeNome: incluirConjuges ? Fmt(prop.ConjugeRepEspolio ?? "") : "",
-                    ConjugeLegenda: $"Cônjuge do(a) {gerundio}");
+                    ConjugeLegenda: $"Cônjuge do(a) {tipoRep}");
             }
 
             // Identical to the retificando case except for the spouse legend text.
@@ -639,11 +639,11 @@ namespace TopoSuite.Services
                     par.Add($", CPF nº {prop.Cpf}", false, false, false, 11);
                 if (!string.IsNullOrWhiteSpace(prop.NomeRepEspolio))
                 {
-                    string gerundio = string.IsNullOrWhiteSpace(prop.TipoRepresentacao)
+                    string tipoRep = string.IsNullOrWhiteSpace(prop.TipoRepresentacao)
                         ? "Inventariante" : prop.TipoRepresentacao;
                     // The representation type is lower-cased to fit mid-sentence, e.g.
                     // "Inventariante" becomes "inventariante".
-                    par.Add($", representado(a) por seu(sua) {gerundio.ToLowerInvariant()} ", false, false, false, 11);
+                    par.Add($", representado(a) por seu(sua) {tipoRep.ToLowerInvariant()} ", false, false, false, 11);
                     par.Add(MemorialDescritivoService.FormatarNomeProprio(prop.NomeRepEspolio), true, false, false, 11);
                     if (!string.IsNullOrWhiteSpace(prop.CpfRepEspolio))
                         par.Add($", CPF nº {prop.CpfRepEspolio}", false, false, false, 11);
@@ -718,9 +718,9 @@ namespace TopoSuite.Services
                     par.Add($", CPF nº {prop.Cpf}", false, false, false, 11);
                 if (!string.IsNullOrWhiteSpace(prop.NomeRepEspolio))
                 {
-                    string gerundio = string.IsNullOrWhiteSpace(prop.TipoRepresentacao)
+                    string tipoRep = string.IsNullOrWhiteSpace(prop.TipoRepresentacao)
                         ? "Inventariante" : prop.TipoRepresentacao;
-                    par.Add($", representado(a) por seu(sua) {gerundio.ToLowerInvariant()} ", false, false, false, 11);
+                    par.Add($", representado(a) por seu(sua) {tipoRep.ToLowerInvariant()} ", false, false, false, 11);
                     par.Add(MemorialDescritivoService.FormatarNomeProprio(prop.NomeRepEspolio), true, false, false, 11);
                     if (!string.IsNullOrWhiteSpace(prop.CpfRepEspolio))
                         par.Add($", CPF nº {prop.CpfRepEspolio}", false, false, false, 11);

@@ -56,14 +56,14 @@ public static class CivilReaderUrbano
         using (var tr = doc.Database.TransactionManager.StartTransaction())
         {
             // Etapa 1: parcelas dos Sites (exceto a propria) com seus vertices
-            foreach (ObjectId colId in civilDoc.GetSiteIds())
+            foreach (ObjectId siteId in civilDoc.GetSiteIds())
             {
-                Autodesk.Civil.DatabaseServices.Site? colunaParcelas;
-                try { colunaParcelas = tr.GetObject(colId, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Site; }
+                Autodesk.Civil.DatabaseServices.Site? site;
+                try { site = tr.GetObject(siteId, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Site; }
                 catch { continue; }
-                if (colunaParcelas == null) continue;
+                if (site == null) continue;
 
-                foreach (ObjectId pid in colunaParcelas.GetParcelIds())
+                foreach (ObjectId pid in site.GetParcelIds())
                 {
                     // Skipping the lot being analysed keeps its own vertices from matching its own
                     // segments.
@@ -260,7 +260,7 @@ public static class CivilReaderUrbano
     /// <summary>
     /// Lista parcelas do drawing que estão dentro de sites (quadras) com seus dados.
     /// </summary>
-    public static List<(ObjectId Id, string Handle, string ColunaName, string Name)> ListarParcelasComSite()
+    public static List<(ObjectId Id, string Handle, string SiteName, string Name)> ListarParcelasComSite()
         // Unlike the segment reader, no parcel is excluded here. Order follows the Sites, then the
         // parcels within each Site; parcels that fail to open are left out, while handle or name
         // failures only produce empty strings (CivilReader's listing, without the style).

@@ -66,8 +66,8 @@ public static class ConflictResolutionConfrontanteService
 
         (Imovel Imovel,
          List<Proprietario> Proprietarios,
-         string OrigemProprietarios,
-         string OrigemVinculos)? importado;
+         string CertSigef,
+         string AreaSgl)? importado;
         try
         {
             // Any exception while reading the property set is treated like an unresolvable parcel,

@@ -126,8 +126,8 @@ public static class ConflictResolutionService
         var psetProp = propsDoPSet?.FirstOrDefault();
         if (psetProp != null && !string.IsNullOrWhiteSpace(psetProp.Nome))
         {
-            var bancoPropostos = DatabaseService.ListarProprietarios(imovelId);
-            var match = EncontrarProprietarioMatch(bancoPropostos, psetProp);
+            var proprietariosBanco = DatabaseService.ListarProprietarios(imovelId);
+            var match = EncontrarProprietarioMatch(proprietariosBanco, psetProp);
             if (match == null)
             {
                 // With no owners in the database the entry shows "(nenhum)" and BancoVazio is
@@ -136,9 +136,9 @@ public static class ConflictResolutionService
                 divergencias.Add(new Divergencia(
                     "Proprietário",
                     "Responsável legal",
-                    bancoPropostos.Count == 0 ? "(nenhum)" : "(diferente)",
+                    proprietariosBanco.Count == 0 ? "(nenhum)" : "(diferente)",
                     psetProp.Tipo == "PJ" ? $"[PJ] {psetProp.Nome}" : $"[PF] {psetProp.Nome}",
-                    bancoPropostos.Count == 0
+                    proprietariosBanco.Count == 0
                 ));
                 // Set only when no database owner matches, so a non-null value means the
                 // resolution step will have to add or choose an owner.
@@ -248,12 +248,12 @@ public static class ConflictResolutionService
 
         using var _ = PsetSyncService.Suprimir();
 
-        var bancoPropostos = DatabaseService.ListarProprietarios(imovelId);
+        var proprietariosBanco = DatabaseService.ListarProprietarios(imovelId);
 
         // When the property has no owners, the choice between Adicionar and VincularExistente does
         // not matter. The drawing's owner becomes the responsible owner with order 0 and is linked
         // to the parcel.
-        if (bancoPropostos.Count == 0)
+        if (proprietariosBanco.Count == 0)
         {
             // The Proprietario object held in the analysis result is itself modified and saved, so
             // the same result carries these new values afterward.
@@ -272,7 +272,7 @@ public static class ConflictResolutionService
         {
             // The match is recomputed against the owners currently in the database, using the CPF,
             // then CNPJ, then name order.
-            var match = EncontrarProprietarioMatch(bancoPropostos, psetProp);
+            var match = EncontrarProprietarioMatch(proprietariosBanco, psetProp);
             int idVinc;
             if (match != null)
             {
@@ -284,7 +284,7 @@ public static class ConflictResolutionService
                 psetProp.Responsavel = false;
                 // The new owner goes after the existing ones. For example, with owners listed at
                 // Ordem 0 and 2, its Ordem is 3, and it is not marked as responsible.
-                psetProp.Ordem = bancoPropostos.Count == 0 ? 0 : bancoPropostos.Max(x => x.Ordem) + 1;
+                psetProp.Ordem = proprietariosBanco.Count == 0 ? 0 : proprietariosBanco.Max(x => x.Ordem) + 1;
                 DatabaseService.SalvarProprietario(psetProp);
                 idVinc = psetProp.Id;
                 AvisarSeCpfImportadoForInvalido(psetProp);
@@ -295,7 +295,7 @@ public static class ConflictResolutionService
         }
 
         // VincularExistente: vincula o responsável existente à parcela nova.
-        var responsavel = bancoPropostos.FirstOrDefault(p => p.Responsavel) ?? bancoPropostos[0];
+        var responsavel = proprietariosBanco.FirstOrDefault(p => p.Responsavel) ?? proprietariosBanco[0];
         DatabaseService.SalvarProprietariosGleba(glebaId, new() { responsavel.Id });
     }
 

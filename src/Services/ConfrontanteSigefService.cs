@@ -115,7 +115,7 @@ namespace TopoSuite.Services
             // compared case-insensitively. For example, glebas "1A2" and "1a3" with the current
             // parcel "1A2" leave only "1a3" in the set, so a neighbour with handle "1A3" is
             // skipped.
-            var handlesCriadosNestaRodada = new HashSet<string>(
+            var handlesGlebasDoImovel = new HashSet<string>(
                 glebasDoImovel
                     .Where(g => !string.IsNullOrWhiteSpace(g.DwgHandle) &&
                                 !string.Equals(g.DwgHandle, handleParcelaAtual, StringComparison.OrdinalIgnoreCase))
@@ -126,9 +126,9 @@ namespace TopoSuite.Services
             {
                 // Neighbours that are glebas of the same property are not turned into neighbour
                 // records and are not counted.
-                if (handlesCriadosNestaRodada.Contains(handle)) continue;
+                if (handlesGlebasDoImovel.Contains(handle)) continue;
 
-                ObjectId confOwnerId = ObjectId.Null;
+                ObjectId parcelaConfId = ObjectId.Null;
                 try
                 {
                     // The stored handle is hexadecimal text. For example, "2A3F" parses to 10815.
@@ -136,9 +136,9 @@ namespace TopoSuite.Services
                     // drawing makes TryGetObjectId return false. Either way the neighbour is
                     // skipped.
                     long intVal = Convert.ToInt64(handle, 16);
-                    if (!db.TryGetObjectId(new Handle(intVal), out confOwnerId))
+                    if (!db.TryGetObjectId(new Handle(intVal), out parcelaConfId))
                         continue;
-                    if (confOwnerId.IsNull) continue;
+                    if (parcelaConfId.IsNull) continue;
                 }
                 catch
                 {
@@ -153,16 +153,16 @@ namespace TopoSuite.Services
                  string? AreaParcela)? lido = null;
                 // A failure here leaves the value null, and the else branch below then fills the
                 // record from the segment data alone.
-                try { lido = PropertySetService.ImportarDoCivil(confOwnerId); }
+                try { lido = PropertySetService.ImportarDoCivil(parcelaConfId); }
                 catch { /* parcela pode não ter as props SIGEF mas reter handle */ }
 
                 // Looking up by property id and handle means a rerun updates the same neighbour
                 // record instead of inserting a duplicate.
-                var ex = DatabaseService.ObterConfrontantePorHandle(imovelId, handle);
-                bool novo = ex == null;
-                if (ex == null)
+                var conf = DatabaseService.ObterConfrontantePorHandle(imovelId, handle);
+                bool novo = conf == null;
+                if (conf == null)
                 {
-                    ex = new Confrontante
+                    conf = new Confrontante
                     {
                         ImovelId = imovelId,
                         DwgHandle = handle,
@@ -173,44 +173,44 @@ namespace TopoSuite.Services
                 {
                     // A blank name in the registry properties falls back to the parcel name
                     // carried on the segment data, and then to an empty string.
-                    ex.NomeImovel       = string.IsNullOrWhiteSpace(lido.Value.Info.NomeImovel)
+                    conf.NomeImovel       = string.IsNullOrWhiteSpace(lido.Value.Info.NomeImovel)
                         ? dados.NomeParcela ?? "" : lido.Value.Info.NomeImovel;
-                    ex.NumeroRegistro   = lido.Value.Info.NumeroDocumento ?? "";
+                    conf.NumeroRegistro   = lido.Value.Info.NumeroDocumento ?? "";
                     // A blank document type defaults to "Matrícula", the same default used when no
                     // properties could be read.
-                    ex.TipoRegistro     = string.IsNullOrWhiteSpace(lido.Value.Info.TipoDocumento)
+                    conf.TipoRegistro     = string.IsNullOrWhiteSpace(lido.Value.Info.TipoDocumento)
                         ? "Matrícula" : lido.Value.Info.TipoDocumento;
-                    ex.CnsCartorio      = lido.Value.Info.CnsCartorio ?? "";
-                    ex.Comarca          = lido.Value.Info.ComarcaCartorio ?? "";
-                    ex.NumeroCcir       = lido.Value.Info.NumeroCcir ?? "";
-                    ex.CodigoSigef      = lido.Value.CodigoParcela ?? "";
-                    ex.AreaSgl          = lido.Value.AreaParcela ?? "";
+                    conf.CnsCartorio      = lido.Value.Info.CnsCartorio ?? "";
+                    conf.Comarca          = lido.Value.Info.ComarcaCartorio ?? "";
+                    conf.NumeroCcir       = lido.Value.Info.NumeroCcir ?? "";
+                    conf.CodigoSigef      = lido.Value.CodigoParcela ?? "";
+                    conf.AreaSgl          = lido.Value.AreaParcela ?? "";
                 }
                 else
                 {
                     // Every registry field is reset, so values saved by an earlier successful read
                     // are overwritten with empty strings when the properties are now unreadable.
-                    ex.NomeImovel       = dados.NomeParcela ?? "";
-                    ex.NumeroRegistro   = "";
-                    ex.TipoRegistro     = "Matrícula";
-                    ex.CnsCartorio      = "";
-                    ex.Comarca          = "";
-                    ex.NumeroCcir       = "";
-                    ex.CodigoSigef      = "";
-                    ex.AreaSgl          = "";
+                    conf.NomeImovel       = dados.NomeParcela ?? "";
+                    conf.NumeroRegistro   = "";
+                    conf.TipoRegistro     = "Matrícula";
+                    conf.CnsCartorio      = "";
+                    conf.Comarca          = "";
+                    conf.NumeroCcir       = "";
+                    conf.CodigoSigef      = "";
+                    conf.AreaSgl          = "";
                 }
 
                 // All saves run inside the scope returned by Suprimir. The drawing sync is called
                 // once, explicitly, after the scope is disposed.
                 using (PsetSyncService.Suprimir())
                 {
-                    // Owner rows are keyed by ex.Id, so the record is saved before any owner is
+                    // Owner rows are keyed by conf.Id, so the record is saved before any owner is
                     // written.
-                    DatabaseService.SalvarConfrontante(ex);
+                    DatabaseService.SalvarConfrontante(conf);
                     if (novo) criados++; else atualizados++;
 
                     // Recarrega os proprietários do confrontante existente/ novo
-                    DatabaseService.DeletarTodosProprietariosConfrontante(ex.Id);
+                    DatabaseService.DeletarTodosProprietariosConfrontante(conf.Id);
                     if (lido != null)
                     {
                         var props = lido.Value.Proprietarios;
@@ -220,13 +220,13 @@ namespace TopoSuite.Services
                             {
                                 // Owners with a blank name are dropped and never saved.
                                 if (string.IsNullOrWhiteSpace(p.Nome)) continue;
-                                DatabaseService.SalvarConfrontanteProprietario(MapearProprietarioParaConfrontante(ex.Id, p));
+                                DatabaseService.SalvarConfrontanteProprietario(MapearProprietarioParaConfrontante(conf.Id, p));
                             }
                         }
                     }
                 }
 
-                PsetSyncService.SincronizarConfrontanteParaCivil(ex.Id);
+                PsetSyncService.SincronizarConfrontanteParaCivil(conf.Id);
                 // Adds the number of segments bordering this neighbour. For example, a neighbour
                 // named on segments 2, 3 and 5 adds 3.
                 vinculados += confrontantes.Values.Count(d =>

@@ -98,14 +98,14 @@ namespace TopoSuite.Services
             // Processa parceiros (lotes vizinhos)
             foreach (var (handle, dados) in parceiros)
             {
-                ObjectId parOid = ObjectId.Null;
+                ObjectId parcelaVizinhaId = ObjectId.Null;
                 try
                 {
                     // Handles are hexadecimal text. Convert.ToInt64 with base 16 throws on
                     // malformed text, and that neighbour is skipped just like a handle that
                     // resolves to no object.
                     long handleValue = Convert.ToInt64(handle, 16);
-                    if (!db.TryGetObjectId(new Handle(handleValue), out parOid) || parOid.IsNull)
+                    if (!db.TryGetObjectId(new Handle(handleValue), out parcelaVizinhaId) || parcelaVizinhaId.IsNull)
                         continue;
                 }
                 catch
@@ -119,7 +119,7 @@ namespace TopoSuite.Services
                 {
                     // If the import throws, importado stays null. The neighbour is still saved,
                     // with only the parcel-name fallback below and no owners.
-                    importado = PropertySetUrbanoService.ImportarDoCivil(parOid);
+                    importado = PropertySetUrbanoService.ImportarDoCivil(parcelaVizinhaId);
                 }
                 catch { }
 

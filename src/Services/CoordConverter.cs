@@ -94,7 +94,7 @@ namespace TopoSuite.Services
             double f  = 1 / 298.257222101;          // achatamento GRS80
             double e2 = E2(f);
             // Second eccentricity squared, e² / (1 − e²), used by the C terms of both projections.
-            double e1 = e2 / (1 - e2);
+            double ep2 = e2 / (1 - e2);
 
             double latR = lat * DEG;
             // Central meridian of the zone: zone 23 gives 22 · 6 − 180 + 3 = −45, the inverse of
@@ -110,7 +110,7 @@ namespace TopoSuite.Services
             // meridian arc length from the equator to latR.
             double N  = a / Math.Sqrt(1 - e2 * sinLat * sinLat);
             double T  = tanLat * tanLat;
-            double C  = e1 * cosLat * cosLat;
+            double C  = ep2 * cosLat * cosLat;
             double A  = cosLat * dLon;
 
             double M = a * ((1 - e2 / 4 - 3 * e2 * e2 / 64 - 5 * e2 * e2 * e2 / 256) * latR
@@ -121,11 +121,11 @@ namespace TopoSuite.Services
             // A series in A = cos φ · Δλ, scaled by K0 and shifted by FE. On the central meridian
             // A is 0, so the easting there is exactly 500000.
             double easting  = K0 * N * (A + (1 - T + C) * A * A * A / 6
-                              + (5 - 18 * T + T * T + 72 * C - 58 * e1) * A * A * A * A * A / 120) + FE;
+                              + (5 - 18 * T + T * T + 72 * C - 58 * ep2) * A * A * A * A * A / 120) + FE;
 
             double northing = K0 * (M + N * tanLat * (A * A / 2
                               + (5 - T + 9 * C + 4 * C * C) * A * A * A * A / 24
-                              + (61 - 58 * T + T * T + 600 * C - 330 * e1) * A * A * A * A * A * A / 720));
+                              + (61 - 58 * T + T * T + 600 * C - 330 * ep2) * A * A * A * A * A * A / 720));
 
             // Southern points get the false northing, so UtmParaLatLon must receive the same flag
             // to subtract it.
@@ -141,7 +141,7 @@ namespace TopoSuite.Services
             const double a = 6_378_137.0;
             double f  = 1 / 298.257222101;
             double e2 = E2(f);
-            double e1 = e2 / (1 - e2);
+            double ep2 = e2 / (1 - e2);
 
             // Removes the false offsets to get distances from the central meridian and the
             // equator.
@@ -155,19 +155,19 @@ namespace TopoSuite.Services
             double M   = n / K0;
             double mu  = M / (a * (1 - e2 / 4 - 3 * e2 * e2 / 64 - 5 * e2 * e2 * e2 / 256));
             // Aproximação de lat1
-            double n7  = (1 - Math.Sqrt(1 - e2)) / (1 + Math.Sqrt(1 - e2));
+            double e1  = (1 - Math.Sqrt(1 - e2)) / (1 + Math.Sqrt(1 - e2));
             double lat1 = mu
-                + (3 * n7 / 2 - 27 * n7 * n7 * n7 / 32)  * Math.Sin(2 * mu)
-                + (21 * n7 * n7 / 16 - 55 * n7 * n7 * n7 * n7 / 32) * Math.Sin(4 * mu)
-                + (151 * n7 * n7 * n7 / 96)              * Math.Sin(6 * mu)
-                + (1097 * n7 * n7 * n7 * n7 / 512)       * Math.Sin(8 * mu);
+                + (3 * e1 / 2 - 27 * e1 * e1 * e1 / 32)  * Math.Sin(2 * mu)
+                + (21 * e1 * e1 / 16 - 55 * e1 * e1 * e1 * e1 / 32) * Math.Sin(4 * mu)
+                + (151 * e1 * e1 * e1 / 96)              * Math.Sin(6 * mu)
+                + (1097 * e1 * e1 * e1 * e1 / 512)       * Math.Sin(8 * mu);
 
             double sinLat1  = Math.Sin(lat1);
             double cosLat1  = Math.Cos(lat1);
             double tanLat1  = Math.Tan(lat1);
             double N1 = a / Math.Sqrt(1 - e2 * sinLat1 * sinLat1);
             double T1 = tanLat1 * tanLat1;
-            double C1 = e1 * cosLat1 * cosLat1;
+            double C1 = ep2 * cosLat1 * cosLat1;
             double R1 = a * (1 - e2) / Math.Pow(1 - e2 * sinLat1 * sinLat1, 1.5);
             // D is the scaled easting distance from the central meridian, and the latitude and
             // longitude corrections are series in D.
@@ -175,11 +175,11 @@ namespace TopoSuite.Services
 
             double lat = lat1 - (N1 * tanLat1 / R1) * (
                 D * D / 2
-                - (5 + 3 * T1 + 10 * C1 - 4 * C1 * C1 - 9 * e1) * D * D * D * D / 24
-                + (61 + 90 * T1 + 298 * C1 + 45 * T1 * T1 - 252 * e1 - 3 * C1 * C1) * D * D * D * D * D * D / 720);
+                - (5 + 3 * T1 + 10 * C1 - 4 * C1 * C1 - 9 * ep2) * D * D * D * D / 24
+                + (61 + 90 * T1 + 298 * C1 + 45 * T1 * T1 - 252 * ep2 - 3 * C1 * C1) * D * D * D * D * D * D / 720);
 
             double lon = (D - (1 + 2 * T1 + C1) * D * D * D / 6
-                + (5 - 2 * C1 + 28 * T1 - 3 * C1 * C1 + 8 * e1 + 24 * T1 * T1) * D * D * D * D * D / 120) / cosLat1;
+                + (5 - 2 * C1 + 28 * T1 - 3 * C1 * C1 + 8 * ep2 + 24 * T1 * T1) * D * D * D * D * D / 120) / cosLat1;
 
             // Converts radians to degrees and adds the zone's central meridian back to get an
             // absolute longitude.

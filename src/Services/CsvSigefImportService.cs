@@ -892,13 +892,13 @@ sys.stdout.buffer.write(r.encode('utf-8'))
 
         try
         {
-            string? soffice = null;
+            string? pastaLibreOffice = null;
             using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\LibreOffice\UNO\InstallPath");
             // The key's default value holds the program folder.
-            soffice = key?.GetValue(null)?.ToString();
-            if (string.IsNullOrEmpty(soffice))
-                soffice = @"C:\Program Files\LibreOffice\program";
-            var py = Path.Combine(soffice, "python.exe");
+            pastaLibreOffice = key?.GetValue(null)?.ToString();
+            if (string.IsNullOrEmpty(pastaLibreOffice))
+                pastaLibreOffice = @"C:\Program Files\LibreOffice\program";
+            var py = Path.Combine(pastaLibreOffice, "python.exe");
             if (File.Exists(py)) return py;
         }
         catch { }

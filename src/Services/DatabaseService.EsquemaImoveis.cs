@@ -162,7 +162,7 @@ namespace TopoSuite.Services
             // ── Proprietários — novas colunas ─────────────────────────────
             var colsProp = ObterColunas(conn, "proprietarios");
             // colsProp is read once and serves every proprietarios check that follows, including
-            // the masColumns loop. No name in those checks is added twice, so a single read is
+            // the colunasCartoriais loop. No name in those checks is added twice, so a single read is
             // enough.
             if (!colsProp.Contains("responsavel"))
                 Exec(conn, "ALTER TABLE proprietarios ADD COLUMN responsavel INTEGER NOT NULL DEFAULT 0");
@@ -181,7 +181,7 @@ namespace TopoSuite.Services
             if (!colsProp.Contains("cpf_rep_espolio"))
                 Exec(conn, "ALTER TABLE proprietarios ADD COLUMN cpf_rep_espolio TEXT NOT NULL DEFAULT ''");
             // Campos cartoriais pessoa física/conjuge/representante
-            string[] masColumns = {
+            string[] colunasCartoriais = {
                 "nacionalidade","nome_pai","nome_mae","regime_bens",
                 "nacionalidade_conjuge","profissao_conjuge",
                 "nome_pai_conjuge","nome_mae_conjuge",
@@ -193,9 +193,9 @@ namespace TopoSuite.Services
                 "nome_pai_rep_espolio","nome_mae_rep_espolio","regime_bens_rep_espolio",
                 "conjuge_rep_espolio","cpf_conjuge_rep_espolio","rg_conjuge_rep_espolio","nac_conjuge_rep_espolio","prof_conjuge_rep_espolio","nome_pai_conjuge_rep_espolio","nome_mae_conjuge_rep_espolio"
             };
-            // masColumns is also used for confrontantes_proprietarios below, so adding a name to
+            // colunasCartoriais is also used for confrontantes_proprietarios below, so adding a name to
             // the array adds the same TEXT NOT NULL DEFAULT '' column to both tables.
-            foreach (var col in masColumns)
+            foreach (var col in colunasCartoriais)
                 if (!colsProp.Contains(col))
                     Exec(conn, $"ALTER TABLE proprietarios ADD COLUMN {col} TEXT NOT NULL DEFAULT ''");
             // Nova tabela gleba_proprietarios
@@ -208,7 +208,7 @@ namespace TopoSuite.Services
             // confrontantes_proprietarios: novos campos de representação
             if (ObterTabelas(conn).Contains("confrontantes_proprietarios"))
             {
-                // This gives neighbour owners the same representation and masColumns fields as
+                // This gives neighbour owners the same representation and colunasCartoriais fields as
                 // proprietarios, and only when this table already exists.
                 var colsCP = ObterColunas(conn, "confrontantes_proprietarios");
                 if (!colsCP.Contains("falecido"))
@@ -220,7 +220,7 @@ namespace TopoSuite.Services
                 if (!colsCP.Contains("cpf_rep_espolio"))
                     Exec(conn, "ALTER TABLE confrontantes_proprietarios ADD COLUMN cpf_rep_espolio TEXT NOT NULL DEFAULT ''");
                 // Campos cartoriais pessoa física/conjuge/representante
-                foreach (var col in masColumns)
+                foreach (var col in colunasCartoriais)
                     if (!colsCP.Contains(col))
                         Exec(conn, $"ALTER TABLE confrontantes_proprietarios ADD COLUMN {col} TEXT NOT NULL DEFAULT ''");
             }

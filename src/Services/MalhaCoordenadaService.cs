@@ -31,7 +31,7 @@ public static class MalhaCoordenadaService
     /// </summary>
     private const double Epsilon = 1e-9;
     private const double HalfPi = Math.PI / 2.0;
-    private const double QuarterLeft = 3.0 * Math.PI / 2.0;
+    private const double ThreeHalfPi = 3.0 * Math.PI / 2.0;
 
     /// <summary>
     /// Entry point of the command; any cancelled prompt or failed check returns before anything is
@@ -89,7 +89,7 @@ public static class MalhaCoordenadaService
         double espacamento = escala / 10.0;  // 10m -> 1m, 20m -> 2m, etc.
 
         // Casas decimais das coordenadas: 0 se o espacamento for inteiro, senao 1
-        int formatoCoordenadas = (Math.Abs(espacamento - Math.Round(espacamento)) < Epsilon) ? 0 : 1;
+        int casasDecimais = (Math.Abs(espacamento - Math.Round(espacamento)) < Epsilon) ? 0 : 1;
 
         // Read once and passed to every rotation and placement helper, which compare it with 0,
         // π/2, π and 3π/2, so it is treated as radians.
@@ -195,7 +195,7 @@ public static class MalhaCoordenadaService
                 {
                     // Two decimals are never used: spacing 10 gives "E 1010", while escala 15
                     // gives spacing 1.5 and one decimal, as in "E 1.5".
-                    string idV = "E " + x.ToString($"F{formatoCoordenadas}", CultureInfo.InvariantCulture);
+                    string idV = "E " + x.ToString($"F{casasDecimais}", CultureInfo.InvariantCulture);
 
                     // Each end is placed by passing it first and the opposite end second, so each
                     // label moves inward from its own edge.
@@ -245,7 +245,7 @@ public static class MalhaCoordenadaService
                 // Textos so em linhas suficientemente longas
                 if (distLinha >= escala * 0.04)
                 {
-                    string idN = "N " + y.ToString($"F{formatoCoordenadas}", CultureInfo.InvariantCulture);
+                    string idN = "N " + y.ToString($"F{casasDecimais}", CultureInfo.InvariantCulture);
 
                     Point2d posTexto1 = CalcularPosicaoTexto(p1, p2, segmentos, escala, isVertical: false, viewTwist: viewTwist);
                     CriarTexto(space, tr, idN, posTexto1, escala * 0.0015, rotTexto, layerMalha);
@@ -389,7 +389,7 @@ public static class MalhaCoordenadaService
     {
         // Direction from this end toward the other end, in radians; used both for the sideways
         // offset and for stepping along the line.
-        double rotacaoTexto = Math.Atan2(outroPt.Y - intPt.Y, outroPt.X - intPt.X);
+        double direcaoLinha = Math.Atan2(outroPt.Y - intPt.Y, outroPt.X - intPt.X);
 
         // Offsets grow with the scale: at escala 250 the label moves 0.3 sideways and 1.875 along
         // the line.
@@ -407,12 +407,12 @@ public static class MalhaCoordenadaService
         {
             if (isVertical)
             {
-                double angBorda = (viewTwist < Epsilon || Math.Abs(viewTwist - QuarterLeft) < Epsilon) ? Math.PI : 0.0;
+                double angBorda = (viewTwist < Epsilon || Math.Abs(viewTwist - ThreeHalfPi) < Epsilon) ? Math.PI : 0.0;
                 pBase = Polar(intPt, angBorda, offsetBase);
             }
             else
             {
-                double angRead = (viewTwist < Epsilon || Math.Abs(viewTwist - HalfPi) < Epsilon) ? HalfPi : QuarterLeft;
+                double angRead = (viewTwist < Epsilon || Math.Abs(viewTwist - HalfPi) < Epsilon) ? HalfPi : ThreeHalfPi;
                 pBase = Polar(intPt, angRead, offsetBase);
             }
         }
@@ -420,14 +420,14 @@ public static class MalhaCoordenadaService
         {
             // In rotated views the perpendicular candidate that falls inside the outline is used;
             // if the first is not inside, the second is taken without testing it.
-            Point2d cand1 = Polar(intPt, rotacaoTexto + HalfPi, offsetBase);
-            Point2d cand2 = Polar(intPt, rotacaoTexto - HalfPi, offsetBase);
+            Point2d cand1 = Polar(intPt, direcaoLinha + HalfPi, offsetBase);
+            Point2d cand2 = Polar(intPt, direcaoLinha - HalfPi, offsetBase);
             pBase = PontoDentroPoligono(cand1, segmentos) ? cand1 : cand2;
         }
 
         // The final point is moved toward the far end of the line, so the centred label lies
         // inside the outline rather than across its edge.
-        Point2d pFinal = Polar(pBase, rotacaoTexto, offsetAlinhamento);
+        Point2d pFinal = Polar(pBase, direcaoLinha, offsetAlinhamento);
         return pFinal;
     }
 
@@ -439,7 +439,7 @@ public static class MalhaCoordenadaService
         return Math.Abs(viewTwist) < Epsilon
                || Math.Abs(viewTwist - HalfPi) < Epsilon
                || Math.Abs(viewTwist - Math.PI) < Epsilon
-               || Math.Abs(viewTwist - QuarterLeft) < Epsilon;
+               || Math.Abs(viewTwist - ThreeHalfPi) < Epsilon;
     }
 
     /// <summary>
@@ -449,7 +449,7 @@ public static class MalhaCoordenadaService
     {
         // Twists in (0, π] give 270°, all others give 90°.
         if (viewTwist > Epsilon && viewTwist <= Math.PI + Epsilon)
-            return QuarterLeft;
+            return ThreeHalfPi;
         return HalfPi;
     }
 
@@ -459,7 +459,7 @@ public static class MalhaCoordenadaService
     private static double CalcularRotacaoTextoHorizontal(double viewTwist)
     {
         // Twists in (π/2, 3π/2] turn the northing labels to 180°, all others keep 0°.
-        if (viewTwist > HalfPi + Epsilon && viewTwist <= QuarterLeft + Epsilon)
+        if (viewTwist > HalfPi + Epsilon && viewTwist <= ThreeHalfPi + Epsilon)
             return Math.PI;
         return 0.0;
     }

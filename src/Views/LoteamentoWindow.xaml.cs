@@ -344,7 +344,7 @@ namespace TopoSuite.Views
             var im = new ImovelUrbano
             {
                 DwgHandle = entry.Handle,
-                SiteName = entry.ColunaName,
+                SiteName = entry.SiteName,
                 NomeParcela = entry.Name,
                 NomeImovel = entry.Name,
                 Externo = false

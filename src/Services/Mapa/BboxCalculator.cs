@@ -88,17 +88,17 @@ public static class BboxCalculator
 
     internal static BboxUtm? AgregarVertices(IEnumerable<(double e, double n)> pts)
     {
-        bool primeiro = false;
+        bool temPonto = false;
         double minE = 0, minN = 0, maxE = 0, maxN = 0;
         foreach (var (e, n) in pts)
         {
             // The flag seeds min and max from the first point, so no sentinel value is needed. An
             // else-if is enough because a value below the minimum cannot also exceed the maximum.
-            if (!primeiro) { minE = maxE = e; minN = maxN = n; primeiro = true; continue; }
+            if (!temPonto) { minE = maxE = e; minN = maxN = n; temPonto = true; continue; }
             if (e < minE) minE = e; else if (e > maxE) maxE = e;
             if (n < minN) minN = n; else if (n > maxN) maxN = n;
         }
-        return primeiro ? new BboxUtm(minE, minN, maxE, maxN) : null;
+        return temPonto ? new BboxUtm(minE, minN, maxE, maxN) : null;
     }
 
     internal static BboxLatLon ConverterParaLatLon(BboxUtm utm, int zona, bool hemiSul)
@@ -109,12 +109,12 @@ public static class BboxCalculator
             (utm.MinE, utm.MinN), (utm.MaxE, utm.MinN),
             (utm.MaxE, utm.MaxN), (utm.MinE, utm.MaxN)
         };
-        bool primeiro = false;
+        bool temPonto = false;
         double minLon = 0, minLat = 0, maxLon = 0, maxLat = 0;
         foreach (var (e, n) in cantos)
         {
             var (lat, lon) = CoordConverter.UtmParaLatLon(e, n, zona, hemiSul);
-            if (!primeiro) { minLon = maxLon = lon; minLat = maxLat = lat; primeiro = true; continue; }
+            if (!temPonto) { minLon = maxLon = lon; minLat = maxLat = lat; temPonto = true; continue; }
             if (lon < minLon) minLon = lon; else if (lon > maxLon) maxLon = lon;
             if (lat < minLat) minLat = lat; else if (lat > maxLat) maxLat = lat;
         }

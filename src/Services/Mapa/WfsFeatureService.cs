@@ -215,20 +215,20 @@ namespace TopoSuite.Services.Mapa
 
                 // Reads a property by local name in the ms namespace; a missing element or null
                 // value becomes an empty string, so every property below is emitted as a string.
-                string Ov(string n) => feat.Element(_ms + n)?.Value?.Trim() ?? "";
-                var nome = Ov("nome_projeto");
-                var sipra = Ov("cd_sipra");
-                var municipio = Ov("municipio");
+                string Prop(string n) => feat.Element(_ms + n)?.Value?.Trim() ?? "";
+                var nome = Prop("nome_projeto");
+                var sipra = Prop("cd_sipra");
+                var municipio = Prop("municipio");
                 // Colunas podem variar de nome (area_calc_ha vs area_hectare_declarada,
                 // descricao_fase vs fase). Tentar ambas.
-                var areaHaStr = Ov("area_calc_ha");
-                if (string.IsNullOrEmpty(areaHaStr)) areaHaStr = Ov("area_hectare_declarada");
-                var fase = Ov("descricao_fase");
-                if (string.IsNullOrEmpty(fase)) fase = Ov("fase");
-                var numFamilias = Ov("num_familias");
-                var capacidade = Ov("capacidade");
-                var dataCriacao = Ov("data_de_criacao");
-                var forma = Ov("forma_obtencao");
+                var areaHaStr = Prop("area_calc_ha");
+                if (string.IsNullOrEmpty(areaHaStr)) areaHaStr = Prop("area_hectare_declarada");
+                var fase = Prop("descricao_fase");
+                if (string.IsNullOrEmpty(fase)) fase = Prop("fase");
+                var numFamilias = Prop("num_familias");
+                var capacidade = Prop("capacidade");
+                var dataCriacao = Prop("data_de_criacao");
+                var forma = Prop("forma_obtencao");
 
                 if (!primeiro) sb.Append(',');
                 primeiro = false;
@@ -270,8 +270,8 @@ namespace TopoSuite.Services.Mapa
                                                 .Concat(poly.Elements(_gml + "innerBoundaryIs")))
                 {
                     // Only the first coordinates element inside each boundary is read.
-                    var linearRing = ringWrapper.Descendants(_gml + "coordinates").FirstOrDefault();
-                    var anel = CoordsParaAnelJson(linearRing?.Value);
+                    var coordsElem = ringWrapper.Descendants(_gml + "coordinates").FirstOrDefault();
+                    var anel = CoordsParaAnelJson(coordsElem?.Value);
                     if (anel != null) rings.Add(anel);
                 }
                 // A polygon whose rings all failed to parse is left out instead of emitting an
