@@ -555,8 +555,7 @@ namespace TopoSuite.Services
                                 {
                                     // The style indexer throws when no PADRÃO style exists, and
                                     // this code then leaves the group's point style unset.
-                                    var pointStyleId = civilDoc.Styles.PointStyles["PADRÃO"];
-                                    group.PointStyleId = pointStyleId;
+                                    group.PointStyleId = civilDoc.Styles.PointStyles["PADRÃO"];
                                 }
                                 catch { }
 

@@ -1040,7 +1040,7 @@ namespace TopoSuite.Services
                 sb.Append("<w:tcPr>");
                 sb.Append($"<w:tcW w:w=\"{w}\" w:type=\"dxa\"/>");
                 // Grey fill matches the colour used for the header and total rows.
-                if (cinza) sb.Append("<w:shd w:val=\"clear\" w:color=\"auto\" w:fill=\"D9D9D9\"/>");
+                if (cinza) sb.Append($"<w:shd w:val=\"clear\" w:color=\"auto\" w:fill=\"{_corCinzaHeader}\"/>");
                 sb.Append("<w:vAlign w:val=\"center\"/>");
                 sb.Append("</w:tcPr>");
                 var par = new DocxParagraph { Centered = true, Justified = false, SpacingAfterPt = 0, SpacingBeforePt = 0, LineSpacingSingle = true, NoFirstLineIndent = true };

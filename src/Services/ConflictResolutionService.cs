@@ -386,8 +386,7 @@ public static class ConflictResolutionService
 
         // A name match also ignores case and surrounding spaces, so two different people with the
         // same name are treated as the same owner, and the first one listed is returned.
-        var porNome = banco.FirstOrDefault(b => !string.IsNullOrWhiteSpace(b.Nome) &&
+        return banco.FirstOrDefault(b => !string.IsNullOrWhiteSpace(b.Nome) &&
             string.Equals(b.Nome.Trim(), nomePSet, StringComparison.OrdinalIgnoreCase));
-        return porNome;
     }
 }

@@ -54,8 +54,7 @@ namespace TopoSuite.Services
             double offset = 15;
             try
             {
-                var settings = PluginSettings.Carregar();
-                offset = settings.OffsetBuscaAlinhamento;
+                offset = PluginSettings.Carregar().OffsetBuscaAlinhamento;
             }
             catch { }
 

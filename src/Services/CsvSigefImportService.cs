@@ -116,15 +116,13 @@ public static class CsvSigefImportService
         var verticesCodigos = new Dictionary<string, HashSet<string>>();
         foreach (var v in csvVertices)
         {
-            var codigos = LerCodigosDoCsv(v, colunaIndice: 1);
-            verticesCodigos[v] = codigos;
+            verticesCodigos[v] = LerCodigosDoCsv(v, colunaIndice: 1);
         }
 
         var limitesCodigos = new Dictionary<string, HashSet<string>>();
         foreach (var l in csvLimites)
         {
-            var codigos = LerCodigosDoCsv(l, colunaIndice: 1);
-            limitesCodigos[l] = codigos;
+            limitesCodigos[l] = LerCodigosDoCsv(l, colunaIndice: 1);
         }
 
         // Parear: para cada limite, encontrar vertice com maior intersecao

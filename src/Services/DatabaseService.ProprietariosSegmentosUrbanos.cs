@@ -116,7 +116,7 @@ INSERT INTO proprietarios_urbanos (
     @nc, @cpfc, @rgc, @nacc,
     @profc, @paic, @maec,
     @cnpj, @replegal, @cpfrep, @rgrep,
-    @cargoreep, @nacrep, @profrep,
+    @cargorep, @nacrep, @profrep,
     @ecrep, @endrep,
     @pairep, @maerep, @rbrep,
     @conjrep, @cpfconjrep, @rgconjrep,
@@ -161,9 +161,9 @@ INSERT INTO proprietarios_urbanos (
                 cmd.Parameters.AddWithValue("@replegal",     p.RepresentanteLegal);
                 cmd.Parameters.AddWithValue("@cpfrep",       p.CpfRepresentante);
                 cmd.Parameters.AddWithValue("@rgrep",        p.RgRepresentante);
-                // The parameter name must match the @cargoreep placeholder in the SQL text
+                // The parameter name must match the @cargorep placeholder in the SQL text
                 // exactly, character for character.
-                cmd.Parameters.AddWithValue("@cargoreep",    p.CargoRepresentante);
+                cmd.Parameters.AddWithValue("@cargorep",     p.CargoRepresentante);
                 cmd.Parameters.AddWithValue("@nacrep",       p.NacionalidadeRepresentante);
                 cmd.Parameters.AddWithValue("@profrep",      p.ProfissaoRepresentante);
                 cmd.Parameters.AddWithValue("@ecrep",        p.EstadoCivilRepresentante);

@@ -427,8 +427,7 @@ public static class MalhaCoordenadaService
 
         // The final point is moved toward the far end of the line, so the centred label lies
         // inside the outline rather than across its edge.
-        Point2d pFinal = Polar(pBase, direcaoLinha, offsetAlinhamento);
-        return pFinal;
+        return Polar(pBase, direcaoLinha, offsetAlinhamento);
     }
 
     /// <summary>

@@ -1027,8 +1027,7 @@ public static class MemorialDescritivoService
                 // re-converter a coordenada impressa (UTM → lat/lon) dê o mesmo ponto.
                 double eR = Math.Round(vertices[i].Este, decCoordenadas);
                 double nR = Math.Round(vertices[i].Norte, decCoordenadas);
-                var (latF, lonF) = CoordConverter.UtmParaLatLon(eR, nR, zona, hemisfSul);
-                lat = latF; lon = lonF;
+                (lat, lon) = CoordConverter.UtmParaLatLon(eR, nR, zona, hemisfSul);
                 // Twelve decimals of a degree are far below millimetre level, so this only trims
                 // floating-point noise.
                 latArred[i] = Math.Round(lat, 12); lonArred[i] = Math.Round(lon, 12);

@@ -50,11 +50,10 @@ namespace TopoSuite.Services
         /// <summary>Formato brasileiro: milhar com "." e decimal com ",". Casas explícitas.</summary>
         private static string NumBr(double valor, int casas)
         {
-            CultureInfo culInv = CultureInfo.InvariantCulture;
             // The invariant N format gives comma thousands and dot decimals, so the three
             // replacements swap them through a temporary X. For example, 1234.567 with 2 places
             // becomes 1,234.57 and then 1.234,57.
-            return Arred(valor, casas).ToString($"N{casas}", culInv).Replace(",", "X").Replace(".", ",").Replace("X", ".");
+            return Arred(valor, casas).ToString($"N{casas}", CultureInfo.InvariantCulture).Replace(",", "X").Replace(".", ",").Replace("X", ".");
         }
         /// <summary>Decimal com vírgula (pt-BR) e precisão fixa configurável.</summary>
         private static string FmtDist(double dist, int casas)
@@ -989,10 +988,9 @@ namespace TopoSuite.Services
             }
 
             // Confrontantes (opcional: só quando incluirConfrontantesNaAssinatura=true)
-            bool incluirConfr = opcoes.IncluirConfrontantesNaAssinatura;
             // Neighbour signatures appear only when the option is on. When the structured
             // neighbour list has entries, it replaces the side group names entirely.
-            if (incluirConfr)
+            if (opcoes.IncluirConfrontantesNaAssinatura)
             {
                 // Prioriza confrontantesEstruturados quando presente; sem eles,
                 // lista os nomes dos grupos de confrontantes dos lados.

@@ -334,10 +334,8 @@ namespace TopoSuite.Services
 
             // Returns without waiting for soffice to be ready; the script's connect loop covers
             // the startup delay with up to 30 tries one second apart.
-            var proc = Process.Start(psi)
+            return Process.Start(psi)
                 ?? throw new InvalidOperationException("Não foi possível iniciar o LibreOffice.");
-
-            return proc;
         }
 
         // ─────────────────────────────────────────────────────────────────────

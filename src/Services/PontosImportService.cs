@@ -451,8 +451,7 @@ namespace TopoSuite.Services
                         {
                             // The style lookup throws when "PADRÃO" is absent. The catch then
                             // leaves the group's default point style in place.
-                            var pointStyleId = civilDoc.Styles.PointStyles["PADRÃO"];
-                            pg.PointStyleId = pointStyleId;
+                            pg.PointStyleId = civilDoc.Styles.PointStyles["PADRÃO"];
                         } catch {}
                         // Label "NOME E DESC" do próprio projeto (PointLabelStyles vive em civilDoc.Styles.LabelStyles)
                         try

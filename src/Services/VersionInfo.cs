@@ -73,8 +73,7 @@ public static class VersionInfo
             return (0, 0, 0);
         }
 
-        var limpo = versao.Trim();
-        var partes = limpo.Split('.');
+        var partes = versao.Trim().Split('.');
 
         int.TryParse(partes.Length > 0 ? partes[0] : "0", out var major);
         int.TryParse(partes.Length > 1 ? partes[1] : "0", out var minor);

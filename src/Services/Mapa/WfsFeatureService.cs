@@ -52,14 +52,13 @@ namespace TopoSuite.Services.Mapa
             // would name no layer.
             if (string.IsNullOrWhiteSpace(uf)) return null;
             // An unknown layer id yields null without making any request.
-            var r = camadaId switch
+            return camadaId switch
             {
                 "sigef_part" => await BuscarSigefAsync(minLon, minLat, maxLon, maxLat, uf),
                 "assentamentos" => await BuscarAssentamentosAsync(minLon, minLat, maxLon, maxLat, uf),
                 "car" => await BuscarCarAsync(minLon, minLat, maxLon, maxLat, uf, ct),
                 _ => null,
             };
-            return r;
         }
 
         // ── INCRA SIGEF ───────────────────────────────────────────────────────────────
