@@ -377,12 +377,12 @@ namespace TopoSuite.Services
                     // in use.
                     if (!match.Id.IsNull)
                     {
-                        var (dwgAreaHa, dwgPerimM) = CivilReader.LerAreaPerimetroParcela(match.Id);
+                        var (dwgAreaM2, dwgPerimM) = CivilReader.LerAreaPerimetroParcela(match.Id);
                         // A drawing area of zero or less is ignored and the shoelace fallback
                         // applies. A missing perimeter alone falls back to the segment sum.
-                        if (dwgAreaHa > 0)
+                        if (dwgAreaM2 > 0)
                         {
-                            area      = dwgAreaHa;
+                            area      = dwgAreaM2;
                             // Summing distances rounded to casasDist keeps the printed perimeter
                             // equal to the sum of the printed distances. For example, with 2
                             // decimals, 100.004 + 50.004 gives 150.00 rather than 150.01.
