@@ -514,7 +514,7 @@ public static class CsvSigefImportService
                 v.Longitude = OdsImportService.ParseGms(parts[9].Trim());
                 v.Latitude  = OdsImportService.ParseGms(parts[10].Trim());
                 // In degree mode each vertex gets its own zone from its own longitude before
-                // projecting.
+                // projecting; after the loop all are projected in the zone of the mean.
                 int fuso    = (int)Math.Floor((v.Longitude + 180.0) / 6.0) + 1;
                 bool isSul  = v.Latitude < 0;
                 var (e, n)  = CoordConverter.LatLonParaUtm(v.Latitude, v.Longitude, fuso, isSul);
@@ -528,7 +528,7 @@ public static class CsvSigefImportService
                 ? alt : 0;
 
             // When both coordinates ended up exactly 0, the row's own WKT point supplies latitude
-            // and longitude; Este and Norte are not recomputed.
+            // and longitude; in UTM mode Este and Norte are not recomputed.
             if (v.Latitude == 0 && v.Longitude == 0 && parts.Length >= 13)
             {
                 ParseWkt(parts[12], out double lon, out double lat);
@@ -537,6 +537,16 @@ public static class CsvSigefImportService
             }
 
             vertices.Add(v);
+        }
+
+        // In degree mode the callers give the parcel the zone and hemisphere of the mean position,
+        // so every vertex is projected again in that zone, also near a zone boundary.
+        if (!utm && vertices.Count > 0)
+        {
+            int fusoMedio = (int)Math.Floor((vertices.Average(v => v.Longitude) + 180.0) / 6.0) + 1;
+            bool sulMedio = vertices.Average(v => v.Latitude) < 0;
+            foreach (var v in vertices)
+                (v.Este, v.Norte) = CoordConverter.LatLonParaUtm(v.Latitude, v.Longitude, fusoMedio, sulMedio);
         }
 
         return vertices;
