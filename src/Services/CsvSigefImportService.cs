@@ -513,13 +513,7 @@ public static class CsvSigefImportService
             {
                 v.Longitude = OdsImportService.ParseGms(parts[9].Trim());
                 v.Latitude  = OdsImportService.ParseGms(parts[10].Trim());
-                // In degree mode each vertex gets its own zone from its own longitude before
-                // projecting; after the loop all are projected in the zone of the mean.
-                int fuso    = (int)Math.Floor((v.Longitude + 180.0) / 6.0) + 1;
-                bool isSul  = v.Latitude < 0;
-                var (e, n)  = CoordConverter.LatLonParaUtm(v.Latitude, v.Longitude, fuso, isSul);
-                v.Este  = e;
-                v.Norte = n;
+                // In degree mode Este and Norte are set after the loop, in the zone of the mean.
             }
 
             // Altitude defaults to 0 when blank or unparseable.

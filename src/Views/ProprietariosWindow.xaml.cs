@@ -81,6 +81,9 @@ namespace TopoSuite.Views
             finally { _atualizandoResponsavel = false; }
         }
 
+        // One above the highest Ordem listed, or 0 for an empty list.
+        private int ProximaOrdem() => _proprietarios.Count == 0 ? 0 : _proprietarios.Max(x => x.Ordem) + 1;
+
         private void SalvarResponsaveis()
         {
             foreach (var p in _proprietarios)
@@ -117,7 +120,7 @@ namespace TopoSuite.Views
             proprietario.ImovelId = _imovel.Id;
             // Example: with owners listed at Ordem 0 and 2, the new one gets Ordem 3, right after
             // the last.
-            proprietario.Ordem = _proprietarios.Count == 0 ? 0 : _proprietarios.Max(x => x.Ordem) + 1;
+            proprietario.Ordem = ProximaOrdem();
             proprietario.Responsavel = _proprietarios.Count == 0; // primeiro da lista vira responsável por padrão
 
             try
@@ -210,7 +213,7 @@ namespace TopoSuite.Views
                     p.ImovelId = _imovel.Id;
                     // _proprietarios grows with each Add below, so the owners found get
                     // consecutive Ordem values after the highest existing one.
-                    p.Ordem = _proprietarios.Count == 0 ? 0 : _proprietarios.Max(x => x.Ordem) + 1;
+                    p.Ordem = ProximaOrdem();
                     // Only the first one saved becomes responsible, and only if the list was
                     // empty. Owners saved before an exception stay saved and listed.
                     p.Responsavel = _proprietarios.Count == 0;
@@ -368,7 +371,7 @@ namespace TopoSuite.Views
                 {
                     ImovelId        = _imovel.Id,
                     Tipo            = original.Tipo,
-                    Ordem           = _proprietarios.Count == 0 ? 0 : _proprietarios.Max(x => x.Ordem) + 1,
+                    Ordem           = ProximaOrdem(),
                     Responsavel     = _proprietarios.Count == 0 && importados == 0,
                     Nome            = original.Nome,
                     Cpf             = original.Cpf,
