@@ -451,14 +451,14 @@ namespace TopoSuite.Services
             double dd = Math.Abs(graus) + minutos / 60.0 + segundos / 3600.0;
             if (partes[0].StartsWith('-')) dd = -dd;
 
-            // Hemisfério: última parte pode ser S/N/W/E
+            // Hemisfério: última parte pode ser S/N/W/O/E
             if (partes.Length >= 4)
             {
-                // Only the first letter of the fourth part counts: S or W negates the value, and
-                // any other letter leaves it positive. RemoveEmptyEntries ensures the part is not
-                // empty, so indexing [0] cannot fail.
+                // Only the first letter of the fourth part counts: S, W or the Portuguese O (oeste)
+                // negates the value, and any other letter leaves it positive. RemoveEmptyEntries
+                // ensures the part is not empty, so indexing [0] cannot fail.
                 char hemi = char.ToUpperInvariant(partes[3][0]);
-                if (hemi == 'S' || hemi == 'W') dd = -dd;
+                if (hemi == 'S' || hemi == 'W' || hemi == 'O') dd = -dd;
             }
             return dd;
         }

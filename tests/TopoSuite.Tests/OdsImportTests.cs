@@ -117,6 +117,8 @@ public class OdsImportTests
         Assert.Equal((4, 1, 1), (r.CogoPointsCriados, r.GlebasSalvas, r.ParcelasCriadas));
         // A negative degree with no hemisphere letter makes the whole angle negative.
         Assert.Equal(-8.114695, OdsImportService.ParseGms("-8 6 52.9013"), 6);
+        // The Portuguese west letter O negates a longitude, as W does.
+        Assert.Equal(-47.5, OdsImportService.ParseGms("47 30 0 O"), 6);
     }
 
     private static string ContentXml()
